@@ -1,0 +1,10 @@
+namespace Obratia.Stanza.Authentication
+{
+    public enum AuthenticationType
+    {
+        None,
+        BuiltIn,
+        Windows,
+        OpenIdConnect,
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Http;
+
+namespace Obratia.Stanza.Authentication;
+
+public interface IIpAuthentication
+{
+    bool IsConnectionLocalHost(ConnectionInfo connection);
+}

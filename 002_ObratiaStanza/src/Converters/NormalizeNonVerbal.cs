@@ -1,0 +1,13 @@
+namespace Obratia.Stanza.Converters
+{
+    public enum NormalizeNonVerbal
+    {
+        Default,
+
+        Remove,
+
+        Parentheses,
+
+        SquareBrackets
+    }
+}

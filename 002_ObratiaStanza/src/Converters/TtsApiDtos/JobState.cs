@@ -1,0 +1,11 @@
+namespace Obratia.Stanza.Converters.TtsApiDtos
+{
+    public enum JobState
+    {
+        Opened,
+
+        Closed,
+
+        Failed
+    }
+}

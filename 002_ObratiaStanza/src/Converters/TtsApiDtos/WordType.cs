@@ -1,0 +1,9 @@
+namespace Obratia.Stanza.Converters.TtsApiDtos
+{
+    public enum WordType
+    {
+        Word,
+
+        Punctuation
+    }
+}

@@ -1,0 +1,7 @@
+namespace DiffMatchPatch {
+    public enum Operation {
+        DELETE,
+        INSERT,
+        EQUAL,
+    }
+}

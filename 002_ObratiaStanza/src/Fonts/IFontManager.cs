@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Obratia.Stanza.Fonts
+{
+    public interface IFontManager
+    {
+        public static string[] FontExtensions = [".ttf", ".otf"];
+
+        IEnumerable<FontDefinition> GetFontDefinitions();
+
+        IEnumerable<string> GetFontPaths();
+    }
+}

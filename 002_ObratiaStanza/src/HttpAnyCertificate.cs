@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace Obratia.Stanza
+{
+    public class HttpAnyCertificate
+    {
+        public static HttpClient Client = new HttpClient(new HttpClientHandler());
+    }
+}

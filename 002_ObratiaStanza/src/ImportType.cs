@@ -1,0 +1,15 @@
+namespace Obratia.Stanza
+{
+    public enum ImportType
+    {
+        CAPTIONS,
+
+        PAC,
+
+        PLAINTEXT,
+
+        SCC,
+
+        MCC
+    }
+}

@@ -1,0 +1,8 @@
+using Obratia.Stanza.LongRunningOperations.Operations;
+
+namespace Obratia.Stanza.LongRunningOperations;
+
+public interface ILongRunningOperationsReCreator
+{
+    Operation RecreateOperationFromDto(Obratia.Stanza.SignalR.Dto.SpecificOperationDto operationDto);
+}

@@ -1,0 +1,8 @@
+namespace Obratia.Stanza.LongRunningOperations.Operations;
+
+public enum OperationResultType
+{
+    Export,
+
+    NonExport
+}

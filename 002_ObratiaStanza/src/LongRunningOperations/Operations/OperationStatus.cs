@@ -1,0 +1,13 @@
+namespace Obratia.Stanza.LongRunningOperations.Operations
+{
+    public enum OperationStatus
+    {
+        Running,
+
+        Finished,
+
+        Failed,
+
+        Waiting
+    }
+}

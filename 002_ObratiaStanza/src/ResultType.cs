@@ -1,0 +1,15 @@
+namespace Obratia.Stanza
+{
+    public enum ResultType
+    {
+        Success,
+
+        Failure,
+
+        Forbidden,
+
+        NotFound,
+
+        InvalidCommand
+    }
+}

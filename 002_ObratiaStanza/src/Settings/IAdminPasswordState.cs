@@ -1,0 +1,8 @@
+namespace Obratia.Stanza.Settings;
+
+public interface IAdminPasswordState
+{
+    bool AdminPasswordChangeNeeded { get; }
+
+    void AdminPasswordUpdated();
+}

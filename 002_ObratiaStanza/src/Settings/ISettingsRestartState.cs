@@ -1,0 +1,6 @@
+namespace Obratia.Stanza.Settings;
+
+public interface ISettingsRestartState
+{
+    public bool RestartRequired { get; }
+}

@@ -1,0 +1,6 @@
+namespace Obratia.Stanza.Settings.Managers;
+
+public interface IFontSettingsManager
+{
+    IEnumerable<string> GetFonts();
+}

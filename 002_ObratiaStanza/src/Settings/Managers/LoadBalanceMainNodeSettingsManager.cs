@@ -1,0 +1,40 @@
+using Obratia.Stanza.AppSettings;
+
+namespace Obratia.Stanza.Settings.Managers;
+
+public class LoadBalanceMainNodeSettingsManager : ILoadBalanceSettingsManager
+{
+    private readonly IStanzaSettingsWriter _stanzaSettingsWriter;
+
+    public LoadBalanceMainNodeSettingsManager(IStanzaSettingsWriter stanzaSettingsWriter)
+    {
+        _stanzaSettingsWriter = stanzaSettingsWriter;
+    }
+
+    public Result EnableLoadBalancing(bool enable) => 
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.EnableLoadBalancing(enable));
+
+    public Result ChangeNodeRole(LoadBalanceSettings.RoleType nodeRole) => 
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.ChangeNodeRole(nodeRole));
+
+    public Result AddLoadBalanceWorkerNode(LoadBalanceSettings.Node newNode) => 
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.AddLoadBalanceWorkerNode(newNode));
+
+    public Result UpdateLoadBalanceWorkerNode(LoadBalanceSettings.Node nodeToUpdate) => 
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.UpdateLoadBalanceWorkerNode(nodeToUpdate));
+
+    public Result UpdateLoadBalanceMainNode(LoadBalanceSettings.Node nodeToUpdate) =>
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.UpdateLoadBalanceMainNode(nodeToUpdate));
+
+    public Result UpdateLoadBalanceRedirectUri(string uri) =>
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.UpdateLoadBalanceRedirectUri(uri));
+
+    public Result RemoveLoadBalanceWorkerNode(Guid nodeId) => 
+        new SuccessWithPayload<LoadBalanceSettings>(_stanzaSettingsWriter.RemoveLoadBalanceWorkerNode(nodeId));
+
+    public LoadBalanceSettings GetLoadBalanceSettings() =>
+        _stanzaSettingsWriter.GetLoadBalanceSettings();
+
+    public LoadBalanceSettings.RoleType GetLoadBalanceRole() =>
+        LoadBalanceSettings.RoleType.Main;
+}

@@ -1,0 +1,36 @@
+using Microsoft.Extensions.Options;
+using Obratia.Stanza.AppSettings;
+
+namespace Obratia.Stanza.Settings.Managers;
+
+public class UserPreferencesSettingsManager : IUserPreferencesSettingsManager
+{
+    private readonly IOptionsMonitor<UserPreferences> _userPreferences;
+    private readonly IStanzaSettingsWriter _stanzaSettingsWriter;
+
+    public UserPreferencesSettingsManager(IOptionsMonitor<UserPreferences> userPreferences, IStanzaSettingsWriter stanzaSettingsWriter)
+    {
+        _stanzaSettingsWriter = stanzaSettingsWriter;
+        _userPreferences = userPreferences;
+   }
+
+    public UserPreferences GetUserPreferences() => _userPreferences.CurrentValue;
+
+    public async Task<UserPreferences> UpdateUserPreferences(UserPreferences userPreferences)
+    {
+        _stanzaSettingsWriter.UpdatePreferredTimeFormat(userPreferences.TimeFormat);
+        _stanzaSettingsWriter.UpdateTtsConfidenceInfoShow(userPreferences.TtsConfidenceInfoShow);
+        _stanzaSettingsWriter.UpdateTtsWarningTreshold(userPreferences.TtsConfidenceWarningThreshold);
+        _stanzaSettingsWriter.UpdateTtsErrorTreshold(userPreferences.TtsConfidenceErrorThreshold);
+
+        var isStanzaSettingsUpdated = new TaskCompletionSource();
+        using var ttsOnChange = _userPreferences.OnChange(_ =>
+        {
+            isStanzaSettingsUpdated.TrySetResult();
+        });
+
+        await isStanzaSettingsUpdated.Task;
+        return GetUserPreferences();
+    }
+
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using Obratia.Stanza.Sessions;
+
+namespace Obratia.Stanza.SignalR
+{
+    public interface ISessionsClient
+    {
+        Task ActiveSessionStatsChanged(SessionStat sessionsSummary);
+    }
+}

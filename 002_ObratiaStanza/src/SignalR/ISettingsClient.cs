@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace Obratia.Stanza.SignalR
+{
+    public interface ISettingsClient
+    {
+        Task IsRestartNeeded(bool isNeeded);
+        Task IsAdminPasswordChangeNeeded(bool isNeeded);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obratia.Stanza.Validation;
+
+public enum ValidationErrorLevel
+{
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,7 @@
+using Obratia.Llm;
+
+public interface ISttResultSink
+{
+    void Submit(SttResult result);
+    void Drain();
+}

@@ -1,0 +1,10 @@
+namespace Obratia.Soa.Media
+{
+    public struct TimeCodeTime
+    {
+        public byte Hours;
+        public byte Minutes;
+        public byte Seconds;        
+        public Int16 Frames;
+    }
+}
