@@ -344,12 +344,12 @@ public class LocalTranslationConverter : IDisposable
         var json = JsonConvert.SerializeObject(subtitles);
             
             
-        var runner = new SpeechRunner("ttt", _logger);
+        var runner = new SpeechRunner("Ttt", _logger);
         try
         {
             await runner.Start(ProcessRecognizerResult, UpdateClientProgress, UpdateDuration, UpdateDownloadProgress, null, 0, new List<int>() { }, json,
-                cancellationToken: _cancellationToken, otherSettings: $"{_srcLang},{_trgLang}", model:((_model ?? LlmModels.Lingwave).ToString()), useGpu: _useGpu, validate: _validate, prompt: _prompt, think: _think);
-            var ok = await runner.GetFinalResult(_cancellationToken);
+                cancellationToken: _cancellationToken, otherSettings: $"{_srcLang},{_trgLang}", model:((_model ?? LlmModels.trg3_fast).ToString()), useGpu: _useGpu, validate: _validate, prompt: _prompt, think: _think);
+            await runner.GetFinalResult(_cancellationToken);
             _ttsResultFormatter.Emit();
             await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
         }

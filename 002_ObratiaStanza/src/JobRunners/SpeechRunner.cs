@@ -243,14 +243,17 @@ internal class SpeechRunner
         ICollection<int> selectedChannels,
         string? referenceScript,
         CancellationToken token,
-        string? language,
+        string? language = null,
         string model = "Base",
         bool translate = false,
         string? prompt = "",
         bool refineTiming = false,
         bool useGpu = true,
         double? markInTime = null,
-        double? markOutTime = null)
+        double? markOutTime = null,
+        string? otherSettings = null,
+        bool validate = false,
+        bool think = false)
     {
         listener = CreateListener();
         var port = ((IPEndPoint) (listener.LocalEndpoint)).Port;
@@ -282,7 +285,10 @@ internal class SpeechRunner
                 refineTiming,
                 useGpu,
                 markInTime,
-                markOutTime
+                markOutTime,
+                otherSettings,
+                validate,
+                think
             });
 
             await HandleMessages(stream, ProcessResult, UpdateProgress, UpdateDuration, UpdateDownloadProgress,
