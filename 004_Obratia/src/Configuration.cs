@@ -1,3 +1,5 @@
+using Obratia.Stanza.SttRunner;
+
 public class Configuration
 {
     public required string videoFile { get; set; }

@@ -2,9 +2,6 @@
  * Immutable record of a model's size and shape figures, its quantization mode, and optional
  * sampling settings for normal and thinking output.
  */
-using Obratia.Stanza.Api;
-using Obratia.Stanza.InferenceManager;
-
 namespace Obratia.Llm;
 
 public record LlmModelParams(

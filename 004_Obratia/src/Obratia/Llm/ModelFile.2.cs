@@ -9,15 +9,6 @@ using System.Text.Json.Serialization;
 
 namespace Obratia.Llm;
 
-public enum QuantizationMode {
-    FP16,
-    Q4_K_M,
-    Q5_K_M,
-    Q6_K,
-    Q8_0,
-    Q8_K_XL,
-}
-
 public class GgmlModelInfo {
     private static GgmlModelInfo[] LoadModels() {
         var modelsPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? string.Empty, "models.json");

@@ -4,8 +4,6 @@
  * modelPath always wins. The chosen folder is created and printed during construction, so
  * constructing the object touches the file system.
  */
-using Obratia.GlimpseCommonBuildingBlocks;
-
 namespace Obratia.Llm;
 
 public class ModelPaths
