@@ -1,0 +1,21 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Obratia.Stanza.Persistence.Migrations
+{
+    // Its schema is part of InitialCreate; the migration service applies this step by id.
+    [DbContext(typeof(StanzaDbContext))]
+    [Migration("20240505192508_TtmlDocument")]
+    public partial class TtmlDocument : Migration
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
+    }
+}
