@@ -87,7 +87,7 @@ internal class SpeechRunner
                 }
                 else if (message.status == "failed")
                 {
-                    Exception failure = SafeDeserializeException(message.exception);
+                    Exception failure = SafeDeserializeException(message.error);
                     if (failure.InnerException != null)
                         throw failure.InnerException;
                     throw failure;
