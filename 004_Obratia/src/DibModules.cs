@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Obratia.Dib;
 using Obratia.Glimpse.Common;
+using Obratia.Stanza.SttRunner;
 
 public class DibModules
 {

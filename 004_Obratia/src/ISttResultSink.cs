@@ -1,4 +1,5 @@
 using Obratia.Llm;
+using Obratia.Stanza.SttRunner;
 
 public interface ISttResultSink
 {

@@ -21,7 +21,7 @@ using System.ComponentModel.Design.Serialization;
 using System.Linq.Expressions;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using Obratia.Glimpse.CommonBuildingBlocks;
+using Obratia.Stanza.SttRunner;
 using System.Text.Encodings.Web;
 using System.Reflection.Emit;
 using System.Net.NetworkInformation;
@@ -141,10 +141,10 @@ public class WhisperModel
             UseDtwTimeStamps = configuration.useDtwTiming ?? false,
             HeadsPreset = configuration.model switch
             {
-                SpeechModels.LargeV3Turbo => WhisperAlignmentHeadsPreset.Large_v3_Turbo,
-                SpeechModels.LargeV3 => WhisperAlignmentHeadsPreset.Large_v3,
-                SpeechModels.LargeV2 => WhisperAlignmentHeadsPreset.Large_v2,
-                SpeechModels.LargeV1 => WhisperAlignmentHeadsPreset.Large_v1,
+                SpeechModels.LargeV3Turbo => WhisperAlignmentHeadsPreset.LargeV3Turbo,
+                SpeechModels.LargeV3 => WhisperAlignmentHeadsPreset.LargeV3,
+                SpeechModels.LargeV2 => WhisperAlignmentHeadsPreset.LargeV2,
+                SpeechModels.LargeV1 => WhisperAlignmentHeadsPreset.LargeV1,
                 SpeechModels.Medium => WhisperAlignmentHeadsPreset.Medium,
                 SpeechModels.Small => WhisperAlignmentHeadsPreset.Small,
                 SpeechModels.Base => WhisperAlignmentHeadsPreset.Base,
@@ -157,7 +157,7 @@ public class WhisperModel
         {
             try
             {
-                var r = await GpuManager.ClaimBestGpus(model, threadCount: 0, false, false, 1.0);
+                var r = await GpuManager.ClaimBestGpus(model, maxContext: 0, false, false, 1.0);
                 _busyGpu = r.Item1[0];
                 if (_busyGpu > -1)
                 {
@@ -544,7 +544,7 @@ public class WhisperModel
         voskModel.recognizer?.Dispose();
         _sileroVadDetector?.Dispose();
 
-        GpuManager.ReleaseGpus(_busyGpu);
+        GpuManager.ReleaseGpus([_busyGpu]);
 
         var drainTasks = this.sinks.Select(s => Task.Run(() => { s.Drain(); })).ToArray();
         await Task.WhenAll(drainTasks);

@@ -9,12 +9,11 @@ using System;
 using System.IO;
 using System.Linq;
 using Vosk;
-using Obratia.Glimpse.GIO.DibController;
+using Obratia.Stanza.SttRunner;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Obratia.Glimpse.GIO.DibController.ReferenceComparators.Comparators;
 
 class Program
 {

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
-using Obratia.Stanza.SttRunner.Base;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obratia.Stanza.Core;
 
 namespace Obratia.Stanza.SttRunner;
 
@@ -43,6 +41,9 @@ public class ResultSink(StreamWriter writer, System.Timers.Timer timer) : ISttRe
 
 public class StanzaRpc
 {
+    // The indexing callback and the processing loop both write: one line at a time.
+    private static readonly SemaphoreSlim _writeLock = new(1, 1);
+
     /// <summary>
     /// Reads the sttConfig
     /// </summary>
@@ -93,7 +94,7 @@ public class StanzaRpc
             Console.Error.WriteLine("timeout");
             try
             {
-                StanzaRpc.WriteJsonAsync(writer, new { error = "timeout" });
+                StanzaRpc.WriteJsonAsync(writer, new { status = "timeout" }).Wait();
             }
             catch (Exception ex)
             {
@@ -111,6 +112,7 @@ public class StanzaRpc
 
     public static async Task WriteJsonAsync(StreamWriter writer, object obj)
     {
+        await _writeLock.WaitAsync();
         try
         {
             await writer.WriteLineAsync(JsonConvert.SerializeObject(obj));
@@ -119,6 +121,10 @@ public class StanzaRpc
         catch (Exception)
         {
             Environment.Exit(1);
+        }
+        finally
+        {
+            _writeLock.Release();
         }
     }
 
