@@ -1253,7 +1253,7 @@ namespace Obratia.Stanza
 
         public static bool SubstituteCharacters(XElement paragraph, CaptionsConfiguration configuration, string replacement, IEnumerable<(string, string)> rules)
         {
-            if (configuration.Mode != CaptioningMode.FCC && !rules.Any(rule => paragraph.Value.Contains(rule.Item1)))
+            if (configuration.Mode != CaptioningMode.CEA_608 && !rules.Any(rule => paragraph.Value.Contains(rule.Item1)))
             {
                 return false;
             }
@@ -1269,7 +1269,7 @@ namespace Obratia.Stanza
                         newValue = newValue.Replace(matching, with);
                     }
 
-                    if (configuration.Mode == CaptioningMode.FCC)
+                    if (configuration.Mode == CaptioningMode.CEA_608)
                     {
                         StringBuilder builder = new StringBuilder();
                         for (int i = 0; i < newValue.Length; i++)

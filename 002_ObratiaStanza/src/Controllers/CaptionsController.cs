@@ -140,7 +140,7 @@ namespace Obratia.Stanza.Controllers
                 return new Failure("program is empty");
             }
             IEnumerable<ParagraphId> updates = Enumerable.Empty<ParagraphId>();
-            if (project.Configuration.Mode == CaptioningMode.CaptionStandard608)
+            if (project.Configuration.Mode == CaptioningMode.CEA_608)
             {
                 updates = ttml.SubstituteCharacters(ids, CharacterSet.Default608SubstituteRules,
                     project.Configuration);

@@ -558,7 +558,7 @@ namespace Obratia.Stanza.Converters
                 Confidence = confidence,
             };
 
-            if (_projectDto.Configuration.Mode == CaptioningMode.Mode608)
+            if (_projectDto.Configuration.Mode == CaptioningMode.CEA_608)
             {
                 TTMLFormatting.SubstituteCharacters(
                     pTag.XElement,

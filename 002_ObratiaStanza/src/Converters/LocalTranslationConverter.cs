@@ -275,7 +275,7 @@ public class LocalTranslationConverter : IDisposable
             TextAlign = "center",
             Confidence = confidence
         };
-        if (_projectDto.Configuration.Mode == Persistence.CaptioningMode.Cea608)
+        if (_projectDto.Configuration.Mode == Persistence.CaptioningMode.CEA_608)
         {
             var profile = SignalR.Dto.CaptionsConfigurationDto.FromCaptionsConfigurationDto.Invoke(_projectDto.Configuration); 
             TTMLFormatting.SubstituteCharacters(pElement.XElement, profile, " ", CharacterSet.Default608SubstituteRules);

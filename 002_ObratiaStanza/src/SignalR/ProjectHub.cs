@@ -1225,7 +1225,7 @@ public class ProjectHub : Hub<IUpdatesClient>
         var pids = paragraphIds.Select(x => x).ToList();
 
         IEnumerable<ParagraphId> updates = new List<ParagraphId>();
-        if (project.Configuration.Mode == CaptioningMode.Rollup608)
+        if (project.Configuration.Mode == CaptioningMode.CEA_608)
             updates = ttml.SubstituteCharacters(pids, CharacterSet.Default608SubstituteRules, project.Configuration);
 
         var compressUpdates = ttml.CompressIfNeeded(pids, project.Configuration.MaxLineLength,

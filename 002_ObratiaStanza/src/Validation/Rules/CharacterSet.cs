@@ -88,7 +88,7 @@ public static class CharacterSet
 
     public static ValidationError? Validate(in ValidationContext context, XElement paragraph, CaptionsConfiguration configuration)
     {
-        if (configuration.Mode != CaptioningMode.CEA608)
+        if (configuration.Mode != CaptioningMode.CEA_608)
             return null;
 
         // Any exception during the scan is caught, and the rule then returns null and reports

@@ -14,7 +14,7 @@ public static class LineCount
     {
         // More than 4 lines in CEA-608 mode returns here, so the roll-up check runs only in the
         // other cases that have two or more lines.
-        if (configuration.Mode == CaptioningMode.CEA608 &&
+        if (configuration.Mode == CaptioningMode.CEA_608 &&
             context.TextLines.Length > 4)
         {
             return new ValidationError(ValidationErrorLevel.Error, "Exceeds CEA-608 limit of 4 lines.");

@@ -11,7 +11,7 @@ public static class LineLength
 {
     public static ValidationError? Validate(in ValidationContext context, XElement paragraph, CaptionsConfiguration configuration)
     {
-        if (configuration.Mode == CaptioningMode.CEA608)
+        if (configuration.Mode == CaptioningMode.CEA_608)
         {
             var linesTooLong = new List<int>();
             for (var i = 0; i < context.TextLines.Length; i++)
