@@ -24,7 +24,7 @@ namespace Obratia.Stanza
             return ExtractPlainText(xmlDoc.Root);
         }
 
-        public static string GetPlainText(XElement xml)
+        public static string GetPlainText(this XElement xml)
         {
             var xmlDoc = XElement.Parse(xml.ToString());
             return ExtractPlainText(xmlDoc);

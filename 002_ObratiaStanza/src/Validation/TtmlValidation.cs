@@ -40,7 +40,7 @@ public static class TtmlValidation
     public static ValidationErrors ValidateSingle(PElementWrapper ttmlParagraph, TtmlWrapper ttml, CaptionsConfiguration configuration, bool finalCheck = false, bool allowOverlaps = false)
     {
         var result = new ValidationErrors(ttmlParagraph.Id);
-        var lines = TtmlHelper.ExtractTextLines(ttmlParagraph.XElement);
+        var lines = TTMLFormatting.GetPlainTextLines(ttmlParagraph.XElement);
         var duration = TtmlHelper.GetDuration(ttmlParagraph.XElement);
         var context = new ValidationContext(lines, duration, ttml);
 
@@ -154,7 +154,7 @@ public static class TtmlValidation
         return ids.Select(id => ValidateSingle(id, ttml, configuration));
     }
 
-    public static IEnumerable<ValidationErrors> ValidateAll(TtmlWrapper ttml, CaptionsConfiguration configuration, bool finalCheck = false, bool allowOverlaps = false)
+    public static IEnumerable<ValidationErrors> ValidateAll(this TtmlWrapper ttml, CaptionsConfiguration configuration, bool finalCheck = false, bool allowOverlaps = false)
     {
         // Also lazy; this is the only batch entry point that passes finalCheck and allowOverlaps
         // through.

@@ -1,5 +1,4 @@
 using Obratia.Stanza.Ttml;
-using Obratia.Stanza.Controllers;
 
 namespace Obratia.Stanza.Validation
 {
