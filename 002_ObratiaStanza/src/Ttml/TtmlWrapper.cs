@@ -740,7 +740,7 @@ public class TtmlWrapper
             var encoding = config.Encoding != null ? Encoding.GetEncoding((int)config.Encoding) : Encoding.Default;
             foreach (var pw in Targets(ids))
             {
-                var text = string.Join(' ', TTMLFormatting.GetPlainTextLines(pw.XElement));
+                var text = TTMLFormatting.GetPlainText(pw.XElement);
                 var captions = PlainTextParser.ParsePlainTextToParagraphs(new MemoryStream(encoding.GetBytes(text)), config).ToList();
                 if (captions.Count == 0)
                     continue;
