@@ -204,5 +204,7 @@ public class TtmlTests
 
         Assert.Contains("\"CaptionId\":\"AAAAAQ\"", JsonSerializer.Serialize(new ValidationErrors(A)));
         Assert.Equal([A, C], JsonSerializer.Deserialize<ParagraphId[]>("[\"AAAAAQ\",\"AAAAAw\"]"));
+        Assert.Contains("\"CaptionId\":\"AAAAAQ\"", Newtonsoft.Json.JsonConvert.SerializeObject(new ValidationErrors(A)));
+        Assert.Equal([A, null], Newtonsoft.Json.JsonConvert.DeserializeObject<ParagraphId?[]>("[\"AAAAAQ\",null]"));
     }
 }
