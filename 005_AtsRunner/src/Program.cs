@@ -130,14 +130,13 @@ class Program {
         }
         // Stopping and restarting the timer resets its full countdown. This happens on every call,
         // even when result is null, so any output from the resampler counts as activity. A
-        // non-null result is forwarded as an "active" status with the partial script.
+        // non-null result is forwarded as a result line.
         async Task sendResult(string? result) {
             _timer?.Stop();
             _timer?.Start();
             if (result != null) {
                 await WriteObject(writer, new {
-                    status = "active",
-                    script = result
+                    result
                 });
             }
         }

@@ -5,7 +5,7 @@ using System.Timers;
 
 public static class Extensions
 {
-    public static void Reset(this Timer t) {
+    public static void Reset(this System.Timers.Timer t) {
         t.Stop();
         t.Start();
     }

@@ -56,7 +56,7 @@ internal class SpeechRunner
             catch (OperationCanceledException)
             {
                 using (var writer = new StreamWriter(stream, leaveOpen: true))
-                    await WriteJson(writer, new { shouldCancel = true });
+                    await WriteJson(writer, new { cancel = true });
 
                 cancelSent = true;
                 continue;
@@ -87,7 +87,7 @@ internal class SpeechRunner
                 }
                 else if (message.status == "failed")
                 {
-                    Exception failure = SafeDeserializeException(message.exception);
+                    Exception failure = SafeDeserializeException(message.error);
                     if (failure.InnerException != null)
                         throw failure.InnerException;
                     throw failure;
@@ -170,7 +170,7 @@ internal class SpeechRunner
     private static async Task<dynamic?> ReadJson(StreamReader reader, CancellationToken token)
     {
         var str = await reader.ReadLineAsync(token);
-        return JsonConvert.DeserializeObject(str ?? "{}");
+        return str == null ? throw new EndOfStreamException() : JsonConvert.DeserializeObject(str);
     }
 
     private static async Task WriteJson(StreamWriter writer, dynamic obj)
@@ -273,7 +273,7 @@ internal class SpeechRunner
             {
                 script = referenceScript, 
                 language = language ?? "",
-                mediaPath = videoFile,
+                videoFile,
                 track,
                 selectedChannels,
                 model,

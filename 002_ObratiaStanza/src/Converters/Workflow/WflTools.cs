@@ -59,7 +59,7 @@ public class WflTools
                     }
                     else if (message?.status == "failed")
                     {
-                        throw message.exception.ToObject<Exception>();
+                        throw message.error.ToObject<Exception>();
                     }
                     else
                     {
@@ -70,14 +70,14 @@ public class WflTools
         }
         catch (OperationCanceledException)
         {
-            await WriteJson(writer, new { cancelled = true });
+            await WriteJson(writer, new { cancel = true });
         }
     }
 
     private static async Task<dynamic?> ReadJson(StreamReader reader, CancellationToken token)
     {
         string? line = await reader.ReadLineAsync(token);
-        return JsonConvert.DeserializeObject<dynamic?>(line ?? "{}");
+        return line == null ? throw new EndOfStreamException() : JsonConvert.DeserializeObject<dynamic?>(line);
     }
 
     private static async Task WriteJson(StreamWriter writer, object? obj)
