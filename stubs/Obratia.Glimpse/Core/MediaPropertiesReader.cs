@@ -44,13 +44,14 @@ internal static class MediaPropertiesReader
             {
                 continue;
             }
-            var rate = v.GetMediaSampleRate();
+            var rate = v.GetMediaSampleRate().ToDouble();
+            var (numerator, denominator) = Fraction(rate);
             video.Add(new[]
             {
-                new Item("video_sample_rate", Invariant(rate.ToDouble()), null, new[]
+                new Item("video_sample_rate", Invariant(rate), null, new[]
                 {
-                    Leaf("video_numerator", Invariant(rate.Numerator)),
-                    Leaf("video_denominator", Invariant(rate.Denominator)),
+                    Leaf("video_numerator", Invariant(numerator)),
+                    Leaf("video_denominator", Invariant(denominator)),
                 }),
             });
         }
@@ -89,6 +90,13 @@ internal static class MediaPropertiesReader
         {
             return CString.IsNullOrEmpty(text) ? null : text.GetChars();
         }
+    }
+
+    /// <summary>Frame rate as a fraction: whole rates over 1, NTSC-style rates (e.g. 29.97) over 1001.</summary>
+    private static (long Numerator, long Denominator) Fraction(double rate)
+    {
+        var over1001 = (long)Math.Round(rate * 1001);
+        return over1001 % 1001 == 0 ? (over1001 / 1001, 1) : (over1001, 1001);
     }
 
     private static Item Leaf(string name, string value) => new(name, value, null, null);

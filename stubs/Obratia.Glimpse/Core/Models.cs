@@ -103,9 +103,13 @@ public class ManagerModel : IManagerModel, IDisposable
         }
     }
 
-    /// <summary>Closes the file and reports it through <paramref name="unloaded"/>.</summary>
+    /// <summary>
+    /// Closes the file now: goes idle (so its owner drops it), closes, and reports it through
+    /// <paramref name="unloaded"/>.
+    /// </summary>
     public void Unload(Action<FileIdentifier> unloaded)
     {
+        OnIdle?.Invoke(_file);
         Dispose();
         unloaded(_file);
     }
