@@ -35,7 +35,10 @@ namespace Obratia.Glimpse.Common
     /// <summary>Logging category of the media engine.</summary>
     public class DibLogger
     {
-        /// <summary>Routes the engine's messages to the logger given to <see cref="Logger.Initialize"/>.</summary>
+        /// <summary>
+        /// Engine messages go to the logger given to <see cref="Logger.Initialize"/>; the stand-in
+        /// engine writes none of its own, so this only records the set-up.
+        /// </summary>
         public static void SetupDibLogging()
         {
             Logger.Current?.LogInformation("Media engine logging set up");
@@ -44,7 +47,7 @@ namespace Obratia.Glimpse.Common
 
     public static class Logger
     {
-        public static ILogger? Current { get; private set; }
+        internal static ILogger? Current { get; private set; }
 
         public static void Initialize(ILogger logger)
         {

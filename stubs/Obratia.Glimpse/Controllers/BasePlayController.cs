@@ -3,7 +3,6 @@ using System.Globalization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Obratia.Dib.CodeBookProperty;
 using Obratia.Glimpse.Core;
 using Obratia.Glimpse.Core.DataAccess;
 using Obratia.Glimpse.Core.Dto;
@@ -58,7 +57,7 @@ public abstract class BasePlayController : Controller
     }
 
     public virtual async Task GetVideoTransportStream(CancellationToken ct, int segmentId, string path, int startFrame,
-        int frameCount, int width, long bitrate, DeinterlaceConverter.DeinterlaceModes? deinterlace, bool loop,
+        int frameCount, int width, long bitrate, Obratia.Dib.CodeBookProperty.DeinterlaceConverter.DeinterlaceModes? deinterlace, bool loop,
         bool drawAlphaChannel, VideoScope videoScope = (VideoScope)(-1), bool open = false)
     {
         // The segment URL carries the playlist's query, sidecars included: same model as GetMaster.

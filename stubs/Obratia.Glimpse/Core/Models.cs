@@ -233,12 +233,12 @@ public class IndexerModel : IDisposable
             for (var ch = 0; ch < p.GetChannels(); ch++)
             {
                 using var entry = new CProperties();
-                entry.SetProperty(CodeBookProperty.AudioChannelMapConverter.Track, track);
-                entry.SetProperty(CodeBookProperty.AudioChannelMapConverter.ChannelIndex, ch);
+                entry.SetProperty(Obratia.Dib.CodeBookProperty.AudioChannelMapConverter.Track, track);
+                entry.SetProperty(Obratia.Dib.CodeBookProperty.AudioChannelMapConverter.ChannelIndex, ch);
                 channels.Set(channelCount++, new CVariant(entry));
             }
         }
-        map.SetProperty(CodeBookProperty.AudioChannelMapConverter.Channels, channels);
+        map.SetProperty(Obratia.Dib.CodeBookProperty.AudioChannelMapConverter.Channels, channels);
         map.Begin().Check();
         return map;
     }

@@ -1,6 +1,7 @@
 // Stand-in for Obratia.Glimpse.Core's data-access facade, indexer progress queue and their IServiceCollection extensions.
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Obratia.Glimpse.Core.DataAccess;
 using Obratia.Glimpse.Core.IndexerNotifications;
 
@@ -46,21 +47,23 @@ namespace Obratia.Glimpse.Core.DataAccess
 
 namespace Obratia.Glimpse.Core.IndexerNotifications
 {
-    /// <summary>Latest indexing progress (0..1) per media path.</summary>
+    /// <summary>Indexing progress (0..1) of media files as the models open them.</summary>
     public interface IIndexerProgressNotificationQueue
     {
         void Report(string path, float progress);
-
-        float? GetProgress(string path);
     }
 
     public class IndexerProgressNotificationQueue : IIndexerProgressNotificationQueue
     {
-        private readonly ConcurrentDictionary<string, float> _progress = new();
+        private readonly ILogger<IndexerProgressNotificationQueue> _logger;
 
-        public void Report(string path, float progress) => _progress[path] = progress;
+        public IndexerProgressNotificationQueue(ILogger<IndexerProgressNotificationQueue> logger)
+        {
+            _logger = logger;
+        }
 
-        public float? GetProgress(string path) => _progress.TryGetValue(path, out var p) ? p : null;
+        public void Report(string path, float progress) =>
+            _logger.LogDebug("Indexing {Path}: {Progress:P0}", path, progress);
     }
 }
 
