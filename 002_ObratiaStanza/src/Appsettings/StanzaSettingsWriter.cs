@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obratia.Glimpse.Core.InstanceTracking;
 using Obratia.Glimpse.Locations.Aliases;
 using Obratia.Stanza.Appsettings.Dto;
 using Obratia.Stanza.Authentication;
-using Obratia.Stanza.Configuration;
 using Obratia.Stanza.Settings;
 namespace Obratia.Stanza.AppSettings;
 

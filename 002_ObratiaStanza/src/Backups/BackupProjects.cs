@@ -1,7 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Obratia.Stanza.ApplicationModel;
-using Obratia.Stanza.Messages.Edit;
 using Obratia.Stanza.Migrations.DataMigrations;
 using Obratia.Stanza.Persistence;
 using Obratia.Stanza.SignalR.Dto;

@@ -14,16 +14,13 @@ using Obratia.Stanza.SignalR.Dto;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.DataProtection.XmlEncryption;
 using Obratia.Stanza.UndoRedo;
-using Obratia.Stanza.Validation.Models;
 using System.ComponentModel.DataAnnotations;
 using System.Transactions;
 using Newtonsoft.Json;
-using Obratia.Stanza.Configuration;
 using IsolationLevel = System.Data.IsolationLevel;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Obratia.Stanza.Authentication;
 using Obratia.Stanza.TtmlWrapperProvisioning;
-using Obratia.Stanza.Exceptions;
 using Obratia.Stanza.PlainTextImport;
 
 namespace Obratia.Stanza.Controllers

@@ -44,7 +44,7 @@ public class OperationsController : Controller
     [HttpPost("cancel/{operationId}")]
     public async Task<Result> CancelOperation(Guid operationId)
     {
-        if (_authenticationSettings.Type != AuthenticationSettings.AuthenticationType.None)
+        if (_authenticationSettings.Type != AuthenticationType.None)
         {
             using var scope = _serviceProvider.CreateScope();
             var authenticator = scope.ServiceProvider.GetRequiredService<IUserAuthenticator>();

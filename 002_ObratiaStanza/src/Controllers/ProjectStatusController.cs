@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Obratia.Stanza.Authentication;
-using Obratia.Stanza.Configurations;
 using Obratia.Stanza.Domain.Commands.ProjectStatuses;
 using Obratia.Stanza.Persistence;
 

@@ -180,7 +180,7 @@ namespace Obratia.Stanza.Controllers
             
             return loadBalanceSettings is not null &&
                    authenticationSettings is not null &&
-                   authenticationSettings.Type == AuthenticationType.Ip &&
+                   authenticationSettings.Type == AuthenticationType.None &&
                    loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Worker &&
                    loadBalanceSettings.Enabled &&
                    loadBalanceSettings.MainNode != null;

@@ -50,7 +50,7 @@ public class WorkerController : Controller
     [AllowAnonymous]
     public ActionResult<string> GetToken([FromQuery] string name)
     {
-        if (_authenticationSettings.Type == AuthenticationSettings.ServerAuthenticationType.None)
+        if (_authenticationSettings.Type == Authentication.AuthenticationType.None)
         {
             return Ok("");
         }

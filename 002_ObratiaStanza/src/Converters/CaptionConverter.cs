@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
-using Obratia.Glimpse.CommonBuildingBlocks;
 using Obratia.Dib;
 using Microsoft.CSharp.RuntimeBinder;
 using Obratia.Stanza.Converters.Workflow;

@@ -2,10 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Obratia.Stanza.Converters.Interfaces;
 using Obratia.Stanza.Converters.Workflow;
 using Obratia.Stanza.JobRunners;
-using ILogger = Obratia.Stanza.ILogger;
 
 namespace Obratia.Stanza.Converters;
 

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.SignalR;
-using Obratia.Glimpse.CommonBuildingBlocks.IntegrationEvents.Abstractions;
 using Obratia.Stanza.LongRunningOperations.Operations;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.SignalR;

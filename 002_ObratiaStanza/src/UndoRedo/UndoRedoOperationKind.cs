@@ -32,7 +32,9 @@ namespace Obratia.Stanza.UndoRedo
         CutCaption,
         PasteCaption,
         Sort,
-        ChangeCase
+        ChangeCase,
+        MoveUpLine,
+        MoveDownLine
 
     }
 }

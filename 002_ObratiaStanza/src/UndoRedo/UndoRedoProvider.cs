@@ -66,7 +66,7 @@ public class UndoRedoProvider : IUndoRedoProvider
         await CleanupOldUndoHistory(id);
             
         // Use retry-enabled SaveChanges for better concurrency handling
-        await _dbContext.SaveChangesRetryAsync(operationName: "PushUndo");
+        await _dbContext.SaveChangesRetryAsync(_logger, "PushUndo");
     }
 
     /// <summary>
@@ -205,7 +205,7 @@ public class UndoRedoProvider : IUndoRedoProvider
         _dbContext.Add(redoOperation);
 
         // Use retry-enabled SaveChanges for better concurrency handling
-        await _dbContext.SaveChangesRetryAsync(operationName: "Undo");
+        await _dbContext.SaveChangesRetryAsync(_logger, "Undo");
 
         return output;
     }
@@ -261,7 +261,7 @@ public class UndoRedoProvider : IUndoRedoProvider
         _dbContext.Add(redoOperation);
 
         // Use retry-enabled SaveChanges for better concurrency handling
-        await _dbContext.SaveChangesRetryAsync(operationName: "Redo");
+        await _dbContext.SaveChangesRetryAsync(_logger, "Redo");
 
         return output;
     }
@@ -293,17 +293,14 @@ public class UndoRedoProvider : IUndoRedoProvider
     /// </summary>
     public async Task<CanUndoRedo> AvailableUndoRedoOperations(Guid id)
     {
-        var undoTask = _dbContext.UndoRedo.Where(op => op.ProgramId == id && op.Redo == false)
+        var ops = await _dbContext.UndoRedo
+            .Where(op => op.ProgramId == id)
             .OrderByDescending(op => op.Id)
-            .Select(op => new { op.Kind }).FirstOrDefaultAsync();
-        var redoTask = _dbContext.UndoRedo.Where(op => op.ProgramId == id && op.Redo == true)
-            .OrderByDescending(op => op.Id)
-            .Select(op => new { op.Kind }).FirstOrDefaultAsync();
+            .Select(op => new { op.Redo, op.Kind, op.Id })
+            .ToListAsync();
 
-        await Task.WhenAll(undoTask, redoTask);
-
-        var undo = undoTask.Result;
-        var redo = redoTask.Result;
+        var undo = ops.FirstOrDefault(op => op.Redo is false);
+        var redo = ops.FirstOrDefault(op => op.Redo);
 
         return new CanUndoRedo(
             undo != null,

@@ -1,4 +1,3 @@
-using Obratia.Glimpse.CommonBuildingBlocks.ExternalStorageProvider;
 using Obratia.Stanza.Converters;
 using Obratia.Stanza.Converters.Workflow;
 using Obratia.Stanza.SignalR.Dto;

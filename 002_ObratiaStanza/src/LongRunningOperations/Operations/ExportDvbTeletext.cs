@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Obratia.Glimpse.CommonBuildingBlocks.ExternalStorageProvider;
 using Obratia.Glimpse.Core;
 using Obratia.Stanza.Converters;
 using Obratia.Stanza.Converters.Workflow;

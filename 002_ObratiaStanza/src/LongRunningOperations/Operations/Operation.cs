@@ -1,5 +1,4 @@
 using System.Reactive.Subjects;
-using Obratia.Stanza.LongRunningOperations.Models;
 using Obratia.Stanza.Settings;
 
 namespace Obratia.Stanza.LongRunningOperations.Operations;

@@ -6,7 +6,6 @@
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obratia.Stanza.Extensions;
 using Obratia.Stanza.SignalR.Dto;
 
 

@@ -12,7 +12,6 @@ using Obratia.Glimpse.Core;
 using Obratia.Stanza.Avid;
 using Obratia.Stanza.Converters;
 using Obratia.Stanza.Settings;
-using Obratia.Stanza.Extensions;
 using Obratia.Stanza.SignalR.Dto;
 
 
