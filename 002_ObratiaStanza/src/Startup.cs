@@ -59,7 +59,6 @@ using System.Diagnostics;
 using System.Reflection;
 using Newtonsoft.Json;
 using OpenTelemetry.Metrics;
-using Spell;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
 using Obratia.Stanza.Licensing;

@@ -64,7 +64,7 @@ public class CaptureController : Controller
             .OrderBy(ps => ps.StepNumber)
             .FirstOrDefaultAsync();
 
-        var newProject = new Project(request.ProjectName, status: firstProjectStatus)
+        var newProject = new Project(request.ProjectName, initialProjectStatus: firstProjectStatus)
         {
             VideoFile = request.VideoFile,
             VideoFileOpen = true,

@@ -20,7 +20,7 @@ namespace Obratia.Stanza.Controllers;
 [ApiExplorerSettings(IgnoreApi = true)]
 public class LinkController : PlayController
 {
-    public LinkController(IManagerModelProviderWithLoadBalancing managerModelProvider, IPhysicalPathResolver physicalPathResolver, IOptionsSnapshot<ContainerSettings> containerSettings, ILogger<ManagerModel> logger, IHttpContextAccessor contextAccessor, IDataAccessFacade dataAccessFacade) : base(managerModelProvider, physicalPathResolver, containerSettings, logger, dataAccessFacade, contextAccessor)
+    public LinkController(IManagerModelProviderWithLoadBalancing managerModelProvider, IPhysicalPathResolver physicalPathResolver, IOptionsSnapshot<ContainerSettings> containerSettings, ILogger<Obratia.Glimpse.Core.Models.ManagerModel> logger, IHttpContextAccessor contextAccessor, IDataAccessFacade dataAccessFacade) : base(managerModelProvider, physicalPathResolver, containerSettings, logger, dataAccessFacade, contextAccessor)
     {
     }
 }

@@ -22,11 +22,11 @@ namespace Obratia.Stanza.Controllers
     public class PlayController : BasePlayController
     {
         private readonly IManagerModelProviderWithLoadBalancing _managerModelProvider;
-        private readonly ILogger<ManagerModel> _logger;
+        private readonly ILogger<Obratia.Glimpse.Core.Models.ManagerModel> _logger;
 
         public PlayController(IManagerModelProviderWithLoadBalancing managerModelProvider,
             IPhysicalPathResolver physicalPathResolver, IOptionsSnapshot<ContainerSettings> containerSettings,
-            ILogger<ManagerModel> logger, IDataAccessFacade dataAccessFacade, IHttpContextAccessor contextAccessor) : base(managerModelProvider, physicalPathResolver, containerSettings, logger, dataAccessFacade)
+            ILogger<Obratia.Glimpse.Core.Models.ManagerModel> logger, IDataAccessFacade dataAccessFacade, IHttpContextAccessor contextAccessor) : base(managerModelProvider, physicalPathResolver, containerSettings, logger, dataAccessFacade)
         {
             _managerModelProvider = managerModelProvider;
             UserName = contextAccessor.HttpContext.User.Identity?.Name ?? "None";

@@ -269,7 +269,7 @@ public class ProjectController : Controller
                     }
             }
 
-            return null;
+            return (ProjectInfoDto?)null;
         }
         finally
         {
@@ -290,7 +290,7 @@ public class ProjectController : Controller
         var project = new Persistence.Project(formFile.Name, cancelStepStatus);
         project.Programs.Add(new Program
         {
-            Name = Defaults.ProgramName(),
+            Name = Defaults.ProgramName(0),
             Ttml = ttmlContent
         });
 
@@ -571,7 +571,7 @@ public class ProjectController : Controller
         [Optional] string? sourceLanguage,
         [Optional] string targetLanguage,
         [Optional] IEnumerable<ParagraphId>? selectedCaptionIds,
-        TranslationModels? model = TranslationModels.Phi352Mini,
+        TranslationModels? model = TranslationModels.trg3_fast,
         string prompt = "")
     {
         if (!_userAuthenticator.CanPerformAction(ActionType.RunSttAtsOperations))

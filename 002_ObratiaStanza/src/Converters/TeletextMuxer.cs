@@ -355,7 +355,7 @@ namespace Obratia.Stanza.Converters
 
             cfic->sccc->writer;";
 
-            await WflTools.RunScriptAsync(mccScript, showProgress: progress => ShowProgress(10, 50, progress), _cancellationToken, _delay, inputs: _stlPaths);
+            await WflTools.RunScriptAsync(mccScript, step: progress => ShowProgress(10, 50, progress), _cancellationToken, _delay, tempFiles: _stlPaths);
         }
 
         async Task MuxMcc()
@@ -397,7 +397,7 @@ namespace Obratia.Stanza.Converters
                 video.tracks.audio[i]->writer;
             }}";
 
-            await WflTools.RunScriptAsync(muxScript, showProgress: progress => ShowProgress(50, 100, progress), _cancellationToken, _delay, inputs: new[] { _mccPath });
+            await WflTools.RunScriptAsync(muxScript, step: progress => ShowProgress(50, 100, progress), _cancellationToken, _delay, tempFiles: new[] { _mccPath });
         }
 
         void ShowProgress(uint start, uint end, float current)

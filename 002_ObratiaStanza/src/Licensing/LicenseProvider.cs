@@ -294,7 +294,7 @@ public class LicenseProvider : ILicenseProvider, IDisposable
         }
 
         var licenseState = license.State();
-        if (licenseState != LicenseState.LicenseValid)
+        if (licenseState != LicenseState.Valid)
         {
             _logger.LogTrace("[{MethodName}] Invalid license state: \'{State}\'",
                 methodName, licenseState);

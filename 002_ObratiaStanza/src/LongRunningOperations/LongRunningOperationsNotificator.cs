@@ -145,7 +145,7 @@ namespace Obratia.Stanza.LongRunningOperations
             SpecificOperationDto dto =
                 operation switch
                 {
-                    AutoTimeStamp autotimestamp => new AutoTimeStampDto(autotimestamp),
+                    Operations.AutoTimeStamp autotimestamp => new AutoTimeStampDto(autotimestamp),
                     LocalSpeechToText speechToText => new LocalSpeechToTextDto(speechToText),
                     LocalTranslator translator => new LocalTranslatorDto(translator),
                     ExportAvid exportAvid => new ExportAvidDto(exportAvid),

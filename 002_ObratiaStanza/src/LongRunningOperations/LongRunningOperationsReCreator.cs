@@ -327,9 +327,9 @@ public class LongRunningOperationsReCreator : ILongRunningOperationsReCreator
                operationDto.SpeechmaticsJob);
     }
 
-    private AutoTimeStamp Recreate(AutoTimeStampDto operationDto)
+    private Operations.AutoTimeStamp Recreate(AutoTimeStampDto operationDto)
     {
-        return new AutoTimeStamp(
+        return new Operations.AutoTimeStamp(
                operationDto.Id,
                operationDto.ProjectId,
                operationDto.ProgramId,

@@ -952,7 +952,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
         // Operation subtype must be added here, or assignment throws when it checks this job.
         return operation switch
         {
-            AutoTimeStamp auto => auto.VideoFile,
+            Operations.AutoTimeStamp auto => auto.VideoFile,
             LocalSpeechToText local => local.VideoFile,
             LocalTranslator => null,
             ExportAvid => null,

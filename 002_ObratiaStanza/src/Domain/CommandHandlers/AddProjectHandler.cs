@@ -135,7 +135,7 @@ public class AddProjectHandler : ICommandHandler<AddProject, Result>
 
         var program = new Program
         {
-            Name = Defaults.ProgramName(),
+            Name = Defaults.ProgramName(0),
             Ttml = ttml.ToString(),
         };
 

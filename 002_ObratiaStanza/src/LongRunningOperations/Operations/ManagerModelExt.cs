@@ -8,7 +8,7 @@ public static class ManagerModelExt
     /// Ensures idle timer is reset periodically until cancellation.
     /// </summary>
     /// <returns>Disposable</returns>
-    public static IDisposable ManagerModelResetIdleTimerLoop(IManagerModel managerModel, CancellationToken cancellationToken)
+    public static IDisposable ManagerModelResetIdleTimerLoop(this IManagerModel managerModel, CancellationToken cancellationToken)
     {
         var cts = new CancellationTokenSource();
         cancellationToken.Register(cts.Cancel);

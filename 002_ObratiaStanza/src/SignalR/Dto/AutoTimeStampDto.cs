@@ -41,7 +41,7 @@ namespace Obratia.Stanza.SignalR.Dto
         {
         }
 
-        public AutoTimeStampDto(AutoTimeStamp operation)
+        public AutoTimeStampDto(LongRunningOperations.Operations.AutoTimeStamp operation)
         {
             Id = operation.Id;
             ProcessingHost = operation.ProcessingHost;
