@@ -136,7 +136,7 @@ public class BackupProjects(IServiceProvider serviceProvider, ILogger<BackupProj
         try
         {
             await dbContext.Database.MigrateAsync();
-            TtmlDocument.MigrateUp(logger, dbContext);
+            Migrations.DataMigrations.TtmlDocument.MigrateUp(logger, dbContext);
             var allProjectsQuery = dbContext.Projects
                 .Include(project => project.Programs)
                 .ThenInclude(program => program.Document.Paragraphs)

@@ -18,7 +18,7 @@ public interface ILongRunningOperationsScheduler
 
     Task OperationCompleted(Guid operationId);
 
-    Task UpdateOperationResult(Guid operationId, OperationResult operationResult, bool forwarded);
+    Task UpdateOperationResult(Guid operationId, OperationResult operationResult, bool forwarded = false);
 
     Task UpdateDbNonExportOperationResult(Guid operationId, NonExportOperationResult operationResult);
 

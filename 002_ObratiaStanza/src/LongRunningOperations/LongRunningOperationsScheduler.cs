@@ -383,7 +383,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
             string.IsNullOrEmpty(clientGroup) ? $"file-updates-{operation.ProjectId}" : clientGroup);
 
         // Release pre-reserved resources for resource-intensive operations that failed before completion
-        if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Manager &&
+        if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main &&
             !string.IsNullOrEmpty(operation.ProcessingHost) &&
             IsResourceIntensiveOperation(operation.Type))
         {
@@ -435,7 +435,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
         if (operation is null) return;
 
         operation.UpdateOperationResult(operationResult);
-        if (_loadBalanceSettings.Role is not LoadBalanceSettings.RoleType.Manager)
+        if (_loadBalanceSettings.Role is not LoadBalanceSettings.RoleType.Main)
         {
             _logger.LogDebug("Worker {host} SendOperationResult to parent node", operation.ProcessingHost);
             await _longRunningOperationsNotificator.SendOperationResult(operationId, operationResult);
@@ -513,7 +513,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
     /// </summary>
     public async Task AppendProgram(Guid programId, string toAppend, bool first, bool last)
     {
-        if (_loadBalanceSettings.Role is not LoadBalanceSettings.RoleType.Manager)
+        if (_loadBalanceSettings.Role is not LoadBalanceSettings.RoleType.Main)
         {
             _logger.LogDebug("Send AppendProgram to main node");
             await _longRunningOperationsNotificator.NotifyProgramAppended(programId, toAppend, first, last);
@@ -874,7 +874,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
                 // is deleted.
                 if (!string.IsNullOrEmpty(operation.ProcessingHost))
                     _globalOperationsDictionary[operation.ProcessingHost][operation.ProjectId].Remove(operation);
-                if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Manager)
+                if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main)
                     _longRunningOperationsNotificator.DeleteOperationResult(OperationDto.ToDto(operation));
             }
 

@@ -20,6 +20,7 @@ namespace Obratia.Stanza.ManagerModel
         public readonly HubConnection ManagerHubConnection;
         public readonly HubConnection ExportHubConnection;
         public string ExportHubWorkerConnectionId;
+        public int MaxConcurrentJobs { get; set; } = 1;
         public ActiveNode(HubConnection managerHubConnection, HubConnection exportHubConnection)
         {
             LoadedMedia = new List<LoadedMedia>();

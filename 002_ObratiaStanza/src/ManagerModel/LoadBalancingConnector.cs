@@ -322,7 +322,7 @@ namespace Obratia.Stanza.ManagerModel
                 _longRunningOperationsScheduler.ReportOperationProgress);
             exportHubConnection.On<ProgramDto>("UpdateProgram", async program =>
             {
-                if (_loadBalanceSettings.Role == WorkerRole.LoadBalancer)
+                if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main)
                 {
                     await _longRunningOperationsScheduler.NotifyProgramUpdated(program);
                 }

@@ -34,6 +34,14 @@ public class WorkerProcessManager : IProcessIsolationManager
         return true;
     }
 
+    /// <summary>
+    /// A worker process starts no local workers of its own, so there is nothing to wait for.
+    /// </summary>
+    public Task WaitForReady(int timeout = 30000)
+    {
+        return Task.CompletedTask;
+    }
+
     private async Task WatchdogTask()
     {
         try

@@ -8,6 +8,8 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
 
         Failed,
 
-        Waiting
+        Waiting,
+
+        Cancelled
     }
 }
