@@ -65,13 +65,13 @@ public class TtmlImporter
         return project;
     }
 
-    public void Import(Project project, Program program, TtmlWrapper ttmlToImport)
+    public async Task Import(Project project, Program program, TtmlWrapper ttmlToImport)
     {
         string originalTtml = program.Ttml;
         TtmlWrapper mergedWrapper = new TtmlWrapper(program.Document, originalTtml);
         DateTime start = DateTime.UtcNow;
         mergedWrapper.UpdateElements(ttmlToImport);
-        this._undoRedoProvider.Update2(UndoRedoOperationKind.ImportTtml, program,
+        await this._undoRedoProvider.Update2(UndoRedoOperationKind.ImportTtml, program,
             originalTtml, program.Ttml);
         project.Updated = start;
     }

@@ -250,7 +250,7 @@ public class ProjectController : Controller
                             return NotFound();
                         }
 
-                        PlainTextImporter.Import(project, program, formFile.OpenReadStream(), config,
+                        await PlainTextImporter.Import(project, program, formFile.OpenReadStream(), config,
                             _undoRedoProvider, _ttmlWrapperProvider);
                         await _hubContext.Clients.Groups($"file-updates-{program.ProjectId}")
                             .NotifyProgramUpdated(ProgramDto.FromProgram(program));

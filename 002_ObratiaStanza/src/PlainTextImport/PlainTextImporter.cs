@@ -18,7 +18,7 @@ namespace Obratia.Stanza.PlainTextImport;
 
 public static class PlainTextImporter
 {
-    public static void Import(Project project, Program program, Stream plainTextStream, PlainTextImportConfig config, IUndoRedoProvider undoRedoProvider, ITtmlWrapperProvider ttmlWrapperProvider)
+    public static async Task Import(Project project, Program program, Stream plainTextStream, PlainTextImportConfig config, IUndoRedoProvider undoRedoProvider, ITtmlWrapperProvider ttmlWrapperProvider)
     {
         // The Ttml is captured before any paragraph is added, so the undo entry can hold both the
         // earlier and the later state.
@@ -76,7 +76,7 @@ public static class PlainTextImporter
 
         // Program.Ttml is read again here, after the paragraphs were added, as the new state for
         // the undo entry.
-        undoRedoProvider.Update2(UndoRedoOperationKind.ImportPlainText, program, oldTtml, program.Ttml);
+        await undoRedoProvider.Update2(UndoRedoOperationKind.ImportPlainText, program, oldTtml, program.Ttml);
         project.Updated = DateTime.UtcNow;
     }
 

@@ -1687,7 +1687,7 @@ public class ProjectHub : Hub<IUpdatesClient>
                         }
                         var plainTextImportConfig = JsonConvert.DeserializeObject<PlainTextImportConfig>(configJson);
 
-                        PlainTextImporter.Import(project, program, stream, plainTextImportConfig, undoRedoProvider,
+                        await PlainTextImporter.Import(project, program, stream, plainTextImportConfig, undoRedoProvider,
                             _ttmlWrapperProvider);
                     }
                     finally

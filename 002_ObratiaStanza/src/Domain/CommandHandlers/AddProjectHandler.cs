@@ -161,7 +161,7 @@ public class AddProjectHandler : ICommandHandler<AddProject, Result>
                 var wrapper = await FormatConverter.Convert(_dibProperties, subtitlePath, string.Empty, string.Empty, command.IsDemoMode);
                 // Fills the already-tracked project and program from the converted document, so
                 // the later save persists the imported content.
-                _ttmlImporter.Import(project, program, wrapper);
+                await _ttmlImporter.Import(project, program, wrapper);
             }
             catch (Exception)
             {
