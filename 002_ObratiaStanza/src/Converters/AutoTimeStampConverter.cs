@@ -76,10 +76,7 @@ namespace Obratia.Stanza.Converters
 
         async Task ProcessResults(Token[] tokens, string[] lines, List<string> results)
         {
-            var atsResult = Aligner.ProcessResults(tokens, lines, lines.Length, results);
-            var ss = atsResult.SS;
-            var ee = atsResult.EE;
-            var alignments = atsResult.Alignments;
+            var (ss, ee, alignments) = Aligner.ProcessResults(tokens, lines, lines.Length, results);
 
             if (_programDto == null)
             {

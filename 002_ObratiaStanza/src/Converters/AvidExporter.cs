@@ -182,7 +182,7 @@ namespace Obratia.Stanza.Converters
             sccc.OutputFormat = 'c708';
             reader.tracks.subtitle[0]->sccc->writer;";
 
-            await RunScriptAsync(script, x => ShowProgress(30, 90, x), _cancellationToken, _delay, _mccPath);
+            await RunScriptAsync(script, x => ShowProgress(30, 90, x), _cancellationToken, _delay, new[] { _mccPath });
         }
 
         private void Zip()

@@ -66,7 +66,7 @@ reader.tracks.subtitle[0]->ciem->writer;
         public async System.Threading.Tasks.Task Start()
         {
             await System.IO.File.WriteAllTextAsync(_srcTtmlPath, _ttml);
-            await WflTools.RunScriptAsync(_script, Step, _cancellationToken, 100, _srcTtmlPath);
+            await WflTools.RunScriptAsync(_script, Step, _cancellationToken, 100, new[] { _srcTtmlPath });
         }
 
         public void Step(float progress)

@@ -124,7 +124,7 @@ namespace Obratia.Stanza.Converters
 
 				_logger.LogDebug("stl script:\n{script}", script);
 
-				await RunScriptAsync(script, (current) => { ShowProgress(0, 40, current); }, _cancellationToken, _delay, ttmls[i]);
+				await RunScriptAsync(script, (current) => { ShowProgress(0, 40, current); }, _cancellationToken, _delay, new[] { ttmls[i] });
 			}
 		}
 

@@ -618,7 +618,7 @@ namespace Obratia.Stanza.Converters
 
             try
             {
-                await _recognizer.Start(ProcessRecognizerResult, UpdateProgress, UpdateDuration, UpdateDownloadProgress, _videoFile, _track, _selectedChannels, cancellationToken: _cancellationToken, language: lang, model: _model, translate: _translate, prompt: _prompt, refineTiming: _refineTiming, useGpu: _useGpu, markInTime: _markInTime, markOutTime: _markOutTime);
+                await _recognizer.Start(ProcessRecognizerResult, UpdateProgress, UpdateDuration, UpdateDownloadProgress, _videoFile, _track, _selectedChannels, null, _cancellationToken, language: lang, model: _model, translate: _translate, prompt: _prompt, refineTiming: _refineTiming, useGpu: _useGpu, markInTime: _markInTime, markOutTime: _markOutTime);
                 await _recognizer.GetFinalResult(_cancellationToken);
 
                 if (_cachedResult != null)

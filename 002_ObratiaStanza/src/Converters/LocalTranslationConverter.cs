@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using ABI.Ttml;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Obratia.Llm;

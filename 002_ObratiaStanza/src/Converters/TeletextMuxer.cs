@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Obratia.Dib;
+using CodeBookProperty = Obratia.Dib.CodeBookProperty;
 using Obratia.Glimpse.Core;
 using Obratia.Stanza.Converters.Models;
 using Obratia.Stanza.LongRunningOperations;
@@ -335,7 +336,7 @@ namespace Obratia.Stanza.Converters
         async Task CreateMcc()
         {
             string mccScript = @$"
-            var inputs = [{string.Join(",", _stlPaths.Select(a => { return a.GetScriptPath(); }))}];
+            var inputs = [{string.Join(",", _stlPaths.Select(a => { return WflTools.GetScriptPath(a); }))}];
 
             var cfic = new SubtitleFanInConverter('txfi');
             cfic.OutputFormat = 'ttxt';
@@ -351,19 +352,19 @@ namespace Obratia.Stanza.Converters
             var sccc = new MediaFilter('sccc');
             sccc.OutputFormat = 'stl ';
 
-            var writer = new ContainerWriter ({_mccPath.GetScriptPath()}, 'mcc ', {{ ""DropFrame"": ""{(_dropFrame ? "true" : "false")}"" }} );
+            var writer = new ContainerWriter ({WflTools.GetScriptPath(_mccPath)}, 'mcc ', {{ ""DropFrame"": ""{(_dropFrame ? "true" : "false")}"" }} );
 
             cfic->sccc->writer;";
 
-            await WflTools.RunScriptAsync(mccScript, step: progress => ShowProgress(10, 50, progress), _cancellationToken, _delay, tempFiles: _stlPaths);
+            await WflTools.RunScriptAsync(mccScript, progress => ShowProgress(10, 50, progress), _cancellationToken, _delay, _stlPaths);
         }
 
         async Task MuxMcc()
         {
             string tc = await _dibProperties.GetVideoTimeCode(_sourceVideo);
             string muxScript = @$"
-            var video = new ContainerReader ({_sourceVideo.GetScriptPath()});
-            var captions = new ContainerReader ({_mccPath.GetScriptPath()});
+            var video = new ContainerReader ({WflTools.GetScriptPath(_sourceVideo)});
+            var captions = new ContainerReader ({WflTools.GetScriptPath(_mccPath)});
 
             var properties = {{ }};
             if ('{tc}' != '')
@@ -371,7 +372,7 @@ namespace Obratia.Stanza.Converters
                 properties['TimeCode'] = '{tc}';
             }}
 
-            var writer = new ContainerWriter ({_targetPath.GetScriptPath()}, 'op1a', properties);
+            var writer = new ContainerWriter ({WflTools.GetScriptPath(_targetPath)}, 'op1a', properties);
             writer.DataContainer = 'anc ';
 
             var mpl = new MediaFilter ('mplm');
@@ -397,7 +398,7 @@ namespace Obratia.Stanza.Converters
                 video.tracks.audio[i]->writer;
             }}";
 
-            await WflTools.RunScriptAsync(muxScript, step: progress => ShowProgress(50, 100, progress), _cancellationToken, _delay, tempFiles: new[] { _mccPath });
+            await WflTools.RunScriptAsync(muxScript, progress => ShowProgress(50, 100, progress), _cancellationToken, _delay, new[] { _mccPath });
         }
 
         void ShowProgress(uint start, uint end, float current)

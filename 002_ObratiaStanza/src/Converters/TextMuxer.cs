@@ -234,7 +234,7 @@ namespace Obratia.Stanza.Converters
                 (current) => { ShowProgress(40, 100, current); },
                 _cancellationToken,
                 _delay,
-                _mccPath);
+                new[] { _mccPath });
         }
 
         private void ShowProgress(uint start, uint end, float current)

@@ -11,7 +11,7 @@ public interface ILongRunningOperationsNotificator
 
     Task NotifyProgramPatched(ProgramPatchDto programPatchDto, Guid projectId);
 
-    Task NotifyProgramAppended(Guid programId, string ttml, bool first, bool last);
+    Task NotifyProgramAppended(Guid programId, string ttml, bool first, bool last = false);
 
     Task SetProjectException(string error, Guid operationId, string clientsGroup = "");
 

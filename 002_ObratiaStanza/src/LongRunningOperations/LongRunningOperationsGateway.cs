@@ -820,7 +820,7 @@ public class LongRunningOperationsGateway : ILongRunningOperationsGateway
 
             var program = programs.First(p => p.Id == programId);
 
-            var operation = new AutoTimeStamp(
+            var operation = new Operations.AutoTimeStamp(
                 null,
                 projectId,
                 programId,

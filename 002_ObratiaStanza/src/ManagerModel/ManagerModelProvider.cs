@@ -557,9 +557,10 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
 
     public string GetLocalToken(string path, string user, DateTime expiration)
     {
+        List<Token> userList;
         lock (_tokens)
         {
-            if (_tokens.TryGetValue(path, out var userList))
+            if (_tokens.TryGetValue(path, out userList))
             {
                 var firstToken = userList.FirstOrDefault(token => token.User == user);
                 if (firstToken is not null)

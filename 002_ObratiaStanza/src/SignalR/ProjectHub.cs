@@ -1247,7 +1247,7 @@ public class ProjectHub : Hub<IUpdatesClient>
     public Task<ProgramDto> DescribeProgram() 
     {
         var program = new Program(Defaults.ProgramName(0), Guid.Empty);
-        program.Ttml = Defaults.EmptyCaptionTtml;
+        program.Ttml = Defaults.Ttml;
         return Task.FromResult(ProgramDto.FromProgram(program));
     }
 
@@ -1261,7 +1261,7 @@ public class ProjectHub : Hub<IUpdatesClient>
         var newProgram = new Program(program.Name, program.ProjectId);
 
         newProgram.Ttml = string.IsNullOrEmpty(program.Ttml) ?
-            Defaults.EmptyCaptionTtml :
+            Defaults.Ttml :
             TtmlWrapper.Create(program.Ttml).ToString();
 
         await _dbContext.Programs.AddAsync(newProgram);

@@ -5,7 +5,6 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
     using System.Threading.Tasks;
     using Converters;
     using Obratia.Stanza.Settings;
-    using Obratia.Glimpse.CommonBuildingBlocks.ExternalStorageProvider;
 
     public class ExportAvid : Operation
     {
