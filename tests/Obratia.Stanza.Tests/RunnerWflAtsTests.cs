@@ -50,8 +50,13 @@ reader.tracks.subtitle[0]->ciem->writer;
     }
 
     [Fact]
-    public async Task WflRunnerFailsOnAMissingInput()
+    public async Task WflRunnerFailuresReachTheService()
     {
+        // no script: the runner ends without a final status, and its exit code is reported
+        var noScript = await Assert.ThrowsAnyAsync<Exception>(() => WflTools.RunScriptAsync("", _ => { }, CancellationToken.None).WaitAsync(Limit));
+        Assert.Contains("returned 1", noScript.Message);
+
+        // a missing input: the engine's details arrive, and the runner exits with 2
         var dir = TempDir();
         var missing = Path.Combine(dir, "missing.ttml");
         var script = CaptionScript(missing, Path.Combine(dir, "out.scc"));
