@@ -11,7 +11,8 @@ namespace Obratia.Glimpse.Core.Models;
 
 /// <summary>
 /// One open media file: its container stays open (indexed) for the model's life, and the model
-/// raises OnIdle when nothing has reset its idle timer for a while.
+/// raises OnIdle when nothing has reset its idle timer for a while. A file the stand-in engine
+/// can't read stays playable as bytes, with no tracks reported.
 /// </summary>
 public class ManagerModel : IManagerModel, IDisposable
 {
@@ -22,7 +23,7 @@ public class ManagerModel : IManagerModel, IDisposable
     private readonly FileIdentifier _file;
     private readonly string _mediaPath;
     private readonly int _readTimeoutMs;
-    private readonly CContainerReader _reader;
+    private readonly CContainerReader? _reader;
     private readonly Timer? _idleTimer;
     private readonly object _lock = new();
     private MediaProperties? _mediaProperties;
@@ -53,10 +54,21 @@ public class ManagerModel : IManagerModel, IDisposable
             : throw new NotSupportedException($"{path.GetType().Name} media can't be opened by the stand-in engine");
         _readTimeoutMs = containerSettings.ReadTimeout * 1000;
 
+        if (!File.Exists(_mediaPath))
+        {
+            throw new FileNotFoundException("Media file not found", _mediaPath);
+        }
         _indexerProgress.Report(_mediaPath, 0);
-        _reader = OpenReader(_mediaPath, _readTimeoutMs);
+        _reader = TryOpenReader(_mediaPath, _readTimeoutMs);
+        if (_reader != null)
+        {
+            _logger.LogInformation("Opened {Path} on {Device}", _mediaPath, device);
+        }
+        else
+        {
+            _logger.LogWarning("The stand-in engine can't read {Path}; it is served without tracks", _mediaPath);
+        }
         _indexerProgress.Report(_mediaPath, 1);
-        _logger.LogInformation("Opened {Path} on {Device}", _mediaPath, device);
 
         if (!noIdleTimeout)
         {
@@ -64,9 +76,14 @@ public class ManagerModel : IManagerModel, IDisposable
         }
     }
 
-    internal static CContainerReader OpenReader(string path, int readTimeoutMs)
+    /// <summary>The file's container, indexed; null when the engine can't read the file.</summary>
+    internal static CContainerReader? TryOpenReader(string path, int readTimeoutMs)
     {
-        var reader = CContainerReader.Create(path) ?? throw new CreationException($"couldn't create reader for '{path}'");
+        var reader = CContainerReader.Create(path);
+        if (reader == null)
+        {
+            return null;
+        }
         try
         {
             reader.SetProperty(ContainerProperty.ContainerReader.ReadTimeout, readTimeoutMs).Check();
@@ -99,7 +116,9 @@ public class ManagerModel : IManagerModel, IDisposable
         lock (_lock)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            return _mediaProperties ??= MediaPropertiesReader.Read(_reader);
+            return _mediaProperties ??= _reader == null
+                ? new MediaProperties(new(), new(), new(), new(), Array.Empty<Item>())
+                : MediaPropertiesReader.Read(_reader);
         }
     }
 
@@ -124,8 +143,8 @@ public class ManagerModel : IManagerModel, IDisposable
             }
             _disposed = true;
             _idleTimer?.Dispose();
-            _reader.EndIndex();
-            _reader.Dispose();
+            _reader?.EndIndex();
+            _reader?.Dispose();
         }
     }
 }
@@ -161,7 +180,8 @@ public class IndexerModel : IDisposable
 
     internal IndexerModel(string path, int readTimeoutMs)
     {
-        using var reader = ManagerModel.OpenReader(path, readTimeoutMs);
+        using var reader = ManagerModel.TryOpenReader(path, readTimeoutMs)
+                           ?? throw new CreationException($"couldn't create reader for '{path}'");
         _indexer = CIndexer.Create(reader) ?? throw new CreationException($"couldn't create indexer for '{path}'");
         _indexer.SetProperty(IndexerProperty.EnableAudioData, true);
         _indexer.Begin().Check();
