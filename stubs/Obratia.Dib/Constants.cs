@@ -126,12 +126,4 @@ namespace Obratia.Dib.CodeBookProperty
         public const string TtmlIncludeAspectRatio = "TtmlIncludeAspectRatio";
         public const string TtmlTimeExpressionMode = "TtmlTimeExpressionMode";
     }
-
-    /// <summary>Only named as a query parameter type of the player; no mode is called.</summary>
-    public static class DeinterlaceConverter
-    {
-        public enum DeinterlaceModes
-        {
-        }
-    }
 }
