@@ -347,7 +347,7 @@ public class LocalTranslationConverter : IDisposable
         try
         {
             await runner.Start(ProcessRecognizerResult, UpdateClientProgress, UpdateDuration, UpdateDownloadProgress, null, 0, new List<int>() { }, json,
-                cancellationToken: _cancellationToken, otherSettings: $"{_srcLang},{_trgLang}", model:((_model ?? LlmModels.trg3_fast).ToString()), useGpu: _useGpu, validate: _validate, prompt: _prompt, think: _think);
+                token: _cancellationToken, otherSettings: $"{_srcLang},{_trgLang}", model:((_model ?? LlmModels.trg3_fast).ToString()), useGpu: _useGpu, validate: _validate, prompt: _prompt, think: _think);
             await runner.GetFinalResult(_cancellationToken);
             _ttsResultFormatter.Emit();
             await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
