@@ -1,65 +1,39 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Obratia.Stanza.AppSettingsMigrator;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Persistence;
-using Obratia.Stanza.Service;
 using Xunit;
 
 namespace Obratia.Stanza.Tests;
 
-public class ServiceStartTests
+[Collection("service")]
+public class ServiceStartTests(ServiceHost service)
 {
     [Fact]
     public async Task StartOnFreshDataFolder_MigratesStartsWorkerAndAnswers()
     {
-        var data = Path.Combine(Path.GetTempPath(), "stanza-start-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("STANZA_DATA", data); // inherited by the child worker
-        StanzaData.Path = data;
-        var port = FreePort();
-
-        using var host = StanzaServiceMain.CreateHostBuilder(new[] { "--urls", $"http://127.0.0.1:{port}" }).Build();
-        await host.StartAsync();
-        try
+        using (var scope = service.Host.Services.CreateScope())
         {
-            using (var scope = host.Services.CreateScope())
-            {
-                var db = scope.ServiceProvider.GetRequiredService<StanzaDbContext>();
-                Assert.True(File.Exists(Path.Combine(data, "stanza.db")));
-                Assert.Equal("Administrator", (await db.Users.Include(u => u.UserRole).SingleAsync()).UserRole.Name);
-            }
-
-            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-            Assert.Contains("\"version\"", await client.GetStringAsync("/version"), StringComparison.OrdinalIgnoreCase);
-            var statuses = await client.GetStringAsync("/api/project-statuses");
-            Assert.Contains("New", statuses);
-            Assert.Contains("Archived", statuses);
-            var login = await client.GetAsync("/user/login");
-            Assert.Equal(HttpStatusCode.OK, login.StatusCode);
-            Assert.Contains("Obratia Stanza", await login.Content.ReadAsStringAsync());
-
-            var processes = host.Services.GetRequiredService<IProcessIsolationManager>();
-            for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
-            {
-                await Task.Delay(500);
-            }
-            Assert.NotEmpty(processes.GetActiveLocalNodes());
+            var db = scope.ServiceProvider.GetRequiredService<StanzaDbContext>();
+            Assert.True(File.Exists(Path.Combine(service.Data, "stanza.db")));
+            Assert.Equal("Administrator", (await db.Users.Include(u => u.UserRole).SingleAsync()).UserRole.Name);
         }
-        finally
+
+        var client = service.Client;
+        Assert.Contains("\"version\"", await client.GetStringAsync("/version"), StringComparison.OrdinalIgnoreCase);
+        var statuses = await client.GetStringAsync("/api/project-statuses");
+        Assert.Contains("New", statuses);
+        Assert.Contains("Archived", statuses);
+        var login = await client.GetAsync("/user/login");
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        Assert.Contains("Obratia Stanza", await login.Content.ReadAsStringAsync());
+
+        var processes = service.Service<IProcessIsolationManager>();
+        for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
         {
-            await host.StopAsync();
+            await Task.Delay(500);
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        Assert.NotEmpty(processes.GetActiveLocalNodes());
     }
 }
