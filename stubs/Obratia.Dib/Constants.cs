@@ -44,6 +44,7 @@ namespace Obratia.Dib
     public static class ContainerFormat
     {
         public const uint TTML = 't' << 24 | 't' << 16 | 'm' << 8 | 'l';
+        public const uint WAVE = 'w' << 24 | 'a' << 16 | 'v' << 8 | 'e';
         public const uint SubtitleDocument = 's' << 24 | 'd' << 16 | 'o' << 8 | 'c';
     }
 

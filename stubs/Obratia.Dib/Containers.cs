@@ -119,6 +119,8 @@ namespace Obratia.Dib
             return CResult.Ok;
         }
 
+        public uint GetFormat() => _wav != null ? ContainerFormat.WAVE : ContainerFormat.TTML;
+
         public int GetAudioMediaCount() => _wav == null ? 0 : 1;
 
         public int GetVideoMediaCount() => 0;

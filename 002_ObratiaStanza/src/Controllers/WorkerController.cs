@@ -69,7 +69,7 @@ public class WorkerController : Controller
         else
         {
             var nodes = _loadBalanceSettings.WorkersNodes;
-            if (nodes.Any(node => node.RedirectUri == workerUri.ToString()))
+            if (nodes.Any(node => node.RedirectUri?.TrimEnd('/') == workerUri.ToString().TrimEnd('/')))
             {
                 _logger.LogDebug("Authorize known remote node {node}", name);
                 authorized = true;

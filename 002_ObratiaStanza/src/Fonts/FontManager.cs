@@ -65,6 +65,14 @@ public class FontManager : IFontManager
 				"/Library/Fonts",
 			];
 		}
+		else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+		{
+			// Font packages install in subfolders; the scan and the font route look one level deep,
+			// so each folder is listed, the deepest first (a file's URL is made from its own folder).
+			return new[] { "/usr/share/fonts", "/usr/local/share/fonts" }.Where(Directory.Exists)
+				.SelectMany(root => Directory.GetDirectories(root, "*", SearchOption.AllDirectories).Append(root))
+				.OrderByDescending(folder => folder.Length).ToArray();
+		}
 		else
 		{
 			// Windows only at this point

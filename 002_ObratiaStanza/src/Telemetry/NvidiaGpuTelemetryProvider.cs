@@ -160,8 +160,8 @@ namespace Obratia.Stanza.Telemetry
 		{
 			while (_isRunning)
 			{
-				var stop = await GetStats();
-				if (stop)
+				var polled = await GetStats();
+				if (!polled)
 				{
 					_isRunning = false;
 					break;

@@ -68,6 +68,7 @@ internal static class MediaPropertiesReader
 
         var container = new List<Item>
         {
+            Leaf("container_type", Quoted(FourCC(reader.GetFormat()))),
             Leaf("container_duration", Invariant(reader.GetDurationInMilliseconds())),
         };
         var timeCode = ReadTimeCode(reader);
