@@ -1,7 +1,12 @@
-using System.Net;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Obratia.Stanza.Controllers;
 using Obratia.Stanza.Converters.Workflow;
+using Obratia.Stanza.ManagerModel;
 using Xunit;
 
 namespace Obratia.Stanza.Tests;
@@ -33,9 +38,20 @@ public class MediaJobsTests(ServiceHost service)
         return path;
     }
 
+    /// <summary>Media calls go to the child worker; waits for it as the start-up test does.</summary>
+    private async Task WorkerReady()
+    {
+        var processes = service.Service<IProcessIsolationManager>();
+        for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
+        {
+            await Task.Delay(500);
+        }
+    }
+
     [Fact]
     public async Task ContainerAndSubtitleFormat_OfAFile()
     {
+        await WorkerReady();
         var client = service.Client;
         var wav = Wav();
         var ttml = Ttml();
@@ -53,6 +69,7 @@ public class MediaJobsTests(ServiceHost service)
     [Fact]
     public async Task MediaPropertiesPlaybackLoadedMediaAndUnload()
     {
+        await WorkerReady();
         var wav = Wav();
         await using var manager = await service.Hub("/hubs/manager");
         var properties = await manager.InvokeAsync<JObject>("GetMediaProperties", wav, null, false);
@@ -93,5 +110,26 @@ public class MediaJobsTests(ServiceHost service)
             await Task.Delay(250);
         }
         Assert.DoesNotContain(await manager.InvokeAsync<JArray>("GetLoadedMedia"), m => (string)m["path"]! == wav);
+    }
+
+    [Fact]
+    public async Task Playback_WithoutReverseProxy_RedirectsToTheWorkersLink()
+    {
+        await WorkerReady();
+        var wav = Wav();
+        using var scope = service.Host.Services.CreateScope();
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        context.Connection.RemoteIpAddress = System.Net.IPAddress.Loopback;
+        context.Request.Scheme = "http";
+        context.Request.Host = new HostString(service.BaseUri.Host, service.BaseUri.Port);
+        context.Request.Path = "/play/master.m3u8";
+        context.Request.QueryString = new QueryString($"?path={Uri.EscapeDataString(wav)}&startFrame=0&frameCount=0&res=720");
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
+        var play = ActivatorUtilities.CreateInstance<PlayController>(scope.ServiceProvider);
+        play.ControllerContext = new ControllerContext { HttpContext = context, RouteData = new RouteData() };
+
+        var redirect = Assert.IsType<RedirectResult>(play.GetMaster(wav, 0, 0, "720"));
+        Assert.Matches("^http://localhost:[0-9]+/link[0-9A-F]{12}/master.m3u8[?]path=", redirect.Url);
+        Assert.StartsWith("#EXTM3U", await service.Client.GetStringAsync(redirect.Url));
     }
 }
