@@ -52,6 +52,7 @@ namespace Obratia.Dib
         public static class Container
         {
             public const string TimeCode = "TimeCode";
+            public const string Type = "Type";
         }
 
         public static class ContainerReader

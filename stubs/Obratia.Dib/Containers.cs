@@ -112,10 +112,10 @@ namespace Obratia.Dib
 
         public CResult SetProperties(CProperties properties) => CResult.Ok;
 
-        /// <summary>No property (such as a time code) is known for these files: the variant is null.</summary>
+        /// <summary>Only the container type is known for these files ('wav ' or 'ttml'); other properties (such as a time code) give null.</summary>
         public CResult GetProperty(string key, out CVariant? value)
         {
-            value = null;
+            value = key == ContainerProperty.Container.Type ? new CVariant(_wav != null ? "wav " : "ttml") : null;
             return CResult.Ok;
         }
 

@@ -22,6 +22,8 @@ namespace Obratia.Dib
 
         public CVariant(CProperties value) => Value = value;
 
+        internal CVariant(string value) => Value = value;
+
         public new CString? ToString() => Value == null ? null : new CString(Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)!);
     }
 

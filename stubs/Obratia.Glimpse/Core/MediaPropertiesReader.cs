@@ -70,7 +70,12 @@ internal static class MediaPropertiesReader
         {
             Leaf("container_duration", Invariant(reader.GetDurationInMilliseconds())),
         };
-        var timeCode = ReadTimeCode(reader);
+        var type = ReadString(reader, ContainerProperty.Container.Type);
+        if (!string.IsNullOrEmpty(type))
+        {
+            container.Add(Leaf("container_type", Quoted(type)));
+        }
+        var timeCode = ReadString(reader, ContainerProperty.Container.TimeCode);
         if (!string.IsNullOrEmpty(timeCode))
         {
             container.Add(new Item("container_properties", "", null, new[] { Leaf("container_TimeCode", timeCode) }));
@@ -79,9 +84,9 @@ internal static class MediaPropertiesReader
         return new MediaProperties(audioInformation, video, audio, subtitles, container.ToArray());
     }
 
-    private static string? ReadTimeCode(CContainerReader reader)
+    private static string? ReadString(CContainerReader reader, string key)
     {
-        if (reader.GetProperty(ContainerProperty.Container.TimeCode, out var value).Failed() || value == null)
+        if (reader.GetProperty(key, out var value).Failed() || value == null)
         {
             return null;
         }
