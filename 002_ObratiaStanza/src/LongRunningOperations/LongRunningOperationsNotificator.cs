@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.SignalR;
-using Obratia.Glimpse.CommonBuildingBlocks.IntegrationEvents.Abstractions;
 using Obratia.Stanza.LongRunningOperations.Operations;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.SignalR;
@@ -146,7 +145,7 @@ namespace Obratia.Stanza.LongRunningOperations
             SpecificOperationDto dto =
                 operation switch
                 {
-                    AutoTimeStamp autotimestamp => new AutoTimeStampDto(autotimestamp),
+                    Operations.AutoTimeStamp autotimestamp => new AutoTimeStampDto(autotimestamp),
                     LocalSpeechToText speechToText => new LocalSpeechToTextDto(speechToText),
                     LocalTranslator translator => new LocalTranslatorDto(translator),
                     ExportAvid exportAvid => new ExportAvidDto(exportAvid),
