@@ -5,7 +5,6 @@ using System.Reactive.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using Obratia.Dib;
-using CodeBookProperty = Obratia.Dib.CodeBookProperty;
 using Obratia.Glimpse.Core;
 using Obratia.Glimpse.Core.Models;
 using Obratia.Stanza.Avid;

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Obratia.Dib;
-using CodeBookProperty = Obratia.Dib.CodeBookProperty;
 using Obratia.Glimpse.Core;
 using Obratia.Stanza.Converters.Models;
 using Obratia.Stanza.LongRunningOperations;

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Obratia.Dib;
-using CodeBookProperty = Obratia.Dib.CodeBookProperty;
 using Obratia.Glimpse.Core;
 using Obratia.Stanza.Ttml;
 
