@@ -1,4 +1,5 @@
 using Obratia.Stanza.AppSettingsMigrator;
+using System.Text;
 using Serilog;
 
 namespace Obratia.Stanza.Service;
@@ -18,6 +19,8 @@ public static class StanzaServiceMain
     public static IHostBuilder CreateHostBuilder(string[] args)
     {
         Directory.CreateDirectory(StanzaData.Path);
+        // Plain text imports read legacy code pages (e.g. 1252) from the controllers as well as the hubs.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var workerUri = new ConfigurationBuilder().AddCommandLine(args).Build()["workerUri"];
 
         return Host.CreateDefaultBuilder(args)

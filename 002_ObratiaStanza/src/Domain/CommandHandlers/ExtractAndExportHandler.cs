@@ -107,7 +107,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
     {
         var createExtractOperation =
             await _longRunningOperationsGateway.CreateExtractEmbeddedCaptionsOperation(command.ProjectId,
-                command.ProgramId, command.Channel, command.DemoMode, true, string.Empty);
+                command.ProgramId, command.Channel, true, command.DemoMode, string.Empty);
 
         switch (createExtractOperation)
         {
