@@ -47,11 +47,27 @@ public class ServiceStartTests
                 await Task.Delay(500);
             }
             Assert.NotEmpty(processes.GetActiveLocalNodes());
+
+            // Playback goes through the main node to the child that opens the media.
+            var media = Path.Combine(data, "tone.wav");
+            WriteSilentWav(media);
+            var playlist = await client.GetStringAsync($"/play/master.m3u8?path={Uri.EscapeDataString(media)}");
+            Assert.StartsWith("#EXTM3U", playlist);
         }
         finally
         {
             await host.StopAsync();
         }
+    }
+
+    private static void WriteSilentWav(string path)
+    {
+        using var writer = new BinaryWriter(File.Create(path));
+        const int sampleRate = 16000, samples = 16000;
+        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVE"u8);
+        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
+        writer.Write(sampleRate); writer.Write(sampleRate * 2); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data"u8); writer.Write(samples * 2); writer.Write(new byte[samples * 2]);
     }
 
     private static int FreePort()

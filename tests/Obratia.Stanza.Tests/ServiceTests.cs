@@ -64,4 +64,36 @@ public class ServiceTests
         Assert.Equal(new[] { "Alias name must not be empty", "Alias path must not be empty" },
             AliasValidator.ValidateDto(new PhysicalAliasDto { Name = " ", Path = "" }));
     }
+
+    [Fact]
+    public async Task SpellCheck_UsesDictionaryGlobalWordsAndIgnoredWords()
+    {
+        var folder = Path.Combine(AppContext.BaseDirectory, "dictionaries");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "zz_TEST.aff"), "SET UTF-8\nTRY esianrtolcdugmphbyfvkwz\n");
+        File.WriteAllText(Path.Combine(folder, "zz_TEST.dic"), "3\nhello\nworld\ncaption\n");
+        var global = new GlobalWords();
+        var checker = new SpellCheck(global);
+
+        Assert.Equal("zz-TEST", SpellCheck.GetDictionaryName("zz"));
+        Assert.True(await checker.CheckAll("zz", "u", "p1", "Hello, world!"));
+        Assert.False(await checker.Check("zz", "u", "p1", "helo"));
+        Assert.Contains("hello", await checker.Suggest("zz", "u", "helo"));
+        checker.Ignore("zz", "p1", "helo");
+        Assert.True(await checker.Check("zz", "u", "p1", "helo"));
+        Assert.False(await checker.Check("zz", "u", "p2", "helo"));
+        Assert.IsType<Success>(await checker.AddGlobalSpelling("zz", "Stanza"));
+        Assert.True(await checker.Check("zz", "u", "p2", "stanza"));
+    }
+
+    private class GlobalWords : Obratia.Stanza.Settings.Managers.ISpellingSettingsManager
+    {
+        private readonly List<string> _words = new();
+        public IEnumerable<string> GetGlobalSpellings(string language) => _words;
+        public Result AddGlobalSpelling(string language, string word)
+        {
+            _words.Add(word);
+            return new Success();
+        }
+    }
 }
