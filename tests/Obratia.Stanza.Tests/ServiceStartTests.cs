@@ -7,6 +7,8 @@ using Obratia.Stanza.AppSettingsMigrator;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Persistence;
 using Obratia.Stanza.Service;
+using Obratia.Stanza.Settings;
+using Obratia.Stanza.Settings.Managers;
 using Xunit;
 
 namespace Obratia.Stanza.Tests;
@@ -40,6 +42,12 @@ public class ServiceStartTests
             var login = await client.GetAsync("/user/login");
             Assert.Equal(HttpStatusCode.OK, login.StatusCode);
             Assert.Contains("Obratia Stanza", await login.Content.ReadAsStringAsync());
+
+            // The settings files are reloaded configuration: a preference written is read back.
+            var preferences = host.Services.GetRequiredService<IUserPreferencesSettingsManager>();
+            var updated = await preferences.UpdateUserPreferences(new UserPreferences(0.8f, 0.5f, false, "24h"))
+                .WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("24h", updated.TimeFormat);
 
             var processes = host.Services.GetRequiredService<IProcessIsolationManager>();
             for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
