@@ -1,15 +1,17 @@
 using System.Reflection;
 using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.Logging;
+using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Settings;
 
 namespace Obratia.Stanza.SignalR
 {
     /// <summary>
     /// The channel between the main node and its workers; each side connects as a client to the
-    /// other's hub. The main node greets a connecting worker with its version (RegisterWorkerConnection);
-    /// the worker answers through its own hub with the id of that connection
-    /// (LoadBalancingConnector.UpdateIdTask), which the main node then uses to send it operations.
+    /// other's hub and, once connected (LoadBalanceNodes.AddOrOverrideNode), calls ConnectWithWorker
+    /// there. The main node answers a worker with its version (RegisterWorkerConnection), upon which
+    /// the worker announces its connection id through its own hub (LoadBalancingConnector.UpdateIdTask).
+    /// A worker answers the main node with that id directly. The main node sends the worker its
+    /// operations on that connection.
     /// </summary>
     public class ExportHub : Hub<IExportClient>
     {
@@ -17,31 +19,29 @@ namespace Obratia.Stanza.SignalR
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
         private readonly LoadBalanceSettings _loadBalanceSettings;
-        private readonly ILogger<ExportHub> _logger;
+        private readonly ILoadBalanceNodes _loadBalanceNodes;
 
-        public ExportHub(LoadBalanceSettings loadBalanceSettings, ILogger<ExportHub> logger)
+        public ExportHub(LoadBalanceSettings loadBalanceSettings, ILoadBalanceNodes loadBalanceNodes)
         {
             _loadBalanceSettings = loadBalanceSettings;
-            _logger = logger;
+            _loadBalanceNodes = loadBalanceNodes;
         }
 
-        public override async Task OnConnectedAsync()
+        public async Task ConnectWithWorker()
         {
             if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main)
             {
                 await Clients.Caller.RegisterWorkerConnection(Version);
+                return;
             }
 
-            await base.OnConnectedAsync();
-        }
-
-        /// <summary>
-        /// Called by the main node on this worker's hub once it has added the worker to its active nodes.
-        /// </summary>
-        public Task ConnectWithWorker()
-        {
-            _logger.LogDebug("Main node connected to this worker's export hub: {connectionId}", Context.ConnectionId);
-            return Task.CompletedTask;
+            // On a worker the only active node is the main node; its export connection is the one
+            // the main node must send to.
+            var connectionToMain = _loadBalanceNodes.GetActiveNodes().Values.FirstOrDefault()?.ExportHubConnection.ConnectionId;
+            if (connectionToMain != null)
+            {
+                await Clients.Caller.UpdateNodeExportConnectionId(connectionToMain, Version);
+            }
         }
     }
 }
