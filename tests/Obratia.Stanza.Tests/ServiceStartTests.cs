@@ -42,6 +42,13 @@ public class ServiceStartTests(ServiceHost service)
             await Task.Delay(500);
         }
         Assert.NotEmpty(processes.GetActiveLocalNodes());
+        // The export hub handshake tells the main node which connection reaches the worker.
+        var nodes = service.Service<ILoadBalanceNodes>();
+        for (var i = 0; i < 60 && nodes.GetNodesConnectionIds().Count == 0; i++)
+        {
+            await Task.Delay(500);
+        }
+        Assert.NotEmpty(nodes.GetNodesConnectionIds());
 
         // Playback goes through the main node to the child that opens the media.
         var media = Path.Combine(service.Data, "tone.wav");

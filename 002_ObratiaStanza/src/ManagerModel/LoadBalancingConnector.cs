@@ -71,7 +71,7 @@ namespace Obratia.Stanza.ManagerModel
             _serviceProvider = serviceProvider;
             _exportLocationsBroadcaster = exportLocationsBroadcaster;
             _locationAliasesBroadcaster = locationAliasesBroadcaster;
-            _version = (Assembly.GetEntryAssembly() ?? throw new InvalidOperationException()).GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            _version = typeof(LoadBalancingConnector).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         }
 
         private string GetMainNodeToken(string mainNodeRedirectUri, string myUri, TimeSpan timeout)

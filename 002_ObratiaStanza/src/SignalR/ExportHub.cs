@@ -15,7 +15,7 @@ namespace Obratia.Stanza.SignalR
     /// </summary>
     public class ExportHub : Hub<IExportClient>
     {
-        private static readonly string Version = Assembly.GetEntryAssembly()?
+        private static readonly string Version = typeof(ExportHub).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
         private readonly LoadBalanceSettings _loadBalanceSettings;
