@@ -74,6 +74,8 @@ public class Startup
     public Startup(IConfiguration configuration)
     {
         Configuration = configuration;
+        // Plain-text import reads code pages such as 1252 on every path, not only through ProjectHub
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         
         var logCfg = new LoggerConfiguration()
             .ReadFrom.Configuration(Configuration)

@@ -45,7 +45,7 @@ public class TtmlImporter
             throw new ArgumentNullException(nameof(program), $"Cannot find program with specified id: {programId}");
         }
 
-        this.Import(project, program, ttmlToImport);
+        await this.Import(project, program, ttmlToImport);
 
         Task notifyTask = _hubContext.Clients.Groups($"file-updates-{program.ProjectId}")
             .NotifyProgramUpdated(ProgramDto.FromProgram(program));

@@ -287,7 +287,7 @@ public class ProjectController : Controller
             await _dbContext.ProjectStatuses.OrderBy(ps => ps.StepNumber).FirstOrDefaultAsync();
         
         
-        var project = new Persistence.Project(formFile.Name, cancelStepStatus);
+        var project = new Persistence.Project(formFile.FileName, cancelStepStatus);
         project.Programs.Add(new Program
         {
             Name = Defaults.ProgramName(0),
@@ -485,12 +485,6 @@ public class ProjectController : Controller
 
         var oldProgramTtml = program.Ttml;
         var newProgramTtml = program.Ttml;
-        if (!string.IsNullOrEmpty(updateProgram.Language))
-        {
-            var wrapper = TtmlWrapper.Create(newProgramTtml);
-            wrapper.Language = updateProgram.Language;
-            newProgramTtml = wrapper.ToString();
-        }
 
         var ttmlWrapperContext = new TtmlWrapper(program.Document, oldProgramTtml);
         if (!string.IsNullOrEmpty(updateProgram.Ttml))
@@ -500,6 +494,12 @@ public class ProjectController : Controller
             ttmlWrapperContext.UpdateTtAttributes(patch.Tt);
             newProgramTtml = program.Ttml;
             await _undoRedoProvider.Update2(UndoRedoOperationKind.UpdateProgram, program, oldProgramTtml, newProgramTtml);
+        }
+
+        if (!string.IsNullOrEmpty(updateProgram.Language))
+        {
+            ttmlWrapperContext.Language = updateProgram.Language;
+            newProgramTtml = program.Ttml;
         }
         
         var dto = ProgramDto.FromProgramAndTtml(program, newProgramTtml);

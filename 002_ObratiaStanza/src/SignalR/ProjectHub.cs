@@ -1732,7 +1732,7 @@ public class ProjectHub : Hub<IUpdatesClient>
 
     public async Task<IEnumerable<ProjectEventDto>> GetProjectEvents(Guid projectId)
     {
-        var project = await _dbContext.Projects.FindAsync(projectId);
+        var project = await _dbContext.Projects.Include(p => p.Events).FirstOrDefaultAsync(p => p.Id == projectId);
         if(project == null)
         {
             throw new Exception("Project not found");
