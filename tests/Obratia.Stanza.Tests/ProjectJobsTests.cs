@@ -77,6 +77,12 @@ public class ProjectJobsTests(ServiceHost service)
         Assert.Equal("ProjectStatusChanged", (string?)statusEvent["payloadType"]);
         Assert.Equal(review, (Guid)statusEvent["payload"]!["newStatus"]!["projectStatusId"]!);
         await Post($"api/projects/{id}/set-assignee", new { newAssigneeId = (Guid?)null }, HttpStatusCode.BadRequest);
+        var admin = (Guid)(await Send(HttpMethod.Get, "api/users"))[0]!["id"]!;
+        await Post($"api/projects/{id}/set-assignee", new { newAssigneeId = admin });
+        var events = await Send(HttpMethod.Get, $"api/projects/{id}/events");
+        Assert.Equal(new[] { "ProjectStatusChanged", "ProjectAssigneeChanged" }, events.Select(e => (string?)e["payloadType"]));
+        Assert.Equal(admin, (Guid)(await Send(HttpMethod.Get, $"api/projects/{id}"))["assignee"]!["id"]!);
+        await Post($"api/projects/{Guid.NewGuid()}/set-status", new { newStatusId = review }, HttpStatusCode.NotFound);
 
         Assert.Equal("Renamed", (string?)(await Send(HttpMethod.Delete, $"api/projects/{id}"))["entity"]!["name"]);
         await Send(HttpMethod.Get, $"api/projects/{id}", expected: HttpStatusCode.NoContent);
