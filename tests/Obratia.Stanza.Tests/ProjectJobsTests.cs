@@ -89,12 +89,13 @@ public class ProjectJobsTests(ServiceHost service)
     }
 
     [Fact]
-    public async Task PostedTtmlFile_NamesProjectAfterTheFile_AndClearRemovesAll()
+    public async Task PostedTtmlFile_MakesAnEditableProjectNamedAfterTheFile_ClearRemovesAll()
     {
         var form = new MultipartFormDataContent { { new StringContent(CaptionFile), "formFile", "episode1.ttml" } };
         var posted = JObject.Parse(await (await service.Client.PostAsync("api/projects", form)).Content.ReadAsStringAsync());
         Assert.Equal("episode1.ttml", (string?)posted["name"]);
-        Assert.Contains("Imported two", (string?)posted["programs"]![0]!["ttml"]);
+        var paragraphs = new Ttml.TtmlWrapper((string)posted["programs"]![0]!["ttml"]!).ParagraphWrappers;
+        Assert.Equal(2, paragraphs.Select(p => p.Id).Distinct().Count()); // editable rows need ids
 
         await Post("api/projects/clear");
         Assert.Empty(await Send(HttpMethod.Get, "api/projects"));
@@ -231,7 +232,7 @@ public class ProjectJobsTests(ServiceHost service)
         await using var hub = await service.Hub("/hubs/projects", c => c.On<ProgramDto>("NotifyProgramUpdated", p => updates.TrySetResult(p)));
         Assert.True(await hub.InvokeAsync<bool>("SubscribeToProjectUpdates", id));
 
-        var imported = await Import(id, program, "CAPTIONS", Encoding.UTF8.GetBytes(CaptionFile), ("language", "en-GB"));
+        var imported = await Import(id, program, "CAPTIONS", Encoding.UTF8.GetBytes(CaptionFile));
         Assert.Equal(id, (Guid)imported["id"]!);
         var ttml = await Ttml(id, program);
         Assert.Contains("begin=\"00:00:01.000\" end=\"00:00:02.500\"", ttml);

@@ -291,7 +291,7 @@ public class ProjectController : Controller
         project.Programs.Add(new Program
         {
             Name = Defaults.ProgramName(0),
-            Ttml = ttmlContent
+            Ttml = TtmlWrapper.Create(ttmlContent).ToString()
         });
 
         await _dbContext.Projects.AddAsync(project);
