@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obratia.Stanza.Domain.Commands;
 using Obratia.Stanza.Domain.Commands.ProjectStatuses;
-using Obratia.Stanza.Persistence;
 using Obratia.Stanza.SignalR.Dto;
 using Xunit;
 
