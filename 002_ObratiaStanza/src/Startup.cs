@@ -664,7 +664,8 @@ public class Startup
                     var userAuthenticator = ctx.RequestServices.GetRequiredService<IUserAuthenticator>();
                     if ((ctx.User.Identity?.IsAuthenticated) ?? false)
                     {
-                        if (!userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
+                        // Windows accounts live in the domain, not in Users.
+                        if (authentication != AuthenticationType.Windows && !userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
                         {
                             try
                             {

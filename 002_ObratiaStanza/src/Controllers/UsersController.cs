@@ -167,12 +167,12 @@ namespace Obratia.Stanza.Controllers
 		}
 
 		[HttpPut("role/{userRoleId}")]
-		public async Task<Result> UpdateUsersRole([FromBody] UserRoleDto updatedRole)
+		public async Task<Result> UpdateUsersRole(Guid userRoleId, [FromBody] UserRoleDto updatedRole)
 		{
 			if (!_userAuthenticator.CanPerformAction(ActionType.ManageUserRoles))
 				return new NotAuthorized();
 
-			return await _userManager.UpdateUsersRole(updatedRole);
+			return await _userManager.UpdateUsersRole(new UserRoleDto(userRoleId, updatedRole.Name, updatedRole.Privileges));
 		}
 
 		[HttpPost("{userId}/set-password")]

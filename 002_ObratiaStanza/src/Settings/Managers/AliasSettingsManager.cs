@@ -3,7 +3,7 @@
  * broadcasts the writer's current alias timestamp and list. Add and full edit validate a whole
  * Alias, while partial edit validates a DTO. Any validation error returns a Failure with the
  * messages joined by newlines, before the writer is touched. The aliases the writer returns decide
- * success: an empty result means Failure and no broadcast. The two test methods authenticate an
+ * success: an empty result after add or edit means Failure and no broadcast. The two test methods authenticate an
  * alias and then block on a file browser connection test.
  */
 using System;
@@ -99,9 +99,10 @@ public class AliasSettingsManager : IAliasSettingsManager
 
     public Result RemoveLocationAlias(Guid aliasId)
     {
-        // Here the writer's models are checked directly, with no DTO mapping.
+        // Here the writer's models are checked directly, with no DTO mapping; removing the last
+        // alias leaves an empty list, which is still a success.
         var aliasModels = _stanzaSettingsWriter.RemoveAlias(aliasId);
-        Result result = aliasModels.Any() ? new Success() : new Failure("Could not remove given location alias");
+        Result result = aliasModels.All(a => a.Id != aliasId) ? new Success() : new Failure("Could not remove given location alias");
 
         if (result is Success)
         {
