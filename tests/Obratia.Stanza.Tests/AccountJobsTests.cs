@@ -41,7 +41,7 @@ public abstract class StanzaProcessHost(string settingsJson) : IAsyncLifetime
         {
             try
             {
-                if ((int)(await probe.GetAsync("/user/login")).StatusCode < 500) return;
+                if ((int)(await probe.GetAsync("/version")).StatusCode < 500) return;
             }
             catch (HttpRequestException)
             {
