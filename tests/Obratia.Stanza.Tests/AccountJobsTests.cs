@@ -210,9 +210,14 @@ public class AccountJobsTests(BuiltInAuthHost host)
         Assert.Equal("Captioner", (await Json(await admin.GetAsync($"/api/users/{id}/role")))["entity"]!["name"]!.Value<string>());
         Assert.Equal("Success", (await Json(await admin.PostAsJsonAsync($"/api/users/{id}/set-password", "pw2")))["resultType"]!.Value<string>());
         Assert.NotEmpty(await host.Token("cap1", "pw2"));
+        using var browser = host.Client(new CookieContainer());
+        await browser.PostAsync("/user/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = "cap1", ["Password"] = "pw2" }));
+        Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/api/projects")).StatusCode);
         Assert.Equal("Failure", (await Json(await admin.DeleteAsync($"/api/users/{UserManager.AdministratorId}")))["resultType"]!.Value<string>());
         Assert.Equal("Success", (await Json(await admin.DeleteAsync($"/api/users/{id}")))["resultType"]!.Value<string>());
         Assert.Equal(HttpStatusCode.Unauthorized, (await admin.PostAsJsonAsync("/api/users/jwt-login", new { userName = "cap1", password = "pw2" })).StatusCode);
+        await browser.GetAsync("/api/projects"); // a removed user's cookie is signed out
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.GetAsync("/api/projects")).StatusCode);
     }
 
     [Fact]
