@@ -109,6 +109,7 @@ public class SettingsJobsTests(ServiceHost service)
         Assert.Equal(7200, (await settings.InvokeAsync<JObject>("GetLoadBalanceSettings"))["workersNodes"]!.Single()["port"]!.Value<int>());
         Assert.Empty((await settings.InvokeAsync<JObject>("RemoveLoadBalanceWorkerNode", node["id"]!.ToObject<Guid>()))["entity"]!["workersNodes"]!);
         Assert.False(await Next(restart));
+        await settings.InvokeAsync<JObject>("UpdateLoadBalanceRedirectUri", (string?)null);
         Assert.Contains("Main", (await service.Client.GetStringAsync("/api/settings/role")));
     }
 
@@ -116,14 +117,14 @@ public class SettingsJobsTests(ServiceHost service)
     public async Task UserPreferences_UpdatePersistsAndIsReadBack()
     {
         await using var settings = await service.Hub("/hubs/settings");
-        var updated = await settings.InvokeAsync<JObject>("UpdatePreferences", 0.8f, 0.5f, false, "24hr");
+        var updated = await settings.InvokeAsync<JObject>("UpdatePreferences", 0.8f, 0.5f, false, "24hr").WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("24hr", updated["timeFormat"]!.Value<string>());
         Assert.Equal(0.5f, (await settings.InvokeAsync<JObject>("GetPreferences"))["ttsConfidenceErrorThreshold"]!.Value<float>());
         Assert.Contains("24hr", GeneralSettings);
 
         await settings.InvokeAsync<JObject>("UpdatePreferences", 0.9f, 0.7f, true, "12h");
         Assert.Equal("24hr", (await settings.InvokeAsync<JObject>("GetPreferences"))["timeFormat"]!.Value<string>());
-        await settings.InvokeAsync<JObject>("UpdatePreferences", 0.9f, 0.7f, true, "ampm");
+        await settings.InvokeAsync<JObject>("UpdatePreferences", 0.9f, 0.7f, true, "ampm").WaitAsync(TimeSpan.FromSeconds(20));
     }
 
     [Fact]
