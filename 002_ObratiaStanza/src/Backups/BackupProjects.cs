@@ -1,7 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Obratia.Stanza.ApplicationModel;
-using Obratia.Stanza.Messages.Edit;
 using Obratia.Stanza.Migrations.DataMigrations;
 using Obratia.Stanza.Persistence;
 using Obratia.Stanza.SignalR.Dto;
@@ -138,7 +136,7 @@ public class BackupProjects(IServiceProvider serviceProvider, ILogger<BackupProj
         try
         {
             await dbContext.Database.MigrateAsync();
-            TtmlDocument.MigrateUp(logger, dbContext);
+            Migrations.DataMigrations.TtmlDocument.MigrateUp(logger, dbContext);
             var allProjectsQuery = dbContext.Projects
                 .Include(project => project.Programs)
                 .ThenInclude(program => program.Document.Paragraphs)

@@ -250,7 +250,7 @@ public class ProjectController : Controller
                             return NotFound();
                         }
 
-                        PlainTextImporter.Import(project, program, formFile.OpenReadStream(), config,
+                        await PlainTextImporter.Import(project, program, formFile.OpenReadStream(), config,
                             _undoRedoProvider, _ttmlWrapperProvider);
                         await _hubContext.Clients.Groups($"file-updates-{program.ProjectId}")
                             .NotifyProgramUpdated(ProgramDto.FromProgram(program));
@@ -269,7 +269,7 @@ public class ProjectController : Controller
                     }
             }
 
-            return null;
+            return (ProjectInfoDto?)null;
         }
         finally
         {
@@ -287,11 +287,11 @@ public class ProjectController : Controller
             await _dbContext.ProjectStatuses.OrderBy(ps => ps.StepNumber).FirstOrDefaultAsync();
         
         
-        var project = new Persistence.Project(formFile.Name, cancelStepStatus);
+        var project = new Persistence.Project(formFile.FileName, cancelStepStatus);
         project.Programs.Add(new Program
         {
-            Name = Defaults.ProgramName(),
-            Ttml = ttmlContent
+            Name = Defaults.ProgramName(0),
+            Ttml = TtmlWrapper.Create(ttmlContent).ToString()
         });
 
         await _dbContext.Projects.AddAsync(project);
@@ -485,12 +485,6 @@ public class ProjectController : Controller
 
         var oldProgramTtml = program.Ttml;
         var newProgramTtml = program.Ttml;
-        if (!string.IsNullOrEmpty(updateProgram.Language))
-        {
-            var wrapper = TtmlWrapper.Create(newProgramTtml);
-            wrapper.Language = updateProgram.Language;
-            newProgramTtml = wrapper.ToString();
-        }
 
         var ttmlWrapperContext = new TtmlWrapper(program.Document, oldProgramTtml);
         if (!string.IsNullOrEmpty(updateProgram.Ttml))
@@ -500,6 +494,12 @@ public class ProjectController : Controller
             ttmlWrapperContext.UpdateTtAttributes(patch.Tt);
             newProgramTtml = program.Ttml;
             await _undoRedoProvider.Update2(UndoRedoOperationKind.UpdateProgram, program, oldProgramTtml, newProgramTtml);
+        }
+
+        if (!string.IsNullOrEmpty(updateProgram.Language))
+        {
+            ttmlWrapperContext.Language = updateProgram.Language;
+            newProgramTtml = program.Ttml;
         }
         
         var dto = ProgramDto.FromProgramAndTtml(program, newProgramTtml);
@@ -571,7 +571,7 @@ public class ProjectController : Controller
         [Optional] string? sourceLanguage,
         [Optional] string targetLanguage,
         [Optional] IEnumerable<ParagraphId>? selectedCaptionIds,
-        TranslationModels? model = TranslationModels.Phi352Mini,
+        TranslationModels? model = TranslationModels.trg3_fast,
         string prompt = "")
     {
         if (!_userAuthenticator.CanPerformAction(ActionType.RunSttAtsOperations))

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
-using Obratia.Glimpse.CommonBuildingBlocks;
 using Obratia.Dib;
 using Microsoft.CSharp.RuntimeBinder;
 using Obratia.Stanza.Converters.Workflow;
@@ -67,7 +66,7 @@ reader.tracks.subtitle[0]->ciem->writer;
         public async System.Threading.Tasks.Task Start()
         {
             await System.IO.File.WriteAllTextAsync(_srcTtmlPath, _ttml);
-            await WflTools.RunScriptAsync(_script, Step, _cancellationToken, 100, _srcTtmlPath);
+            await WflTools.RunScriptAsync(_script, Step, _cancellationToken, 100, new[] { _srcTtmlPath });
         }
 
         public void Step(float progress)

@@ -71,7 +71,7 @@ namespace Obratia.Stanza.ManagerModel
             _serviceProvider = serviceProvider;
             _exportLocationsBroadcaster = exportLocationsBroadcaster;
             _locationAliasesBroadcaster = locationAliasesBroadcaster;
-            _version = (Assembly.GetEntryAssembly() ?? throw new InvalidOperationException()).GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            _version = typeof(LoadBalancingConnector).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         }
 
         private string GetMainNodeToken(string mainNodeRedirectUri, string myUri, TimeSpan timeout)
@@ -322,7 +322,7 @@ namespace Obratia.Stanza.ManagerModel
                 _longRunningOperationsScheduler.ReportOperationProgress);
             exportHubConnection.On<ProgramDto>("UpdateProgram", async program =>
             {
-                if (_loadBalanceSettings.Role == WorkerRole.LoadBalancer)
+                if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main)
                 {
                     await _longRunningOperationsScheduler.NotifyProgramUpdated(program);
                 }

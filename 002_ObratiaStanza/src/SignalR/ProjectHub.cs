@@ -10,9 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using OpenTelemetry.Trace;
-using SubtitleSystems.Hunspell;
 using Obratia.Glimpse.Core;
-using Obratia.Glimpse.SDK.Exceptions;
 using Obratia.Llm;
 using Obratia.Stanza.Authentication;
 using Obratia.Stanza.Converters;
@@ -22,17 +20,13 @@ using Obratia.Stanza.Licensing;
 using Obratia.Stanza.LongRunningOperations;
 using Obratia.Stanza.Persistence;
 using Obratia.Stanza.PlainTextImport;
-using Obratia.Stanza.Sdi.BlackmagicDesign;
 using Obratia.Stanza.Sessions;
 using Obratia.Stanza.SignalR.Dto;
 using Obratia.Stanza.SignalR.Dto.ProjectEvents;
-using Obratia.Stanza.SignalR.Dto.StvSetting;
-using Obratia.Stanza.Timecode;
 using Obratia.Stanza.TimedTextSpeech;
 using Obratia.Stanza.Ttml;
 using Obratia.Stanza.TtmlWrapperProvisioning;
 using Obratia.Stanza.UndoRedo;
-using Obratia.Stanza.Utilities;
 using Obratia.Stanza.Validation;
 using Obratia.Stanza.Validation.Rules;
 
@@ -1253,7 +1247,7 @@ public class ProjectHub : Hub<IUpdatesClient>
     public Task<ProgramDto> DescribeProgram() 
     {
         var program = new Program(Defaults.ProgramName(0), Guid.Empty);
-        program.Ttml = Defaults.EmptyCaptionTtml;
+        program.Ttml = Defaults.Ttml;
         return Task.FromResult(ProgramDto.FromProgram(program));
     }
 
@@ -1267,7 +1261,7 @@ public class ProjectHub : Hub<IUpdatesClient>
         var newProgram = new Program(program.Name, program.ProjectId);
 
         newProgram.Ttml = string.IsNullOrEmpty(program.Ttml) ?
-            Defaults.EmptyCaptionTtml :
+            Defaults.Ttml :
             TtmlWrapper.Create(program.Ttml).ToString();
 
         await _dbContext.Programs.AddAsync(newProgram);
@@ -1693,7 +1687,7 @@ public class ProjectHub : Hub<IUpdatesClient>
                         }
                         var plainTextImportConfig = JsonConvert.DeserializeObject<PlainTextImportConfig>(configJson);
 
-                        PlainTextImporter.Import(project, program, stream, plainTextImportConfig, undoRedoProvider,
+                        await PlainTextImporter.Import(project, program, stream, plainTextImportConfig, undoRedoProvider,
                             _ttmlWrapperProvider);
                     }
                     finally
@@ -1738,7 +1732,7 @@ public class ProjectHub : Hub<IUpdatesClient>
 
     public async Task<IEnumerable<ProjectEventDto>> GetProjectEvents(Guid projectId)
     {
-        var project = await _dbContext.Projects.FindAsync(projectId);
+        var project = await _dbContext.Projects.Include(p => p.Events).FirstOrDefaultAsync(p => p.Id == projectId);
         if(project == null)
         {
             throw new Exception("Project not found");
