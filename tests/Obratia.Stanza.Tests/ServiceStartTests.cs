@@ -30,6 +30,10 @@ public class ServiceStartTests(ServiceHost service)
         var login = await client.GetAsync("/user/login");
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
         Assert.Contains("Obratia Stanza", await login.Content.ReadAsStringAsync());
+        // The API description, with uploads described as one binary File field.
+        var api = Newtonsoft.Json.Linq.JObject.Parse(await client.GetStringAsync("/swagger/v1/swagger.json"));
+        var upload = api.SelectToken("paths['/api/backup/upload'].post.requestBody.content['multipart/form-data'].schema.properties")!;
+        Assert.Equal(new[] { "File" }, upload.Children<Newtonsoft.Json.Linq.JProperty>().Select(p => p.Name));
 
         // The settings files are reloaded configuration: a preference written is read back.
         var updated = await service.Service<IUserPreferencesSettingsManager>()
