@@ -150,4 +150,59 @@ public class CaptionEditingTests(ServiceHost service)
         await editor.Edit("RemoveParagraph", b);
         Assert.Equal([a], editor.Ids);
     }
+
+    [Fact]
+    public async Task Text_is_reworded_relaid_and_restyled_through_the_hub()
+    {
+        await using var editor = await Editor.Open(service);
+        var a = await editor.Add("one two three", "00:00:01.000", "00:00:02.000");
+        var b = await editor.Add("four five", "00:00:03.000", "00:00:04.000");
+        string[] Texts() => [editor.Text(a), editor.Text(b)];
+
+        editor.Errors.Clear();
+        await editor.Edit("PullFirstWord", a);
+        Assert.Equal(["one two three four", "five"], Texts());
+        Assert.True(editor.Errors.ContainsKey(a.ToString()) && editor.Errors.ContainsKey(b.ToString()));
+        await editor.Edit("PushLastWord", a);
+        Assert.Equal(["one two three", "four five"], Texts());
+        await editor.Edit("MoveLineBreak", a, 3, false);
+        Assert.Equal("one two\nthree", editor.Text(a));
+        await editor.Edit("MoveLineBreak", a, 3, true);
+        Assert.Equal("one two three", editor.Text(a));
+
+        await editor.Edit("UpdateParagraph", a, P("one two three four five six", "00:00:01.000", "00:00:02.000"));
+        await editor.Edit("Compress", new[] { a });
+        Assert.Equal(2, editor.Text(a).Split('\n').Length);
+        await editor.Edit("UpdateParagraph", a, P("one two three four five<br/>six", "00:00:01.000", "00:00:02.000"));
+        await editor.Edit("SquareUp", new[] { a });
+        Assert.Equal("one two three\nfour five six", editor.Text(a));
+        await editor.Edit("Expand", new[] { a });
+        Assert.Equal("one two three four five six", editor.Text(a));
+
+        await editor.Edit("Align", new[] { a }, "left", "Top");
+        Assert.Equal(("left", "Top"), (editor.Row(a).TextAlign, editor.Row(a).Region));
+
+        // Reformatting lays the text out again, in new rows that share the time span.
+        await editor.Edit("ReformatParagraphs", new[] { a }, new { CharactersPerLine = 10, LinesPerCaption = 1 });
+        var rows = editor.Document.ParagraphWrappers.ToList();
+        Assert.Equal(["one two", "three four", "five six", "four five"], rows.Select(r => r.XElement.GetPlainText()));
+        Assert.Equal((1f, 2f), (rows[0].Begin, rows[2].End));
+        Assert.Equal(rows[0].End, rows[1].Begin);
+        Assert.Contains(editor.Errors[rows[1].Id.ToString()], e => e.StartsWith("Duration"));
+
+        await editor.Edit("ChangeCase", new[] { b }, "upper");
+        Assert.Equal("FOUR FIVE", editor.Text(b));
+        await editor.Edit("UpdateParagraph", b, P("price £5 ☃ – done", "00:00:03.000", "00:00:04.000"));
+        await editor.Edit("SubstituteCharacters", new[] { b }, "_");
+        Assert.Equal("price #5 _ - done", editor.Text(b));
+
+        await editor.Edit("UpdateParagraph", b, P("a line that is much longer than thirty-two characters œ", "00:00:03.000", "00:00:04.000"));
+        Assert.Contains(editor.Errors[b.ToString()], e => e.Contains("32 characters"));
+        await editor.Edit("Legalize", new[] { b });
+        Assert.Equal("a line that is much longer\nthan thirty-two characters oe", editor.Text(b));
+        Assert.DoesNotContain(editor.Errors[b.ToString()], e => e.Contains("32 characters"));
+
+        await editor.Edit("ReplaceAll", "LINE", "row", false, true);
+        Assert.Equal("a row that is much longer\nthan thirty-two characters oe", editor.Text(b));
+    }
 }

@@ -564,6 +564,7 @@ public class TtmlWrapper
         var word = TTMLFormatting.GetSubstring(p, start, text.Length - start);
         var rest = TTMLFormatting.GetSubstring(p, 0, start);
         TTMLFormatting.Normalize(rest);
+        TTMLFormatting.TrimEnd(rest);
         SetContent(next, TTMLFormatting.WordWrap(Append(word, next), maxLineLength));
         SetContent(p, rest);
         return IdOf(next);
