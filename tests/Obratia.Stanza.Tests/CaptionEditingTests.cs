@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Xml.Linq;
 using DiffMatchPatch;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Obratia.Stanza.Ttml;
@@ -204,5 +206,122 @@ public class CaptionEditingTests(ServiceHost service)
 
         await editor.Edit("ReplaceAll", "LINE", "row", false, true);
         Assert.Equal("a row that is much longer\nthan thirty-two characters oe", editor.Text(b));
+    }
+
+    [Fact]
+    public async Task Times_are_shifted_stretched_gapped_cleared_and_dragged_through_the_hub()
+    {
+        await using var editor = await Editor.Open(service);
+        var a = await editor.Add("first", "00:00:01.000", "00:00:02.000");
+        var b = await editor.Add("second", "00:00:02.100", "00:00:03.000");
+        (float?, float?) Times(ParagraphId id) => (editor.Row(id).Begin, editor.Row(id).End);
+
+        await editor.Edit("AddTime", new[] { b }, 1.5f);
+        Assert.Equal((3.6f, 4.5f), Times(b));
+        await editor.Edit("StretchTime", new[] { a, b }, 1f, 2f);
+        Assert.Equal((1f, 3f), Times(a));
+        Assert.Equal((6.2f, 8f), Times(b));
+
+        // A gap shorter than the maximum (here an overlap) becomes the minimum gap.
+        await editor.Edit("AddTime", new[] { b }, -3.5f);
+        Assert.Contains("Caption time overlaps another row.", editor.Errors[a.ToString()]);
+        await editor.Edit("SetGapTime", new[] { a }, 0.2f, 0.5f);
+        Assert.Equal((1f, 2.5f), Times(a));
+        Assert.DoesNotContain("Caption time overlaps another row.", editor.Errors[a.ToString()]);
+
+        // Dragging a caption to a new place updates the program's regions and the row.
+        var program = editor.Document;
+        program.Regions.First().AddAfterSelf(XElement.Parse(
+            "<region xmlns=\"http://www.w3.org/ns/ttml\" xmlns:tts=\"http://www.w3.org/ns/ttml#styling\" xml:id=\"dragged\" tts:origin=\"5% 5%\" tts:extent=\"50% 20%\"/>"));
+        await editor.Edit("DragCaptionAndUpdateProgram", a, P("first", "00:00:01.000", "00:00:02.500").Replace("Bottom", "dragged"),
+            new { Id = editor.Program, ProjectId = editor.Project, Name = "Dragged", Ttml = program.ToString() }, false);
+        Assert.Equal("dragged", editor.Row(a).Region);
+        Assert.Contains(editor.Document.Regions, r => r.ToString().Contains("5% 5%"));
+
+        await editor.Edit("ClearTimes", new[] { a, b });
+        Assert.Equal(((float?)null, (float?)null), Times(a));
+        Assert.Null(editor.Row(b).Begin);
+    }
+
+    [Fact]
+    public async Task Undo_and_redo_restore_the_program_and_push_what_can_be_undone_and_redone()
+    {
+        await using var editor = await Editor.Open(service);
+        var a = await editor.Add("original", "00:00:01.000", "00:00:02.000");
+        Assert.Equal("AddCaption", (string)editor.UndoState!["undoOperationKind"]!);
+        await editor.Edit("UpdateParagraph", a, P("changed", "00:00:01.000", "00:00:02.000"));
+
+        await editor.Edit("Undo");
+        Assert.Equal("original", editor.Text(a));
+        Assert.Equal((true, "AddCaption", true, "EditCaption"), State(editor.UndoState!));
+        await editor.Edit("Redo");
+        Assert.Equal("changed", editor.Text(a));
+        Assert.Equal((true, "EditCaption", false, null), State(await editor.Hub.InvokeAsync<JObject>("CanUndoRedo", editor.Project, editor.Program)));
+
+        // A batch sent in chunks is one step; a new edit drops what could be redone.
+        var b = await editor.Add("second", "00:00:03.000", "00:00:04.000");
+        await editor.Edit("Undo");
+        Assert.True((bool)editor.UndoState!["canRedo"]!);
+        await editor.Hub.InvokeAsync<JObject>("BatchUpdateParagraph", editor.Project, editor.Program, true, false,
+            new[] { new ParagraphUpdate(a, P("chunk one", "00:00:01.000", "00:00:02.000")) });
+        await editor.Edit("BatchUpdateParagraph", false, true, new[] { new ParagraphUpdate(a, P("chunk two", "00:00:01.000", "00:00:02.000")) });
+        Assert.Equal("chunk two", editor.Text(a));
+        Assert.Equal((true, "BatchUpdate", false, null), State(editor.UndoState!));
+        await editor.Edit("Undo");
+        Assert.Equal([a], editor.Ids);
+        Assert.Equal("changed", editor.Text(a));
+
+        await editor.Edit("Undo");
+        await editor.Edit("Undo");
+        Assert.Empty(editor.Ids);
+        Assert.Equal((false, null, true, "AddCaption"), State(editor.UndoState!));
+        Assert.Null(editor.Document.GetParagraph(b));
+    }
+
+    private static (bool, string?, bool, string?) State(JObject state) =>
+        ((bool)state["canUndo"]!, (string?)state["undoOperationKind"], (bool)state["canRedo"]!, (string?)state["redoOperationKind"]);
+
+    [Fact]
+    public async Task Captions_are_copied_cut_and_pasted_where_their_times_belong()
+    {
+        await using var editor = await Editor.Open(service);
+        var a = await editor.Add("first", "00:00:01.000", "00:00:02.000");
+        var b = await editor.Add("second", "00:00:03.000", "00:00:04.000");
+        var c = await editor.Add("third", "00:00:05.000", "00:00:06.000");
+
+        var copied = await editor.Hub.InvokeAsync<string>("CopyParagraphs", editor.Project, editor.Program, new[] { a, b });
+        Assert.StartsWith("<!-- Stanza Clipboard Data --><tt", copied);
+        var clipboard = new TtmlWrapper(copied.Substring("<!-- Stanza Clipboard Data -->".Length));
+        Assert.Equal([a, b], clipboard.ParagraphWrappers.Select(p => p.Id));
+        Assert.Equal(["Bottom"], clipboard.Regions.Select(r => (string)r.Attribute(TtmlNamespaces.Xml + "id")!));
+
+        var cut = await editor.Edit("CutParagraphs", new[] { b });
+        Assert.Equal([a, c], editor.Ids);
+        Assert.Equal(["second"], new TtmlWrapper(((string)cut["entity"]!).Substring(30)).ParagraphWrappers.Select(p => p.XElement.GetPlainText()));
+
+        // Pasted rows keep a free id, take a new one where theirs is taken, and land in time order.
+        var pasted = (await editor.Edit("PasteParagraphs", copied))["entity"]!.Select(id => (ParagraphId)(string)id!).ToArray();
+        Assert.Equal(b, pasted[1]);
+        Assert.NotEqual(a, pasted[0]);
+        Assert.Equal([a, pasted[0], b, c], editor.Ids);
+        Assert.Equal("first", editor.Text(pasted[0]));
+
+        var refused = await editor.Hub.InvokeAsync<JObject>("PasteParagraphs", editor.Project, editor.Program, "<tt/>");
+        Assert.Equal("invalid clipboard data", (string)refused["reason"]![0]!);
+    }
+
+    [Fact]
+    public async Task Text_is_found_in_a_program_and_in_a_paragraph()
+    {
+        await using var editor = await Editor.Open(service);
+        var a = await editor.Add("Go on and go", "00:00:01.000", "00:00:02.000");
+        var b = await editor.Add("Gone<br/>going", "00:00:03.000", "00:00:04.000");
+
+        var all = await editor.Hub.InvokeAsync<JArray>("FindInProgram", editor.Project, editor.Program, "go", false);
+        Assert.Equal([(a, 0), (a, 10), (b, 0), (b, 5)], all.Select(r => ((ParagraphId)(string)r["paragraphId"]!, (int)r["offset"]!)));
+        var inB = await editor.Hub.InvokeAsync<JArray>("FindInParagraph", editor.Project, editor.Program, b, "go", true);
+        Assert.Equal([5], inB.Select(r => (int)r["offset"]!));
+        await Assert.ThrowsAsync<HubException>(() =>
+            editor.Hub.InvokeAsync<JArray>("FindInParagraph", editor.Project, editor.Program, ParagraphId.New(), "go", true));
     }
 }
