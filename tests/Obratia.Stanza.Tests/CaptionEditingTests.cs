@@ -324,4 +324,57 @@ public class CaptionEditingTests(ServiceHost service)
         await Assert.ThrowsAsync<HubException>(() =>
             editor.Hub.InvokeAsync<JArray>("FindInParagraph", editor.Project, editor.Program, ParagraphId.New(), "go", true));
     }
+
+    [Fact]
+    public async Task Caption_routes_edit_the_rows_named_or_all_and_push_them()
+    {
+        await using var editor = await Editor.Open(service);
+        async Task<JObject> Post(string op, string query, HttpContent? form = null)
+        {
+            var response = await service.Client.PostAsync($"/api/captions/{editor.Project}/{editor.Program}/{op}?{query}", form);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+        async Task Route(string op, string query, HttpContent? form = null) => await editor.Saved(await Post(op, query, form));
+
+        var empty = await Post("changeCase", "mode=Upper");
+        Assert.Equal("program is empty", (string)empty["reason"]![0]!);
+        var a = await editor.Add("Hello <span tts:color=\"red\" xmlns:tts=\"http://www.w3.org/ns/ttml#styling\">£5</span> world", "00:00:01.000", "00:00:02.000");
+        var b = await editor.Add("and a second line that is much longer than the limit", "00:00:03.000", "00:00:04.000");
+        var (qa, qb) = (Uri.EscapeDataString(a.ToString()), Uri.EscapeDataString(b.ToString())); // ids may hold + and /
+        (float?, float?) Times(ParagraphId id) => (editor.Row(id).Begin, editor.Row(id).End);
+
+        await Route("addTime", $"paragraphIds={qa}&time=1.5");
+        Assert.Equal((2.5f, 3.5f), Times(a));
+        await Route("stretchTime", $"paragraphIds={qa}&time=0&rate=2");
+        Assert.Equal((5f, 7f), Times(a));
+        await Route("moveStartTime", $"paragraphIds={qa}&time=10&referenceTimeBegin=5");
+        Assert.Equal((10f, 12f), Times(a));
+        Assert.Equal((3f, 4f), Times(b));
+
+        await Route("changeCase", $"paragraphIds={qb}&mode=Upper");
+        Assert.StartsWith("AND A SECOND", editor.Text(b));
+        await Route("convertIllegalCharacters", "replacement=_");
+        Assert.Equal("Hello #5 world", editor.Text(a));
+        await Route("legalize", "");
+        Assert.Equal("AND A SECOND LINE THAT IS\nMUCH LONGER THAN THE LIMIT", editor.Text(b));
+        await Route("clearFormatting", $"paragraphIds={qa}");
+        Assert.DoesNotContain("red", editor.Document.GetParagraph(a)!.ToString());
+
+        Assert.Equal("InvalidCommand", (string)(await Post("setAlignment", $"paragraphIds={qa}"))["resultType"]!);
+        await Route("setAlignment", $"paragraphIds={qa}&horizontal=left&vertical=Top");
+        Assert.Equal(("left", "Top"), (editor.Row(a).TextAlign, editor.Row(a).Region));
+        Assert.Equal("InvalidCommand", (string)(await Post("setVerticalRow", $"paragraphIds={qa}&row=16"))["resultType"]!);
+        await Route("setVerticalRow", $"paragraphIds={qa}&row=3");
+        Assert.Equal("row3", editor.Row(a).Region);
+
+        await Route("setDisplayMode", $"paragraphIds={qa}&paragraphIds={qb}&mode=RollUp2");
+        Assert.All(editor.Document.ParagraphWrappers, p => Assert.Contains(editor.Document.Regions,
+            r => (string?)r.Attribute(TtmlNamespaces.Xml + "id") == p.Region && (string?)r.Attribute(TtmlNamespaces.Obratia + "ccmode") == "ru2"));
+        await Route("reformatRows", "", new FormUrlEncodedContent(new Dictionary<string, string> { ["config.LinesPerCaption"] = "1", ["config.CharactersPerLine"] = "32" }));
+        Assert.Equal(3, editor.Ids.Length);
+        // Two roll-up rows become one pop-on caption of two lines.
+        await editor.Edit("ConvertRollupToPopon", editor.Ids.Skip(1).ToArray(), 2);
+        Assert.Equal(["Hello #5 world", "AND A SECOND LINE THAT IS MUCH\nLONGER THAN THE LIMIT"], editor.Document.ParagraphWrappers.Select(p => p.XElement.GetPlainText()));
+        Assert.Null(editor.Document.Regions.Single(r => (string?)r.Attribute(TtmlNamespaces.Xml + "id") == editor.Row(editor.Ids[1]).Region).Attribute(TtmlNamespaces.Obratia + "ccmode"));
+    }
 }
