@@ -12,8 +12,8 @@ namespace Obratia.Stanza.Tests;
 [Collection("service")]
 public class CaptionEditingTests(ServiceHost service)
 {
-    private static string P(string text, string begin = "", string end = "", string attributes = "") =>
-        $"<p xmlns=\"http://www.w3.org/ns/ttml\"{(begin != "" ? $" begin=\"{begin}\"" : "")}{(end != "" ? $" end=\"{end}\"" : "")} region=\"Bottom\"{attributes}>{text}</p>";
+    private static string P(string text, string begin = "", string end = "") =>
+        $"<p xmlns=\"http://www.w3.org/ns/ttml\"{(begin != "" ? $" begin=\"{begin}\"" : "")}{(end != "" ? $" end=\"{end}\"" : "")} region=\"Bottom\">{text}</p>";
 
     /// <summary>
     /// One program open in an editor the way the web client holds it: the project's and program's groups joined, the
@@ -32,7 +32,8 @@ public class CaptionEditingTests(ServiceHost service)
 
         private Editor(ServiceHost service) => _service = service;
 
-        public static async Task<Editor> Open(ServiceHost service, int mode = 1, int maxLineLength = 32, int maxLineCount = 2)
+        /// <summary>A new CEA-608 project (lines of at most 32 characters, 2 lines) with its first program open.</summary>
+        public static async Task<Editor> Open(ServiceHost service)
         {
             var editor = new Editor(service);
             editor.Hub = await service.Hub("/hubs/projects", hub =>
@@ -41,8 +42,8 @@ public class CaptionEditingTests(ServiceHost service)
                 {
                     var dmp = new diff_match_patch();
                     var ttml = (string)dmp.patch_apply(dmp.patch_fromText((string)dto["diff"]!), editor.Ttml)[0];
-                    Assert.Equal((int)dto["checksum"]!, ttml.Aggregate(0, (hash, c) => (hash << 5) - hash + c));
-                    editor.Pushed(ttml);
+                    var checksum = ttml.Aggregate(0, (hash, c) => (hash << 5) - hash + c);
+                    editor.Pushed(checksum == (int)dto["checksum"]! ? ttml : "checksum differs");
                 });
                 hub.On<JObject>("NotifyProgramUpdated", dto => editor.Pushed((string)dto["ttml"]!));
                 hub.On<JArray>("NotifyCaptionBatchValidated", batch => { foreach (var errors in batch) editor.Validated(errors); });
@@ -50,7 +51,7 @@ public class CaptionEditingTests(ServiceHost service)
                 hub.On<JObject>("NotifyUndoRedo", state => editor.UndoState = state);
             });
             var added = await editor.Hub.InvokeAsync<JObject>("AddProject", "Editing", "",
-                new { mode, maxLineCount, maxLineLength }, "en");
+                new { mode = 1, maxLineCount = 2, maxLineLength = 32 }, "en");
             editor.Project = (Guid)added["entity"]!["id"]!;
             editor.Program = (Guid)added["entity"]!["programs"]![0]!["id"]!;
             editor.Ttml = (string)added["entity"]!["programs"]![0]!["ttml"]!;
