@@ -69,22 +69,21 @@ public class CaptionEditingTests(ServiceHost service)
         private void Validated(JToken errors) =>
             Errors[(string)errors["captionId"]!] = errors["errors"]!.Select(e => (string)e["description"]!).ToArray();
 
-        /// <summary>Runs an editing method and waits for the program pushed to the group; the pushed TTML is the saved one.</summary>
-        public async Task<JObject> Edit(string method, params object?[] args)
+        /// <summary>Runs a ProjectHub editing method on this program.</summary>
+        public Task<JObject> Edit(string method, params object?[] args) =>
+            Saved(() => Hub.InvokeCoreAsync<JObject>(method, args.Prepend(Program).Prepend(Project).ToArray()));
+
+        /// <summary>Runs an edit (hub method or route) and waits for the program pushed to the group; the pushed TTML is the saved one.</summary>
+        public async Task<JObject> Saved(Func<Task<JObject>> edit)
         {
             _pushes = 0;
-            var result = await Hub.InvokeCoreAsync<JObject>(method, args.Prepend(Program).Prepend(Project).ToArray());
-            await Saved(result);
-            return result;
-        }
-
-        public async Task Saved(JToken result)
-        {
+            var result = await edit();
             Assert.StartsWith("Success", (string)result["resultType"]!);
             for (var i = 0; i < 100 && _pushes == 0; i++)
                 await Task.Delay(50);
             Assert.True(_pushes > 0, "nothing pushed");
             Assert.Equal(await _service.Client.GetStringAsync($"/api/projects/{Project}/{Program}/ttml"), Ttml);
+            return result;
         }
 
         public TtmlWrapper Document => new(Ttml);
@@ -335,7 +334,7 @@ public class CaptionEditingTests(ServiceHost service)
             var response = await service.Client.PostAsync($"/api/captions/{editor.Project}/{editor.Program}/{op}?{query}", form);
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
-        async Task Route(string op, string query, HttpContent? form = null) => await editor.Saved(await Post(op, query, form));
+        async Task Route(string op, string query, HttpContent? form = null) => await editor.Saved(() => Post(op, query, form));
 
         var empty = await Post("changeCase", "mode=Upper");
         Assert.Equal("program is empty", (string)empty["reason"]![0]!);
