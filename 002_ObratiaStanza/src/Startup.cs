@@ -74,6 +74,8 @@ public class Startup
     public Startup(IConfiguration configuration)
     {
         Configuration = configuration;
+        // Plain-text import reads code pages such as 1252 on every path, not only through ProjectHub
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         
         var logCfg = new LoggerConfiguration()
             .ReadFrom.Configuration(Configuration)
@@ -664,7 +666,9 @@ public class Startup
                     var userAuthenticator = ctx.RequestServices.GetRequiredService<IUserAuthenticator>();
                     if ((ctx.User.Identity?.IsAuthenticated) ?? false)
                     {
-                        if (!userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
+                        // Windows accounts live in the domain, not in Users; an OpenID Connect user is added to Users by oidc-finish-login.
+                        if (authentication != AuthenticationType.Windows && ctx.Request.Path != "/user/oidc-finish-login"
+                            && !userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
                         {
                             try
                             {
