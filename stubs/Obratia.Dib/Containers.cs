@@ -1,4 +1,4 @@
-// Stand-in for the Dib engine's containers: a RIFF WAV (PCM16/float32) and TTML reader, its indexer, the 'ciem' subtitle converter and the subtitle writer.
+// Stand-in for the Dib engine's containers: a RIFF WAV (PCM16/float32), YUV4MPEG2 (frame rate only) and TTML reader, its indexer, the 'ciem' subtitle converter and the subtitle writer.
 using System.Xml.Linq;
 
 namespace Obratia.Dib
@@ -71,16 +71,18 @@ namespace Obratia.Dib
     {
         private readonly WavData? _wav;
         private readonly byte[]? _ttml;
+        private readonly CRational? _videoRate;
         private long _audioFrame;
         private bool _subtitleRead;
 
-        internal CContainerReader(WavData? wav, byte[]? ttml)
+        internal CContainerReader(WavData? wav, byte[]? ttml, CRational? videoRate = null)
         {
             _wav = wav;
             _ttml = ttml;
+            _videoRate = videoRate;
         }
 
-        /// <summary>Opens a WAV or a TTML file; anything else (or a missing file) gives null.</summary>
+        /// <summary>Opens a WAV, a YUV4MPEG2 or a TTML file; anything else (or a missing file) gives null.</summary>
         public static CContainerReader? Create(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
@@ -89,11 +91,27 @@ namespace Obratia.Dib
             var wav = WavData.Parse(bytes);
             if (wav != null)
                 return new CContainerReader(wav, null);
+            var videoRate = Y4mFrameRate(bytes);
+            if (videoRate != null)
+                return new CContainerReader(null, null, videoRate);
             return IsTtml(bytes) ? new CContainerReader(null, bytes) : null;
         }
 
         public static CContainerReader? Create(CContainerStreamContext context, uint containerFormat) =>
             containerFormat == ContainerFormat.TTML && IsTtml(context.Data) ? new CContainerReader(null, context.Data) : null;
+
+        /// <summary>The frame rate of a YUV4MPEG2 stream header ("YUV4MPEG2 W.. H.. F30000:1001 ..."); its frames are not read.</summary>
+        private static CRational? Y4mFrameRate(byte[] bytes)
+        {
+            if (bytes.Length < 10 || System.Text.Encoding.ASCII.GetString(bytes, 0, 10) != "YUV4MPEG2 ")
+                return null;
+            int end = Array.IndexOf(bytes, (byte)'\n');
+            string header = System.Text.Encoding.ASCII.GetString(bytes, 0, end < 0 ? bytes.Length : end);
+            var rate = header.Split(' ').FirstOrDefault(field => field.StartsWith('F'))?[1..].Split(':');
+            return rate?.Length == 2 && long.TryParse(rate[0], out var numerator) && long.TryParse(rate[1], out var denominator) && denominator > 0
+                ? new CRational(numerator, denominator)
+                : null;
+        }
 
         private static bool IsTtml(byte[] bytes)
         {
@@ -121,13 +139,13 @@ namespace Obratia.Dib
 
         public int GetAudioMediaCount() => _wav == null ? 0 : 1;
 
-        public int GetVideoMediaCount() => 0;
+        public int GetVideoMediaCount() => _videoRate == null ? 0 : 1;
 
         public int GetSubtitleMediaCount() => _ttml == null ? 0 : 1;
 
         public CAudioProperties? GetAudioProperties(int track) => track == 0 && _wav != null ? new CAudioProperties(_wav.Properties) : null;
 
-        public CVideoProperties? GetVideoProperties(int track) => null;
+        public CVideoProperties? GetVideoProperties(int track) => track == 0 && _videoRate != null ? new CVideoProperties(_videoRate) : null;
 
         public CSubtitleProperties? GetSubtitleProperties(int track) => track == 0 && _ttml != null ? new CSubtitleProperties(SubtitleFormat.TTML) : null;
 
@@ -245,9 +263,13 @@ namespace Obratia.Dib
 
     public class CVideoProperties : CObject
     {
-        public CRational GetFrameRate() => new(0, 1);
+        private readonly CRational _rate;
 
-        public CRational GetMediaSampleRate() => new(0, 1);
+        internal CVideoProperties(CRational rate) => _rate = rate;
+
+        public CRational GetFrameRate() => _rate;
+
+        public CRational GetMediaSampleRate() => _rate;
     }
 
     public class CVideoSample : CObject

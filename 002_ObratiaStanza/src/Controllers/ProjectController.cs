@@ -309,6 +309,10 @@ public class ProjectController : Controller
             return new StatusCodeResult(403);
         }
         var operationsHost = _longRunningOperationsGateway.GetOperationProcessingHost(operationId);
+        if (string.IsNullOrEmpty(operationsHost))
+        {
+            return NotFound();
+        }
         var operationsHostUri = new Uri(operationsHost);
         // This is a performance hack: avoid the extra out-of-process hop inside the same service
         if (operationsHostUri.IsLoopback)

@@ -118,7 +118,7 @@ namespace Obratia.Stanza.Converters
 
             cfic->sccc->writer;";
 
-            await RunScriptAsync(script, x => ShowProgress(0, 40, x), _cancellationToken, _delay, _sourceTtmls);
+            await RunScriptAsync(script, x => ShowProgress(0, 40, x), _cancellationToken, _delay, ttmls);
         }
 
         private string GetFramerate()

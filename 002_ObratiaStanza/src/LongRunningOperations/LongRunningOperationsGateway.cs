@@ -1020,9 +1020,9 @@ public class LongRunningOperationsGateway : ILongRunningOperationsGateway
         }
     }
 
-    public string GetOperationProcessingHost(Guid operationId)
+    public string? GetOperationProcessingHost(Guid operationId)
     {
-        return _longRunningOperationsScheduler.GetFullOperation(operationId).ProcessingHost;
+        return _longRunningOperationsScheduler.GetFullOperation(operationId)?.ProcessingHost;
     }
 
     public FileStreamResult GetResultStreamForOperation(Guid operationId)

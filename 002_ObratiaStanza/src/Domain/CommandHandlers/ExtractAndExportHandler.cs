@@ -69,6 +69,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
                 });
 
                 var exportOperationStatusChanges = exportCaptionsOperation.OperationStatusState
+                    .Merge(Observable.Defer(() => Observable.Return(exportCaptionsOperation.Status)))
                     .Scan(OperationStatus.Waiting, (_, newStatus) => newStatus).DistinctUntilChanged()
                     .Select(exportingStatus =>
                     {
@@ -107,7 +108,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
     {
         var createExtractOperation =
             await _longRunningOperationsGateway.CreateExtractEmbeddedCaptionsOperation(command.ProjectId,
-                command.ProgramId, command.Channel, command.DemoMode, true, string.Empty);
+                command.ProgramId, command.Channel, true, command.DemoMode, string.Empty);
 
         switch (createExtractOperation)
         {
@@ -124,6 +125,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
                 });
 
                 var extractOperationStatusChanges = extractCaptionsOperation.OperationStatusState
+                    .Merge(Observable.Defer(() => Observable.Return(extractCaptionsOperation.Status)))
                     .Scan(OperationStatus.Waiting, (_, newStatus) => newStatus).DistinctUntilChanged()
                     .Select(extractingStatus =>
                     {
