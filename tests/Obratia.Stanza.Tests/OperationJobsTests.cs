@@ -29,6 +29,24 @@ public class OperationJobsTests(ServiceHost service)
     private static string Video() => TempFile(".y4m",
         [.. "YUV4MPEG2 W16 H16 F30000:1001 Ip A1:1 C420jpeg\nFRAME\n"u8, .. new byte[16 * 16 * 3 / 2]]);
 
+    /// <summary>A mono 16 kHz WAV of a 440 Hz tone.</summary>
+    private static string Wav(int seconds)
+    {
+        using var wav = new MemoryStream();
+        using (var writer = new BinaryWriter(wav))
+        {
+            writer.Write("RIFF"u8); writer.Write(36 + seconds * 32000); writer.Write("WAVEfmt "u8); writer.Write(16);
+            writer.Write((short)1); writer.Write((short)1); writer.Write(16000); writer.Write(32000); writer.Write((short)2); writer.Write((short)16);
+            writer.Write("data"u8); writer.Write(seconds * 32000);
+            var second = Enumerable.Range(0, 16000).SelectMany(i => BitConverter.GetBytes((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 16000)))).ToArray();
+            for (var i = 0; i < seconds; i++)
+            {
+                writer.Write(second);
+            }
+        }
+        return TempFile(".wav", wav.ToArray());
+    }
+
     private async Task<(string Project, string Program)> NewProject(string ttml = Captions, string? videoFile = null)
     {
         var project = await PostJson("/api/projects/add-project", new { projectName = "ops", language = "en", videoFile });
@@ -140,6 +158,72 @@ public class OperationJobsTests(ServiceHost service)
         Assert.False(File.Exists(srt));
         Assert.DoesNotContain(JArray.Parse(await Client.GetStringAsync("/api/operations")), o => o["id"]!.ToString() == ids["srt"]);
         Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"/api/projects/{ids["srt"]}/result")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ExtractEmbeddedCaptions_FillTheProgram_AndTheCombinedRoutesReturnTheExport()
+    {
+        var media = TempFile(".ttml", System.Text.Encoding.UTF8.GetBytes(Captions));
+        var project = await PostJson("/api/projects/add-project", new { projectName = "extract", videoFile = media });
+        var program = project["programs"]![0]!["id"];
+        var id = Assert.Single(await Start($"/api/projects/{project["id"]}/{program}/extract-embedded-captions?channel=1"));
+        Assert.Equal("Finished", (await Ended(id))["status"]!.ToString());
+        Assert.Contains("Hello there", await Client.GetStringAsync($"/api/projects/{project["id"]}/{program}/ttml"));
+
+        foreach (var (route, command, extension) in new (string, object, string)[]
+                 {
+                     ("captions", new { extractAndExportCaptions = new { channel = 1, format = "srt", framerate = 29.97 } }, ".srt"),
+                     ("ttml", new { extractAndExportTtml = new { channel = 1 } }, ".ttml"),
+                 })
+        {
+            var body = JObject.FromObject(command);
+            body["addProject"] = JObject.FromObject(new { projectName = "combined", videoFile = media });
+            var response = await Client.PostAsync($"/api/projects/add-project-extract-and-export-{route}",
+                new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(extension, Path.GetExtension(response.Content.Headers.ContentDisposition!.FileName));
+            Assert.Contains("Hello there", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task AutoTimeStamp_TimesTheCaptionsFromTheRecognizersWords()
+    {
+        var (project, program) = await NewProject(videoFile: Wav(5));
+        var id = Assert.Single(await Start($"/api/projects/{project}/{program}/auto-time-stamp?language=en"));
+        var operation = await Ended(id);
+        Assert.True(operation["status"]!.ToString() == "Finished", operation["error"]?.ToString());
+        var ttml = await Client.GetStringAsync($"/api/projects/{project}/{program}/ttml");
+        // The stand-in recognizer spreads the script's words over the 5 s of tone.
+        Assert.Contains("begin=\"00:00:00.000\" end=\"00:00:02.500\"", ttml);
+        Assert.Contains("confidence=\"1\"", ttml);
+    }
+
+    [Fact]
+    public async Task CancelRunningOperation_StopsItsRunner()
+    {
+        var runner = Path.Combine(AppContext.BaseDirectory, "Obratia.Stanza.AtsRunner");
+        bool RunnerAlive() => System.Diagnostics.Process.GetProcesses().Any(p =>
+        {
+            try { return p.MainModule?.FileName == runner; } catch { return false; }
+        });
+        var (project, program) = await NewProject(videoFile: Wav(900));
+        var id = Assert.Single(await Start($"/api/projects/{project}/{program}/auto-time-stamp?language=en"));
+        for (var until = DateTime.UtcNow.AddSeconds(60); !RunnerAlive() && DateTime.UtcNow < until;)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Equal("Running", (await Operation(id))["status"]!.ToString());
+
+        Assert.Equal("Success", (await PostJson($"/api/operations/cancel/{id}"))["resultType"]!.ToString());
+        Assert.Equal("Cancelled", (await Ended(id, 20))["status"]!.ToString());
+        for (var until = DateTime.UtcNow.AddSeconds(10); RunnerAlive() && DateTime.UtcNow < until;)
+        {
+            await Task.Delay(100);
+        }
+        Assert.False(RunnerAlive());
+        Assert.Contains("begin=\"00:00:01.000\"", await Client.GetStringAsync($"/api/projects/{project}/{program}/ttml"));
+        Assert.Equal("Failure", (await PostJson($"/api/operations/cancel/{Guid.NewGuid()}"))["resultType"]!.ToString());
     }
 
     [Fact]
