@@ -7,18 +7,17 @@ using Xunit;
 
 namespace Obratia.Stanza.Tests;
 
-/// <summary>Long-running operations from the service's routes and hub, run by its child worker.</summary>
-[Collection("service")]
-public class OperationJobsTests(ServiceHost service)
+/// <summary>Media, projects and operation calls for the operation tests.</summary>
+public abstract class OperationTestsBase(Func<HttpClient> client)
 {
-    private const string Captions =
+    protected const string Captions =
         "<tt xmlns=\"http://www.w3.org/ns/ttml\" xml:lang=\"en\"><body><div>" +
         "<p begin=\"00:00:01.000\" end=\"00:00:02.500\">Hello there</p>" +
         "<p begin=\"00:00:03.000\" end=\"00:00:04.000\">Second line</p></div></body></tt>";
 
-    private HttpClient Client => service.Client;
+    protected HttpClient Client => client();
 
-    private static string TempFile(string extension, byte[] content)
+    protected static string TempFile(string extension, byte[] content)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
         File.WriteAllBytes(path, content);
@@ -26,11 +25,11 @@ public class OperationJobsTests(ServiceHost service)
     }
 
     /// <summary>A YUV4MPEG2 header and one black frame at 29.97 fps: video the engine reads properties from.</summary>
-    private static string Video() => TempFile(".y4m",
+    protected static string Video() => TempFile(".y4m",
         [.. "YUV4MPEG2 W16 H16 F30000:1001 Ip A1:1 C420jpeg\nFRAME\n"u8, .. new byte[16 * 16 * 3 / 2]]);
 
     /// <summary>A mono 16 kHz WAV of a 440 Hz tone.</summary>
-    private static string Wav(int seconds)
+    protected static string Wav(int seconds)
     {
         using var wav = new MemoryStream();
         using (var writer = new BinaryWriter(wav))
@@ -47,14 +46,14 @@ public class OperationJobsTests(ServiceHost service)
         return TempFile(".wav", wav.ToArray());
     }
 
-    private async Task<(string Project, string Program)> NewProject(string ttml = Captions, string? videoFile = null)
+    protected async Task<(string Project, string Program)> NewProject(string ttml = Captions, string? videoFile = null)
     {
         var project = await PostJson("/api/projects/add-project", new { projectName = "ops", language = "en", videoFile });
         var program = await PostJson($"/api/projects/{project["id"]}/add-program", new { name = "Captions", ttml });
         return (project["id"]!.ToString(), program["entity"]!["id"]!.ToString());
     }
 
-    private async Task<JObject> PostJson(string url, object? body = null)
+    protected async Task<JObject> PostJson(string url, object? body = null)
     {
         var response = await Client.PostAsJsonAsync(url, body);
         response.EnsureSuccessStatusCode();
@@ -62,16 +61,16 @@ public class OperationJobsTests(ServiceHost service)
     }
 
     /// <summary>Starts an operation by its route and returns its id(s).</summary>
-    private async Task<string[]> Start(string url)
+    protected async Task<string[]> Start(string url)
     {
         var result = await PostJson(url);
         Assert.Equal("Success", result["resultType"]?.ToString());
         return result["entity"] is JArray many ? many.Select(o => o["id"]!.ToString()).ToArray() : [result["entity"]!["id"]!.ToString()];
     }
 
-    private async Task<JObject> Operation(string id) => JObject.Parse(await Client.GetStringAsync($"/api/operations/{id}"));
+    protected async Task<JObject> Operation(string id) => JObject.Parse(await Client.GetStringAsync($"/api/operations/{id}"));
 
-    private async Task<JObject> Ended(string id, int seconds = 60)
+    protected async Task<JObject> Ended(string id, int seconds = 60)
     {
         for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(200))
         {
@@ -84,6 +83,12 @@ public class OperationJobsTests(ServiceHost service)
         throw new TimeoutException($"operation {id} still {(await Operation(id))["status"]}");
     }
 
+}
+
+/// <summary>Long-running operations from the service's routes and hub, run by its child worker.</summary>
+[Collection("service")]
+public class OperationJobsTests(ServiceHost service) : OperationTestsBase(() => service.Client)
+{
     [Fact]
     public async Task Exports_RunOnTheWorker_LandInTheExportLocation_DownloadAndDelete()
     {
@@ -203,10 +208,12 @@ public class OperationJobsTests(ServiceHost service)
     public async Task CancelRunningOperation_StopsItsRunner()
     {
         var runner = Path.Combine(AppContext.BaseDirectory, "Obratia.Stanza.AtsRunner");
-        bool RunnerAlive() => System.Diagnostics.Process.GetProcesses().Any(p =>
+        int[] Runners() => System.Diagnostics.Process.GetProcesses().Where(p =>
         {
             try { return p.MainModule?.FileName == runner; } catch { return false; }
-        });
+        }).Select(p => p.Id).ToArray();
+        var others = Runners();
+        bool RunnerAlive() => Runners().Except(others).Any();
         var (project, program) = await NewProject(videoFile: Wav(900));
         var id = Assert.Single(await Start($"/api/projects/{project}/{program}/auto-time-stamp?language=en"));
         for (var until = DateTime.UtcNow.AddSeconds(60); !RunnerAlive() && DateTime.UtcNow < until;)
@@ -233,5 +240,65 @@ public class OperationJobsTests(ServiceHost service)
         {
             Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync(route)).StatusCode);
         }
+    }
+}
+
+/// <summary>
+/// A main node that load-balances to a remote worker node, both StanzaService processes on this machine
+/// (out of this process: a host keeps process-wide state such as its database path).
+/// </summary>
+public sealed class RemoteWorkerTests : OperationTestsBase, IDisposable
+{
+    private static readonly string Main = $"http://127.0.0.1:{ServiceHost.FreePort()}";
+    // By this machine's name: the main node treats a loopback address as one of its own child workers.
+    private static readonly string Worker = $"http://{System.Net.Dns.GetHostName()}:{ServiceHost.FreePort()}";
+    private static readonly HttpClient MainClient = new() { BaseAddress = new Uri(Main) };
+    private readonly List<System.Diagnostics.Process> _services = [];
+
+    public RemoteWorkerTests() : base(() => MainClient)
+    {
+    }
+
+    private void StartService(string arguments)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "StanzaService"), arguments) { UseShellExecute = false };
+        start.Environment["STANZA_DATA"] = Path.Combine(Path.GetTempPath(), "stanza-" + Guid.NewGuid().ToString("N"));
+        _services.Add(System.Diagnostics.Process.Start(start)!);
+    }
+
+    public void Dispose() => _services.ForEach(p => p.Kill(entireProcessTree: true));
+
+    [Fact]
+    public async Task RemoteWorkerNode_TakesAnOperationFromTheMainNode()
+    {
+        var port = new Uri(Worker).Port;
+        StartService($"--urls {Main} --LoadBalance:Enabled=true --LoadBalance:WorkersNodes:0:Host={new Uri(Worker).Host} " +
+                     $"--LoadBalance:WorkersNodes:0:Port={port} --LoadBalance:WorkersNodes:0:RedirectUri={Worker}");
+        StartService($"--urls {Worker} --LoadBalance:Enabled=true --LoadBalance:Role=Worker --LoadBalance:RedirectUri={Worker} --LoadBalance:MainNode:Host=127.0.0.1 " +
+                     $"--LoadBalance:MainNode:Port={new Uri(Main).Port} --LoadBalance:MainNode:RedirectUri={Main}");
+        bool Connected(string stats) => JObject.Parse(stats)["remoteNodes"]!.Any(n => n["key"]!.ToString() == Worker && n["value"]!["exportHubWorkerConnectionId"]!.Type == JTokenType.String);
+        var stats = "";
+        for (var until = DateTime.UtcNow.AddSeconds(90); !(stats != "" && Connected(stats)) && DateTime.UtcNow < until; await Task.Delay(250))
+        {
+            try { stats = await Client.GetStringAsync("/worker/stats"); } catch (HttpRequestException) { }
+        }
+        Assert.True(Connected(stats), stats);
+
+        // An overlay export takes a host's only slot, so of two at once one goes to the remote node (or both, while
+        // the main node's own child worker is still starting); the main node fetches the result from the remote node.
+        var (project, program) = await NewProject();
+        var ids = new List<string>();
+        for (var i = 0; i < 2; i++)
+        {
+            ids.Add(Assert.Single(await Start($"/api/projects/{project}/export-subtitle-overlay?programIds={program}&framerate=25&width=320&height=180")));
+        }
+        var operations = new List<JObject>();
+        foreach (var id in ids)
+        {
+            operations.Add(await Ended(id, 90));
+        }
+        Assert.All(operations, o => Assert.Equal("Finished", o["status"]!.ToString()));
+        var remote = operations.First(o => o["processingHost"]!.ToString() == Worker);
+        Assert.Contains("Hello there", await Client.GetStringAsync($"/api/projects/{remote["id"]}/result"));
     }
 }

@@ -265,7 +265,16 @@ internal class SpeechRunner
         
         process.PriorityClass = ProcessPriorityClass.Idle;
 
-        socket = await listener.AcceptSocketAsync(token);
+        try
+        {
+            socket = await listener.AcceptSocketAsync(token);
+        }
+        catch (OperationCanceledException)
+        {
+            // cancelled before the runner connected: it would otherwise wait for its job
+            process.Kill();
+            throw;
+        }
         var stream = new NetworkStream(socket);
 
         try

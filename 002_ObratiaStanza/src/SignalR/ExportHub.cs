@@ -1,13 +1,15 @@
 using System.Reflection;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
+using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Settings;
 
 namespace Obratia.Stanza.SignalR
 {
     /// <summary>
     /// The channel between the main node and its workers; each side connects as a client to the
-    /// other's hub. The main node greets a connecting worker with its version (RegisterWorkerConnection);
+    /// other's hub. A node that starts workers (the main node, or a remote worker node with its own
+    /// child processes) greets a connecting worker with its version (RegisterWorkerConnection);
     /// the worker answers through its own hub with the id of that connection
     /// (LoadBalancingConnector.UpdateIdTask), which the main node then uses to send it operations.
     /// </summary>
@@ -18,16 +20,18 @@ namespace Obratia.Stanza.SignalR
 
         private readonly LoadBalanceSettings _loadBalanceSettings;
         private readonly ILogger<ExportHub> _logger;
+        private readonly IProcessIsolationManager _processIsolationManager;
 
-        public ExportHub(LoadBalanceSettings loadBalanceSettings, ILogger<ExportHub> logger)
+        public ExportHub(LoadBalanceSettings loadBalanceSettings, ILogger<ExportHub> logger, IProcessIsolationManager processIsolationManager)
         {
             _loadBalanceSettings = loadBalanceSettings;
             _logger = logger;
+            _processIsolationManager = processIsolationManager;
         }
 
         public override async Task OnConnectedAsync()
         {
-            if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main)
+            if (_loadBalanceSettings.Role == LoadBalanceSettings.RoleType.Main || !_processIsolationManager.IsChildProcess())
             {
                 await Clients.Caller.RegisterWorkerConnection(Version);
             }

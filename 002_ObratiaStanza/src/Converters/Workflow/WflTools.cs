@@ -38,7 +38,14 @@ public class WflTools
                     float progress = (float)message.progress.Value;
                     step(progress);
 
-                    await WriteJson(writer, new { status = "ok" });
+                    try
+                    {
+                        await WriteJson(writer, new { status = "ok" });
+                    }
+                    catch (IOException)
+                    {
+                        // the runner may have sent its last progress and status and closed already
+                    }
                 }
 
                 if (message?.status != null)
