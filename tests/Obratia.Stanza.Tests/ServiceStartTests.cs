@@ -3,6 +3,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Persistence;
+using Obratia.Stanza.Settings;
+using Obratia.Stanza.Settings.Managers;
 using Xunit;
 
 namespace Obratia.Stanza.Tests;
@@ -29,11 +31,38 @@ public class ServiceStartTests(ServiceHost service)
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
         Assert.Contains("Obratia Stanza", await login.Content.ReadAsStringAsync());
 
+        // The settings files are reloaded configuration: a preference written is read back.
+        var updated = await service.Service<IUserPreferencesSettingsManager>()
+            .UpdateUserPreferences(new UserPreferences(0.8f, 0.5f, false, "24h")).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("24h", updated.TimeFormat);
+
         var processes = service.Service<IProcessIsolationManager>();
         for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
         {
             await Task.Delay(500);
         }
         Assert.NotEmpty(processes.GetActiveLocalNodes());
+        // The export hub handshake tells the main node which connection reaches the worker.
+        var nodes = service.Service<ILoadBalanceNodes>();
+        for (var i = 0; i < 60 && nodes.GetNodesConnectionIds().Count == 0; i++)
+        {
+            await Task.Delay(500);
+        }
+        Assert.NotEmpty(nodes.GetNodesConnectionIds());
+
+        // Playback goes through the main node to the child that opens the media.
+        var media = Path.Combine(service.Data, "tone.wav");
+        WriteSilentWav(media);
+        Assert.StartsWith("#EXTM3U", await client.GetStringAsync($"/play/master.m3u8?path={Uri.EscapeDataString(media)}"));
+    }
+
+    private static void WriteSilentWav(string path)
+    {
+        using var writer = new BinaryWriter(File.Create(path));
+        const int sampleRate = 16000, samples = 16000;
+        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVE"u8);
+        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
+        writer.Write(sampleRate); writer.Write(sampleRate * 2); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data"u8); writer.Write(samples * 2); writer.Write(new byte[samples * 2]);
     }
 }
