@@ -14,6 +14,15 @@ public class RunnerSttTttTests
 
     static RunnerSttTttTests()
     {
+        Models();
+        Speak(Speech, "The quick brown fox jumps over the lazy dog. Speech recognition turns spoken words into written text. " +
+            "This recording is made to test the runner with plenty of audio. It keeps talking about nothing in particular, one sentence after another. " +
+            "The weather today is mild, with a light breeze from the west and a few clouds. Tomorrow may bring some rain in the afternoon.");
+    }
+
+    /// <summary>The model files the STT and TTT runners look for, made here.</summary>
+    internal static void Models()
+    {
         // No LLM weights can be had here: the llama-server stand-in only needs a model file to be present.
         var modelPath = new ModelPaths(null).modelPath;
         var llm = Path.Combine(modelPath, GgmlModelInfo.GetFileNames(GgmlModelInfo.GetModel(nameof(LlmModels.trg3_fast)))[0]);
@@ -24,9 +33,12 @@ public class RunnerSttTttTests
         // machine slows a job down a hundredfold.
         Environment.SetEnvironmentVariable("OMP_WAIT_POLICY", "PASSIVE");
         TinyWhisperModel.Write(Path.Combine(modelPath, GgmlModelInfo.GetFileNames(GgmlModelInfo.GetModel("Tiny"))[0]));
-        using var espeak = Process.Start("espeak-ng", ["-w", Speech, "The quick brown fox jumps over the lazy dog. Speech recognition turns spoken words into written text. " +
-            "This recording is made to test the runner with plenty of audio. It keeps talking about nothing in particular, one sentence after another. " +
-            "The weather today is mild, with a light breeze from the west and a few clouds. Tomorrow may bring some rain in the afternoon."]);
+    }
+
+    /// <summary>A WAV of espeak-ng speaking the text.</summary>
+    internal static void Speak(string wav, string text)
+    {
+        using var espeak = Process.Start("espeak-ng", ["-w", wav, text]);
         espeak.WaitForExit();
     }
 

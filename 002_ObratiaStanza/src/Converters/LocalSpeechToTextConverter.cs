@@ -614,7 +614,7 @@ namespace Obratia.Stanza.Converters
 
             _ttsResultFormatter = new TtsResultFormatter(maxLineLength, maxLineCount, 1.0f, AddParagraph, "");
 
-            string? lang = _language.Replace("-", "_");
+            string? lang = _language?.Replace("-", "_");
 
             try
             {
