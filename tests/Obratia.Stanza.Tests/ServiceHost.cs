@@ -28,7 +28,6 @@ public sealed class ServiceHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("STANZA_DATA", Data); // inherited by the child worker
-        Environment.SetEnvironmentVariable("OMP_WAIT_POLICY", "PASSIVE"); // and by its SttRunner (see RunnerSttTttTests.Models)
         StanzaData.Path = Data;
         Host = StanzaServiceMain.CreateHostBuilder(new[] { "--urls", BaseUri.ToString().TrimEnd('/') }).Build();
         await Host.StartAsync();
