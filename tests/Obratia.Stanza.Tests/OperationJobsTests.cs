@@ -289,21 +289,28 @@ public sealed class RemoteWorkerTests : OperationTestsBase, IDisposable
 
     public void Dispose() => _services.ForEach(p => p.Kill(entireProcessTree: true));
 
+    /// <summary>Waits for a node's worker statistics to satisfy a condition.</summary>
+    private static async Task Stats(string node, Func<JObject, bool> condition)
+    {
+        var stats = new JObject();
+        for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until; await Task.Delay(250))
+        {
+            try { stats = JObject.Parse(await MainClient.GetStringAsync($"{node}/worker/stats")); } catch (HttpRequestException) { continue; }
+            if (condition(stats)) return;
+        }
+        Assert.Fail($"{node}: {stats}");
+    }
+
     [Fact]
     public async Task RemoteWorkerNode_TakesAnOperationFromTheMainNode()
     {
-        var port = new Uri(Worker).Port;
-        StartService($"--urls {Main} --LoadBalance:Enabled=true --LoadBalance:WorkersNodes:0:Host={new Uri(Worker).Host} " +
-                     $"--LoadBalance:WorkersNodes:0:Port={port} --LoadBalance:WorkersNodes:0:RedirectUri={Worker}");
+        // The remote worker node first, with its own child worker connected, then the main node.
         StartService($"--urls {Worker} --LoadBalance:Enabled=true --LoadBalance:Role=Worker --LoadBalance:RedirectUri={Worker} --LoadBalance:MainNode:Host=127.0.0.1 " +
                      $"--LoadBalance:MainNode:Port={new Uri(Main).Port} --LoadBalance:MainNode:RedirectUri={Main}");
-        bool Connected(string stats) => JObject.Parse(stats)["remoteNodes"]!.Any(n => n["key"]!.ToString() == Worker && n["value"]!["exportHubWorkerConnectionId"]!.Type == JTokenType.String);
-        var stats = "";
-        for (var until = DateTime.UtcNow.AddSeconds(90); !(stats != "" && Connected(stats)) && DateTime.UtcNow < until; await Task.Delay(250))
-        {
-            try { stats = await Client.GetStringAsync("/worker/stats"); } catch (HttpRequestException) { }
-        }
-        Assert.True(Connected(stats), stats);
+        await Stats(Worker, stats => stats["workers"]!.Any(w => w["state"]!.ToString() == "Active"));
+        StartService($"--urls {Main} --LoadBalance:Enabled=true --LoadBalance:WorkersNodes:0:Host={new Uri(Worker).Host} " +
+                     $"--LoadBalance:WorkersNodes:0:Port={new Uri(Worker).Port} --LoadBalance:WorkersNodes:0:RedirectUri={Worker}");
+        await Stats(Main, stats => stats["remoteNodes"]!.Any(n => n["key"]!.ToString() == Worker && n["value"]!["exportHubWorkerConnectionId"]!.Type == JTokenType.String));
 
         // An overlay export takes a host's only slot, so of two at once one goes to the remote node (or both, while
         // the main node's own child worker is still starting); the main node fetches the result from the remote node.
