@@ -1,7 +1,11 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
+using System.Diagnostics;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
+using Obratia.Stanza.AppSettings;
 using Obratia.Stanza.Settings;
 using Xunit;
 
@@ -24,9 +28,35 @@ public class OutsideServerJobsTests(ServiceHost service)
     private static async Task<(WebApplication App, int Port)> StandIn(Func<string[], WebApplication> build, params string[] args)
     {
         var port = ServiceHost.FreePort();
-        var app = build([.. args, "--urls", $"http://127.0.0.1:{port}"]);
+        var app = build([.. args, "--urls", $"{(args.Contains("https") ? "https" : "http")}://127.0.0.1:{port}"]);
         await app.StartAsync();
         return (app, port);
+    }
+
+    /// <summary>The speech cloud stand-in on https, with the certificate its start script makes and has this machine trust.</summary>
+    private static Task<(WebApplication App, int Port)> SpeechCloud(params string[] args)
+    {
+        var script = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/SpeechCloud/start.sh");
+        using (var trust = Process.Start("bash", [script, "trust"]))
+            trust.WaitForExit();
+        const string certs = "/tmp/obratia-standin-cert";
+        return StandIn(SpeechCloudStandIn.Program.Build, [.. args, "https", "--Kestrel:Certificates:Default:Path", $"{certs}/standin.crt",
+            "--Kestrel:Certificates:Default:KeyPath", $"{certs}/standin.key", "--Accounts:0:Email", "cap@example.org", "--Accounts:0:Password", "pw",
+            "--Accounts:0:Projects:0:Id", "p1", "--Accounts:0:Projects:0:Name", "News", "--Accounts:0:Projects:1:Id", "p2", "--Accounts:0:Projects:1:Name", "Sport"]);
+    }
+
+    /// <summary>Writes the TtsCredentials host as the settings hub's writer does, and waits until the service reads it.</summary>
+    private async Task UseCloud(int port)
+    {
+        service.Service<IStanzaSettingsWriter>().UpdateTtsHostName($"127.0.0.1:{port}");
+        await Until(() => service.Service<IOptionsMonitor<TtsSettings>>().CurrentValue.HostName == $"127.0.0.1:{port}");
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(100);
+        Assert.True(condition());
     }
 
     private async Task<JObject> PostJson(string url, object? body = null)
@@ -100,5 +130,34 @@ public class OutsideServerJobsTests(ServiceHost service)
         var failed = await Export(unknown);
         Assert.Equal("Failed", failed["status"]!.ToString());
         Assert.Contains("Vantage submit failed", failed["error"]!.ToString());
+    }
+
+    [Fact]
+    public async Task CloudAccount_LogInListAndChooseProjects_LogOut()
+    {
+        var (cloud, port) = await SpeechCloud("--model", "none");
+        await using var _ = cloud;
+        await UseCloud(port);
+        await using var hub = await service.Hub("/hubs/projects");
+        var options = service.Service<IOptionsMonitor<TtsSettings>>();
+
+        Assert.False(await hub.InvokeAsync<bool>("TtsLogin", "cap@example.org", "wrong"));
+        Assert.False(await hub.InvokeAsync<bool>("IsUserLogged"));
+        Assert.True(await hub.InvokeAsync<bool>("TtsLogin", "cap@example.org", "pw"));
+        Assert.True(await hub.InvokeAsync<bool>("IsUserLogged"));
+        Assert.Equal(["p1 News", "p2 Sport"], (await hub.InvokeAsync<JArray>("GetTtsProjects")).Select(p => $"{p["id"]} {p["name"]}"));
+        await hub.InvokeAsync("SetTtsProject", "p2");
+        await Until(() => options.CurrentValue.ProjectId == "p2");
+        Assert.Equal("p2", await hub.InvokeAsync<string>("GetCurrentTtsProject"));
+
+        // The route signs in with the credentials it is given, without keeping them.
+        var projects = JArray.Parse(await Client.GetStringAsync($"/api/projects/get-tts-projects?username=cap@example.org&password=pw&hostname=127.0.0.1:{port}"));
+        Assert.Equal(["News", "Sport"], projects.Select(p => p["name"]!.ToString()));
+        Assert.Empty(JArray.Parse(await Client.GetStringAsync($"/api/projects/get-tts-projects?username=cap@example.org&password=no&hostname=127.0.0.1:{port}")));
+
+        await hub.InvokeAsync("TtsLogout");
+        await Until(() => string.IsNullOrEmpty(options.CurrentValue.LegacyAccessKey));
+        Assert.False(await hub.InvokeAsync<bool>("IsUserLogged"));
+        await Assert.ThrowsAsync<HubException>(() => hub.InvokeAsync<JArray>("GetTtsProjects"));
     }
 }

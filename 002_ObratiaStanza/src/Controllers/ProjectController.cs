@@ -740,7 +740,7 @@ public class ProjectController : Controller
     public async Task<IEnumerable<TtsProject>?> GetTtsProjects([FromQuery] string username, [FromQuery] string password,
         [FromQuery] string hostname)
     {
-        var ttsProjects = await _timedTextSpeechOperations.GetTtsProjects("", "", "");
+        var ttsProjects = await _timedTextSpeechOperations.LoginAndGetTtsProjects(username, password, hostname);
         return ttsProjects;
     }
 
