@@ -48,7 +48,8 @@ public static class Program
             var samples = new float[pcm.Length / 2];
             for (var i = 0; i < samples.Length; i++)
                 samples[i] = BitConverter.ToInt16(pcm, i * 2) / 32768f;
-            using var processor = whisper.Value.CreateBuilder().WithLanguage(language).WithProbabilities().Build();
+            // One thread: on a busy machine whisper.cpp's spinning worker threads slow it down many times over.
+            using var processor = whisper.Value.CreateBuilder().WithLanguage(language).WithProbabilities().WithThreads(1).Build();
             var segments = new List<Segment>();
             await foreach (var s in processor.ProcessAsync(samples))
             {

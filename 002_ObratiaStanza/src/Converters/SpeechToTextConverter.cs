@@ -249,7 +249,8 @@ public class SpeechToTextConverter : IDisposable
     private void SetFrameRate()
     {
         using var videoProperties = _indexer.GetVideoProperties();
-        _frameRate = videoProperties.GetFrameRate().ToDouble();
+        // Audio-only media has no video properties: keep the default rate.
+        _frameRate = videoProperties?.GetFrameRate().ToDouble() ?? _frameRate;
     }
     
     private string GetTimeCodeString(IManagerModel managerModel)
