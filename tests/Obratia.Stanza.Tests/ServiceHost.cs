@@ -27,8 +27,6 @@ public sealed class ServiceHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // As under Main: the service's version (sent between the main node and its workers) is the entry assembly's.
-        System.Reflection.Assembly.SetEntryAssembly(typeof(StanzaServiceMain).Assembly);
         Environment.SetEnvironmentVariable("STANZA_DATA", Data); // inherited by the child worker
         StanzaData.Path = Data;
         Host = StanzaServiceMain.CreateHostBuilder(new[] { "--urls", BaseUri.ToString().TrimEnd('/') }).Build();
