@@ -128,9 +128,11 @@ public class CaptureController : Controller
 
         try
         {
-            _longRunningOperationsGateway.CreateSpeechToTextOperation(newProject.Id, newProgram.Id,
+            var result = await _longRunningOperationsGateway.CreateSpeechToTextOperation(newProject.Id, newProgram.Id,
                 request.SelectedChannels, request.TrackNumber, avidCredentials, "", request.IsOffsetted,
                 ControllerContext.HttpContext.Connection.Id);
+            if (result is Failure failure)
+                return BadRequest(new { message = string.Join("; ", failure.Reason) });
         }
         catch (Exception e)
         {

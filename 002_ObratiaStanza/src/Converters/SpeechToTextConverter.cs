@@ -581,8 +581,8 @@ public class SpeechToTextConverter : IDisposable
             indexerTask,
             receiveLoop);
 
-        _locators?.OnCompleted();
         _ttsResultFormatter.Drain();
+        _locators?.OnCompleted();
         await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
 
         if (_sendLocatorsTask != null)
