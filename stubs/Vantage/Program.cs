@@ -7,10 +7,24 @@ namespace VantageStandIn;
 /// <summary>
 /// Workflows come from the JSON file given as --workflows file.json, read on each request: {"&lt;workflow id&gt;": JobInputs
 /// reply ({Medias, Attachments, Variables, Labels})}. A submitted job is kept when its workflow exists and each media
-/// input names a file that exists; otherwise the reply carries the zero job id, as the server does on a failed submit.
+/// input names a file that exists or a URL that answers; otherwise the reply carries the zero job id, as the server does on a failed submit.
 /// </summary>
 public static class Program
 {
+    private static readonly HttpClient Http = new();
+
+    private static async Task<bool> Answers(string url)
+    {
+        try
+        {
+            return (await Http.GetAsync(url)).IsSuccessStatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+    }
+
     public static void Main(string[] args) => Build(args).Run();
 
     public static WebApplication Build(string[] args)
@@ -29,8 +43,10 @@ public static class Program
         {
             var job = (await JsonNode.ParseAsync(request.Body))!.AsObject();
             var medias = job["Medias"]?.AsArray() ?? [];
-            var accepted = Workflow(id) is not null && medias.Count > 0 && medias.All(m =>
-                m!["Files"]!.AsArray().All(f => File.Exists((string?)f)));
+            var files = medias.SelectMany(m => m!["Files"]!.AsArray().Select(f => (string)f!)).ToList();
+            var accepted = Workflow(id) is not null && files.Count > 0;
+            foreach (var f in files)
+                accepted &= f.StartsWith("http") ? await Answers(f) : File.Exists(f);
             var jobId = accepted ? Guid.NewGuid() : Guid.Empty;
             if (accepted)
             {
