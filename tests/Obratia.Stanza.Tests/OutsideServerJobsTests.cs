@@ -29,11 +29,12 @@ public class OutsideServerJobsTests(ServiceHost service)
         return path;
     }
 
-    /// <summary>A stand-in started in this process on a free loopback port.</summary>
+    /// <summary>A stand-in started in this process on a free loopback port (https when it is given a certificate).</summary>
     private static async Task<(WebApplication App, int Port)> StandIn(Func<string[], WebApplication> build, params string[] args)
     {
         var port = ServiceHost.FreePort();
-        var app = build([.. args, "--urls", $"{(args.Contains("https") ? "https" : "http")}://127.0.0.1:{port}"]);
+        var scheme = args.Contains("--Kestrel:Certificates:Default:Path") ? "https" : "http";
+        var app = build([.. args, "--urls", $"{scheme}://127.0.0.1:{port}"]);
         await app.StartAsync();
         return (app, port);
     }
@@ -45,7 +46,7 @@ public class OutsideServerJobsTests(ServiceHost service)
         using (var trust = Process.Start("bash", [script, "trust"]))
             trust.WaitForExit();
         const string certs = "/tmp/obratia-standin-cert";
-        return StandIn(SpeechCloudStandIn.Program.Build, [.. args, "https", "--Kestrel:Certificates:Default:Path", $"{certs}/standin.crt",
+        return StandIn(SpeechCloudStandIn.Program.Build, [.. args, "--Kestrel:Certificates:Default:Path", $"{certs}/standin.crt",
             "--Kestrel:Certificates:Default:KeyPath", $"{certs}/standin.key", "--Accounts:0:Email", "cap@example.org", "--Accounts:0:Password", "pw",
             "--Accounts:0:Projects:0:Id", "p1", "--Accounts:0:Projects:0:Name", "News", "--Accounts:0:Projects:1:Id", "p2", "--Accounts:0:Projects:1:Name", "Sport"]);
     }
