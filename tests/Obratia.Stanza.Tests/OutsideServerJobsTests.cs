@@ -39,13 +39,18 @@ public class OutsideServerJobsTests(ServiceHost service)
         return (app, port);
     }
 
+    /// <summary>The folder of the local certificate for 127.0.0.1 that the speech cloud's start script makes and has this machine trust.</summary>
+    private static readonly Lazy<string> Certificate = new(() =>
+    {
+        using (var trust = Process.Start("bash", [Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/SpeechCloud/start.sh"), "trust"]))
+            trust.WaitForExit();
+        return "/tmp/obratia-standin-cert";
+    });
+
     /// <summary>The speech cloud stand-in on https, with the certificate its start script makes and has this machine trust.</summary>
     private static Task<(WebApplication App, int Port)> SpeechCloud(params string[] args)
     {
-        var script = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/SpeechCloud/start.sh");
-        using (var trust = Process.Start("bash", [script, "trust"]))
-            trust.WaitForExit();
-        const string certs = "/tmp/obratia-standin-cert";
+        var certs = Certificate.Value;
         return StandIn(SpeechCloudStandIn.Program.Build, [.. args, "--Kestrel:Certificates:Default:Path", $"{certs}/standin.crt",
             "--Kestrel:Certificates:Default:KeyPath", $"{certs}/standin.key", "--Accounts:0:Email", "cap@example.org", "--Accounts:0:Password", "pw",
             "--Accounts:0:Projects:0:Id", "p1", "--Accounts:0:Projects:0:Name", "News", "--Accounts:0:Projects:1:Id", "p2", "--Accounts:0:Projects:1:Name", "Sport"]);
@@ -300,9 +305,9 @@ public class OutsideServerJobsTests(ServiceHost service)
     }
 
     [Fact]
-    public async Task CloudStorage_MediaFromAzureBlobAndGenericS3Locations()
+    public async Task CloudStorage_MediaFromAzureBlobAndS3Locations()
     {
-        var (moto, motoPort) = await Server("python3", p => ["-m", "moto.server", "-H", "127.0.0.1", "-p", p.ToString()]);
+        var (moto, motoPort) = await Server("python3", p => ["-m", "moto.server", "-H", "127.0.0.1", "-p", p.ToString(), "-c", $"{Certificate.Value}/standin.crt", "-k", $"{Certificate.Value}/standin.key"]);
         var (azurite, azuritePort) = await Server("azurite-blob", p => ["--blobHost", "127.0.0.1", "--blobPort", p.ToString(), "--inMemoryPersistence", "--skipApiVersionCheck"]);
         try
         {
@@ -311,7 +316,7 @@ public class OutsideServerJobsTests(ServiceHost service)
             var container = new Azure.Storage.Blobs.BlobContainerClient(azure, "media");
             await container.CreateAsync();
             await container.UploadBlobAsync("clips/clip.wav", new BinaryData(wav));
-            var motoUrl = $"http://127.0.0.1:{motoPort}";
+            var motoUrl = $"https://127.0.0.1:{motoPort}";
             using (var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = motoUrl, ForcePathStyle = true }))
             {
                 await s3.PutBucketAsync("media");
@@ -320,6 +325,9 @@ public class OutsideServerJobsTests(ServiceHost service)
 
             var writer = service.Service<IStanzaSettingsWriter>();
             writer.AddAlias(new AzureContainerAlias { Name = "azure", Path = "clips", Container = "media", ConnectionString = azure });
+            // An S3 bucket alias names only a region: the AWS SDK reaches S3 at the endpoint this setting names.
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", motoUrl);
+            writer.AddAlias(new S3BucketAlias { Name = "s3", Path = "clips", Bucket = "media", Region = "us-east-1", AccessKey = "test", SecretAccessKey = "test" });
             writer.AddAlias(new GenericS3Alias { Name = "gs3", Path = "clips", Bucket = "media", ServiceUrl = motoUrl, AccessKey = "test", SecretAccessKey = "test" });
             var resolver = service.Service<IPhysicalPathResolver>();
             bool Resolves(string path)
@@ -327,12 +335,12 @@ public class OutsideServerJobsTests(ServiceHost service)
                 try { return resolver.ResolvePath(path) is not LocalPath; }
                 catch (DirectoryNotFoundException) { return false; }
             }
-            await Until(() => Resolves("::gs3/clip.wav") && Resolves("::azure/clip.wav"));
+            await Until(() => Resolves("::s3/clip.wav") && Resolves("::gs3/clip.wav") && Resolves("::azure/clip.wav"));
 
             // Azure blobs are downloaded for the engine, which reads the container type from them.
             Assert.Equal("wave", await (await Client.PostAsync("/api/projects/container-format?path=::azure/clip.wav", null)).Content.ReadAsStringAsync());
 
-            // Generic S3 media reaches a workflow server as a pre-signed URL, which it fetches.
+            // S3 and generic S3 media reach a workflow server as pre-signed URLs, which it fetches.
             var workflow = Guid.NewGuid();
             var (vantage, vantagePort) = await StandIn(VantageStandIn.Program.Build, "--workflows", TempFile(".json", $$"""{"{{workflow}}": {"Medias": []} }"""));
             await using var _ = vantage;
@@ -341,14 +349,19 @@ public class OutsideServerJobsTests(ServiceHost service)
                 await settings.InvokeAsync<JObject>("AddExportLocation", location);
             await Until(() => service.Service<IOptionsMonitor<List<ExportLocation>>>().CurrentValue.Any(l => l.Id == location.Id));
             var (project, program) = await NewProject();
-            var inputs = new JArray(new JObject { ["identifier"] = Guid.NewGuid(), ["name"] = "Source", ["typeCode"] = "Media", ["value"] = "::gs3/clip.wav" });
-            var exported = await ExportTtml(project, program, location, inputs);
-            Assert.True(exported["status"]!.ToString() == "Finished", exported["error"]?.ToString());
-            var job = Assert.Single(JArray.Parse(await new HttpClient().GetStringAsync($"http://127.0.0.1:{vantagePort}/rest/Workflows/{workflow}/Jobs")));
-            Assert.StartsWith($"{motoUrl}/media/clips/clip.wav?", job["Medias"]![0]!["Files"]![0]!.ToString());
+            foreach (var media in new[] { "::s3/clip.wav", "::gs3/clip.wav" })
+            {
+                var inputs = new JArray(new JObject { ["identifier"] = Guid.NewGuid(), ["name"] = "Source", ["typeCode"] = "Media", ["value"] = media });
+                var exported = await ExportTtml(project, program, location, inputs);
+                Assert.True(exported["status"]!.ToString() == "Finished", media + ": " + exported["error"]);
+            }
+            var jobs = JArray.Parse(await new HttpClient().GetStringAsync($"http://127.0.0.1:{vantagePort}/rest/Workflows/{workflow}/Jobs"));
+            Assert.Equal(2, jobs.Count);
+            Assert.All(jobs, job => Assert.StartsWith($"{motoUrl}/media/clips/clip.wav?", job["Medias"]![0]!["Files"]![0]!.ToString()));
         }
         finally
         {
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
             moto.Kill();
             azurite.Kill();
         }
