@@ -248,7 +248,8 @@ public class SpeechToTextConverter : IDisposable
     private void SetFrameRate()
     {
         using var videoProperties = _indexer.GetVideoProperties();
-        _frameRate = videoProperties.GetFrameRate().ToDouble();
+        // Audio-only media has no video properties: keep the default rate.
+        _frameRate = videoProperties?.GetFrameRate().ToDouble() ?? _frameRate;
     }
     
     private string GetTimeCodeString(IManagerModel managerModel)
@@ -580,8 +581,8 @@ public class SpeechToTextConverter : IDisposable
             indexerTask,
             receiveLoop);
 
-        _locators?.OnCompleted();
         _ttsResultFormatter.Drain();
+        _locators?.OnCompleted();
         await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
 
         if (_sendLocatorsTask != null)
