@@ -153,7 +153,7 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
     }
 
     [Fact]
-    public async Task AzureBlob_CaptionsImportAndNewProjectSubtitle_DownloadedToATempFile()
+    public async Task AzureBlob_CaptionsImportNewProjectSubtitleAndMediaFormat_DownloadedToATempFile()
     {
         var container = new BlobContainerClient(stores.AzureConnection, "captions");
         await container.CreateIfNotExistsAsync();
@@ -168,5 +168,16 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
         Assert.Equal("Success", ResultType(await hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azure/one.ttml", "", "")));
         Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{other}/{otherProgram}/ttml"));
         await Assert.ThrowsAnyAsync<Exception>(() => hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azure/none.ttml", "", ""));
+
+        var wav = new MemoryStream();
+        using (var w = new BinaryWriter(wav, Encoding.ASCII, true))
+        {
+            w.Write("RIFF"u8); w.Write(36 + 3200); w.Write("WAVEfmt "u8);
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8); w.Write(3200); w.Write(new byte[3200]);
+        }
+        await container.GetBlobClient("shows/tone.wav").UploadAsync(new BinaryData(wav.ToArray()), true);
+        var format = await service.Client.PostAsync($"api/projects/container-format?path={Uri.EscapeDataString("::azure/tone.wav")}", null);
+        Assert.Equal("wave", await format.Content.ReadAsStringAsync());
     }
 }
