@@ -158,16 +158,16 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
         var container = new BlobContainerClient(stores.AzureConnection, "captions");
         await container.CreateIfNotExistsAsync();
         await container.GetBlobClient("shows/one.ttml").UploadAsync(BinaryData.FromString(Captions), true);
-        await AddAliases(new { type = "AzureContainer", name = "azure", path = "shows", container = "captions", connectionString = stores.AzureConnection });
+        await AddAliases(new { type = "AzureContainer", name = "azurecaps", path = "shows", container = "captions", connectionString = stores.AzureConnection });
 
-        var (id, program) = await AddProject("Azure captions", "::azure/one.ttml");
+        var (id, program) = await AddProject("Azure captions", "::azurecaps/one.ttml");
         Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{id}/{program}/ttml"));
 
         var (other, otherProgram) = await AddProject("Azure import");
         await using var hub = await service.Hub("/hubs/projects");
-        Assert.Equal("Success", ResultType(await hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azure/one.ttml", "", "")));
+        Assert.Equal("Success", ResultType(await hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azurecaps/one.ttml", "", "")));
         Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{other}/{otherProgram}/ttml"));
-        await Assert.ThrowsAnyAsync<Exception>(() => hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azure/none.ttml", "", ""));
+        await Assert.ThrowsAnyAsync<Exception>(() => hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azurecaps/none.ttml", "", ""));
 
         var wav = new MemoryStream();
         using (var w = new BinaryWriter(wav, Encoding.ASCII, true))
@@ -177,7 +177,7 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
             w.Write("data"u8); w.Write(3200); w.Write(new byte[3200]);
         }
         await container.GetBlobClient("shows/tone.wav").UploadAsync(new BinaryData(wav.ToArray()), true);
-        var format = await service.Client.PostAsync($"api/projects/container-format?path={Uri.EscapeDataString("::azure/tone.wav")}", null);
+        var format = await service.Client.PostAsync($"api/projects/container-format?path={Uri.EscapeDataString("::azurecaps/tone.wav")}", null);
         Assert.Equal("wave", await format.Content.ReadAsStringAsync());
     }
 }
