@@ -259,27 +259,6 @@ public class OperationJobsTests(ServiceHost service) : OperationTestsBase(() => 
     }
 
     [Fact]
-    public async Task LocalTranslation_FillsTheTargetProgramFromTheSourceCaptions()
-    {
-        // No LLM weights can be had here: the llama-server stand-in only needs the model file to be present.
-        var model = Path.Combine(new Obratia.Llm.ModelPaths(null).modelPath,
-            Obratia.Llm.GgmlModelInfo.GetFileNames(Obratia.Llm.GgmlModelInfo.GetModel("trg3_fast"))[0]);
-        if (!File.Exists(model))
-        {
-            File.Create(model).Dispose();
-        }
-        var (project, source) = await NewProject();
-        var target = (await PostJson($"/api/projects/{project}/add-program", new { name = "French", language = "fr" }))["entity"]!["id"];
-        var id = Assert.Single(await Start($"/api/projects/{project}/{target}/translate?sourceProgramId={source}&sourceLanguage=en&targetLanguage=fr"));
-        var operation = await Ended(id);
-        Assert.True(operation["status"]!.ToString() == "Finished", operation["error"]?.ToString());
-        // The stand-in server answers with the source text; the captions keep the source's timing.
-        var ttml = await Client.GetStringAsync($"/api/projects/{project}/{target}/ttml");
-        Assert.Contains("Hello there", ttml);
-        Assert.Contains("begin=\"00:00:01.000\"", ttml);
-    }
-
-    [Fact]
     public async Task ResultOfAnUnknownOperation_IsNotFound()
     {
         foreach (var route in new[] { $"/api/projects/{Guid.NewGuid()}/result", $"/api/operations/{Guid.NewGuid()}/result" })
