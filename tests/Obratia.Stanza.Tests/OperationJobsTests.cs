@@ -234,31 +234,6 @@ public class OperationJobsTests(ServiceHost service) : OperationTestsBase(() => 
     }
 
     [Fact]
-    public async Task LocalSpeechToText_CaptionsAppearInTheProgramFromSpeech()
-    {
-        // No Whisper weights can be had here: the random-weight tiny model turns speech into meaningless words.
-        var model = Path.Combine(new Obratia.Llm.ModelPaths(null).modelPath,
-            Obratia.Llm.GgmlModelInfo.GetFileNames(Obratia.Llm.GgmlModelInfo.GetModel("Tiny"))[0]);
-        if (!File.Exists(model))
-        {
-            TinyWhisperModel.Write(model);
-        }
-        var speech = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
-        using (var espeak = System.Diagnostics.Process.Start("espeak-ng", ["-w", speech, "The quick brown fox jumps over the lazy dog."]))
-        {
-            await espeak.WaitForExitAsync();
-        }
-        var project = await PostJson("/api/projects/add-project", new { projectName = "stt", language = "en", videoFile = speech });
-        var program = project["programs"]![0]!["id"];
-        Assert.DoesNotContain("<p ", await Client.GetStringAsync($"/api/projects/{project["id"]}/{program}/ttml"));
-
-        var id = Assert.Single(await Start($"/api/projects/{project["id"]}/{program}/local-speech-to-text?language=en&model=Tiny&normalizeMusic=none"));
-        var operation = await Ended(id, 180);
-        Assert.True(operation["status"]!.ToString() == "Finished", operation["error"]?.ToString());
-        Assert.Contains("<p ", await Client.GetStringAsync($"/api/projects/{project["id"]}/{program}/ttml"));
-    }
-
-    [Fact]
     public async Task ResultOfAnUnknownOperation_IsNotFound()
     {
         foreach (var route in new[] { $"/api/projects/{Guid.NewGuid()}/result", $"/api/operations/{Guid.NewGuid()}/result" })

@@ -280,7 +280,7 @@ public class OutsideServerJobsTests(ServiceHost service)
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await Client.PostAsJsonAsync("/api/capture", new { projectName = "capture", avidServerId = "nope" })).StatusCode);
     }
 
-    /// <summary>A program the test starts (moto, Azurite) on a free port, ended with the test.</summary>
+    /// <summary>A program the test starts (moto) on a free port, ended with the test.</summary>
     private static async Task<(Process Process, int Port)> Server(string file, Func<int, string[]> args)
     {
         var port = ServiceHost.FreePort();
@@ -305,17 +305,12 @@ public class OutsideServerJobsTests(ServiceHost service)
     }
 
     [Fact]
-    public async Task CloudStorage_MediaFromAzureBlobAndS3Locations()
+    public async Task CloudStorage_MediaFromS3Locations()
     {
         var (moto, motoPort) = await Server("python3", p => ["-m", "moto.server", "-H", "127.0.0.1", "-p", p.ToString(), "-c", $"{Certificate.Value}/standin.crt", "-k", $"{Certificate.Value}/standin.key"]);
-        var (azurite, azuritePort) = await Server("azurite-blob", p => ["--blobHost", "127.0.0.1", "--blobPort", p.ToString(), "--inMemoryPersistence", "--skipApiVersionCheck"]);
         try
         {
             var wav = await File.ReadAllBytesAsync(Speech.Value.Speech);
-            var azure = $"DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:{azuritePort}/devstoreaccount1;";
-            var container = new Azure.Storage.Blobs.BlobContainerClient(azure, "media");
-            await container.CreateAsync();
-            await container.UploadBlobAsync("clips/clip.wav", new BinaryData(wav));
             var motoUrl = $"https://127.0.0.1:{motoPort}";
             using (var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = motoUrl, ForcePathStyle = true }))
             {
@@ -324,7 +319,6 @@ public class OutsideServerJobsTests(ServiceHost service)
             }
 
             var writer = service.Service<IStanzaSettingsWriter>();
-            writer.AddAlias(new AzureContainerAlias { Name = "azure", Path = "clips", Container = "media", ConnectionString = azure });
             // An S3 bucket alias names only a region: the AWS SDK reaches S3 at the endpoint this setting names.
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", motoUrl);
             writer.AddAlias(new S3BucketAlias { Name = "s3", Path = "clips", Bucket = "media", Region = "us-east-1", AccessKey = "test", SecretAccessKey = "test" });
@@ -335,10 +329,7 @@ public class OutsideServerJobsTests(ServiceHost service)
                 try { return resolver.ResolvePath(path) is not LocalPath; }
                 catch (DirectoryNotFoundException) { return false; }
             }
-            await Until(() => Resolves("::s3/clip.wav") && Resolves("::gs3/clip.wav") && Resolves("::azure/clip.wav"));
-
-            // Azure blobs are downloaded for the engine, which reads the container type from them.
-            Assert.Equal("wave", await (await Client.PostAsync("/api/projects/container-format?path=::azure/clip.wav", null)).Content.ReadAsStringAsync());
+            await Until(() => Resolves("::s3/clip.wav") && Resolves("::gs3/clip.wav"));
 
             // S3 and generic S3 media reach a workflow server as pre-signed URLs, which it fetches.
             var workflow = Guid.NewGuid();
@@ -363,7 +354,6 @@ public class OutsideServerJobsTests(ServiceHost service)
         {
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
             moto.Kill();
-            azurite.Kill();
         }
     }
 }

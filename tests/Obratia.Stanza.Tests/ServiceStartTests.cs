@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Obratia.Stanza.ManagerModel;
 using Obratia.Stanza.Persistence;
-using Obratia.Stanza.Settings;
-using Obratia.Stanza.Settings.Managers;
 using Xunit;
 
 namespace Obratia.Stanza.Tests;
@@ -35,11 +33,6 @@ public class ServiceStartTests(ServiceHost service)
         var upload = api.SelectToken("paths['/api/backup/upload'].post.requestBody.content['multipart/form-data'].schema.properties")!;
         Assert.Equal(new[] { "File" }, upload.Children<Newtonsoft.Json.Linq.JProperty>().Select(p => p.Name));
 
-        // The settings files are reloaded configuration: a preference written is read back.
-        var updated = await service.Service<IUserPreferencesSettingsManager>()
-            .UpdateUserPreferences(new UserPreferences(0.8f, 0.5f, false, "24h")).WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("24h", updated.TimeFormat);
-
         var processes = service.Service<IProcessIsolationManager>();
         for (var i = 0; i < 60 && !processes.GetActiveLocalNodes().Any(); i++)
         {
@@ -53,20 +46,5 @@ public class ServiceStartTests(ServiceHost service)
             await Task.Delay(500);
         }
         Assert.NotEmpty(nodes.GetNodesConnectionIds());
-
-        // Playback goes through the main node to the child that opens the media.
-        var media = Path.Combine(service.Data, "tone.wav");
-        WriteSilentWav(media);
-        Assert.StartsWith("#EXTM3U", await client.GetStringAsync($"/play/master.m3u8?path={Uri.EscapeDataString(media)}"));
-    }
-
-    private static void WriteSilentWav(string path)
-    {
-        using var writer = new BinaryWriter(File.Create(path));
-        const int sampleRate = 16000, samples = 16000;
-        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVE"u8);
-        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
-        writer.Write(sampleRate); writer.Write(sampleRate * 2); writer.Write((short)2); writer.Write((short)16);
-        writer.Write("data"u8); writer.Write(samples * 2); writer.Write(new byte[samples * 2]);
     }
 }

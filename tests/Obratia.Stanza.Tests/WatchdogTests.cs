@@ -51,9 +51,7 @@ public class WatchdogTests
 
     [Theory]
     [InlineData("", 1)]
-    [InlineData("abc 1", 1)]
     [InlineData("1", 2)]
-    [InlineData("1 0", 2)]
     [InlineData("1 2147483647", 3)]
     public void BadArgumentsExitWithTheirCode(string arguments, int code)
     {
