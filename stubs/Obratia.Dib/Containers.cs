@@ -1,8 +1,32 @@
-// Stand-in for the Dib engine's containers: a RIFF WAV (PCM16/float32), YUV4MPEG2 (frame rate only) and TTML reader, its indexer, the 'ciem' subtitle converter and the subtitle writer.
+// Stand-in for the Dib engine's containers: a RIFF WAV (PCM16/float32), YUV4MPEG2 (frame rate only) and TTML reader (of a file or an http(s) address), its indexer, the 'ciem' subtitle converter and the subtitle writer.
 using System.Xml.Linq;
 
 namespace Obratia.Dib
 {
+    /// <summary>What the engine opens: a local file, or an http(s) address whose bytes are fetched whole.</summary>
+    internal static class MediaSource
+    {
+        private static readonly HttpClient Http = new();
+
+        public static bool IsAddress(string? path) =>
+            Uri.TryCreate(path, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
+        /// <summary>Null for a missing file or an address that can't be fetched.</summary>
+        public static byte[]? ReadAllBytes(string? path)
+        {
+            if (!IsAddress(path))
+                return File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try
+            {
+                return Http.GetByteArrayAsync(path).GetAwaiter().GetResult();
+            }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+            {
+                return null;
+            }
+        }
+    }
+
     /// <summary>A parsed RIFF WAV file, handed out in chunks of <see cref="ChunkFrames"/> frames.</summary>
     internal sealed class WavData
     {
@@ -82,12 +106,12 @@ namespace Obratia.Dib
             _videoRate = videoRate;
         }
 
-        /// <summary>Opens a WAV, a YUV4MPEG2 or a TTML file; anything else (or a missing file) gives null.</summary>
+        /// <summary>Opens a WAV, a YUV4MPEG2 or a TTML file or http(s) address; anything else (or a missing file) gives null.</summary>
         public static CContainerReader? Create(string path)
         {
-            if (string.IsNullOrEmpty(path) || !File.Exists(path))
+            byte[]? bytes = MediaSource.ReadAllBytes(path);
+            if (bytes == null)
                 return null;
-            byte[] bytes = File.ReadAllBytes(path);
             var wav = WavData.Parse(bytes);
             if (wav != null)
                 return new CContainerReader(wav, null);

@@ -1,4 +1,4 @@
-// Stand-in for the Dib workflow engine: each ContainerWriter of a script gets the bytes of the script's first ContainerReader input; nothing is rendered.
+// Stand-in for the Dib workflow engine: each ContainerWriter of a script gets the bytes of the script's first ContainerReader input (a file or an http(s) address); nothing is rendered.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -47,6 +47,7 @@ namespace Obratia.Dib
     {
         private const float Step = 0.25f;
         private readonly CTopology _topology;
+        private byte[]? _input;
         private CResult _result = CResult.Ok;
         private float _progress;
         private bool _stopped;
@@ -55,7 +56,8 @@ namespace Obratia.Dib
 
         public CResult Begin()
         {
-            if (!File.Exists(_topology.Input))
+            _input = MediaSource.ReadAllBytes(_topology.Input);
+            if (_input == null)
                 _result = CResult.Fail($"ContainerReader: couldn't open '{_topology.Input}'");
             return _result;
         }
@@ -83,7 +85,6 @@ namespace Obratia.Dib
         {
             try
             {
-                byte[] content = File.ReadAllBytes(_topology.Input);
                 foreach (var (path, format) in _topology.Outputs)
                 {
                     string target = path;
@@ -92,7 +93,7 @@ namespace Obratia.Dib
                         Directory.CreateDirectory(path);
                         target = Path.Combine(path, Path.GetFileName(_topology.Input));
                     }
-                    File.WriteAllBytes(target, content);
+                    File.WriteAllBytes(target, _input!);
                 }
             }
             catch (Exception e)

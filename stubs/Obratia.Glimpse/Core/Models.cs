@@ -1,4 +1,4 @@
-// Stand-in for Obratia.Glimpse.Core.Models: ManagerModel, IndexerWrapper, IndexerModel, reading media through the Obratia.Dib stand-in.
+// Stand-in for Obratia.Glimpse.Core.Models: ManagerModel, IndexerWrapper, IndexerModel, reading media (a file or an http(s) address) through the Obratia.Dib stand-in.
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Obratia.Dib;
@@ -54,7 +54,7 @@ public class ManagerModel : IManagerModel, IDisposable
             : throw new NotSupportedException($"{path.GetType().Name} media can't be opened by the stand-in engine");
         _readTimeoutMs = containerSettings.ReadTimeout * 1000;
 
-        if (!File.Exists(_mediaPath))
+        if (!MediaSource.IsAddress(_mediaPath) && !File.Exists(_mediaPath))
         {
             throw new FileNotFoundException("Media file not found", _mediaPath);
         }
