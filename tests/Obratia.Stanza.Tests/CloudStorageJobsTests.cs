@@ -124,21 +124,40 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
             await Task.Delay(100);
     }
 
-    private async Task PutS3(string bucket, string key, string text, bool anyoneMayRead = false)
+    /// <summary>A second of 16 kHz mono PCM16 silence as a RIFF WAV file.</summary>
+    private static byte[] Wav()
+    {
+        var wav = new MemoryStream();
+        using (var w = new BinaryWriter(wav, Encoding.ASCII, true))
+        {
+            w.Write("RIFF"u8); w.Write(36 + 3200); w.Write("WAVEfmt "u8);
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8); w.Write(3200); w.Write(new byte[3200]);
+        }
+        return wav.ToArray();
+    }
+
+    private Task PutS3(string bucket, string key, string text, bool anyoneMayRead = false) =>
+        PutS3(bucket, key, Encoding.UTF8.GetBytes(text), anyoneMayRead);
+
+    private async Task PutS3(string bucket, string key, byte[] bytes, bool anyoneMayRead = false)
     {
         using var http = new HttpClient();
         await http.PutAsync($"{stores.S3Url}/{bucket}", null);
-        var content = new StringContent(text);
+        var content = new ByteArrayContent(bytes);
         if (anyoneMayRead)
             content.Headers.Add("x-amz-acl", "public-read");
         (await http.PutAsync($"{stores.S3Url}/{bucket}/{key}", content)).EnsureSuccessStatusCode();
     }
 
+    /// <summary>Plain text is fetched by the service; the media format, captions import and subtitle format are read by the engine from the address.</summary>
     [Fact]
-    public async Task ImportFromServer_PlainTextFromGenericS3AndHttpAliases_FetchedByPresignedUrlOrAddress()
+    public async Task GenericS3AndHttpAliases_PlainTextMediaFormatAndCaptions_ReadFromPresignedUrlOrAddress()
     {
         await PutS3("media", "texts/generic.txt", "Words in generic S3.");
         await PutS3("media", "texts/http.txt", "Words over HTTP.", true);
+        await PutS3("media", "texts/clip.wav", Wav(), true);
+        await PutS3("media", "texts/captions.ttml", Captions, true);
         await AddAliases(
             new { type = "GenericS3", name = "minio", path = "texts", bucket = "media", serviceUrl = stores.S3Url, accessKey = "key", secretAccessKey = "secret" },
             new { type = "WebDAV", name = "web", path = $"{stores.S3Url}/media/texts" });
@@ -149,6 +168,15 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
         {
             Assert.Equal("Success", ResultType(await hub.InvokeAsync<JObject>("ImportFromServer", id, program, ImportType.PLAINTEXT, file, "", "{}")));
             Assert.Contains(words, await service.Client.GetStringAsync($"api/projects/{id}/{program}/ttml"));
+        }
+        foreach (var alias in new[] { "::minio/", "::web/" })
+        {
+            var format = await service.Client.PostAsync($"api/projects/container-format?path={Uri.EscapeDataString(alias + "clip.wav")}", null);
+            Assert.Equal("wave", await format.Content.ReadAsStringAsync());
+            var (captionsId, captionsProgram) = await AddProject("Cloud captions " + alias);
+            Assert.Equal("Success", ResultType(await hub.InvokeAsync<JObject>("ImportFromServer", captionsId, captionsProgram, ImportType.CAPTIONS, alias + "captions.ttml", "", "")));
+            Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{captionsId}/{captionsProgram}/ttml"));
+            Assert.Equal(Obratia.Dib.SubtitleFormat.TTML, await hub.InvokeAsync<uint>("GetFileFormat", alias + "captions.ttml"));
         }
     }
 
@@ -169,14 +197,7 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
         Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{other}/{otherProgram}/ttml"));
         await Assert.ThrowsAnyAsync<Exception>(() => hub.InvokeAsync<JObject>("ImportFromServer", other, otherProgram, ImportType.CAPTIONS, "::azurecaps/none.ttml", "", ""));
 
-        var wav = new MemoryStream();
-        using (var w = new BinaryWriter(wav, Encoding.ASCII, true))
-        {
-            w.Write("RIFF"u8); w.Write(36 + 3200); w.Write("WAVEfmt "u8);
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8); w.Write(3200); w.Write(new byte[3200]);
-        }
-        await container.GetBlobClient("shows/tone.wav").UploadAsync(new BinaryData(wav.ToArray()), true);
+        await container.GetBlobClient("shows/tone.wav").UploadAsync(new BinaryData(Wav()), true);
         var format = await service.Client.PostAsync($"api/projects/container-format?path={Uri.EscapeDataString("::azurecaps/tone.wav")}", null);
         Assert.Equal("wave", await format.Content.ReadAsStringAsync());
     }
