@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -284,11 +285,13 @@ public sealed class RemoteWorkerTests : OperationTestsBase, IDisposable
     {
     }
 
-    private void StartService(string arguments)
+    /// <summary>Starts a node on a data folder of its own and returns that folder.</summary>
+    private string StartService(string arguments)
     {
         var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "StanzaService"), arguments) { UseShellExecute = false };
         start.Environment["STANZA_DATA"] = Path.Combine(Path.GetTempPath(), "stanza-" + Guid.NewGuid().ToString("N"));
         _services.Add(System.Diagnostics.Process.Start(start)!);
+        return start.Environment["STANZA_DATA"]!;
     }
 
     public void Dispose() => _services.ForEach(p => p.Kill(entireProcessTree: true));
@@ -309,27 +312,45 @@ public sealed class RemoteWorkerTests : OperationTestsBase, IDisposable
     public async Task RemoteWorkerNode_TakesAnOperationFromTheMainNode()
     {
         // The remote worker node first, with its own child worker connected, then the main node.
-        StartService($"--urls {Worker} --LoadBalance:Enabled=true --LoadBalance:Role=Worker --LoadBalance:RedirectUri={Worker} --LoadBalance:MainNode:Host=127.0.0.1 " +
+        var workerData = StartService($"--urls {Worker} --LoadBalance:Enabled=true --LoadBalance:Role=Worker --LoadBalance:RedirectUri={Worker} --LoadBalance:MainNode:Host=127.0.0.1 " +
                      $"--LoadBalance:MainNode:Port={new Uri(Main).Port} --LoadBalance:MainNode:RedirectUri={Main}");
         await Stats(Worker, stats => stats["workers"]!.Any(w => w["state"]!.ToString() == "Active"));
         StartService($"--urls {Main} --LoadBalance:Enabled=true --LoadBalance:WorkersNodes:0:Host={new Uri(Worker).Host} " +
                      $"--LoadBalance:WorkersNodes:0:Port={new Uri(Worker).Port} --LoadBalance:WorkersNodes:0:RedirectUri={Worker}");
         await Stats(Main, stats => stats["remoteNodes"]!.Any(n => n["key"]!.ToString() == Worker && n["value"]!["exportHubWorkerConnectionId"]!.Type == JTokenType.String));
 
-        // An overlay export takes a host's only slot, so of two at once one goes to the remote node (or both, while
-        // the main node's own child worker is still starting); the main node fetches the result from the remote node.
+        // A location alias added on the main node reaches the remote node's own settings. A network alias: media on a
+        // physical (local) one keeps an export on the main node's own worker.
+        var video = Video();
+        await using (var settings = new HubConnectionBuilder().WithUrl($"{Main}/hubs/settings").AddNewtonsoftJsonProtocol().Build())
+        {
+            await settings.StartAsync();
+            var added = await settings.InvokeAsync<JObject>("AddAlias", new { type = "Network", name = "share", path = Path.GetDirectoryName(video) });
+            Assert.Equal("Success", added["resultType"]!.ToString());
+        }
+        var locations = Path.Combine(workerData, "LocationsSettings.json");
+        for (var until = DateTime.UtcNow.AddSeconds(30); !(File.Exists(locations) && File.ReadAllText(locations).Contains("\"share\"")) && DateTime.UtcNow < until;)
+        {
+            await Task.Delay(250);
+        }
+        Assert.Contains("\"share\"", File.ReadAllText(locations));
+
+        // A burn-in export takes a host's only slot, so of two at once one goes to the remote node (or both, while
+        // the main node's own child worker is still starting), which finds the media through the alias; the main
+        // node fetches the result from the remote node.
         var (project, program) = await NewProject();
+        var media = Uri.EscapeDataString($"::share/{Path.GetFileName(video)}");
         var ids = new List<string>();
         for (var i = 0; i < 2; i++)
         {
-            ids.Add(Assert.Single(await Start($"/api/projects/{project}/export-subtitle-overlay?programIds={program}&framerate=25&width=320&height=180")));
+            ids.Add(Assert.Single(await Start($"/api/projects/{project}/export-subtitle-burn-in?programIds={program}&video={media}&width=320&height=180&format=mp4&bitrate=1000")));
         }
         var operations = new List<JObject>();
         foreach (var id in ids)
         {
             operations.Add(await Ended(id, 90));
         }
-        Assert.All(operations, o => Assert.Equal("Finished", o["status"]!.ToString()));
+        Assert.All(operations, o => Assert.True(o["status"]!.ToString() == "Finished", o["error"]?.ToString()));
         var remote = operations.First(o => o["processingHost"]!.ToString() == Worker);
         Assert.Contains("Hello there", await Client.GetStringAsync($"/api/projects/{remote["id"]}/result"));
     }

@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 
 namespace Obratia.Glimpse.Locations.Aliases;
 
+/// <summary>Read and written as its name under System.Text.Json too (the Newtonsoft side names it through StringEnumConverter).</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<AliasType>))]
 public enum AliasType
 {
     Physical,
