@@ -72,6 +72,7 @@ public class ProjectJobsTests(ServiceHost service)
         var updated = await Post($"api/projects/{id}/update-project", new { name = "Renamed", statusId = review });
         Assert.Equal("Renamed", (string?)updated["entity"]!["name"]);
         Assert.Equal(review, (Guid)updated["entity"]!["statusId"]!);
+        await Post($"api/projects/{id}/set-status", new { newStatusId = review }, HttpStatusCode.BadRequest);
         var statusEvent = Assert.Single(await Send(HttpMethod.Get, $"api/projects/{id}/events"));
         Assert.Equal("ProjectStatusChanged", (string?)statusEvent["payloadType"]);
         Assert.Equal(review, (Guid)statusEvent["payload"]!["newStatus"]!["projectStatusId"]!);

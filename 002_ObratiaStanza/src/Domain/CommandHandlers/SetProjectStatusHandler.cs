@@ -30,6 +30,7 @@ public class SetProjectStatusHandler : ICommandHandler<SetProjectStatus, Result>
         
         var project = await _dbContext.Projects
             .Include(p => p.Assignee)
+            .Include(p => p.Status)
             .FirstOrDefaultAsync(p => p.Id == command.ProjectId, cancellationToken);
         if (project == null)
         {
