@@ -158,7 +158,7 @@ public class CaptionEditingTests(ServiceHost service)
     {
         await using var editor = await Editor.Open(service);
         var a = await editor.Add("one two three", "00:00:01.000", "00:00:02.000");
-        var b = await editor.Add("four five", "00:00:03.000", "00:00:04.000");
+        var b = await editor.Add("<span>four five</span>", "00:00:03.000", "00:00:04.000");
         string[] Texts() => [editor.Text(a), editor.Text(b)];
 
         editor.Errors.Clear();

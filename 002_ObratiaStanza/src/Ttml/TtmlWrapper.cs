@@ -541,6 +541,7 @@ public class TtmlWrapper
         var word = TTMLFormatting.GetSubstring(next, 0, end);
         var rest = TTMLFormatting.GetSubstring(next, end, text.Length - end);
         TTMLFormatting.Normalize(rest, true);
+        TTMLFormatting.TrimStart(rest);
         SetContent(p, TTMLFormatting.WordWrap(Append(p, word), maxLineLength));
         SetContent(next, rest);
         return IdOf(next);
