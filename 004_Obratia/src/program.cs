@@ -28,7 +28,7 @@ class Program
             videoFile = args[0],
             track = -1,
             selectedChannels = new int[] { 0 },
-            useGPU = false,
+            useGpu = false,
         });
 
         // Fields that are missing fall back to defaults: track becomes -1 and selectedChannels

@@ -33,6 +33,10 @@ public class RunnerSttTttTests
         // machine slows a job down a hundredfold.
         Environment.SetEnvironmentVariable("OMP_WAIT_POLICY", "PASSIVE");
         TinyWhisperModel.Write(Path.Combine(modelPath, GgmlModelInfo.GetFileNames(GgmlModelInfo.GetModel("Tiny"))[0]));
+        // SttRunner's file mode has no model setting: it loads Base.
+        var baseModel = Path.Combine(modelPath, GgmlModelInfo.GetFileNames(GgmlModelInfo.GetModel("Base"))[0]);
+        if (!File.Exists(baseModel))
+            TinyWhisperModel.Write(baseModel);
     }
 
     /// <summary>A WAV of espeak-ng speaking the text.</summary>
@@ -60,6 +64,14 @@ public class RunnerSttTttTests
         Assert.NotEmpty(progress);
         Assert.Contains(results, r => !string.IsNullOrWhiteSpace((string?)r["text"])
             && (double)r["start"]! >= 0 && (double)r["start"]! < (double)r["end"]! && (double)r["end"]! <= audioSeconds);
+
+        // Given the WAV instead of a port, the runner starts on its own defaults, which leave the GPU alone.
+        using var file = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Obratia.Stanza.SttRunner"), [Speech]) { RedirectStandardOutput = true })!;
+        List<string> output = [];
+        for (var line = await file.StandardOutput.ReadLineAsync(); line != null && !line.StartsWith("Library:"); line = await file.StandardOutput.ReadLineAsync())
+            output.Add(line);
+        file.Kill(true);
+        Assert.DoesNotContain(output, line => line.Contains("GPU"));
     }
 
     [Fact]
