@@ -12,7 +12,7 @@ namespace Obratia.Stanza.Converters
     /// </summary>
     public static class FormatConverter
     {
-        public static async Task<TtmlWrapper> Convert(DibProperties dib, byte[] content, string options, string? language, bool demoMode = false)
+        public static async Task<TtmlWrapper> Convert(DibProperties dib, byte[] content, string options, string? language, bool demoMode)
         {
             var sourcePath = GetTempName();
             await File.WriteAllBytesAsync(sourcePath, content);
@@ -26,15 +26,14 @@ namespace Obratia.Stanza.Converters
             }
         }
 
-        public static async Task<TtmlWrapper> Convert(DibProperties dib, string path, string options, string? language, bool demoMode = false)
+        public static async Task<TtmlWrapper> Convert(DibProperties dib, string path, string options, string? language, bool demoMode)
         {
             var ttmlPath = Path.ChangeExtension(GetTempName(), "ttml");
             var properties = new Dictionary<string, object>
             {
                 ["OutputFormat"] = "ttml",
                 ["TtmlTimeExpressionMode"] = 2,
-                ["SubtitleTtmlProfile"] = 5,
-                ["SubtitleApplyWatermark"] = demoMode
+                ["SubtitleTtmlProfile"] = 5
             };
             if (!string.IsNullOrWhiteSpace(options))
             {
@@ -43,6 +42,7 @@ namespace Obratia.Stanza.Converters
                     properties[option.Key] = option.Value;
                 }
             }
+            properties["SubtitleApplyWatermark"] = demoMode;
 
             var script = $@"
 var reader = new ContainerReader({GetScriptPath(path)});

@@ -1649,7 +1649,7 @@ public class ProjectHub : Hub<IUpdatesClient>
                 case ImportType.SCC:
                 case ImportType.MCC:
                 {
-                    var ttml = await FormatConverter.Convert(_dibProperties, file, configJson, language);
+                    var ttml = await FormatConverter.Convert(_dibProperties, file, configJson, language, demoMode);
                     var capturedProgram = await _ttmlImporter.Import(projectId, programId, ttml);
 
                     if (capturedProgram is null)
