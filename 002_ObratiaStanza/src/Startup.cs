@@ -666,9 +666,8 @@ public class Startup
                     var userAuthenticator = ctx.RequestServices.GetRequiredService<IUserAuthenticator>();
                     if ((ctx.User.Identity?.IsAuthenticated) ?? false)
                     {
-                        // Windows accounts live in the domain, not in Users; an OpenID Connect user is added to Users by oidc-finish-login.
-                        if (authentication != AuthenticationType.Windows && ctx.Request.Path != "/user/oidc-finish-login"
-                            && !userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
+                        // An OpenID Connect user is added to Users by oidc-finish-login.
+                        if (ctx.Request.Path != "/user/oidc-finish-login" && !userAuthenticator.BuiltInUserExists(ctx.User.Identity.Name))
                         {
                             try
                             {
