@@ -55,7 +55,7 @@ public class FontManager : IFontManager
 
 	public IEnumerable<string> GetFontPaths()
 	{
-		// macOS gets three fixed folders, and every other platform gets the Fonts special folder.
+		// macOS gets three fixed folders, Linux the system and local font folders with their subfolders, and every other platform the Fonts special folder.
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 		{
 			return
