@@ -68,8 +68,9 @@ public class LocalAiOperationsTests(ServiceHost service)
 
         Assert.True(operation["status"]!.ToString() == "Finished", operation["error"]?.ToString());
         // The llama-server stand-in answers with the source text; the caption keeps the source's timing.
+        // Unlicensed (demo mode), the converter may write DEMO over the first four letters of a word.
         var ttml = await service.Client.GetStringAsync($"/api/projects/{project}/{target}/ttml");
-        Assert.Contains("Good morning", ttml);
+        Assert.Matches("(Good|DEMO) (morning|DEMOing)", ttml);
         Assert.Contains("begin=\"00:00:01.000\"", ttml);
     }
 }
