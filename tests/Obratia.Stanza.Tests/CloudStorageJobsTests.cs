@@ -150,7 +150,7 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
         (await http.PutAsync($"{stores.S3Url}/{bucket}/{key}", content)).EnsureSuccessStatusCode();
     }
 
-    /// <summary>Plain text is fetched by the service; the media format, captions import and subtitle format are read by the engine from the address.</summary>
+    /// <summary>Plain text is fetched by the service; the media format, captions import, subtitle format and media properties are read by the engine from the address.</summary>
     [Fact]
     public async Task GenericS3AndHttpAliases_PlainTextMediaFormatAndCaptions_ReadFromPresignedUrlOrAddress()
     {
@@ -178,6 +178,10 @@ public class CloudStorageJobsTests(ServiceHost service, CloudStores stores) : IC
             Assert.Contains(">Caption from the cloud</p>", await service.Client.GetStringAsync($"api/projects/{captionsId}/{captionsProgram}/ttml"));
             Assert.Equal(Obratia.Dib.SubtitleFormat.TTML, await hub.InvokeAsync<uint>("GetFileFormat", alias + "captions.ttml"));
         }
+        // The engine opens the generic S3 media by a pre-signed address.
+        await using var manager = await service.Hub("/hubs/manager");
+        var audio = Assert.Single((await manager.InvokeAsync<JObject>("GetMediaProperties", "::minio/clip.wav", Array.Empty<string>(), false))["audioInformation"]!);
+        Assert.Equal((1, 16000), ((int)audio["channels"]!, (int)audio["sampleRate"]!));
     }
 
     [Fact]

@@ -1,4 +1,10 @@
-// Stand-in for Obratia.Glimpse.Core.Models: ManagerModel, IndexerWrapper, IndexerModel, reading media (a file or an http(s) address) through the Obratia.Dib stand-in.
+// Stand-in for Obratia.Glimpse.Core.Models: ManagerModel, IndexerWrapper, IndexerModel, reading media (a file, an http(s) address or a temp copy of a blob) through the Obratia.Dib stand-in.
+using Amazon;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Azure.Storage.Blobs;
+using Google.Apis.Auth.OAuth2;
+using Google.Cloud.Storage.V1;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Obratia.Dib;
@@ -22,6 +28,7 @@ public class ManagerModel : IManagerModel, IDisposable
     private readonly IIndexerProgressNotificationQueue _indexerProgress;
     private readonly FileIdentifier _file;
     private readonly string _mediaPath;
+    private readonly bool _isTempFile;
     private readonly int _readTimeoutMs;
     private readonly CContainerReader? _reader;
     private readonly Timer? _idleTimer;
@@ -48,10 +55,7 @@ public class ManagerModel : IManagerModel, IDisposable
         _indexerProgress = indexerProgress;
         Device = device;
         _file = new FileIdentifier(path.OriginalPath, open);
-        // "main|sidecar|..." : the stand-in reads the main file only.
-        _mediaPath = path is LocalPath or NetworkPath
-            ? path.Path.Split('|')[0]
-            : throw new NotSupportedException($"{path.GetType().Name} media can't be opened by the stand-in engine");
+        (_mediaPath, _isTempFile) = EngineMedia.Locate(path);
         _readTimeoutMs = containerSettings.ReadTimeout * 1000;
 
         if (!MediaSource.IsAddress(_mediaPath) && !File.Exists(_mediaPath))
@@ -145,6 +149,10 @@ public class ManagerModel : IManagerModel, IDisposable
             _idleTimer?.Dispose();
             _reader?.EndIndex();
             _reader?.Dispose();
+            if (_isTempFile)
+            {
+                File.Delete(_mediaPath);
+            }
         }
     }
 }
@@ -299,5 +307,68 @@ public class IndexerModel : IDisposable
     public void Dispose()
     {
         _indexer.Dispose();
+    }
+}
+
+/// <summary>
+/// What the stand-in engine opens for a resolved path, as the service hands such media to the engine:
+/// a file, an address (WebDAV, or a pre-signed one on S3 and generic S3) or a temp copy of an Azure or Google blob.
+/// </summary>
+internal static class EngineMedia
+{
+    /// <returns>The file or address, and whether it is a temp file to delete when done.</returns>
+    public static (string Location, bool IsTempFile) Locate(GlimPath path)
+    {
+        // "main|sidecar|..." : the stand-in reads the main file only.
+        var main = path.Path.Split('|')[0];
+        switch (path)
+        {
+            case LocalPath or NetworkPath or HttpPath:
+                return (main, false);
+            case S3Path s3:
+                var region = RegionEndpoint.GetBySystemName(s3.Region);
+                var s3Client = string.IsNullOrEmpty(s3.AccessKey)
+                    ? new AmazonS3Client(region)
+                    : new AmazonS3Client(s3.AccessKey, s3.SecretAccessKey, region);
+                return (PresignedUrl(s3Client, s3.Bucket, main, Protocol.HTTPS), false);
+            case GenericS3Path gs3:
+                var gs3Client = new AmazonS3Client(gs3.AccessKey, gs3.SecretAccessKey,
+                    new AmazonS3Config { ServiceURL = gs3.ServerUrl, UseHttp = true, ForcePathStyle = true });
+                return (PresignedUrl(gs3Client, gs3.Bucket, main, gs3.ServerUrl.StartsWith("https") ? Protocol.HTTPS : Protocol.HTTP), false);
+            case AzurePath azure:
+                return (TempCopy(stream => new BlobClient(azure.ConnectionString, azure.Container, main[1..]).DownloadTo(stream)), true);
+            case GoogleCloudPath google:
+                return (TempCopy(stream => StorageClient.Create(GoogleCredential.FromFile(google.ConnectionString))
+                    .DownloadObject(google.Bucket, main[1..], stream)), true);
+            default:
+                throw new NotSupportedException($"{path.GetType().Name} media can't be opened by the stand-in engine");
+        }
+    }
+
+    private static string PresignedUrl(AmazonS3Client client, string bucket, string key, Protocol protocol)
+    {
+        using (client)
+        {
+            return client.GetPreSignedURL(new GetPreSignedUrlRequest
+            {
+                BucketName = bucket, Key = key[1..], Expires = DateTime.Now.AddHours(23), Protocol = protocol,
+            });
+        }
+    }
+
+    private static string TempCopy(Action<Stream> download)
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            using var stream = File.Create(file);
+            download(stream);
+            return file;
+        }
+        catch
+        {
+            File.Delete(file);
+            throw;
+        }
     }
 }
