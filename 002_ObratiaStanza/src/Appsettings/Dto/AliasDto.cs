@@ -139,6 +139,15 @@ public abstract class AliasDto
                 googleCloudBucketAlias.Delimiter = googleCloudBucketAliasDto.Delimiter;
                 break;
             }
+            case NetworkAlias networkAlias:
+            {
+                if (aliasDto is not NetworkAliasDto networkAliasDto)
+                {
+                    return;
+                }
+                networkAlias.Username = networkAliasDto.Username;
+                break;
+            }
         }
     }
 }
