@@ -45,8 +45,9 @@ public class StanzaSettingsWriter : IStanzaSettingsWriter
 
     private ExportLocation[] UpdateExportLocations(Func<ExportLocation[], ExportLocation[]> update)
     {
+        var result = UpdateKey("Export", update, Array.Empty<ExportLocation>());
         _appsettingsWriter.UpdateKey<DateTime?, DateTime?>("ExportLocationsTimestamp", _ => DateTime.UtcNow, null);
-        return UpdateKey("Export", update, Array.Empty<ExportLocation>());
+        return result;
     }
 
     private LoadBalanceSettings UpdateLoadBalanceSettings(Func<LoadBalanceSettings, LoadBalanceSettings> update)
