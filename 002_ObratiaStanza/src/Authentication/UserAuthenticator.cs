@@ -56,10 +56,17 @@ public class UserAuthenticator : IUserAuthenticator
             case AuthenticationType.Windows:
                 try
                 {
-                    using var domainContext = new PrincipalContext(ContextType.Domain);
-                    if (domainContext.ValidateCredentials(login, password))
+                    try
                     {
-                        return AuthenticationResult(true);
+                        using var domainContext = new PrincipalContext(ContextType.Domain);
+                        if (domainContext.ValidateCredentials(login, password))
+                        {
+                            return AuthenticationResult(true);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.LogWarning(e, "Domain authentication unavailable, trying local machine accounts");
                     }
                         
                     using var machineContext = new PrincipalContext(ContextType.Machine);
