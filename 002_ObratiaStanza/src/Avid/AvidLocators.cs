@@ -115,7 +115,15 @@ public class AvidLocators
     {
         private const string UpnIdentity = "Vantage\\IAvidInterplayInfrastructure";
 
-        public void Dispose() => Close();
+        public void Dispose()
+        {
+            try
+            {
+                if (State != CommunicationState.Faulted) Close(); else Abort();
+            }
+            catch (CommunicationException) { Abort(); }
+            catch (TimeoutException) { Abort(); }
+        }
 
         public static Uri FormatAddress(string address, int port) =>
             new Uri($"http://{address}:{port}/services/Infrastructure");
@@ -145,7 +153,15 @@ public class AvidLocators
     {
         private const string UpnIdentity = "Vantage\\IAvidInterplayAssets";
 
-        public void Dispose() => Close();
+        public void Dispose()
+        {
+            try
+            {
+                if (State != CommunicationState.Faulted) Close(); else Abort();
+            }
+            catch (CommunicationException) { Abort(); }
+            catch (TimeoutException) { Abort(); }
+        }
 
         public static Uri FormatAddress(string address, int port) =>
             new Uri($"http://{address}:{port}/services/Assets");
