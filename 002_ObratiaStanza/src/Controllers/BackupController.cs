@@ -36,7 +36,7 @@ namespace Obratia.Stanza.Controllers
             var file = await _backupProjects.ExportProjectsToTempFile(createBackupRequest.ProjectsToBackup);
 
             string destFileOnServer = file;
-            return File(System.IO.File.OpenRead(destFileOnServer), "application/octet-stream", createBackupRequest.BackupFileName + ".db");
+            return File(new FileStream(destFileOnServer, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose), "application/octet-stream", createBackupRequest.BackupFileName + ".db");
         }
 
         [HttpPost("upload")]
@@ -51,7 +51,7 @@ namespace Obratia.Stanza.Controllers
                 return new Failure("Specified file is empty");
             }
             // generate valid file path on current system
-            var filePath = Path.ChangeExtension(Path.GetTempFileName(), ".db");
+            var filePath = Path.ChangeExtension(Converters.Workflow.WflTools.GetTempName(), ".db");
             var stream = System.IO.File.Create(filePath);
             await using (stream)
             {
