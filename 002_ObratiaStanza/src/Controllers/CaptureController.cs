@@ -137,6 +137,7 @@ public class CaptureController : Controller
         catch (Exception e)
         {
             _logger.LogError(e, "An error occured during speech-to-text processing");
+            return StatusCode(500, new { message = "Speech-to-text processing could not be started" });
         }
 
         return Ok(ProjectInfoDto.FromProject(newProject));
