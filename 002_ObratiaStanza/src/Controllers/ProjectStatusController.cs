@@ -75,6 +75,11 @@ namespace Obratia.Stanza.Controllers
                 return StatusCode(StatusCodes.Status403Forbidden, new NotAuthorized());
             }
 
+            if (command is null)
+            {
+                return BadRequest(ModelState);
+            }
+
             var result = await _mediator.Send(command);
 
             // The discard arm throws, so a handler result type not listed here surfaces as an
@@ -96,6 +101,11 @@ namespace Obratia.Stanza.Controllers
             if (!_userAuthenticator.CanPerformAction(ActionType.ManageProjectStatuses))
             {
                 return StatusCode(StatusCodes.Status403Forbidden, new NotAuthorized());
+            }
+
+            if (command is null)
+            {
+                return BadRequest(ModelState);
             }
 
             // Reorder takes the whole command from the body; the response carries no payload, only
@@ -122,6 +132,11 @@ namespace Obratia.Stanza.Controllers
             if (!_userAuthenticator.CanPerformAction(ActionType.ManageProjectStatuses))
             {
                 return StatusCode(StatusCodes.Status403Forbidden, new NotAuthorized());
+            }
+
+            if (command is null)
+            {
+                return BadRequest(ModelState);
             }
 
             // The route id overwrites any StatusId sent in the body, so the URL decides which
