@@ -52,59 +52,66 @@ namespace Obratia.Stanza.Controllers
             // name.
             var outputDirname = $"Obratia-Stanza-logs-{DateTime.UtcNow:s}".Replace(":", "");
             var outputFilename = $"{outputDirname}.zip";
-            var tempOutputDirectory = Path.Combine(Path.GetTempPath(), outputDirname);
+            var tempOutputDirectory = Path.Combine(Path.GetTempPath(), $"{outputDirname}-{Guid.NewGuid():N}");
             // The zip goes beside the temp folder, not inside it, so zipping the folder cannot
             // include the archive itself.
-            var tempOutputPath = Path.Combine(Path.GetTempPath(), outputFilename);
+            var tempOutputPath = $"{tempOutputDirectory}.zip";
             
             // Throws DirectoryNotFoundException if the data folder is missing. That exception
             // leaves the action before any zip is made.
-            CopyFilesWithSpecificExtensionsToDirectory(srcPath, tempOutputDirectory);
-            
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            try
             {
-                // Only the top level of /var/log is scanned, keeping files whose names start with
-                // the product's reverse-domain prefix.
-                var unixMacLogsDirectory = new DirectoryInfo("/var/log");
-                if (unixMacLogsDirectory.Exists)
+                CopyFilesWithSpecificExtensionsToDirectory(srcPath, tempOutputDirectory);
+                
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
-                    var filesToCopy = unixMacLogsDirectory
-                        .EnumerateFiles()
-                        .Where(x => x.Name.StartsWith("net.obratia.stanza"));
-
-                    foreach (var file in filesToCopy)
+                    // Only the top level of /var/log is scanned, keeping files whose names start with
+                    // the product's reverse-domain prefix.
+                    var unixMacLogsDirectory = new DirectoryInfo("/var/log");
+                    if (unixMacLogsDirectory.Exists)
                     {
-                        var fileDest = Path.Combine(tempOutputDirectory, file.Name);
+                        var filesToCopy = unixMacLogsDirectory
+                            .EnumerateFiles()
+                            .Where(x => x.Name.StartsWith("net.obratia.stanza"));
 
-                        // Overwrite is off, so a name already copied from the data folder throws
-                        // IOException instead of replacing it.
-                        file.CopyTo(fileDest, false);
+                        foreach (var file in filesToCopy)
+                        {
+                            var fileDest = Path.Combine(tempOutputDirectory, file.Name);
+
+                            // Overwrite is off, so a name already copied from the data folder throws
+                            // IOException instead of replacing it.
+                            file.CopyTo(fileDest, false);
+                        }
+                    }
+
+                    // File.Copy without overwrite also throws if the destination name is already
+                    // taken.
+                    if (System.IO.File.Exists("/tmp/stanza.preinstall"))
+                    {
+                        System.IO.File.Copy("/tmp/stanza.preinstall", Path.Combine(tempOutputDirectory, "stanza.preinstall"));
+                    }
+
+                    if (System.IO.File.Exists("/tmp/stanza.postinstall"))
+                    {
+                        System.IO.File.Copy("/tmp/stanza.postinstall", Path.Combine(tempOutputDirectory, "stanza.postinstall"));
                     }
                 }
 
-                // File.Copy without overwrite also throws if the destination name is already
-                // taken.
-                if (System.IO.File.Exists("/tmp/stanza.preinstall"))
-                {
-                    System.IO.File.Copy("/tmp/stanza.preinstall", Path.Combine(tempOutputDirectory, "stanza.preinstall"));
-                }
-
-                if (System.IO.File.Exists("/tmp/stanza.postinstall"))
-                {
-                    System.IO.File.Copy("/tmp/stanza.postinstall", Path.Combine(tempOutputDirectory, "stanza.postinstall"));
-                }
+                // Each request gets its own temp names, so requests in the same second do not meet
+                // each other's files.
+                ZipFile.CreateFromDirectory(tempOutputDirectory, tempOutputPath);
             }
-
-            // Requests in the same second share these names, so the later one meets existing files
-            // and throws IOException while copying or zipping.
-            ZipFile.CreateFromDirectory(tempOutputDirectory, tempOutputPath);
-            // Deleting recursively removes the copied files; only the zip stays in the temp
-            // directory.
-            Directory.Delete(tempOutputDirectory, true);
+            finally
+            {
+                // Deleting recursively removes the copied files; only the zip stays in the temp
+                // directory.
+                if (Directory.Exists(tempOutputDirectory))
+                    Directory.Delete(tempOutputDirectory, true);
+            }
             
             // FileStreamResult disposes the stream once the response has been written, which
-            // closes the zip file handle.
-            var fileStream = System.IO.File.Open(tempOutputPath, FileMode.Open);
+            // closes the zip file handle and deletes the zip.
+            var fileStream = new FileStream(tempOutputPath, FileMode.Open, FileAccess.Read, FileShare.None, 4096, FileOptions.DeleteOnClose);
             return File(fileStream, "application/zip", outputFilename);
         }
 
