@@ -54,10 +54,9 @@ namespace Obratia.Stanza.Controllers
         [AllowAnonymous] // This is needed so the GLIM worker (HQ or Remote) will be able to access it
         public IActionResult LogIn()
         {
-            // The ?? only applies when Identity is null, falling back to whether the mode is None.
-            // When Identity exists, only an already authenticated user is redirected; an anonymous
-            // user continues to the checks below even in None mode.
-            if ((HttpContext.User.Identity?.IsAuthenticated ?? _userAuthenticator.Authentication == AuthenticationType.None) )
+            // An already authenticated user is redirected, and so is every visitor in None mode,
+            // whether or not an identity is present.
+            if (HttpContext.User.Identity?.IsAuthenticated == true || _userAuthenticator.Authentication == AuthenticationType.None)
             {
                 return Redirect("/"); // if no authentication is configured in stanza we don't need to do any logging ion stuff
             }
@@ -74,8 +73,7 @@ namespace Obratia.Stanza.Controllers
                 return Redirect("/"); // if already logged in redirect to home page
             }
             
-            // Reached in form login mode, and also in None mode for an anonymous user with an
-            // identity. The view uses Authentication to decide what to render.
+            // Reached in form login mode. The view uses Authentication to decide what to render.
             return View(new LogInModel { Authentication = _userAuthenticator.Authentication }); 
         }
 
@@ -158,7 +156,7 @@ namespace Obratia.Stanza.Controllers
                 if (HttpContext.Request.Query.TryGetValue("error", out StringValues error))
                 {
                     // Forwards the error so the logged-out page can show why sign-in ended.
-                    redirectUrl += $"?error={error}";
+                    redirectUrl += "?error=" + System.Web.HttpUtility.UrlEncode(error.ToString());
                 }
                 await HttpContext.SignOutAsync("OpenIdConnect",
                     new AuthenticationProperties { RedirectUri = redirectUrl });
@@ -179,8 +177,8 @@ namespace Obratia.Stanza.Controllers
 
             if (HttpContext.Request.Query.TryGetValue("error", out StringValues errorValue))
             {
-                // Decodes the forwarded message before it is put into the view model.
-                error = System.Web.HttpUtility.UrlDecode(errorValue.ToString());
+                // The query value is already decoded when it is put into the view model.
+                error = errorValue.ToString();
             }
             
             return View(new LogOutModel { Error = error}); 
