@@ -109,7 +109,7 @@ namespace Obratia.Stanza.Converters
 
 			for (var i = 0; i < ttmls.Length; i++)
 			{
-				_stls[i] = Path.ChangeExtension(Path.GetTempFileName(), ".stl");
+				_stls[i] = Path.ChangeExtension(GetTempName(), ".stl");
 				var script = $@"
                 var reader = new ContainerReader({GetScriptPath(ttmls[i])});
                 var writer = new ContainerWriter({GetScriptPath(_stls[i])}, 'sdoc');
