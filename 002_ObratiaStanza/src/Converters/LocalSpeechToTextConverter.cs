@@ -37,6 +37,7 @@ namespace Obratia.Stanza.Converters
         private readonly ICollection<int> _selectedChannels;
         private float _duration;
         private bool _firstResult = true;
+        private Task _appendTask = Task.CompletedTask;
         private TtsResultFormatter? _ttsResultFormatter;
         private bool _isOffsetted = false;
         private string? _model;
@@ -575,12 +576,18 @@ namespace Obratia.Stanza.Converters
             // we need to check if it is the first result so the client can determine the source language
             if (_paragraphUpdate % 10 == 0)
             {
-                _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult);
+                _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
                 _firstResult = false;
 
                 // remove all paragraphs
                 Task task = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select((PElementWrapper pw) => pw.Id));
             }
+        }
+
+        private async Task AppendAfter(Task previous, string ttml, bool first)
+        {
+            await previous;
+            await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
         }
 
         private string[] TokenizeText(string text, string language = null)
@@ -631,6 +638,7 @@ namespace Obratia.Stanza.Converters
                 // drain remaining words
                 _ttsResultFormatter.Drain();
 
+                await _appendTask;
                 await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
             }
             catch (OperationCanceledException)

@@ -40,6 +40,7 @@ public class LocalTranslationConverter : IDisposable
     private bool _firstResult = true;
     private int _paragraphUpdate;
     private readonly bool _useGpu;
+    private Task _appendTask = Task.CompletedTask;
 
     private TtmlWrapper _ttml;
     private ProgramDto _sourceProgram;
@@ -282,10 +283,16 @@ public class LocalTranslationConverter : IDisposable
         _ttml.AddParagraph(pElement);
         _paragraphUpdate++;
 
-        _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult);
+        _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
         _firstResult = false;
             
         var ret = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select(pw => pw.Id));
+    }
+
+    private async Task AppendAfter(Task previous, string ttml, bool first)
+    {
+        await previous;
+        await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
     }
         
     public async Task Start()
@@ -350,6 +357,7 @@ public class LocalTranslationConverter : IDisposable
                 token: _cancellationToken, otherSettings: $"{_srcLang},{_trgLang}", model:((_model ?? LlmModels.trg3_fast).ToString()), useGpu: _useGpu, validate: _validate, prompt: _prompt, think: _think);
             await runner.GetFinalResult(_cancellationToken);
             _ttsResultFormatter.Emit();
+            await _appendTask;
             await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
         }
         catch (OperationCanceledException e)

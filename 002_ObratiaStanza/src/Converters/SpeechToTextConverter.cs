@@ -66,6 +66,7 @@ public class SpeechToTextConverter : IDisposable
     private TtmlWrapper _ttml;
     private int _paragraphUpdate;
     private bool _firstResult = true;
+    private Task _appendTask = Task.CompletedTask;
     private string _speakerChangeIndicator = "";
 
     public SpeechToTextConverter(ILogger<SpeechToTextConverter> logger, ProjectFullDto projectDto, ProgramDto programDto, Guid operationId, string avidMobId, IManagerModel managerModel, ILongRunningOperationsNotificator longRunningOperationsNotificator, TtsSettings ttsCredentials, AvidCredentials avidCredentials, ICollection<int> selectedChannels, bool isOffsetted, int trackNumber, string selectedSttProjectId, CancellationToken cancellationToken, SpeechmaticsSettings speechmaticsSettings = null, SpeechmaticsJob speechmaticsJob = null)
@@ -284,6 +285,12 @@ public class SpeechToTextConverter : IDisposable
     }
     
     // Add the text strings to the locator dialog box
+    private async Task AppendAfter(Task previous, string ttml, bool first)
+    {
+        await previous;
+        await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
+    }
+
     private void AddParagraph(string paragraphText, float? begin, float? end, double confidence)
     {
         XElement content = new(TtmlNamespaces.Ttml + "p");
@@ -312,7 +319,7 @@ public class SpeechToTextConverter : IDisposable
         _paragraphUpdate++;
         if (_paragraphUpdate % 10 == 0)
         {
-            _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult);
+            _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
             _firstResult = false;
             var _ = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select(pw => pw.Id));
         }
@@ -583,6 +590,7 @@ public class SpeechToTextConverter : IDisposable
 
         _ttsResultFormatter.Drain();
         _locators?.OnCompleted();
+        await _appendTask;
         await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, _ttml.ToString(), _firstResult, true);
 
         if (_sendLocatorsTask != null)
