@@ -21,9 +21,19 @@ namespace Obratia.Stanza.Converters
         {
             _filePath = fullFileNameWithoutExtension + "." + GetExtension(extension);
             _cancellationToken = cancellationToken;
-            InitializeReader(ttml);
-            InitializeConverter(ttml, profile, timeFormat, setFramerate, framerate, setAspectRatio, arNumerator, arDenominator, language, allowOverlaps, demoMode);
-            InitializeWriter();
+            try
+            {
+                InitializeReader(ttml);
+                InitializeConverter(ttml, profile, timeFormat, setFramerate, framerate, setAspectRatio, arNumerator, arDenominator, language, allowOverlaps, demoMode);
+                InitializeWriter();
+            }
+            catch
+            {
+                _reader?.Dispose();
+                _converter?.Dispose();
+                _writer?.Dispose();
+                throw;
+            }
         }
 
         public static string GetExtension(string ext)
@@ -39,6 +49,7 @@ namespace Obratia.Stanza.Converters
         {
             return Task.Run(() =>
             {
+                var completed = false;
                 try
                 {
                     while(true)
@@ -82,10 +93,24 @@ namespace Obratia.Stanza.Converters
 
                         sampleRead.Dispose();
                     }
+                    completed = true;
                 }
                 finally
                 {
-                    Dispose();
+                    if (completed)
+                    {
+                        Dispose();
+                    }
+                    else
+                    {
+                        try
+                        {
+                            Dispose();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
                 }
             });
         }
@@ -95,9 +120,15 @@ namespace Obratia.Stanza.Converters
         public void Dispose()
         {
             _reader.Dispose();
-            ResultEx.Check(_converter.End());
-            _converter.Dispose();
-            _writer.Dispose();
+            try
+            {
+                ResultEx.Check(_converter.End());
+            }
+            finally
+            {
+                _converter.Dispose();
+                _writer.Dispose();
+            }
         }
 
         private void InitializeWriter()
