@@ -33,7 +33,7 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
             {
                 return false;
             }
-            for (var Index = 0; Index < Variants.Count; Index++)
+            for (var Index = 0; Variants != null && Index < Variants.Count; Index++)
             {
                 if (!Variants[Index].Equals(OtherFragment.Variants[Index]))
                 {
@@ -46,7 +46,7 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
         public override int GetHashCode()
         {
             var HashA = StartTime.GetHashCode() + EndTime.GetHashCode();
-            foreach (var Vartiant in Variants)
+            foreach (var Vartiant in Variants ?? Enumerable.Empty<Variant>())
             {
                 HashA += Vartiant.GetHashCode();
             }
