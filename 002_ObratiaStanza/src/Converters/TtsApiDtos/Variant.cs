@@ -32,7 +32,7 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
         }
         public override  int GetHashCode()
         {
-            return Confidence.GetHashCode() + Fragment.GetHashCode() + (Speaker ?? "").GetHashCode();
+            return Confidence.GetHashCode() + (Fragment ?? "").GetHashCode() + (Speaker ?? "").GetHashCode();
         }
     }
 }
