@@ -21,6 +21,8 @@ public class TtsClient : ISpeechClient, IDisposable
         Converters = { new JsonStringEnumConverter() }
     };
 
+    private static readonly HttpClient SharedHttpClient = new ();
+
     private readonly ClientWebSocket _wsClient;
     private readonly Uri _url;
     private string _accessKey;
@@ -92,7 +94,12 @@ public class TtsClient : ISpeechClient, IDisposable
             while (true)
             {
                 Memory<byte> memory = buffer.AsMemory(startIndex, buffer.Length - startIndex);
-                ValueWebSocketReceiveResult result = await _wsClient.ReceiveAsync(memory, cancellationToken);
+                Task<ValueWebSocketReceiveResult> receiveTask = _wsClient.ReceiveAsync(memory, cancellationToken).AsTask();
+                if (pollTask != null && await Task.WhenAny(receiveTask, pollTask) == pollTask && pollTask.IsFaulted)
+                {
+                    await pollTask;
+                }
+                ValueWebSocketReceiveResult result = await receiveTask;
                 if (cancellationToken.IsCancellationRequested)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -202,7 +209,7 @@ public class TtsClient : ISpeechClient, IDisposable
             // Generate current time and round millisecond to integer second precision since our servers only work
             // with these type of timestamps. Generate string formatted the way the spec requires.
             DateTime currentTime = DateTime.UtcNow;
-            currentTime = currentTime.AddMilliseconds(-currentTime.Millisecond);
+            currentTime = currentTime.AddTicks(-(currentTime.Ticks % TimeSpan.TicksPerSecond));
             string timestamp = currentTime.ToString("O");
 
             // Sadly .NET does not support RFC 3986 of UrlEncode so we need to sort this out ourselves
@@ -235,10 +242,10 @@ public class TtsClient : ISpeechClient, IDisposable
 
     public async Task<string> GetApiResponse(Uri url, CancellationToken token, int retryDelay = 5000, int retryCount = 3)
     {
-        var client = new HttpClient();
+        var client = SharedHttpClient;
         while (!token.IsCancellationRequested && retryCount > 0)
         {
-            HttpResponseMessage response = await client.GetAsync(url, token);
+            using HttpResponseMessage response = await client.GetAsync(url, token);
             if (!response.IsSuccessStatusCode)
             {
                 // For 5xx the error is temporary
