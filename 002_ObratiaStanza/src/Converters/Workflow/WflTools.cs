@@ -27,7 +27,7 @@ public class WflTools
                 {
                     message = await ReadJson(reader, token);
                 }
-                catch (Exception)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     break;
                 }
@@ -143,7 +143,19 @@ public class WflTools
             await handler;
 
             // wait for process exit
-            await process.WaitForExitAsync(cancellationToken);
+            try
+            {
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    Console.Error.WriteLine("WflRunner process terminated");
+                }
+                throw;
+            }
             if (!process.HasExited)
             {
                 process.Kill();
