@@ -19,7 +19,9 @@ public class AddProjectStatusHandler : ICommandHandler<AddProjectStatus, Result>
     public async ValueTask<Result> Handle(AddProjectStatus command, CancellationToken cancellationToken)
     {
         // Last step number
-        var lastStepNumber = await _dbContext.ProjectStatuses.MaxAsync(ps => ps.StepNumber, cancellationToken);
+        var lastStepNumber = await _dbContext.ProjectStatuses.AnyAsync(cancellationToken)
+            ? await _dbContext.ProjectStatuses.MaxAsync(ps => ps.StepNumber, cancellationToken)
+            : -1;
 
         var newProjectStatus =
             new ProjectStatus(lastStepNumber + 1, command.Name);
