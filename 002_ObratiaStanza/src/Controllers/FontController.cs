@@ -61,7 +61,7 @@ public class FontController : Controller
         {
             fontFile = HttpUtility.UrlDecode(fontFile);
             var ext = Path.GetExtension(fontFile);
-            if (!Obratia.Stanza.Fonts.FontManager.FontExtensions.Contains(ext) ||
+            if (!Obratia.Stanza.Fonts.FontManager.FontExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase) ||
                 fontFile.Contains("..") ||
                 fontFile.Contains(Path.DirectorySeparatorChar))
             {
@@ -69,7 +69,7 @@ public class FontController : Controller
                 return (IActionResult) new StatusCodeResult(403);
             }
 
-            var mimeType = "font/" + ext.Substring(1);
+            var mimeType = "font/" + ext.Substring(1).ToLowerInvariant();
             foreach (var fontsPath in _fontManager.GetFontPaths())
             {
                 var requestedFont = Path.Combine(fontsPath, fontFile);

@@ -14,8 +14,7 @@ namespace Obratia.Stanza.Fonts;
 public class FontManager : IFontManager
 {
 	/// <summary>
-	/// Matched against Path.GetExtension with case-sensitive equality, so a file ending in .TTF is
-	/// skipped.
+	/// Matched against Path.GetExtension ignoring case, so a file ending in .TTF is also found.
 	/// </summary>
 	public static string[] FontExtensions = [".ttf", ".ttc", ".otf"];
 	private readonly IFontSettingsManager _settingsManager;
@@ -92,7 +91,7 @@ public class FontManager : IFontManager
 			foreach (var fontFile in Directory.GetFiles(systemFontFolder))
 			{
 				var extension = Path.GetExtension(fontFile);
-				if (FontExtensions.Contains(extension))
+				if (FontExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))
 				{
 					// A fresh collection per file limits the returned families to this file, so
 					// the path recorded for a family is the file it came from.
@@ -103,7 +102,7 @@ public class FontManager : IFontManager
 					{
 						// A .ttc file can hold several families, so AddCollection returns all of
 						// them; other files yield a single family.
-						if (extension == ".ttc")
+						if (string.Equals(extension, ".ttc", StringComparison.OrdinalIgnoreCase))
 						{
 							families = collection.AddCollection(fontFile);
 						}
