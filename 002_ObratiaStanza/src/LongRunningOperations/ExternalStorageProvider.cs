@@ -54,7 +54,7 @@ public static class ExternalStorageProvider
 
     public static string GetPresignedUrl(S3Path s3Path)
     {
-        var client = CreateAwsS3Client(s3Path.AccessKey, s3Path.SecretAccessKey, s3Path.Region);
+        using var client = CreateAwsS3Client(s3Path.AccessKey, s3Path.SecretAccessKey, s3Path.Region);
 
         var request = new GetPreSignedUrlRequest
         {
@@ -71,7 +71,7 @@ public static class ExternalStorageProvider
 
     public static string GetPresignedUrl(GenericS3Path gs3Path)
     {
-        var client = CreateGenericS3Client(gs3Path.AccessKey, gs3Path.SecretAccessKey, gs3Path.ServerUrl);
+        using var client = CreateGenericS3Client(gs3Path.AccessKey, gs3Path.SecretAccessKey, gs3Path.ServerUrl);
 
         var request = new GetPreSignedUrlRequest
         {
@@ -99,7 +99,7 @@ public static class ExternalStorageProvider
 	{
 		string tempFileName = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
 		
-		var client = CreateGoogleStorageClient(googleCloudPath.ConnectionString);
+		using var client = CreateGoogleStorageClient(googleCloudPath.ConnectionString);
 		
 		using var memStream = new MemoryStream();
 		await client.DownloadObjectAsync(googleCloudPath.Bucket, googleCloudPath.Path[1..], memStream);
@@ -119,7 +119,7 @@ public static class ExternalStorageProvider
 		string tempFileName = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
 		
 		var blobClient = CreateBlobClient(azurePath.ConnectionString, azurePath.Container, azurePath.Path[1..]);
-		BlobDownloadInfo blobDownloadInfo = await blobClient.DownloadAsync();
+		using BlobDownloadInfo blobDownloadInfo = await blobClient.DownloadAsync();
 
 		using var memStream = new MemoryStream();
 		await blobDownloadInfo.Content.CopyToAsync(memStream);
