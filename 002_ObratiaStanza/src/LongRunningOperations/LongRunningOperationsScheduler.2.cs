@@ -578,8 +578,17 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
             {
                 _logger.LogDebug("CancelOperation remove {id} from globalResourceQueue for {host}",
                     operation.Id, parentExclusiveResourceHost);
-                _globalResourceQueue[parentExclusiveResourceHost] = new ConcurrentQueue<OperationDto>(queue.Where(op =>
-                    op.Id != operation.Id));
+                lock (_globalResourceLocks)
+                {
+                    int count = queue.Count;
+                    for (int i = 0; i < count; i++)
+                    {
+                        if (queue.TryDequeue(out var queued) && queued.Id != operation.Id)
+                        {
+                            queue.Enqueue(queued);
+                        }
+                    }
+                }
             }
         }
         
@@ -642,8 +651,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
             }
         }
             
-        successOperationsDto = _globalOperationsDictionary.Values
-            .SelectMany(x => x.Values.SelectMany(y => y. Select(OperationDto.ToDto))).ToArray();
+        successOperationsDto = GetAllOperations().ToArray();
         await _longRunningOperationsNotificator.UpdateOperationsList(successOperationsDto);
         return new Success();
     }
@@ -859,12 +867,19 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
     public async Task ReleaseWorkerResources(string workerUri)
     {
         Dictionary<Guid, List<Operation>> pdic;
-        if (_globalOperationsDictionary.TryGetValue(workerUri, out pdic))
+        List<List<Operation>> snapshot = new List<List<Operation>>();
+        lock (_syncObject)
+        {
+            if (_globalOperationsDictionary.TryGetValue(workerUri, out pdic))
+            {
+                snapshot = pdic.Values.Select(x => x.ToList()).ToList();
+            }
+        }
         {
             // worker has crashed, so fail all the pending operations
-            foreach (var kvp in pdic)
+            foreach (var ops in snapshot)
             {
-                foreach (var operation in kvp.Value)
+                foreach (var operation in ops)
                 {
                     switch (operation.Status)
                     {
@@ -901,11 +916,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
         // queues are maintained for each host name regardless of which nic the processing happens on
         var host = GetHost(operationDto.ProcessingHost);
 
-        if (!_globalResourceQueue.TryGetValue(host, out var queue))
-        {
-            _globalResourceQueue[host] = new ConcurrentQueue<OperationDto>();
-            queue = _globalResourceQueue[host];
-        }
+        var queue = _globalResourceQueue.GetOrAdd(host, _ => new ConcurrentQueue<OperationDto>());
 
         // notify the current runner that a new request is waiting
         if (_globalResourceLocks.TryGetValue(host, out var locked))
