@@ -151,5 +151,10 @@ public class LongRunningOperationsWorker : BackgroundService
     }
 
     public bool IsRunningOperation(Guid operationId)
-        => _scheduledOperations.Any(operation => operation.Id == operationId && operation.Status == OperationStatus.Running);
+    {
+        lock (_syncObject)
+        {
+            return _scheduledOperations.Any(operation => operation.Id == operationId && operation.Status == OperationStatus.Running);
+        }
+    }
 }
