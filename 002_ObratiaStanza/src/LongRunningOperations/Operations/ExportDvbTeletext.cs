@@ -63,10 +63,16 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
             var (videoPath, isTempFile) = await ExternalStorageProvider.GetMediaPath(physPathResolver.ResolvePath(Video.OriginalPath));
             var converter = new DvbTeletextMuxer(_logger, dibProperties, Id, Ttmls, videoPath, Offset, DropFrame, Settings, DemoMode, ExportLocation,_longRunningOperationsNotificator, FileNameFullWithoutExtension, CancellationToken);
 
-            await converter.Start();
-            if (isTempFile && File.Exists(videoPath))
+            try
             {
-                File.Delete(videoPath);
+                await converter.Start();
+            }
+            finally
+            {
+                if (isTempFile && File.Exists(videoPath))
+                {
+                    File.Delete(videoPath);
+                }
             }
 
             return new ExportOperationResult(
