@@ -74,10 +74,16 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
             var converter = new TextMuxer(_logger, dibProperties, Id, Ttmls, videoPath, Format, TextType, Offset, DropFrame, Settings, XdsSettings, DemoMode, ExportLocation,
                 _longRunningOperationsNotificator, FileNameFullWithoutExtension, CancellationToken);
 
-            await converter.Start();
-            if (isTempFile && File.Exists(videoPath))
+            try
             {
-                File.Delete(videoPath);
+                await converter.Start();
+            }
+            finally
+            {
+                if (isTempFile && File.Exists(videoPath))
+                {
+                    File.Delete(videoPath);
+                }
             }
 
             return new ExportOperationResult(
