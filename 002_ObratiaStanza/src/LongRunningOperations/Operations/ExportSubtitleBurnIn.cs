@@ -68,10 +68,16 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
             var (videoPath, isTempFile) = await ExternalStorageProvider.GetMediaPath(physPathResolver.ResolvePath(SourceVideo.OriginalPath));
             var converter = new BurnInConverter(_logger, _serviceProvider, Id, Ttml, videoPath, Width, Height, Format, Bitrate, Offset, DemoMode, ExportLocation, _longRunningOperationsNotificator, FileNameFullWithoutExtension, CancellationToken);
 
-            await converter.Start();
-            if (isTempFile && File.Exists(videoPath))
+            try
             {
-                File.Delete(videoPath);
+                await converter.Start();
+            }
+            finally
+            {
+                if (isTempFile && File.Exists(videoPath))
+                {
+                    File.Delete(videoPath);
+                }
             }
 
             return new ExportOperationResult(
