@@ -64,10 +64,16 @@ public class ExportTeletext : Operation
         var physicalPathResolver = scope.ServiceProvider.GetRequiredService<IPhysicalPathResolver>();
         var (videoPath, isTempFile) = await ExternalStorageProvider.GetMediaPath(physicalPathResolver.ResolvePath(Video.OriginalPath));
         var converter = new TeletextMuxer(_logger, dibProperties, Id, Ttmls, videoPath, Offset, DropFrame, Settings, DemoMode, ExportLocation, _longRunningOperationsNotificator, FileNameFullWithoutExtension, CancellationToken);
-        await converter.Start();
-        if (isTempFile && File.Exists(videoPath))
+        try
         {
-            File.Delete(videoPath);
+            await converter.Start();
+        }
+        finally
+        {
+            if (isTempFile && File.Exists(videoPath))
+            {
+                File.Delete(videoPath);
+            }
         }
         
         return new ExportOperationResult(converter.FilePath, Path.GetFileName(FileNameFullWithoutExtension) + Path.GetExtension(converter.FilePath), [ $"Teletext Project: {ProjectName}", $"Teletext pages: {converter.Pages}" ]);
