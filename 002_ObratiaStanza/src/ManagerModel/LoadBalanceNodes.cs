@@ -93,7 +93,7 @@ namespace Obratia.Stanza.ManagerModel
         {
             lock (_activeNodes)
             {
-                return _activeNodes;
+                return new Dictionary<string, ActiveNode>(_activeNodes);
             }
         }
 
