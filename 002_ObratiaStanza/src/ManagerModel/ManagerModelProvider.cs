@@ -161,9 +161,14 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
             else
             {
                 var newModel = CreateNewModel(file, true);
-                var mediaProperties = newModel.GetMediaProperties();
-                newModel.Dispose();
-                return mediaProperties;
+                try
+                {
+                    return newModel.GetMediaProperties();
+                }
+                finally
+                {
+                    newModel.Dispose();
+                }
             }
         }
     }
@@ -250,7 +255,7 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
         var currentMedia = new LoadedMedia()
         {
             Path = path,
-            Open = false,
+            Open = open,
             Device = (int)result.Device
         };
 
@@ -340,6 +345,8 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
 
     public void Dispose()
     {
+        _cleanupTimer.Stop();
+        _cleanupTimer.Dispose();
         foreach (var file in _pathModel.Keys)
         {
             Model_OnIdle(file);
@@ -374,9 +381,6 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
                 userSet = new();
                 _cachedTokens.Add(filePath, userSet);
             }
-        }
-        lock (userSet)
-        {
             userSet.Add(new(result, user, DateTime.Now.Add(TokenLifetime)));
         }
 
@@ -584,8 +588,12 @@ public class ManagerModelProvider : IManagerModelProviderWithLoadBalancing
         }
         var key = tokenString.ToString();
 
-        lock (userList)
+        lock (_tokens)
         {
+            if (!_tokens.TryAdd(path, userList))
+            {
+                userList = _tokens[path];
+            }
             userList.RemoveAll(token => DateTime.Now > token.Expiration);
             userList.Add(new Token(key, user, expiration));
         }
