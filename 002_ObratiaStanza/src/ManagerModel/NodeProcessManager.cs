@@ -77,8 +77,8 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
         _minimumLocalWorkerCount = Math.Max(_workersSettings.MinCount, 1);
         _maximumLocalWorkerCount = Math.Max(_workersSettings.MaxCount, 1);
         _maximumWorkerUptime = TimeSpan.FromSeconds(_workersSettings.MaxLifetime);
-        _monitorTask = LocalProcessMonitor();
         _protocol = configuration.GetValue<bool>("RequireHttps") ? "https" : "http";
+        _monitorTask = LocalProcessMonitor();
     }
     
     ~NodeProcessManager() {
@@ -89,7 +89,11 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     public void Dispose() {
         _cancellationSource.Cancel();
         SemaphoreSet();
-        foreach (var worker in _processes.ToList()) {
+        List<ChildProcess> workers;
+        lock (_processes) {
+            workers = _processes.ToList();
+        }
+        foreach (var worker in workers) {
             try {
                 DisconnectWorker(worker);
                 if (!worker.Handle.HasExited) {
@@ -98,7 +102,9 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
             } catch (Exception) {
                 // ignored
             } finally {
-                _processes.Remove(worker);
+                lock (_processes) {
+                    _processes.Remove(worker);
+                }
                 worker.Dispose();
             }
         }
@@ -144,7 +150,9 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     }
 
     public IEnumerable<KeyValuePair<string, ActiveNode>> GetActiveLocalNodes() {
-        return _loadBalanceNodes.GetActiveNodes().Where(node => _processes.Exists(p => p.State == ProcessState.Active && p.Uri == node.Key));
+        lock (_processes) {
+            return _loadBalanceNodes.GetActiveNodes().Where(node => _processes.Exists(p => p.State == ProcessState.Active && p.Uri == node.Key)).ToList();
+        }
     }
 
     public KeyValuePair<string, ActiveNode> GetNextActiveNode() {
@@ -164,7 +172,7 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     }
 
     public bool IsActiveNode(string uri) {
-        var worker = _processes.FirstOrDefault(p => p.Uri == uri);
+        var worker = GetMatchingChildProcess(uri);
         if (worker == null) {
             return true;
         }
@@ -192,7 +200,9 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     }
 
     private ChildProcess GetMatchingChildProcess(string uri) {
-        return _processes.FirstOrDefault(process => process.Uri == uri);
+        lock (_processes) {
+            return _processes.FirstOrDefault(process => process.Uri == uri);
+        }
     }
 
     private void RetireWorker(ChildProcess worker, string reason) {
@@ -248,7 +258,9 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     }
 
     public IEnumerable<KeyValuePair<string, ActiveNode>> GetConnectedLocalNodes() {
-        return _loadBalanceNodes.GetActiveNodes().Where(node => _processes.Exists(p => p.Uri == node.Key));
+        lock (_processes) {
+            return _loadBalanceNodes.GetActiveNodes().Where(node => _processes.Exists(p => p.Uri == node.Key)).ToList();
+        }
     }
 
     private IEnumerable<OperationDto> GetOperations(string uri) {
@@ -259,8 +271,11 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
     public Stats GetStats() {
         var workerStats = new List<WorkerStats>();
         var connectedNodes = GetConnectedLocalNodes();
-        var remoteNodes = _loadBalanceNodes.GetActiveNodes().Where(node => 
-            !_processes.Any(p => p.Uri == node.Key));
+        IEnumerable<KeyValuePair<string, ActiveNode>> remoteNodes;
+        lock (_processes) {
+            remoteNodes = _loadBalanceNodes.GetActiveNodes().Where(node => 
+                !_processes.Any(p => p.Uri == node.Key)).ToList();
+        }
         
         foreach (var node in connectedNodes) {
             var process = GetMatchingChildProcess(node.Key);
@@ -308,7 +323,11 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
             }
             var idleNodes = activeNodes.Where(node => GetLoadFactor(node) == 0);
             if (!idleNodes.Any() && nodeCount < _maximumLocalWorkerCount) {
-                await StartLocalWorker();
+                try {
+                    await StartLocalWorker();
+                } catch (Exception e) {
+                    _logger.LogError(e, "Failed to start additional local worker");
+                }
             } else if (idleNodes.Count() > 1 && nodeCount > _minimumLocalWorkerCount) {
                 // Find the oldest idle node
                 var node = idleNodes.OrderBy(GetUpTime).Last();
@@ -339,7 +358,9 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
             _operationScheduler.ReleaseWorkerResources(process.Uri);
         }
 
-        _processes.Remove(process);
+        lock (_processes) {
+            _processes.Remove(process);
+        }
         process.Dispose();
         
     }
@@ -399,11 +420,14 @@ public class NodeProcessManager : IProcessIsolationManager, IDisposable {
         var started = process.Start();
         if (!started || process.HasExited) {
             _logger.LogError("Failed to start local worker pid {pid} port {port}", process.Id, workerPort);
-            return;
+            process.Dispose();
+            throw new Exception("Failed to start local worker");
         }
         // Prepare child process information
         var worker = new ChildProcess(workerPort, process);
-        _processes.Add(worker);
+        lock (_processes) {
+            _processes.Add(worker);
+        }
         // Connect to the worker
         var node = new LoadBalanceSettings.Node(nodeString, workerPort, workerUri);
         _loadBalancingConnector.ConnectWithWorker(node, true);
