@@ -112,7 +112,7 @@ internal static class _20221129171553_AddUsersAndRoles
 		{
 			logger.LogError(e, "An exception occurred while adding user roles and administrator user, rolling transaction back");
 			transaction.Rollback();
-			return;
+			throw;
 		}
 	}
 }
