@@ -85,6 +85,7 @@ CREATE TABLE ""ProjectStatuses"" (
 		{
 			logger.LogError(e, "An exception occurred while adding project statuses, rolling transaction back");
 			transaction.Rollback();
+			throw;
 		}
 	}
 }
