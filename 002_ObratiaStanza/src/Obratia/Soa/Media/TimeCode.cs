@@ -46,6 +46,10 @@ namespace Obratia.Soa.Media
 			{
 				return false;
 			}
+			if (a.days != b.days)
+			{
+				return false;
+			}
 			return true;
 		}
 
@@ -72,6 +76,10 @@ namespace Obratia.Soa.Media
 				return true;
 			}
 			if (a.frames != b.frames)
+			{
+				return true;
+			}
+			if (a.days != b.days)
 			{
 				return true;
 			}
@@ -146,12 +154,14 @@ namespace Obratia.Soa.Media
 		public static TimeCode operator -(TimeCode a, TimeCode b)
 		{
 			TimeCode timeCode = new TimeCode(a.scale, a.duration, a.modulus, a.drop);
+			timeCode.days = a.days - b.days;
 			timeCode.TotalFrames = a.frames - b.frames;
 			return timeCode;
 		}
 		public static TimeCode operator -(TimeCode a, int b)
 		{
 			TimeCode timeCode = new TimeCode(a.scale, a.duration, a.modulus, a.drop);
+			timeCode.days = a.days;
 			timeCode.TotalFrames = a.frames - b;
 			return timeCode;
 		}
@@ -442,6 +452,7 @@ namespace Obratia.Soa.Media
 			}
 			if (frames < 0)
 			{
+				if (days > 0) days--;
 				frames += midnight;
 			}
 			int f = frames;
@@ -763,11 +774,23 @@ namespace Obratia.Soa.Media
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				int h = frames;
+				h = h * 31 + days;
+				h = h * 31 + scale.GetHashCode();
+				h = h * 31 + duration.GetHashCode();
+				h = h * 31 + (drop ? 1 : 0);
+				return h;
+			}
 		}
 		#region IComparable<TimeCode> Members
 		public int CompareTo(TimeCode other)
 		{
+			if (days != other.days)
+			{
+				return days.CompareTo(other.days);
+			}
 			return (frames - other.frames);
 		}
 		#endregion
@@ -776,6 +799,10 @@ namespace Obratia.Soa.Media
 		{
 			if (obj is TimeCode tc)
 			{
+				if (days != tc.days)
+				{
+					return days.CompareTo(tc.days);
+				}
 				return (frames - tc.frames);
 			}
 			throw new ArgumentException("The supplied object is not a TimeCode.");

@@ -112,6 +112,10 @@ namespace Obratia.Soa.Media
 			{
 				return false;
 			}
+			if (a.days != b.days)
+			{
+				return false;
+			}
 			return a.frames == b.frames;
 		}
 
@@ -141,6 +145,10 @@ namespace Obratia.Soa.Media
 				return true;
 			}
 			if (a.drop != b.drop)
+			{
+				return true;
+			}
+			if (a.days != b.days)
 			{
 				return true;
 			}
@@ -281,6 +289,7 @@ namespace Obratia.Soa.Media
 		{
 			return new TimeCode(a.scale, a.duration, a.modulus, a.drop)
 			{
+				days = a.days - b.days,
 				TotalFrames = a.frames - b.frames
 			};
 		}
@@ -764,6 +773,7 @@ namespace Obratia.Soa.Media
 
 			if (frames < 0)
 			{
+				if (days > 0) days--;
 				frames += midnight;
 			}
 
@@ -1233,8 +1243,7 @@ namespace Obratia.Soa.Media
 		{
 			if (obj is TimeCode)
 			{
-				TimeCode tc = (TimeCode)obj;
-				return TotalFrames - tc.TotalFrames;
+				return CompareTo((TimeCode)obj);
 			}
 			throw new System.ArgumentException("The supplied object is not a TimeCode.");
 		}
