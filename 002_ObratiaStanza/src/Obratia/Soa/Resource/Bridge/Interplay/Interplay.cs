@@ -733,7 +733,12 @@ namespace Obratia.Soa.Resource.Bridge.Interplay
 
         public new void Dispose()
         {
-            Close();
+            try
+            {
+                if (State != CommunicationState.Faulted) Close(); else Abort();
+            }
+            catch (CommunicationException) { Abort(); }
+            catch (TimeoutException) { Abort(); }
         }
 
         public static Uri FormatAddress(string address, int port)
@@ -769,7 +774,12 @@ namespace Obratia.Soa.Resource.Bridge.Interplay
 
         public new void Dispose()
         {
-            Close();
+            try
+            {
+                if (State != CommunicationState.Faulted) Close(); else Abort();
+            }
+            catch (CommunicationException) { Abort(); }
+            catch (TimeoutException) { Abort(); }
         }
 
         public static Uri FormatAddress(string address, int port)
