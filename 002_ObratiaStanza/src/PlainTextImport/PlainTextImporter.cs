@@ -186,7 +186,7 @@ public static class PlainTextImporter
         {
             string[] ss = s[2].Split(',', '.');
             sec = int.Parse(ss[0]);
-            ms = int.Parse(ss[1]);
+            ms = int.Parse(ss[1].PadRight(3, '0'));
         }
         else if (s.Length == 4)
         {
