@@ -103,8 +103,9 @@ public class SessionManager : ISessionManager, IDisposable
     private static void ApplyAdminSessionRemover(Dictionary<string, Session> currentSession,
         AdminSessionRemover toRemove)
     {
-        var sessionsToRemove = currentSession.Keys
-            .Where(x => x.Contains(toRemove.ConnectionId) && x.Contains(toRemove.ProjectId)).ToArray();
+        var sessionsToRemove = currentSession
+            .Where(x => x.Key.Contains(toRemove.ConnectionId) && x.Value.ProjectId?.ToString() == toRemove.ProjectId)
+            .Select(x => x.Key).ToArray();
         foreach (var sessionKey in sessionsToRemove)
         {
             currentSession.Remove(sessionKey);
@@ -119,7 +120,7 @@ public class SessionManager : ISessionManager, IDisposable
         var (currentSession, sessionLimit) = currentState;
 
         // if admin wants to open the same project without closing the app
-        if (currentSession.Values.Any(x => toAdd.SessionKey.Contains(x.Ip)
+        if (currentSession.Values.Any(x => x.ProjectId != null && toAdd.SessionKey.Contains(x.Ip)
                                            && toAdd.SessionKey.Contains(x.ProjectId.ToString())))
         {
             response.TrySetResult(new Success());
