@@ -190,7 +190,7 @@ public class ExportLocationsSettingsManager : IExportLocationsSettingsManager
 
         Result response;
 
-        if (result == null || result.Any())
+        if (result != null && result.Any())
         {
             response = new Success();
         }
