@@ -18,10 +18,11 @@ public class UserPreferencesSettingsManager : IUserPreferencesSettingsManager
 
     public async Task<UserPreferences> UpdateUserPreferences(UserPreferences userPreferences)
     {
-        _stanzaSettingsWriter.UpdatePreferredTimeFormat(userPreferences.TimeFormat);
-        _stanzaSettingsWriter.UpdateTtsConfidenceInfoShow(userPreferences.TtsConfidenceInfoShow);
-        _stanzaSettingsWriter.UpdateTtsWarningTreshold(userPreferences.TtsConfidenceWarningThreshold);
-        _stanzaSettingsWriter.UpdateTtsErrorTreshold(userPreferences.TtsConfidenceErrorThreshold);
+        var current = GetUserPreferences();
+        var isUnchanged = Equals(current.TimeFormat, userPreferences.TimeFormat)
+            && Equals(current.TtsConfidenceInfoShow, userPreferences.TtsConfidenceInfoShow)
+            && Equals(current.TtsConfidenceWarningThreshold, userPreferences.TtsConfidenceWarningThreshold)
+            && Equals(current.TtsConfidenceErrorThreshold, userPreferences.TtsConfidenceErrorThreshold);
 
         var isStanzaSettingsUpdated = new TaskCompletionSource();
         using var ttsOnChange = _userPreferences.OnChange(_ =>
@@ -29,7 +30,13 @@ public class UserPreferencesSettingsManager : IUserPreferencesSettingsManager
             isStanzaSettingsUpdated.TrySetResult();
         });
 
-        await isStanzaSettingsUpdated.Task;
+        _stanzaSettingsWriter.UpdatePreferredTimeFormat(userPreferences.TimeFormat);
+        _stanzaSettingsWriter.UpdateTtsConfidenceInfoShow(userPreferences.TtsConfidenceInfoShow);
+        _stanzaSettingsWriter.UpdateTtsWarningTreshold(userPreferences.TtsConfidenceWarningThreshold);
+        _stanzaSettingsWriter.UpdateTtsErrorTreshold(userPreferences.TtsConfidenceErrorThreshold);
+
+        if (!isUnchanged)
+            await isStanzaSettingsUpdated.Task;
         return GetUserPreferences();
     }
 
