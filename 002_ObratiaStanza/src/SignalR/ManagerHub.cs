@@ -75,6 +75,12 @@ namespace Obratia.Stanza.SignalR
 
         public void UnloadFromWorkers(string filePath)
         {
+            using var scope = _serviceProvider.CreateScope();
+            var userAuthenticator = scope.ServiceProvider.GetRequiredService<IUserAuthenticator>();
+            if (!userAuthenticator.CanPerformAction(ActionType.ManageSystem))
+            {
+                return;
+            }
             Clients.All.UnloadFileFromWorker(filePath);
         }
 
