@@ -89,7 +89,7 @@ public class BackupProjects(IServiceProvider serviceProvider, ILogger<BackupProj
             foreach (var project in projects.Where(p => existingProjectIds.Contains(p.Id)))
             {
                 project.Id = Guid.NewGuid();
-                project.Updated = DateTime.Now;
+                project.Updated = DateTime.UtcNow;
                 project.Name += " (imported)";
                 foreach (var program in project.Programs)
                 {

@@ -70,7 +70,7 @@ public class CaptureController : Controller
             VideoFileOpen = true,
             AvidMobId = request.AvidMobId,
             DueDateTime = string.IsNullOrEmpty(request.DueDateTime)
-                ? Convert.ToDateTime("1970-01-01T00:00:00.000Z")
+                ? DateTime.UnixEpoch
                 : Convert.ToDateTime(request.DueDateTime)
         };
 

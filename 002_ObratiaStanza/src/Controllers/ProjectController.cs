@@ -433,7 +433,7 @@ public class ProjectController : Controller
             });
         }
         
-        projectToUpdate.Updated = DateTime.Now;
+        projectToUpdate.Updated = DateTime.UtcNow;
         await _dbContext.SaveChangesRetryAsync(null, "UpdateProject");
 
         var result = ProjectFullDto.FromProject(projectToUpdate);

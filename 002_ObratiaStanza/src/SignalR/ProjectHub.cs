@@ -114,11 +114,11 @@ public class ProjectHub : Hub<IUpdatesClient>
         _logger = logger;
     }
 
-    public override Task OnDisconnectedAsync(Exception? exception)
+    public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        _sessionManager.RemoveAllSessionForConnectionAsync(Context.GetHttpContext()?.Connection.RemoteIpAddress?.ToString(), Context.ConnectionId);
+        await _sessionManager.RemoveAllSessionForConnectionAsync(Context.GetHttpContext()?.Connection.RemoteIpAddress?.ToString(), Context.ConnectionId);
 
-        return base.OnDisconnectedAsync(exception);
+        await base.OnDisconnectedAsync(exception);
     }
 
     public async Task<Result> Align(Guid projectId, Guid programId, IReadOnlyCollection<ParagraphId> paragraphIds, string justification, string region) {
@@ -1107,7 +1107,8 @@ public class ProjectHub : Hub<IUpdatesClient>
         var (project, program, ttml, oldTtml) = await BeginEdit(projectId, programId);
 
         var updates = new List<ParagraphUpdate>();
-        var regex = new Regex(matchWholeWord ? $"\\b{original}\\b" : original, caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
+        var escaped = Regex.Escape(original);
+        var regex = new Regex(matchWholeWord ? $"\\b{escaped}\\b" : escaped, caseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
         foreach (var pw in ttml.ParagraphWrappers)
         {
             var oldXml = pw.XElement.ToString();
@@ -1457,7 +1458,7 @@ public class ProjectHub : Hub<IUpdatesClient>
 
         var newProject = new Project(projectNameWithDefault, defaultStatus)
         {
-            DueDateTime = string.IsNullOrEmpty(dueDateTime) ? Convert.ToDateTime("1970-01-01T00:00:00.000Z") : Convert.ToDateTime(dueDateTime),
+            DueDateTime = string.IsNullOrEmpty(dueDateTime) ? DateTime.UnixEpoch : Convert.ToDateTime(dueDateTime),
             Configuration =
             {
                 Mode =   configuration.Mode,
@@ -1497,7 +1498,7 @@ public class ProjectHub : Hub<IUpdatesClient>
         var projectToUpdate = await _dbContext.Projects.AsQueryable().Include(a => a.Status).Include(a=>a.Assignee).FirstAsync(sf => sf.Id == project.Id);
 
         projectToUpdate.Name = project.Name;
-        projectToUpdate.Updated = DateTime.Now;
+        projectToUpdate.Updated = DateTime.UtcNow;
         projectToUpdate.DueDateTime = project.DueDateTime;
         projectToUpdate.Configuration.Mode = project.Configuration.Mode;
         projectToUpdate.Configuration.MaxLineCount = project.Configuration.MaxLineCount;

@@ -109,7 +109,7 @@ public class AddProjectHandler : ICommandHandler<AddProject, Result>
             SelectedTimecodeTrack = command.SelectedTimecodeTrack,
             UserDefinedTimecode = command.UserDefinedTimecode,
             DueDateTime = string.IsNullOrEmpty(command.DueDateTime)
-                              ? Convert.ToDateTime("1970-01-01T00:00:00.000Z")
+                              ? DateTime.UnixEpoch
                               : Convert.ToDateTime(command.DueDateTime),
         };
 
