@@ -265,7 +265,7 @@ public class Startup
                     {
                         var accessToken = context.TokenEndpointResponse.AccessToken;
                         var handler = new JwtSecurityTokenHandler();
-                        var jsonToken = handler.ReadJwtToken(accessToken);
+                        var jsonToken = handler.CanReadToken(accessToken) ? handler.ReadJwtToken(accessToken) : null;
                         var userInfo = context.Principal;
                         foreach (var claim in userInfo!.Claims)
                         {
@@ -363,7 +363,8 @@ public class Startup
                     policy
                         .WithMethods("GET")
                         .SetIsOriginAllowed(origin =>
-                            new Uri(origin!).IsLoopback || allowedMainHostsAddresses.Contains(origin)
+                            (Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
+                            || allowedMainHostsAddresses.Contains(origin)
                         );
                 });
             });
@@ -715,11 +716,13 @@ public class Startup
                     catch (ArgumentNullException)
                     {
                         Log.Error("Cannot find main node. Startup aborted.");
+                        lifetime.StopApplication();
                         throw;
                     }
                     catch (Exception ex)
                     {
                         Log.Error("{0} - Startup aborted.", ex.Message);
+                        lifetime.StopApplication();
                         throw;
                     }
                 }
