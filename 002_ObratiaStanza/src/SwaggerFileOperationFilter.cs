@@ -20,6 +20,8 @@ namespace Obratia.Stanza
                 !operation.RequestBody.Content.Any(request => request.Key.Equals(requestBodyType, StringComparison.InvariantCultureIgnoreCase)))
                 return;
 
+            requestBodyType = operation.RequestBody.Content.Keys.First(key => key.Equals(requestBodyType, StringComparison.InvariantCultureIgnoreCase));
+
             // Get IFormFile parameters of the action method
             var formFileParams = context.MethodInfo.GetParameters().Where(parameter => parameter.ParameterType == typeof(IFormFile));
 
