@@ -144,7 +144,7 @@ namespace Obratia.Stanza
                                ((XElement)node.NextNode).Name == TtmlNamespaces.Ttml + "span" &&
                                HasEqualAttributes(element, (XElement)node.NextNode))
                         {
-                            element.Value += ((XElement)node.NextNode).Value;
+                            element.Add(((XElement)node.NextNode).Nodes());
                             ((XElement)node.NextNode).Remove();
                         }
                     }
@@ -811,7 +811,7 @@ namespace Obratia.Stanza
                 {
                     if (!result.Value.EndsWith(WORD_SEPARATOR) && !right.Value.StartsWith(WORD_SEPARATOR))
                     {
-                        if (right.FirstNode.NodeType != XmlNodeType.Element || ((XElement)right.FirstNode).Name != TtmlNamespaces.Ttml + "br")
+                        if (right.FirstNode != null && (right.FirstNode.NodeType != XmlNodeType.Element || ((XElement)right.FirstNode).Name != TtmlNamespaces.Ttml + "br"))
                         {
                             AppendSpace(result);
                         }
