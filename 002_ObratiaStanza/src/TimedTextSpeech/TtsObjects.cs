@@ -51,7 +51,7 @@ namespace Obratia.Stanza.TimedTextSpeech
 		/// <returns>An asynchronous operation that returns the TTS project.</returns>
 		public async Task<IEnumerable<TtsProject>> LoginAndGetTtsProjects(string username, string password, string hostName)
 		{
-			var keys = await GetTtsKeys(username, password, _ttsSettings.CurrentValue.HostName);
+			var keys = await GetTtsKeys(username, password, string.IsNullOrEmpty(hostName) ? _ttsSettings.CurrentValue.HostName : hostName);
 
 			// Failed logins come back as a default TtsKeys with null keys, which lands here and
 			// yields an empty list.
@@ -89,7 +89,8 @@ namespace Obratia.Stanza.TimedTextSpeech
 			var res = await response.Content.ReadAsStringAsync();
 			// The project array sits under a top-level "projects" property, and GetProperty throws
 			// KeyNotFoundException if it is missing.
-			var resrr = JsonDocument.Parse(res).RootElement.GetProperty("projects");
+			using var doc = JsonDocument.Parse(res);
+			var resrr = doc.RootElement.GetProperty("projects");
 			return JsonSerializer.Deserialize<List<TtsProject>>(resrr);
 		}
 
