@@ -8,6 +8,7 @@
  * value.
  */
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Obratia.Stanza.Converters.Teletext;
@@ -48,11 +49,11 @@ internal static class TtmlWrapperHelper
 	/// <summary>
 	/// Scales by 10000 and rounds so that equal values written differently compare equal, for
 	/// example "1", "1.0" and "1.00001" all give 10000. Text that does not parse gives 0, and
-	/// float.TryParse uses the current culture.
+	/// float.TryParse uses the invariant culture.
 	/// </summary>
 	private static int ParseFloat(string value)
 	{
-		if (!float.TryParse(value, out var result))
+		if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result))
 		{
 			return 0;
 		}
@@ -78,7 +79,7 @@ internal static class TtmlWrapperHelper
 				if ((num = value.IndexOf(text2)) > 0)
 				{
 					text = text2;
-					double.TryParse(value.Substring(0, num), out result);
+					double.TryParse(value.Substring(0, num), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
 					break;
 				}
 			}
@@ -192,8 +193,8 @@ internal static class TtmlWrapperHelper
 
 	/// <summary>
 	/// An empty or absent attribute gives the colour mapped to RegionDefaults.backgroundColor,
-	/// which must be a key of ColorNameMap. Values starting with '#' are returned unchanged, so
-	/// "#fff" and "#ffffffff" do not match each other.
+	/// which must be a key of ColorNameMap. "#rrggbb" gets an opaque alpha like the names and rgb();
+	/// other values starting with '#' are returned unchanged, so "#fff" and "#ffffffff" do not match.
 	/// </summary>
 	public static string ParseColor(XAttribute a)
 	{
@@ -204,7 +205,7 @@ internal static class TtmlWrapperHelper
 		}
 		if (text.StartsWith('#'))
 		{
-			return text;
+			return text.Length == 7 ? text + "ff" : text;
 		}
 		if (text.StartsWith("rgb"))
 		{
@@ -214,14 +215,14 @@ internal static class TtmlWrapperHelper
 			{
 				try
 				{
-					// int.Parse tolerates surrounding spaces, so "rgb(255, 0, 0)" gives "#ff0000"
+					// int.Parse tolerates surrounding spaces, so "rgb(255, 0, 0)" gives "#ff0000ff"
 					// and "rgba(0,0,0,128)" gives "#00000080". Any non-integer part or other
 					// component count falls through to an empty string.
 					int[] array = System.Array.ConvertAll(text.Substring(num, num2 - num).Split(','), (string x) => int.Parse(x));
 					switch (array.Length)
 					{
 					case 3:
-						return $"#{array[0]:x2}{array[1]:x2}{array[2]:x2}";
+						return $"#{array[0]:x2}{array[1]:x2}{array[2]:x2}ff";
 					case 4:
 						return $"#{array[0]:x2}{array[1]:x2}{array[2]:x2}{array[3]:x2}";
 					}
