@@ -286,6 +286,8 @@ public class UndoRedoProvider : IUndoRedoProvider
             .OrderByDescending(op => op.Id)
             .FirstOrDefaultAsync();
 
+        if (lastUndoOp is null) return newTtml; // no undo op of this kind, nothing to update
+
         var oldTtml = lastUndoOp.Patch; // get the patch or full text of the undo op
 
         // NOTE: this logic should really only be enabled when the user enters edit/pvqc/commit-args-editor dialog

@@ -349,6 +349,8 @@ public class UndoRedoProvider : IUndoRedoProvider
             .OrderByDescending(op => op.Id)
             .FirstOrDefaultAsync();
 
+        if (op is null) return newTtml; // no undo op of this kind, nothing to update
+
         var lastPatch = op.Patch;
 
         // Only full snapshots are rewritten; when the row holds a patch the new text is returned
