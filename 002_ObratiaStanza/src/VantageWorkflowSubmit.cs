@@ -171,6 +171,10 @@ public class VantageWorkflowSubmit : IVantageWorkflowSubmit
             }
             return input.Value.ToString();
         }
+        catch (Exception e) when ((e is FormatException || e is OverflowException) && !string.IsNullOrWhiteSpace(input.Value?.ToString()))
+        {
+            throw new Exception($"Invalid value for vantage input {input.Name} ({input.TypeCode}): " + e.Message, e);
+        }
         catch (Exception)
         {
             return null;
