@@ -14,7 +14,11 @@ public static class ModelBuilderExtension
             ConverterMappingHints? mappingHints = default)
             : base(
                 v => v.ToUniversalTime(),
-                v => DateTime.SpecifyKind(v, kind),
+                v => DateTime.SpecifyKind(
+                    kind == DateTimeKind.Utc
+                        ? v
+                        : DateTime.SpecifyKind(v, DateTimeKind.Utc).ToLocalTime(),
+                    kind),
                 mappingHints)
         {
         }
