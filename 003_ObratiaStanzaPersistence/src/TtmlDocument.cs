@@ -81,16 +81,13 @@ public class TtmlDocument
         Tt = tt.ToXString();
 
         var metadata = document.Root?.Element(TtmlNamespace + "head")?.Element(TtmlNamespace + "metadata");
-        if (metadata != null)
-            Metadata = metadata.ToXString();
+        Metadata = metadata?.ToXString();
 
         var styling = document.Root?.Element(TtmlNamespace + "head")?.Element(TtmlNamespace + "styling");
-        if (styling != null)
-            Styling = styling.ToXString();
+        Styling = styling?.ToXString();
 
         var layout = document.Root?.Element(TtmlNamespace + "head")?.Element(TtmlNamespace + "layout");
-        if (layout != null)
-            Layout = layout.ToXString();
+        Layout = layout?.ToXString();
 
         var bodyAttributes = document.Root?.Element(TtmlNamespace + "body")?.Attributes() ?? Enumerable.Empty<XAttribute>();
         var body = new XElement(TtmlNamespace + "body");
@@ -155,8 +152,11 @@ public class TtmlDocument
                 var seq = (existing.Current.Seq + previousSeq) / 2f;
                 if (Math.Abs(seq - existing.Current.Seq) < MinIncrement || Math.Abs(seq - previousSeq) < MinIncrement)
                 {
-                    var list = ordered.ToList();
-                    Resequence(list, list.IndexOf(existing.Current));
+                    var list = ordered.Concat(added).OrderBy(p => p.Seq).ToList();
+                    var index = list.IndexOf(existing.Current);
+                    Resequence(list, index);
+                    if (index > 0)
+                        previousSeq = list[index - 1].Seq;
                     seq = (existing.Current.Seq + previousSeq) / 2f;
                 }
                 added.Add(new Paragraph(seq, incoming.Current));
