@@ -212,7 +212,7 @@ public class BritishSpellingConverter
                 string baseWord = word.Substring(0, word.Length - rule.Key.Length);
                 
                 // Only transform if base word is in our safety whitelist
-                if (suffixWhitelist.Contains(baseWord))
+                if (suffixWhitelist.Contains(word))
                 {
                     string newSuffix = suffixReplacements[rule.Key];
                     return PreserveCase(word, baseWord + newSuffix);
