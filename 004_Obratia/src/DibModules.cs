@@ -284,6 +284,9 @@ public class DibModules
             {
                 CAudioSample? sample = null;
                 long time = 0;
+                bool isEOF = false;
+                try
+                {
                 while (true)
                 {
                     if (cancellationToken.IsCancellationRequested)
@@ -345,26 +348,30 @@ public class DibModules
                     else
                     {
                         // read a sample from each track and pump them into the PCM MUX
-                        bool isEOF = false;
-                        while (!isEOF)
+                        while (true)
                         {
                             valid = true;
                             if (_fanIn == null)
                                 break;
                             Obratia.Glimpse.Core.ResultEx.Check(_fanIn.ReadSample(0, out sample));
-                            if (sample != null)
+                            if (sample != null || isEOF)
                                 break;
 
+                            long sampleStart = time;
                             for (int track = 0; track < _reader.GetAudioMediaCount(); track++)
                             {
                                 CAudioSample? s;
-                                valid = TrimAndReadSample(track, ref time, track == 0, out s);
+                                long trackTime = sampleStart;
+                                valid = TrimAndReadSample(track, ref trackTime, true, out s);
+                                if (track == 0)
+                                    time = trackTime;
                                 if (s == null)
                                 {
                                     isEOF = true;
                                 }
 
-                                _fanIn.WriteSample(track, s);
+                                if (valid)
+                                    _fanIn.WriteSample(track, s);
                                 s?.Dispose();
                             }
                         }
@@ -381,8 +388,11 @@ public class DibModules
                     if (sample == null)
                         break;
                 }
-                Dispose();
-                dibStillIndexing = false;
+                }
+                finally
+                {
+                    try { Dispose(); } finally { dibStillIndexing = false; }
+                }
                 return;
             }
         );
@@ -637,7 +647,7 @@ public class DibModules
             {
                 // Read a sample from the media decode filter
                 CAudioSample? decompressedSample;
-                _audioDecompressor.ReadSample(out decompressedSample);
+                Obratia.Glimpse.Core.ResultEx.Check(_audioDecompressor.ReadSample(out decompressedSample));
                 if (decompressedSample == null)
                 {
                     if (sample == null)
