@@ -268,15 +268,15 @@ public class GpuManager
             {
                 _busyGpus[busy] = value - 1;
             }
+
+            // This is the peak since startup, not just during this claim, because ProcessStats never
+            // lowers it.
+            if (_meters.TryGetValue($"GPU{busy}.peakUsedMiB", out double peakUsed) && peakUsed > 0)
+                Log.Information("GPU {busy} peak VRAM used: {peak} MiB", busy, (int)peakUsed);
         }
         finally {
             _sem.Release();
         }
-
-        // This is the peak since startup, not just during this claim, because ProcessStats never
-        // lowers it.
-        if (_meters.TryGetValue($"GPU{busy}.peakUsedMiB", out double peakUsed) && peakUsed > 0)
-            Log.Information("GPU {busy} peak VRAM used: {peak} MiB", busy, (int)peakUsed);
     }
 
     private static int MonitorIntervalMs = 2000; // arbitrary, surely PCIE bus throughput is much higher than this
@@ -316,8 +316,16 @@ public class GpuManager
 
     public static void LogMeters()
     {
-        foreach (var meter in _meters)
-            Log.Information("{key}: {value}", meter.Key, meter.Value);
+        _sem.Wait();
+        try
+        {
+            foreach (var meter in _meters)
+                Log.Information("{key}: {value}", meter.Key, meter.Value);
+        }
+        finally
+        {
+            _sem.Release();
+        }
     }
 
     private static async Task GetNvidiaSmiStats()
