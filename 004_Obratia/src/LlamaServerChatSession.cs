@@ -95,15 +95,16 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             {
                 // The status code is not checked here; an error body without a usable prompt comes
                 // back as a null or blank result and the request is sent again.
-                var response = await LlamaServerProcessManager.Client.PostAsync(_client.Url + "apply-template", JsonContent.Create(request), token);
+                using var response = await LlamaServerProcessManager.Client.PostAsync(_client.Url + "apply-template", JsonContent.Create(request), token);
 
                 var result = await response.Content.ReadFromJsonAsync<LlamaServerApplyTemplateResponse>(token);
-                // A blank result is retried without reporting success or failure to the manager.
+                // A blank result is reported to the manager as a failure and retried.
                 if (!string.IsNullOrWhiteSpace(result?.prompt))
                 {
                     _client.HandleSuccess();
                     return result.prompt;
                 }
+                throw new Exception("apply-template returned no prompt");
             }
             catch (Exception e)
             {
@@ -165,6 +166,8 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             }
             catch (Exception e)
             {
+                response?.Dispose();
+                response = null;
                 Log.Warning(e, "llama-server process exception: {message}", e.Message);
                 _client.HandleFailure(e);
             }
@@ -185,7 +188,10 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             if (string.IsNullOrWhiteSpace(line))
                 continue;
             if (!line.StartsWith("data: "))
+            {
                 Console.Error.WriteLine("unexpected response: " + line);
+                continue;
+            }
             line = line.Substring("data: ".Length);
 
             // Case-insensitive matching maps the server's "content" and "stop" fields onto the
@@ -297,6 +303,8 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             }
             catch (Exception e)
             {
+                response?.Dispose();
+                response = null;
                 Log.Warning(e, "llama-server process exception: {message}", e.Message);
                 // Logs the request JSON at Debug level, base64 image data included.
                 String json = await http.Content.ReadAsStringAsync();
@@ -329,6 +337,7 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
                 }
 
                 Console.Error.WriteLine("unexpected response: " + line);
+                continue;
             }
             line = line.Substring("data: ".Length);
             // "[DONE]" ends the stream without the trailing newline the other exits yield.
