@@ -63,9 +63,10 @@ public class LlamaServerModel : ILlmModel
                 {
                     content = text
                 };
-                var response = await LlamaServerProcessManager.Client.PostAsync(_client.Url  + "tokenize", JsonContent.Create(request), token);
+                using var response = await LlamaServerProcessManager.Client.PostAsync(_client.Url  + "tokenize", JsonContent.Create(request), token);
                 var serverResponse = await response.Content.ReadFromJsonAsync<LlamaServerTokenizeResponse>(token);
                 if(serverResponse?.tokens != null) return serverResponse.tokens.Length; 
+                throw new Exception("tokenize returned no tokens");
             } catch(Exception e) {
                 Log.Warning(e, "llama-server process exception: {message}", e.Message);
                 _client.HandleFailure(e);
