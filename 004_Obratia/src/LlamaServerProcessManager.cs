@@ -258,7 +258,7 @@ public class LlamaServerProcessManager : IDisposable
         {
             try
             {
-                var result = await Client.GetAsync(Url + "health");
+                using var result = await Client.GetAsync(Url + "health");
                 if (result?.IsSuccessStatusCode == true)
                 {
                     // Success clears the consecutive-failure count, which resets the backoff.
@@ -273,6 +273,7 @@ public class LlamaServerProcessManager : IDisposable
                     // A 503 is waited out and does not count as a failure.
                     continue;
                 }
+                throw new Exception("llama-server health check returned status " + result?.StatusCode);
             }
             catch (Exception ex)
             {
