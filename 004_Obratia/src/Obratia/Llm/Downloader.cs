@@ -43,24 +43,30 @@ public class Downloader
             var download = new HttpClientDownloadWithProgress(httpClient, destinationPath, requestMessageBuilder);
 
             download.ProgressChanged += progress;
-            await download.StartDownload(lockFilePath, token);
-            download.ProgressChanged -= progress;
-
-            // After a cancelled transfer the partial file and its lock file are removed, and any
-            // error while deleting is swallowed.
-            if (token.IsCancellationRequested && File.Exists(destinationPath))
+            try
             {
-                try
+                await download.StartDownload(lockFilePath, token);
+            }
+            finally
+            {
+                download.ProgressChanged -= progress;
+
+                // After a cancelled transfer the partial file and its lock file are removed, and any
+                // error while deleting is swallowed.
+                if (token.IsCancellationRequested && File.Exists(destinationPath))
                 {
-                    File.Delete(destinationPath);
-                    if (File.Exists(lockFilePath))
+                    try
                     {
-                        File.Delete(lockFilePath);
+                        File.Delete(destinationPath);
+                        if (File.Exists(lockFilePath))
+                        {
+                            File.Delete(lockFilePath);
+                        }
+                        Log.Information("deleted cancelled partial download");
                     }
-                    Log.Information("deleted cancelled partial download");
-                }
-                catch (Exception)
-                {
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
@@ -248,7 +254,16 @@ public class Downloader
         {
             // Creating the lock file claims the download. ReadWrite sharing lets the progress
             // writer and other readers open it while this handle stays open.
-            lockFile = new FileStream(lockFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+            lockFile = new FileStream(lockFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
+        }
+        catch (IOException) when (File.Exists(lockFilePath))
+        {
+            Serilog.Log.Information($"Lockfile {lockFilePath} exists. Waiting for the download to complete...");
+            await WaitForLockFileRelease(lockFilePath, token, Progress);
+            return await Validate(absolutePath, model, token, true);
+        }
+        try
+        {
             await DownloadWithProgress.ExecuteAsync(httpClient.Value, url, absolutePath, (size, downloaded, progress) =>
             {
                 Progress((int?)progress);
@@ -364,10 +379,9 @@ public class Downloader
 
             if (stopwatch.Elapsed > timeout)
                 throw new TimeoutException($"Lockfile {lockFilePath} had no progress for {timeout.TotalMinutes} minutes.");
-            // Cancellation ends the wait quietly here, while a cancel during the delay below
-            // throws from Task.Delay instead.
-            if (token.IsCancellationRequested)
-                break;
+            // Cancellation ends the wait by throwing here, as a cancel during the delay below
+            // throws from Task.Delay.
+            token.ThrowIfCancellationRequested();
 
             Serilog.Log.Information($"Waiting for lockfile {lockFilePath} to be released... Current progress: {lastProgress}%");
             await Task.Delay(1000, token); // wait for 1 second before checking again
@@ -401,6 +415,8 @@ public class Downloader
                         {
                             break;
                         }
+                        if (i == 0)
+                            fileStream.Seek(0, SeekOrigin.Begin);
                     }
                     
                     using (var reader = new StreamReader(fileStream))
