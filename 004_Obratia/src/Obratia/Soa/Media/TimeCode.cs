@@ -303,7 +303,7 @@ namespace Obratia.Soa.Media
 		{
 			return new TimeCode(a.scale, a.duration, a.modulus, a.drop)
 			{
-				TotalFrames = a.frames - b
+				days = a.days, TotalFrames = a.frames - b
 			};
 		}
 
@@ -1219,7 +1219,7 @@ namespace Obratia.Soa.Media
 		/// <returns>Hash code.</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return scale.GetHashCode() ^ duration.GetHashCode() ^ drop.GetHashCode() ^ frames.GetHashCode();
 		}
 
 		#region IComparible
@@ -1231,6 +1231,10 @@ namespace Obratia.Soa.Media
 		/// <returns>other</returns>
 		public int CompareTo(TimeCode other)
 		{
+			if (days != other.days)
+			{
+				return days.CompareTo(other.days);
+			}
 			return TotalFrames - other.TotalFrames;
 		}
 
