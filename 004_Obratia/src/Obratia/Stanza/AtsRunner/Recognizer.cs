@@ -15,6 +15,7 @@ namespace Obratia.Stanza.AtsRunner;
 public class Recognizer : IDisposable
 {
     private VoskRecognizer? rec;
+    private Model? _model;
     private readonly static int bytesPerSample = 2;  // Only supporting 16-bit audio
     private double _sampleRate;
     /// <summary>
@@ -36,6 +37,7 @@ public class Recognizer : IDisposable
 
     public void Dispose() {
         rec?.Dispose();
+        _model?.Dispose();
     }
 
     /// <summary>
@@ -55,11 +57,15 @@ public class Recognizer : IDisposable
         if (!Directory.Exists(modelPath)) {
             throw new Exception("Language '" + language + "' not supported for Refine Timing option, or model file is not installed");
         }
-        var model = new Model(modelPath);
+        rec?.Dispose();
+        rec = null;
+        _model?.Dispose();
+        _model = null;
+        _model = new Model(modelPath);
         const string unk = "[unk]";
         // Example: script hello world gives ["[unk] hello world [unk]", "[unk]"].
-        string grammar = "[\"" + unk + " " + referenceScript +  " " + unk + "\", \"" + unk + "\"]";
-        rec = new VoskRecognizer(model, sampleRate, grammar);
+        string grammar = "[\"" + unk + " " + JsonConvert.ToString(referenceScript)[1..^1] +  " " + unk + "\", \"" + unk + "\"]";
+        rec = new VoskRecognizer(_model, sampleRate, grammar);
         // Zero alternatives gives one best result, and SetWords adds per-word times to the JSON.
         rec.SetMaxAlternatives(0);
         rec.SetWords(true);
