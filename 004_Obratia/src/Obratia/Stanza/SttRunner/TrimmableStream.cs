@@ -51,7 +51,7 @@ public class TrimmableStream
             var buffer = new byte[length];
             // Bytes requested from before the trimmed start stay zero: with _start 100,
             // GetBuffer(40, 100) leaves 60 leading zeros and then copies 40 bytes from offset 100.
-            var pos = Math.Max(_start - start, 0);
+            var pos = Math.Min(Math.Max(_start - start, 0), length);
             var remains = length - pos;
             start = Math.Max(start, _start);
             foreach (var chunk in _chunks)
