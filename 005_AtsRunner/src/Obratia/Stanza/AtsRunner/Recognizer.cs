@@ -9,6 +9,7 @@ namespace Obratia.Stanza.AtsRunner
 	class Recognizer
 	{
 		private VoskRecognizer rec;
+		private Model model;
 
 		public Recognizer() 
 		{
@@ -19,6 +20,7 @@ namespace Obratia.Stanza.AtsRunner
 		public void Dispose()
 		{
 			rec?.Dispose();
+			model?.Dispose();
 		}
 
 		public void Init(float sampleRate, 
@@ -31,8 +33,12 @@ namespace Obratia.Stanza.AtsRunner
 			{
 				throw new Exception("Missing '" + modelPath + "'");
 			}
-			Model model = new Model(modelPath);
-			string grammar = "[\"[unk] " + referenceScript + " [unk]\", \"[unk]\"]";
+			rec?.Dispose();
+			rec = null;
+			model?.Dispose();
+			model = new Model(modelPath);
+			string escapedScript = referenceScript.Replace("\\", "\\\\").Replace("\"", "\\\"");
+			string grammar = "[\"[unk] " + escapedScript + " [unk]\", \"[unk]\"]";
 			rec = new VoskRecognizer(model, sampleRate, grammar);
 			rec.SetMaxAlternatives(0);
 			rec.SetWords(true);
