@@ -84,7 +84,7 @@ class Program {
 
         // These are channel indexes within the decoded audio. When the conversion yields null, the
         // fallback is a one-element array holding 0, so only channel 0 is mixed.
-        int[]? selectedChannels = (int[]?)input.selectedChannels.ToObject<int[]>() ?? new int[1];
+        int[]? selectedChannels = (int[]?)input.selectedChannels?.ToObject<int[]>() ?? new int[1];
 
         CAudioConverter? _audioFormatI16LConverter = null;
         CAudioConverter? _sampleRateConverter = null;
@@ -103,7 +103,7 @@ class Program {
             try {
                 WriteObject(_writer, new {
                     status = "timeout"
-                });
+                }).GetAwaiter().GetResult();
             }
             catch(Exception e) {
                 Console.Error.WriteLine(e.StackTrace);
@@ -281,6 +281,7 @@ class Program {
             using (CIndexerTraverser traverser = CreateIndexTraverser(0.0, false)) {
                 CAudioSample? sample = null;
                 int frame = 0;
+                bool fanInEnded = false;
                 while (true) {
                     // Immediately check for and throw cancellations or failures.
                     if (cancellationToken.IsCancellationRequested)
@@ -303,14 +304,14 @@ class Program {
                     else {
                         // Tries to take a ready combined sample from the fan-in first. Only if
                         // none is pending does it feed one sample from every track and try again.
-                        // When any track returns null, fifoEmpty stops the loop, and sample may
-                        // stay null to flush the chain.
+                        // When any track returns null, no more input is fed and the fan-in's
+                        // remaining output is read first; then sample stays null to flush the chain.
                         bool fifoEmpty = false;
                         while (!fifoEmpty) {
                             if (_fanIn == null)
                                 break;
                             _fanIn.ReadSample(0, out sample);
-                            if (sample != null)
+                            if (sample != null || fanInEnded)
                                 break;
                             for (int track = 0; track < _indexer.GetAudioMediaCount(); ++track) {
                                 CAudioSample? audioSample;
@@ -322,6 +323,10 @@ class Program {
                                 // which inputs have ended.
                                 _fanIn.WriteSample(track, audioSample);
                                 audioSample?.Dispose();
+                            }
+                            if (fifoEmpty) {
+                                fanInEnded = true;
+                                _fanIn.ReadSample(0, out sample);
                             }
                         }
                     }
@@ -733,7 +738,10 @@ class Program {
     /// parent sees each message immediately. Any failure to serialize or write ends the process
     /// with exit code 1.
     /// </summary>
+    static readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+
     static async Task WriteObject(StreamWriter writer, dynamic? obj) {
+        await writeLock.WaitAsync();
         try {
             string s = JsonConvert.SerializeObject(obj);
             await writer.WriteLineAsync(s);
@@ -741,6 +749,9 @@ class Program {
         }
         catch(Exception) {
             Environment.Exit(1);
+        }
+        finally {
+            writeLock.Release();
         }
     }
     /// <summary>
