@@ -50,7 +50,7 @@ namespace Obratia.Stanza.PlainTextImport
         {
             var lineCharacters = c.lineWords.Sum(s => s.Length) + c.lineWords.Count;
             string? result = null;
-            if (lineCharacters + word.Length > c.config.CharactersPerLine)
+            if (c.lineWords.Count > 0 && lineCharacters + word.Length > c.config.CharactersPerLine)
             {
                 c.paragraphLines.Add(c.lineWords);
                 c.lineWords = new List<string>();
