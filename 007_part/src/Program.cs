@@ -156,7 +156,10 @@ internal class Program {
         }
     }
 
+    private static readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+
     internal static async Task WriteToClient(StreamWriter writer, object obj) {
+        await writeLock.WaitAsync();
         try {
             await writer.WriteLineAsync(JsonConvert.SerializeObject(obj));
             await writer.FlushAsync();
@@ -164,6 +167,9 @@ internal class Program {
         catch (Exception) {
             // Any write failure ends the process with code 1.
             Environment.Exit(1);
+        }
+        finally {
+            writeLock.Release();
         }
     }
 
