@@ -120,6 +120,8 @@ public class LlmTranslator : IDisposable
         var totalRetries = 0;
 
         var sentenceIx = 0;
+        try
+        {
         foreach (var sentence in timedSplitSentences)
         {
             token.ThrowIfCancellationRequested();
@@ -282,9 +284,12 @@ public class LlmTranslator : IDisposable
 
             sentenceIx++;
         }
-
-        translateSession?.Dispose();
-        validateSession?.Dispose();
+        }
+        finally
+        {
+            translateSession?.Dispose();
+            validateSession?.Dispose();
+        }
 
         Serilog.Log.Information("translated subtitles:");
         foreach (var subtitle in translated)
