@@ -10,6 +10,9 @@ public class SimpleSentenceSplitter : ISentenceSplitter
 
     public async Task<List<TimedSubtitle>> Split(IList<TimedSubtitle> subtitles, CancellationToken token)
     {
+        // Work on the same normalized text that is fed to the sentence splitter
+        subtitles = subtitles.Select(s => new TimedSubtitle(s.begin, s.end, 1.0f, s.text?.Replace('\n', ' ').Trim() ?? string.Empty)).ToList();
+
         // Add line feed before/after non-verbal lines which begin with [, (, -, etc.
         var text = new StringBuilder();
         foreach (var subtitle in subtitles)
