@@ -206,6 +206,9 @@ public class CaptionEditingTests(ServiceHost service)
 
         await editor.Edit("ReplaceAll", "LINE", "row", false, true);
         Assert.Equal("a row that is much longer\nthan thirty-two characters oe", editor.Text(b));
+        await editor.Edit("UpdateParagraph", b, P("one (two)", "00:00:03.000", "00:00:04.000"));
+        await editor.Edit("ReplaceAll", "(two)", "2", true, false);
+        Assert.Equal("one 2", editor.Text(b));
     }
 
     [Fact]
@@ -276,6 +279,12 @@ public class CaptionEditingTests(ServiceHost service)
         Assert.Empty(editor.Ids);
         Assert.Equal((false, null, true, "AddCaption"), State(editor.UndoState!));
         Assert.Null(editor.Document.GetParagraph(b));
+
+        // A last chunk on a program with no batch step yet is saved as it is.
+        await using var fresh = await Editor.Open(service);
+        var c = await fresh.Add("third", "00:00:05.000", "00:00:06.000");
+        await fresh.Edit("BatchUpdateParagraph", false, true, new[] { new ParagraphUpdate(c, P("lone chunk", "00:00:05.000", "00:00:06.000")) });
+        Assert.Equal("lone chunk", fresh.Text(c));
     }
 
     private static (bool, string?, bool, string?) State(JObject state) =>

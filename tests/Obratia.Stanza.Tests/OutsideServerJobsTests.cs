@@ -190,9 +190,9 @@ public class OutsideServerJobsTests(ServiceHost service)
     });
 
     /// <summary>The speech cloud stand-in, recognizing with Whisper, signed in to through the hub with project p1 chosen.</summary>
-    private async Task<(WebApplication App, int Port)> LoggedInSpeechCloud()
+    private async Task<(WebApplication App, int Port)> LoggedInSpeechCloud(string? model = null)
     {
-        var (cloud, port) = await SpeechCloud("--model", Speech.Value.Model, "--SpeechmaticsToken", "sm-token");
+        var (cloud, port) = await SpeechCloud("--model", model ?? Speech.Value.Model, "--SpeechmaticsToken", "sm-token");
         await UseCloud(port);
         await using var hub = await service.Hub("/hubs/projects");
         Assert.True(await hub.InvokeAsync<bool>("TtsLogin", "cap@example.org", "pw"));
@@ -238,6 +238,11 @@ public class OutsideServerJobsTests(ServiceHost service)
         {
             await UseSpeechmatics(null, null);
         }
+
+        // Recognition failing on the server ends the operation as failed.
+        var (broken, _) = await LoggedInSpeechCloud("none");
+        await using (broken)
+            Assert.Equal("Failed", (await CloudSpeechToText())["status"]!.ToString());
     }
 
     [Fact]

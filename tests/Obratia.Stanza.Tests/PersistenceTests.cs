@@ -48,6 +48,13 @@ public class PersistenceTests
         Assert.Contains(b, document.Paragraphs);
         Assert.Contains("Two!", b.Element);
         Assert.Contains(">New<", document.ToTtml().Split("<p")[2]);
+
+        // Many rows inserted between two neighbours in one sync keep their order.
+        var two = new TtmlDocument(Ttml);
+        two.SyncParagraphs(new[] { Para("a", "One"), Para("b", "Two") });
+        var many = Enumerable.Range(1, 30).Select(i => Para($"m{i}", $"Row {i}")).ToArray();
+        two.SyncParagraphs(new[] { Para("a", "One") }.Concat(many).Append(Para("b", "Two")));
+        Assert.Equal(new[] { "a" }.Concat(many.Select(p => (string)p.Attribute("id")!)).Append("b"), two.Paragraphs.OrderBy(p => p.Seq).Select(p => p.XmlId));
     }
 
     [Fact]

@@ -14,6 +14,8 @@ public class PlainTextImportTests
     {
         var config = new PlainTextImportConfig { LinesPerCaption = 2, CharactersPerLine = 10 };
         Assert.Equal(["one two\nthree four", "five six\nseven"], Parse("one two three four five six seven", config));
+        // A word longer than a line starts its caption without an empty line before it.
+        Assert.Equal(["abcdefghijklmno\nx"], Parse("abcdefghijklmno x", config));
     }
 
     [Fact]

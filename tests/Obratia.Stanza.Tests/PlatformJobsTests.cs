@@ -155,7 +155,10 @@ public class PlatformJobsTests(ServiceHost service)
     public async Task SupportBundle_ZipsDataFolderLogsAndSettings()
     {
         await File.WriteAllTextAsync(Path.Combine(service.Data, "support-test.txt"), "log line");
-        var response = await service.Client.GetAsync("/api/support/logs-and-config");
+        // Requests in the same second each get their own bundle.
+        var responses = await Task.WhenAll(service.Client.GetAsync("/api/support/logs-and-config"), service.Client.GetAsync("/api/support/logs-and-config"));
+        Assert.All(responses, r => Assert.Equal(HttpStatusCode.OK, r.StatusCode));
+        var response = responses[0];
         Assert.Equal("application/zip", response.Content.Headers.ContentType!.MediaType);
         Assert.StartsWith("Obratia-Stanza-logs-", response.Content.Headers.ContentDisposition!.FileName);
         using var zip = new ZipArchive(await response.Content.ReadAsStreamAsync());

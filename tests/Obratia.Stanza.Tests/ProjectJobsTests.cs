@@ -149,6 +149,7 @@ public class ProjectJobsTests(ServiceHost service)
         Assert.Equal(before.Count(), (int)added["entity"]!["stepNumber"]!);
 
         await Post($"api/project-statuses/{id}", new { newName = "QA check" });
+        await Post($"api/project-statuses/{id}", "not an edit", HttpStatusCode.BadRequest);
         Assert.Equal("QA check", (string?)(await Send(HttpMethod.Get, $"api/project-statuses/{id}"))["name"]);
 
         var order = before.Select(s => (Guid)s["id"]!).Prepend(id).ToArray();
@@ -222,6 +223,10 @@ public class ProjectJobsTests(ServiceHost service)
         Assert.Equal(new[] { "Café one", "Second", "Third" }, paragraphs.Select(p => TTMLFormatting.GetPlainText(p.XElement)));
         Assert.Equal(new float?[] { 1, 4, 7 }, paragraphs.Select(p => p.Begin));
         Assert.Equal(new float?[] { 3, 7, null }, paragraphs.Select(p => p.End));
+        // Two digits after the seconds' point are hundredths: .50 is half a second.
+        await Import(id, program, "PLAINTEXT", Encoding.UTF8.GetBytes("00:00:01.50 00:00:03.25\nFraction\n\n00:00:05.00\nLast\n"), ("config.TimedMode", "true"));
+        var fraction = new Ttml.TtmlWrapper(await Ttml(id, program)).ParagraphWrappers.Single(p => TTMLFormatting.GetPlainText(p.XElement) == "Fraction");
+        Assert.Equal((1.5f, 3.25f), (fraction.Begin, fraction.End));
     }
 
     [Fact]
