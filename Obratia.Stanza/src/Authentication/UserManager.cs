@@ -43,9 +43,9 @@ public class UserManager : IUserManager
 
         var role = await _dbContext.UserRoles.FirstOrDefaultAsync(x => x.Id == roleId);
         
-        var (passwordHash, salt, iterationCount) = Hasher.HashPassword(password);
+        var (salt, passwordHash, iterationCount) = Hasher.HashPassword(password);
         
-        await _dbContext.AddAsync(new User(name, salt, passwordHash, iterationCount, role: role!));
+        await _dbContext.AddAsync(new User(name, passwordHash, salt, iterationCount, role: role!));
         await _dbContext.SaveChangesRetryAsync(_logger, nameof(AddUser));
 
         _logger.LogInformation("A new user {name} has been added", name);
@@ -113,10 +113,10 @@ public class UserManager : IUserManager
             return new Failure("Old password is incorrect");
         }
         
-        var (passwordHash, salt, iterationCount) = Hasher.HashPassword(newPassword);
+        var (salt, passwordHash, iterationCount) = Hasher.HashPassword(newPassword);
         
-        userToUpdate.Salt = passwordHash;
-        userToUpdate.PasswordHash = salt;
+        userToUpdate.Salt = salt;
+        userToUpdate.PasswordHash = passwordHash;
         userToUpdate.IterationCount = iterationCount;
         
         _dbContext.Users.Update(userToUpdate);
@@ -259,10 +259,10 @@ public class UserManager : IUserManager
             return new Failure("No such user");
         }
         
-        var (passwordHash, salt, iterationCount) = Hasher.HashPassword(password);
+        var (salt, passwordHash, iterationCount) = Hasher.HashPassword(password);
         
-        userToUpdate.Salt = passwordHash;
-        userToUpdate.PasswordHash = salt;
+        userToUpdate.Salt = salt;
+        userToUpdate.PasswordHash = passwordHash;
         userToUpdate.IterationCount = iterationCount;
         
         _dbContext.Users.Update(userToUpdate);
