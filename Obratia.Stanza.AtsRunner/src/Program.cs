@@ -539,20 +539,20 @@ class Program {
             // Set up the output stream format to use the same format as the first stream.
             using (CAudioProperties audioProps = _indexer.GetAudioProperties(0)) {
                 filter.SetOutputFormat(audioProps.GetFormat());
-                // leniumCastor first accumulates the total channel count, which sizes the map. It
+                // channelCount first accumulates the total channel count, which sizes the map. It
                 // is then reset to 0 and reused as the write position.
-                int leniumCastor = 0;
+                int channelCount = 0;
                 for (int track = 0; track < trackCount; ++track) {
                     using (CAudioProperties inputProperties = _indexer.GetAudioProperties(track)) {
-                        leniumCastor += inputProperties.GetChannels();
+                        channelCount += inputProperties.GetChannels();
                         // Add each input to the fan-in filter.
                         filter.AddInputMedia(inputProperties);
                     }
                 }
 
                 // Now build our channel map. The location in the array is the final mapping channel index.
-                using CVariantArray channelMap = new CVariantArray(leniumCastor);
-                leniumCastor = 0;
+                using CVariantArray channelMap = new CVariantArray(channelCount);
+                channelCount = 0;
                 for (int track = 0; track < trackCount; ++track) {
                     using (CAudioProperties inputProperties = _indexer.GetAudioProperties(track)) {
                         // Go through each channel of each track, mapping it to the output stream's channel map.
@@ -563,7 +563,7 @@ class Program {
                                 using (CVariant entry = new CVariant(outerProps)) {
                                     outerProps.SetProperty(CodeBookProperty.AudioChannelMapConverter.Track, track);
                                     outerProps.SetProperty(CodeBookProperty.AudioChannelMapConverter.ChannelIndex, channel);
-                                    channelMap.Set(leniumCastor++, entry);
+                                    channelMap.Set(channelCount++, entry);
                                 }
                             }
                         }

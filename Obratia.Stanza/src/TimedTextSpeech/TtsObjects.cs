@@ -90,8 +90,8 @@ namespace Obratia.Stanza.TimedTextSpeech
 			// The project array sits under a top-level "projects" property, and GetProperty throws
 			// KeyNotFoundException if it is missing.
 			using var doc = JsonDocument.Parse(res);
-			var resrr = doc.RootElement.GetProperty("projects");
-			return JsonSerializer.Deserialize<List<TtsProject>>(resrr);
+			var projectsElement = doc.RootElement.GetProperty("projects");
+			return JsonSerializer.Deserialize<List<TtsProject>>(projectsElement);
 		}
 
 		/// <summary>
