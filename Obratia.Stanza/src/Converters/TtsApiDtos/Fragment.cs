@@ -16,26 +16,26 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
         public WordType? WordType { get; set; }
         public override bool Equals(Object obj)
         {
-            var OtherFragment = (Fragment)obj;
-            if (OtherFragment == null || StartTime != OtherFragment.StartTime)
+            var other = (Fragment)obj;
+            if (other == null || StartTime != other.StartTime)
             {
                 return false;
             }
-            if (EndTime != OtherFragment.EndTime)
+            if (EndTime != other.EndTime)
             {
                 return false;
             }
-            if (!WordType.Equals(OtherFragment.WordType))
+            if (!WordType.Equals(other.WordType))
             {
                 return false;
             }
-            if (Variants?.Count != OtherFragment.Variants?.Count)
+            if (Variants?.Count != other.Variants?.Count)
             {
                 return false;
             }
-            for (var Index = 0; Variants != null && Index < Variants.Count; Index++)
+            for (var index = 0; Variants != null && index < Variants.Count; index++)
             {
-                if (!Variants[Index].Equals(OtherFragment.Variants[Index]))
+                if (!Variants[index].Equals(other.Variants[index]))
                 {
                     return false;
                 }
@@ -45,12 +45,12 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
 
         public override int GetHashCode()
         {
-            var HashA = StartTime.GetHashCode() + EndTime.GetHashCode();
-            foreach (var Vartiant in Variants ?? Enumerable.Empty<Variant>())
+            var hash = StartTime.GetHashCode() + EndTime.GetHashCode();
+            foreach (var variant in Variants ?? Enumerable.Empty<Variant>())
             {
-                HashA += Vartiant.GetHashCode();
+                hash += variant.GetHashCode();
             }
-            return HashA;
+            return hash;
         }
     }
 }

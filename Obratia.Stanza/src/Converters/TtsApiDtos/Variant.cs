@@ -15,16 +15,16 @@ namespace Obratia.Stanza.Converters.TtsApiDtos
 
         public override bool Equals(Object obj)
         {
-            var OtherVariant = (Variant)obj;
-            if (OtherVariant == null || Confidence != OtherVariant.Confidence)
+            var other = (Variant)obj;
+            if (other == null || Confidence != other.Confidence)
             {
                 return false;
             }
-            if (Fragment != OtherVariant.Fragment)
+            if (Fragment != other.Fragment)
             {
                 return false;
             }
-            if (!string.Equals(Speaker, OtherVariant.Speaker))
+            if (!string.Equals(Speaker, other.Speaker))
             {
                 return false;
             }
