@@ -68,18 +68,18 @@ internal static class TtmlWrapperHelper
 	private static string ParseLength(string value)
 	{
 		double result = 0.0;
-		string text = string.Empty;
+		string foundUnit = string.Empty;
 		try
 		{
-			string[] array = new string[4] { "%", "px", "em", "c" };
-			int num = 0;
-			string[] array2 = array;
-			foreach (string text2 in array2)
+			string[] units = new string[4] { "%", "px", "em", "c" };
+			int unitIndex = 0;
+			string[] array2 = units;
+			foreach (string unit in array2)
 			{
-				if ((num = value.IndexOf(text2)) > 0)
+				if ((unitIndex = value.IndexOf(unit)) > 0)
 				{
-					text = text2;
-					double.TryParse(value.Substring(0, num), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
+					foundUnit = unit;
+					double.TryParse(value.Substring(0, unitIndex), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
 					break;
 				}
 			}
@@ -87,35 +87,35 @@ internal static class TtmlWrapperHelper
 		catch (System.Exception)
 		{
 		}
-		return $"{result:0.000}{text}";
+		return $"{result:0.000}{foundUnit}";
 	}
 
 	/// <summary>
 	/// Returns ("", "") for an absent or empty attribute and (fix, "") when the value equals the
 	/// default text. Otherwise it normalises the first two space-separated tokens, and a value with
-	/// only one token makes array[1] throw.
+	/// only one token makes parts[1] throw.
 	/// </summary>
-	private static (string original, string newValue) ParseOriginExtent(XElement r, string name, string fix)
+	private static (string first, string second) ParseOriginExtent(XElement r, string name, string fix)
 	{
-		string valueOr = r.Attribute(TtmlNamespaces.Tts + name)?.Value;
-		if (string.IsNullOrEmpty(valueOr))
+		string value = r.Attribute(TtmlNamespaces.Tts + name)?.Value;
+		if (string.IsNullOrEmpty(value))
 		{
 			return ("", "");
 		}
-		if (valueOr.Equals(fix))
+		if (value.Equals(fix))
 		{
 			return (fix, "");
 		}
-		string[] array = valueOr.Split(' ');
-		return (ParseLength(array[0]), ParseLength(array[1]));
+		string[] parts = value.Split(' ');
+		return (ParseLength(parts[0]), ParseLength(parts[1]));
 	}
 
-	private static (string original, string newValue) GetOrigin(XElement r)
+	private static (string first, string second) GetOrigin(XElement r)
 	{
 		return ParseOriginExtent(r, "origin", RegionDefaults.origin);
 	}
 
-	private static (string original, string newValue) GetExtent(XElement r)
+	private static (string first, string second) GetExtent(XElement r)
 	{
 		return ParseOriginExtent(r, "extent", RegionDefaults.extent);
 	}
@@ -126,16 +126,16 @@ internal static class TtmlWrapperHelper
 	/// </summary>
 	private static string[] ParseArray(XElement r, string name, string fix)
 	{
-		string valueOr = r.Attribute(TtmlNamespaces.Tts + name)?.Value;
-		if (string.IsNullOrEmpty(valueOr))
+		string value = r.Attribute(TtmlNamespaces.Tts + name)?.Value;
+		if (string.IsNullOrEmpty(value))
 		{
 			return System.Array.Empty<string>();
 		}
-		if (valueOr.Equals(fix))
+		if (value.Equals(fix))
 		{
 			return new string[1] { fix };
 		}
-		return System.Array.ConvertAll(valueOr.Split(' '), (string s) => ParseLength(s));
+		return System.Array.ConvertAll(value.Split(' '), (string s) => ParseLength(s));
 	}
 
 	private static bool DiffArrays(XElement r1, XElement r2, string id, string defaultValue)
@@ -209,22 +209,22 @@ internal static class TtmlWrapperHelper
 		}
 		if (text.StartsWith("rgb"))
 		{
-			int num = text.IndexOf('(') + 1;
-			int num2 = text.IndexOf(')');
-			if (num < num2)
+			int open = text.IndexOf('(') + 1;
+			int close = text.IndexOf(')');
+			if (open < close)
 			{
 				try
 				{
 					// int.Parse tolerates surrounding spaces, so "rgb(255, 0, 0)" gives "#ff0000ff"
 					// and "rgba(0,0,0,128)" gives "#00000080". Any non-integer part or other
 					// component count falls through to an empty string.
-					int[] array = System.Array.ConvertAll(text.Substring(num, num2 - num).Split(','), (string x) => int.Parse(x));
-					switch (array.Length)
+					int[] components = System.Array.ConvertAll(text.Substring(open, close - open).Split(','), (string x) => int.Parse(x));
+					switch (components.Length)
 					{
 					case 3:
-						return $"#{array[0]:x2}{array[1]:x2}{array[2]:x2}ff";
+						return $"#{components[0]:x2}{components[1]:x2}{components[2]:x2}ff";
 					case 4:
-						return $"#{array[0]:x2}{array[1]:x2}{array[2]:x2}{array[3]:x2}";
+						return $"#{components[0]:x2}{components[1]:x2}{components[2]:x2}{components[3]:x2}";
 					}
 				}
 				catch (System.Exception)
@@ -245,25 +245,25 @@ internal static class TtmlWrapperHelper
 	/// Null on either side means not equal. The checks run cheapest-first and stop at the first
 	/// mismatch.
 	/// </summary>
-	public static bool RegionEquals(XElement r1, XElement r2)
+	public static bool RegionEquals(XElement region, XElement otherRegion)
 	{
-		if (r1 == null || r2 == null)
+		if (region == null || otherRegion == null)
 		{
 			return false;
 		}
-		var origin1 = GetOrigin(r1);
-		var origin2 = GetOrigin(r2);
-		if (origin1.original != origin2.original || origin1.newValue != origin2.newValue)
+		var origin1 = GetOrigin(region);
+		var origin2 = GetOrigin(otherRegion);
+		if (origin1.first != origin2.first || origin1.second != origin2.second)
 		{
 			return false;
 		}
-		var extent1 = GetExtent(r1);
-		var extent2 = GetExtent(r2);
-		if (extent1.original != extent2.original || extent1.newValue != extent2.newValue)
+		var extent1 = GetExtent(region);
+		var extent2 = GetExtent(otherRegion);
+		if (extent1.first != extent2.first || extent1.second != extent2.second)
 		{
 			return false;
 		}
-		Dictionary<string, string> dictionary = new Dictionary<string, string>
+		Dictionary<string, string> stringDefaults = new Dictionary<string, string>
 		{
 			{ "displayAlign", RegionDefaults.displayAlign },
 			{ "display", RegionDefaults.display },
@@ -271,33 +271,33 @@ internal static class TtmlWrapperHelper
 			{ "writingMode", RegionDefaults.writingMode },
 			{ "zIndex", RegionDefaults.zIndex }
 		};
-		foreach (KeyValuePair<string, string> item in dictionary)
+		foreach (KeyValuePair<string, string> item in stringDefaults)
 		{
-			if (DiffStrings(r1, r2, item.Key, item.Value))
+			if (DiffStrings(region, otherRegion, item.Key, item.Value))
 			{
 				return false;
 			}
 		}
-		if (DiffFloats(r1, r2, "opacity", RegionDefaults.opacity))
+		if (DiffFloats(region, otherRegion, "opacity", RegionDefaults.opacity))
 		{
 			return false;
 		}
-		if (DiffArrays(r1, r2, "padding", RegionDefaults.padding))
+		if (DiffArrays(region, otherRegion, "padding", RegionDefaults.padding))
 		{
 			return false;
 		}
-		string text = ParseColor(r1, "backgroundColor");
-		string text2 = ParseColor(r2, "backgroundColor");
-		// An unparsable colour on r1 fails the check even if r2 is identical, so regions with
+		string backgroundColor = ParseColor(region, "backgroundColor");
+		string otherBackgroundColor = ParseColor(otherRegion, "backgroundColor");
+		// An unparsable colour on region fails the check even if otherRegion is identical, so regions with
 		// unrecognised colours never compare equal.
-		if (string.IsNullOrEmpty(text) || !text.Equals(text2))
+		if (string.IsNullOrEmpty(backgroundColor) || !backgroundColor.Equals(otherBackgroundColor))
 		{
 			return false;
 		}
 		// A missing ccmode counts as "po" on both sides.
-		string value = r1.Attribute(TtmlNamespaces.Obratia + "ccmode")?.Value ?? "po";
-		string value2 = r2.Attribute(TtmlNamespaces.Obratia + "ccmode")?.Value ?? "po";
-		if (value != value2)
+		string ccMode = region.Attribute(TtmlNamespaces.Obratia + "ccmode")?.Value ?? "po";
+		string otherCcMode = otherRegion.Attribute(TtmlNamespaces.Obratia + "ccmode")?.Value ?? "po";
+		if (ccMode != otherCcMode)
 		{
 			return false;
 		}
