@@ -190,44 +190,44 @@ namespace Obratia.Soa.Media
 		public static TimeCode FromDateTime(DateTime time, double rate, bool drop)
 		{
 			TimeCode timecode = new TimeCode(rate, drop);
-			TimeCodeTime time2 = default;
-			time2.Hours = (byte)time.Hour;
-			time2.Minutes = (byte)time.Minute;
-			time2.Seconds = (byte)time.Second;
-			timecode.FromTime(time2);
+			TimeCodeTime timeCodeTime = default;
+			timeCodeTime.Hours = (byte)time.Hour;
+			timeCodeTime.Minutes = (byte)time.Minute;
+			timeCodeTime.Seconds = (byte)time.Second;
+			timecode.FromTime(timeCodeTime);
 			return timecode;
 		}
 
 		public static TimeCode FromTimeSpan(TimeSpan time, double rate, bool drop)
 		{
 			TimeCode timecode = new TimeCode(rate, drop);
-			double num = (double)time.TotalSeconds * rate;
-			double num2 = Math.Floor(num);
-			double num3 = num - num2;
-			if (num3 > 0.5)
+			double exactFrames = (double)time.TotalSeconds * rate;
+			double roundedFrames = Math.Floor(exactFrames);
+			double fraction = exactFrames - roundedFrames;
+			if (fraction > 0.5)
 			{
-				num2 += 1;
+				roundedFrames += 1;
 			}
 
-			timecode.TotalFrames = (int)num2;
+			timecode.TotalFrames = (int)roundedFrames;
 			return timecode;
 		}
 		public static TimeCode ConvertToBase(TimeCode source, double rate, bool dropframe)
 		{
-			double num = (double)source.TotalFrames / (double)source.Modulus;
-			double num1 = num * 10000000.0;
-			var nn = (long)num1;
-			TimeSpan ts = new TimeSpan(nn);
+			double seconds = (double)source.TotalFrames / (double)source.Modulus;
+			double exactTicks = seconds * 10000000.0;
+			var ticks = (long)exactTicks;
+			TimeSpan span = new TimeSpan(ticks);
 			TimeCode timecode = new TimeCode(rate, dropframe);
-			double num2 = (double)ts.TotalSeconds * (double)timecode.modulus;
-			double num3 = Math.Floor(num2);
-			double num4 = num2 - num3;
-			if (num4 > 0.5)
+			double exactFrames = (double)span.TotalSeconds * (double)timecode.modulus;
+			double roundedFrames = Math.Floor(exactFrames);
+			double fraction = exactFrames - roundedFrames;
+			if (fraction > 0.5)
 			{
-				num3 += 1;
+				roundedFrames += 1;
 			}
 
-			timecode.TotalFrames = (int)num3;
+			timecode.TotalFrames = (int)roundedFrames;
 			return timecode;
 		}
 		public static TimeCode FromTime(TimeCodeTime time, long scale, long duration, int modulus, bool drop)
@@ -262,9 +262,9 @@ namespace Obratia.Soa.Media
 
 				if (value.Length == 11)
 				{
-					TimeCode timecode1 = new TimeCode((value[8] == ';'));
-					timecode1.FromString(value, false);
-					return timecode1;
+					TimeCode timecode = new TimeCode((value[8] == ';'));
+					timecode.FromString(value, false);
+					return timecode;
 				}
 
 				throw new FormatException(string.Format("Value: \"{0}\" is not valid. Value must be in the format 'hh:mm:ss[:|;]ff@rr[.rrr]' or 'hh:mm:ss.ddd'", value));
