@@ -22,7 +22,7 @@ public interface ILongRunningOperationsScheduler
 
     Task UpdateDbNonExportOperationResult(Guid operationId, NonExportOperationResult operationResult);
 
-    Task RecreateOperation(SpecificOperationDto operationDtoDto);
+    Task RecreateOperation(SpecificOperationDto operationDto);
 
     FileStreamResult GetResultStreamForOperation(Guid operationId);
 

@@ -528,7 +528,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
         }
     }
 
-    public async Task RecreateOperation(SpecificOperationDto operationDtoDto)
+    public async Task RecreateOperation(SpecificOperationDto operationDto)
     {
         using var scope = _serviceProvider.CreateScope();
         ILongRunningOperationsReCreator? recreator = scope.ServiceProvider.GetService<ILongRunningOperationsReCreator>();
@@ -537,7 +537,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
             throw new NullReferenceException($"Cannot create LongRunningOperationReCreator service.");
         }
 
-        Operation operation = recreator.RecreateOperationFromDto(operationDtoDto);
+        Operation operation = recreator.RecreateOperationFromDto(operationDto);
         if (_isChildProcess)
         {
             await AddOrUpdateOperation(operation);

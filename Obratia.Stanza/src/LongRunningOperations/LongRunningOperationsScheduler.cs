@@ -635,7 +635,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
     /// This rebuilds a job from a DTO received over the wire. A child process puts it straight on
     /// its local run queue, while the main scheduler sends it through normal assignment.
     /// </summary>
-    public async Task RecreateOperation(SpecificOperationDto operationDtoDto)
+    public async Task RecreateOperation(SpecificOperationDto operationDto)
     {
         using var scope = _serviceProvider.CreateScope();
 
@@ -643,7 +643,7 @@ public class LongRunningOperationsScheduler : ILongRunningOperationsScheduler
         if (processor is null)
             throw new NullReferenceException("Cannot create LongRunningOperationReCreator service.");
 
-        var operation = processor.RecreateOperationFromDto(operationDtoDto);
+        var operation = processor.RecreateOperationFromDto(operationDto);
 
         // The job is added to the map first, so progress, status and cancel calls made by the
         // local runner can find it by id.
