@@ -53,8 +53,8 @@ class Program
             Environment.Exit(4);
         }
 
-        long t0 = Stopwatch.GetTimestamp();
-        while (Stopwatch.GetElapsedTime(t0) < maxTimeSpan)
+        long startTimestamp = Stopwatch.GetTimestamp();
+        while (Stopwatch.GetElapsedTime(startTimestamp) < maxTimeSpan)
         {
             if (guestProcess!.HasExited)
             {
@@ -78,9 +78,9 @@ class Program
                 Console.WriteLine($"watchdog killing guest process {guestId}");
                 guestProcess?.Kill();
             }
-            catch(Exception e4)
+            catch(Exception ex)
             {
-                Console.Error.WriteLine("watchdog exception killing guest process: " + e4.Message);
+                Console.Error.WriteLine("watchdog exception killing guest process: " + ex.Message);
             }
         }
 

@@ -103,13 +103,13 @@ internal class Program {
         // other statuses are just logged when they are not ok.
         while (!task.IsCompleted) {
             try {
-                var obj2 = await ReadFromClient(reader);
-                if (obj2?.status != null) {
-                    if (obj2.status != "ok") {
-                        Console.Error.WriteLine($"client status: {obj2.status}");
+                var message = await ReadFromClient(reader);
+                if (message?.status != null) {
+                    if (message.status != "ok") {
+                        Console.Error.WriteLine($"client status: {message.status}");
                     }
                 }
-                if (obj2?.cancel != null && (bool)obj2?.cancel.Value) {
+                if (message?.cancel != null && (bool)message?.cancel.Value) {
                     // Topology sees this on its next poll, stops the workflow and throws, which
                     // the worker reports as cancelled.
                     token.Cancel();

@@ -93,14 +93,14 @@ public class VantageWorkflowSubmit : IVantageWorkflowSubmit
             using var result = await _client.SendAsync(request, operation.CancellationToken);
             result.EnsureSuccessStatusCode();
 
-            var body2 = await result.Content.ReadAsStringAsync();
-            _logger.LogDebug("Vantage response: {response}", body2);
+            var responseBody = await result.Content.ReadAsStringAsync();
+            _logger.LogDebug("Vantage response: {response}", responseBody);
             // Vantage job id is in the "JobIdentifier.Value" node
-            dynamic value = JsonConvert.DeserializeObject(body2);
+            dynamic value = JsonConvert.DeserializeObject(responseBody);
             string vantageTaskId = value.JobIdentifier?.Value?.ToString() ?? "";
 
             if (!Guid.TryParse(vantageTaskId, out var guid))
-                throw new Exception("Failed to parse Vantage API response: " + body2);
+                throw new Exception("Failed to parse Vantage API response: " + responseBody);
 
             if (vantageTaskId == "00000000-0000-0000-0000-000000000000")
             {

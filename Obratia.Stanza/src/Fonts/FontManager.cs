@@ -157,9 +157,9 @@ public class FontManager : IFontManager
 
 		var list = new List<FontDefinition>();
 
-		foreach (var fontPaths2 in fontDefinitions)
+		foreach (var familyFile in fontDefinitions)
 		{
-			list.Add(new FontDefinition(fontPaths2.Key, fontPaths2.Value));
+			list.Add(new FontDefinition(familyFile.Key, familyFile.Value));
 		}
 
 		return list;

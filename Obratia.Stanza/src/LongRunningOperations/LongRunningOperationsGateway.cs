@@ -725,9 +725,9 @@ public class LongRunningOperationsGateway : ILongRunningOperationsGateway
     {
         var ttml = new TtmlWrapper(program.Ttml);
         var lang = ttml.Language;
-        var lang2 = lang?.Length >= 2 ? lang.Substring(0,2) : null;
-        if (string.IsNullOrEmpty(lang2) || lang2.Length < 2) return null;
-        return lang2;
+        var twoLetterCode = lang?.Length >= 2 ? lang.Substring(0,2) : null;
+        if (string.IsNullOrEmpty(twoLetterCode) || twoLetterCode.Length < 2) return null;
+        return twoLetterCode;
     }
 
     public async Task<Result> CreateSpeechToTextOperation(
@@ -755,10 +755,10 @@ public class LongRunningOperationsGateway : ILongRunningOperationsGateway
             if (!string.IsNullOrEmpty(_speechmaticsSettings?.CurrentValue?.Url) 
                 && !string.IsNullOrEmpty(_speechmaticsSettings?.CurrentValue?.Token))
             {
-                var language2 = GetLanguageISO2(program);
+                var languageCode = GetLanguageISO2(program);
                 settings = new SpeechmaticsJob
                 {
-                    Language = language2,
+                    Language = languageCode,
                     OperatingPoint = "enhanced",
                     AdditionalVocab = Array.Empty<string>(),
                     SpeakerDiarization = true,
