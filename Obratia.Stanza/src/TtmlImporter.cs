@@ -71,7 +71,7 @@ public class TtmlImporter
         TtmlWrapper mergedWrapper = new TtmlWrapper(program.Document, originalTtml);
         DateTime start = DateTime.UtcNow;
         mergedWrapper.UpdateElements(ttmlToImport);
-        await this._undoRedoProvider.Update2(UndoRedoOperationKind.ImportTtml, program,
+        await this._undoRedoProvider.UpdateFromOldTtml(UndoRedoOperationKind.ImportTtml, program,
             originalTtml, program.Ttml);
         project.Updated = start;
     }

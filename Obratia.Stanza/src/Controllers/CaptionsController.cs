@@ -418,7 +418,7 @@ namespace Obratia.Stanza.Controllers
         private async Task CompleteEdit(UndoRedoOperationKind kind, Project project, Program program, string oldTtml)
         {
             var newTtml = program.Ttml;
-            var patch = await _undoRedoProvider.Update2(kind, program, oldTtml, newTtml);
+            var patch = await _undoRedoProvider.UpdateFromOldTtml(kind, program, oldTtml, newTtml);
             await Update(project, program, patch, newTtml);
         }
 

@@ -497,7 +497,7 @@ public class ProjectController : Controller
             ttmlWrapperContext.AddOrReplaceRegionsRange(patch.Regions, true);
             ttmlWrapperContext.UpdateTtAttributes(patch.Tt);
             newProgramTtml = program.Ttml;
-            await _undoRedoProvider.Update2(UndoRedoOperationKind.UpdateProgram, program, oldProgramTtml, newProgramTtml);
+            await _undoRedoProvider.UpdateFromOldTtml(UndoRedoOperationKind.UpdateProgram, program, oldProgramTtml, newProgramTtml);
         }
 
         if (!string.IsNullOrEmpty(updateProgram.Language))

@@ -76,7 +76,7 @@ public static class PlainTextImporter
 
         // Program.Ttml is read again here, after the paragraphs were added, as the new state for
         // the undo entry.
-        await undoRedoProvider.Update2(UndoRedoOperationKind.ImportPlainText, program, oldTtml, program.Ttml);
+        await undoRedoProvider.UpdateFromOldTtml(UndoRedoOperationKind.ImportPlainText, program, oldTtml, program.Ttml);
         project.Updated = DateTime.UtcNow;
     }
 

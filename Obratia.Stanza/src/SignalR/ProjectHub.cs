@@ -820,7 +820,7 @@ public class ProjectHub : Hub<IUpdatesClient>
     {
         var newTtml = program.Ttml;
 
-        var patch = await undoRedoProvider.Update2(kind, program, oldTtml, newTtml);
+        var patch = await undoRedoProvider.UpdateFromOldTtml(kind, program, oldTtml, newTtml);
         await Update(project, program, patch, newTtml);
     }
 
@@ -1308,7 +1308,7 @@ public class ProjectHub : Hub<IUpdatesClient>
 
         var newTtml = programToUpdate.Ttml;
 
-        await undoRedoProvider.Update2(UndoRedoOperationKind.UpdateProgram, programToUpdate, oldTtml, newTtml);
+        await undoRedoProvider.UpdateFromOldTtml(UndoRedoOperationKind.UpdateProgram, programToUpdate, oldTtml, newTtml);
         var updatedFile = ProgramDto.FromProgramAndTtml(programToUpdate, newTtml);
 
         await _dbContext.SaveChangesRetryAsync(_logger);

@@ -5,8 +5,8 @@ namespace Obratia.Stanza.UndoRedo;
 
 public interface IUndoRedoProvider
 {
-    Task<string> Update(UndoRedoOperationKind operationKind, Program program, string b);
-    Task<string> Update2(UndoRedoOperationKind operationKind, Program program, string oldTtml, string newTtml);
+    Task<string> Update(UndoRedoOperationKind operationKind, Program program, string ttml);
+    Task<string> UpdateFromOldTtml(UndoRedoOperationKind operationKind, Program program, string oldTtml, string newTtml);
     Task Undo(Program program);
     Task Redo(Program program);
     Task<CanUndoRedo> AvailableUndoRedoOperations(System.Guid programId);

@@ -258,7 +258,7 @@ public class UndoRedoProvider : IUndoRedoProvider
     }
 
     // this is called when the client does not request the saved qc script (i.e. in the verify qc/edit dialog when closed) 
-    public async Task<string> Update2(UndoRedoOperationKind operationKind,
+    public async Task<string> UpdateFromOldTtml(UndoRedoOperationKind operationKind,
         Program program, string oldTtml, string newTtml)
     {
         var result = await Update(program.Id, operationKind, newTtml, oldTtml);

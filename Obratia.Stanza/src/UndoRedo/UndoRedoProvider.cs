@@ -1,7 +1,7 @@
 /*
  * Keeps each program's undo and redo history as database rows whose Patch holds either
  * diff-match-patch text (which starts with "@@") or a full text snapshot, whichever is shorter.
- * Update, Update2 and PushCurrentState store a step that leads back from the new text to the old
+ * Update, UpdateFromOldTtml and PushCurrentState store a step that leads back from the new text to the old
  * one. Storing a step clears every redo row and trims the undo history. Undo and Redo take the
  * newest row from their own side, apply it to the current text and store the reverse step on the
  * other side. Every public action ends in NotifyClients, which sends the newest undo and redo
@@ -321,7 +321,7 @@ public class UndoRedoProvider : IUndoRedoProvider
     /// <summary>
     /// Both texts come from the caller, and program.Ttml is left as it is.
     /// </summary>
-    public async Task<string> Update2(UndoRedoOperationKind operationKind, Program program, string oldTtml, string newTtml)
+    public async Task<string> UpdateFromOldTtml(UndoRedoOperationKind operationKind, Program program, string oldTtml, string newTtml)
     {
         var patch = await Update(program.Id, operationKind, newTtml, oldTtml);
         await NotifyClients(program);
