@@ -49,8 +49,8 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
     {
         var createExportOperation = command switch
         {
-            ExtractAndExportTtml ttml => await CrateExportTtmlOperation(ttml),
-            ExtractAndExportCaptions captions => await CrateExportCaptionsOperation(captions),
+            ExtractAndExportTtml ttml => await CreateExportTtmlOperation(ttml),
+            ExtractAndExportCaptions captions => await CreateExportCaptionsOperation(captions),
             _ => throw new NotSupportedException()
         };
 
@@ -159,7 +159,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
         }
     }
 
-    private async Task<Result> CrateExportTtmlOperation(ExtractAndExportTtml command)
+    private async Task<Result> CreateExportTtmlOperation(ExtractAndExportTtml command)
     {
         var createExportTtmlOperation =
             await _longRunningOperationsGateway.CreateExportTtmlOperation(command.ProjectId,
@@ -171,7 +171,7 @@ public class ExtractAndExportHandler : ICommandHandler<ExtractAndExport, Result>
         return createExportTtmlOperation;
     }
 
-    private async Task<Result> CrateExportCaptionsOperation(ExtractAndExportCaptions command)
+    private async Task<Result> CreateExportCaptionsOperation(ExtractAndExportCaptions command)
     {
         var createExportCaptionsOperation =
             await _longRunningOperationsGateway.CreateExportCaptionFileOperation(command.ProjectId,
