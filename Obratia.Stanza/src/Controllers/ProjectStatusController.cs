@@ -50,7 +50,7 @@ namespace Obratia.Stanza.Controllers
         }
 
         [HttpGet("{statusId}")]
-        public async Task<ActionResult<ProjectStatus>> GetProjectStatuse(Guid statusId)
+        public async Task<ActionResult<ProjectStatus>> GetProjectStatus(Guid statusId)
         {
             // FindAsync looks up by primary key and can return an entity the context already
             // tracks without querying again. An unknown id yields null, which becomes 404.
