@@ -19,7 +19,7 @@ public class OverlayCreator
     }
 
     public static async Task UpdateTtml(string preTtml, string sourceTtml, double offset,
-        Action<uint, uint, float> calculater,
+        Action<uint, uint, float> calculator,
         uint start, uint end, int delay, CancellationToken cancellationToken,
         bool demo)
     {
@@ -33,7 +33,7 @@ public class OverlayCreator
             ciem.OutputFormat = 'ttml';
             ttml_reader.tracks.subtitle[0]->ciem->writer;";
         await WflTools.RunScriptAsync (scriptText,
-            x => calculater.Invoke(start, end, x), cancellationToken,
+            x => calculator.Invoke(start, end, x), cancellationToken,
             delay, new[]{preTtml});
     }
     

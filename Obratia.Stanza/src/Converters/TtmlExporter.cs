@@ -139,7 +139,7 @@ namespace Obratia.Stanza.Converters
             ResultEx.Check(_writer.BeginIndex());
         }
 
-        private void InitializeConverter(string ttml, int profile, int timeFormat, bool setFramerate, double framerate, bool setAspectRatio, int arNumerator, int arDenomimator, string language, bool allowOverlaps, bool demoMode)
+        private void InitializeConverter(string ttml, int profile, int timeFormat, bool setFramerate, double framerate, bool setAspectRatio, int arNumerator, int arDenominator, string language, bool allowOverlaps, bool demoMode)
         {
             _converter = CSubtitleConverterInventory.CreateInstance(FilterType.CiemConverter);
             using var inputProperties = _reader.GetSubtitleProperties(0);
@@ -180,7 +180,7 @@ namespace Obratia.Stanza.Converters
                     ResultEx.Check(_converter.SetProperty(
                         CodeBookProperty.CiemConverter.SubtitleBitmapWidth, arNumerator));
                     ResultEx.Check(_converter.SetProperty(
-                        CodeBookProperty.CiemConverter.SubtitleBitmapHeight, arDenomimator));
+                        CodeBookProperty.CiemConverter.SubtitleBitmapHeight, arDenominator));
                 }
 
                 ResultEx.Check(_converter.SetProperty(CodeBookProperty.CiemConverter.TtmlAllowAsynchronousOverlaps, allowOverlaps));

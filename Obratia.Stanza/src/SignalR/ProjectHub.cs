@@ -454,10 +454,10 @@ public class ProjectHub : Hub<IUpdatesClient>
             : new NotAuthorized();
     }
 
-    public async Task<Result> ExportTtml(Guid projectId, Guid[] programIds, int profile, int timeFormate, bool setFramerat, double framerate, bool setAspectRatio, int arNumerator, int arDenominator, string[] language, string fileName, string extension, string exportLocationId, string workflowSettings, bool allowOverlaps)
+    public async Task<Result> ExportTtml(Guid projectId, Guid[] programIds, int profile, int timeFormat, bool setFramerate, double framerate, bool setAspectRatio, int arNumerator, int arDenominator, string[] language, string fileName, string extension, string exportLocationId, string workflowSettings, bool allowOverlaps)
     {
         return _userAuthenticator.CanPerformAction(ActionType.RunExportOperations)
-            ? await _longRunningOperationsGateway.CreateExportTtmlOperation(projectId, programIds, profile, timeFormate, setFramerat, framerate, setAspectRatio, arNumerator,
+            ? await _longRunningOperationsGateway.CreateExportTtmlOperation(projectId, programIds, profile, timeFormat, setFramerate, framerate, setAspectRatio, arNumerator,
                 arDenominator,language,fileName, extension,exportLocationId, workflowSettings, allowOverlaps, demoMode, Context.ConnectionId)
             : new NotAuthorized();
     }

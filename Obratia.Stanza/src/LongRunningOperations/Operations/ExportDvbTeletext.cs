@@ -33,7 +33,7 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
             double offset,
             bool dropFrame,
             string settings,
-            bool emoMode,
+            bool demoMode,
             ExportLocation exportLocation,
             string workflowSettings,
             string callerId,
@@ -49,7 +49,7 @@ namespace Obratia.Stanza.LongRunningOperations.Operations
             Offset = offset;
             DropFrame = dropFrame;
             Settings = settings;
-            DemoMode = emoMode;
+            DemoMode = demoMode;
             ExportLocation = exportLocation;
             _serviceProvider = serviceProvider;
             WorkflowSettings = workflowSettings;

@@ -34,7 +34,7 @@ public class ExportTeletext : Operation
         double offset,
         bool dropFrame,
         string settings,
-        bool emoMode, 
+        bool demoMode, 
         ExportLocation exportLocation,
         string workflowSettings,
         string callerId,
@@ -51,7 +51,7 @@ public class ExportTeletext : Operation
         Offset = offset;
         DropFrame = dropFrame;
         Settings = settings;
-        DemoMode = emoMode;
+        DemoMode = demoMode;
         ExportLocation = exportLocation;
         _serviceProvider = serviceProvider;
         WorkflowSettings = workflowSettings;
