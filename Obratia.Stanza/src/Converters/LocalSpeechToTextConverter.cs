@@ -63,7 +63,7 @@ namespace Obratia.Stanza.Converters
         private readonly NormalizeNonVerbal? _normalizeNonVerbal;
 
         private readonly char[] SPLIT_DELIMITERS = { ' ', '\n' };
-        private static Regex SPLIT_AND_KEEP_DELIMETERS = new Regex(@"(?<=[。！？、」])");
+        private static Regex SPLIT_AND_KEEP_DELIMITERS = new Regex(@"(?<=[。！？、」])");
 
         public LocalSpeechToTextConverter(ILogger<LocalSpeechToTextConverter> logger,
             DibProperties dibProperties,
@@ -595,7 +595,7 @@ namespace Obratia.Stanza.Converters
             if (language != null && language.StartsWith("ja"))
             {
                 string[] words = text.Split(SPLIT_DELIMITERS, StringSplitOptions.RemoveEmptyEntries);
-                return words.Select(word => SPLIT_AND_KEEP_DELIMETERS.Split(word)).SelectMany(list => list).Where(word => !string.IsNullOrWhiteSpace(word)).ToArray();
+                return words.Select(word => SPLIT_AND_KEEP_DELIMITERS.Split(word)).SelectMany(list => list).Where(word => !string.IsNullOrWhiteSpace(word)).ToArray();
             }
 
             return text.Split(SPLIT_DELIMITERS, StringSplitOptions.RemoveEmptyEntries);

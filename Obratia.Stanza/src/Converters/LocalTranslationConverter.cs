@@ -26,7 +26,7 @@ public class LocalTranslationConverter : IDisposable
     private readonly Guid _operationId;
 
     private readonly char[] SPLIT_DELIMITERS = [' ', '\n'];
-    private readonly string SPLIT_AND_KEEP_DELIMETERS = @"(?<=[。！？、」])";
+    private readonly string SPLIT_AND_KEEP_DELIMITERS = @"(?<=[。！？、」])";
 
     private readonly CancellationToken _cancellationToken;
     private readonly IEnumerable<ParagraphId> _selectedCaptionIds;
@@ -240,7 +240,7 @@ public class LocalTranslationConverter : IDisposable
         if (language?.StartsWith("ja") == true)
         {
             var split = text.Split(SPLIT_DELIMITERS, StringSplitOptions.RemoveEmptyEntries);
-            var splitKeepDelimiters = split.Select(word => Regex.Split(word, SPLIT_AND_KEEP_DELIMETERS))
+            var splitKeepDelimiters = split.Select(word => Regex.Split(word, SPLIT_AND_KEEP_DELIMITERS))
                 .SelectMany(list => list)
                 .Where(word => !string.IsNullOrWhiteSpace(word))
                 .ToArray();
