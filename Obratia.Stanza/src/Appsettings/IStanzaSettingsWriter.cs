@@ -30,9 +30,9 @@ public interface IStanzaSettingsWriter
 
 	void SynchronizeAliases(List<AliasWrapper> aliases, DateTime timestamp);
 
-	UserPreferences UpdateTtsWarningTreshold(float warningTreshold);
+	UserPreferences UpdateTtsWarningThreshold(float warningThreshold);
 
-	UserPreferences UpdateTtsErrorTreshold(float errorTreshold);
+	UserPreferences UpdateTtsErrorThreshold(float errorThreshold);
 
 	UserPreferences UpdateTtsConfidenceInfoShow(bool isInfoShow);
 

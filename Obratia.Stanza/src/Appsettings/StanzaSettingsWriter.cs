@@ -189,22 +189,22 @@ public class StanzaSettingsWriter : IStanzaSettingsWriter
         _appsettingsWriter.UpdateKey("LocationAliasesTimestamp", (DateTime _) => timestamp, default(DateTime));
     }
 
-    public UserPreferences UpdateTtsWarningTreshold(float warningTreshold)
+    public UserPreferences UpdateTtsWarningThreshold(float warningThreshold)
     {
         return UpdateTtsConfidence(
             preferences =>
             {
-                preferences.TtsConfidenceWarningThreshold = warningTreshold;
+                preferences.TtsConfidenceWarningThreshold = warningThreshold;
                 return preferences;
             });
     }
 
-    public UserPreferences UpdateTtsErrorTreshold(float errorTreshold)
+    public UserPreferences UpdateTtsErrorThreshold(float errorThreshold)
     {
         return UpdateTtsConfidence(
             preferences =>
             {
-                preferences.TtsConfidenceErrorThreshold = errorTreshold;
+                preferences.TtsConfidenceErrorThreshold = errorThreshold;
                 return preferences;
             });
     }

@@ -282,13 +282,13 @@ namespace Obratia.Stanza.SignalR
             return _userPreferencesSettingsManager.GetUserPreferences();
         }
 
-        public async Task<UserPreferences> UpdatePreferences(float warningTreshold, float errorThreshold, bool isInfoShow, string timeformat)
+        public async Task<UserPreferences> UpdatePreferences(float warningThreshold, float errorThreshold, bool isInfoShow, string timeformat)
         {
-            if (!IsCorrectThreshold(warningTreshold) || !IsCorrectThreshold(errorThreshold) ||
+            if (!IsCorrectThreshold(warningThreshold) || !IsCorrectThreshold(errorThreshold) ||
                 !IsCorrectTimeFormat(timeformat))
                 return new UserPreferences();
 
-            var preferences = new UserPreferences(warningTreshold, errorThreshold, isInfoShow, timeformat);
+            var preferences = new UserPreferences(warningThreshold, errorThreshold, isInfoShow, timeformat);
             var updatedPreferences = await _userPreferencesSettingsManager.UpdateUserPreferences(preferences);
 
             return updatedPreferences;

@@ -32,8 +32,8 @@ public class UserPreferencesSettingsManager : IUserPreferencesSettingsManager
 
         _stanzaSettingsWriter.UpdatePreferredTimeFormat(userPreferences.TimeFormat);
         _stanzaSettingsWriter.UpdateTtsConfidenceInfoShow(userPreferences.TtsConfidenceInfoShow);
-        _stanzaSettingsWriter.UpdateTtsWarningTreshold(userPreferences.TtsConfidenceWarningThreshold);
-        _stanzaSettingsWriter.UpdateTtsErrorTreshold(userPreferences.TtsConfidenceErrorThreshold);
+        _stanzaSettingsWriter.UpdateTtsWarningThreshold(userPreferences.TtsConfidenceWarningThreshold);
+        _stanzaSettingsWriter.UpdateTtsErrorThreshold(userPreferences.TtsConfidenceErrorThreshold);
 
         if (!isUnchanged)
             await isStanzaSettingsUpdated.Task;
