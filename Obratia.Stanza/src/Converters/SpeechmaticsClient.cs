@@ -34,7 +34,7 @@ public class SpeechmaticsClient : ISpeechClient, IDisposable
 
     public async Task Start(int sampleRate)
     {
-        var startRecommand = new
+        var startRecognitionMessage = new
         {
             message = "StartRecognition",
             audio_format = new
@@ -65,7 +65,7 @@ public class SpeechmaticsClient : ISpeechClient, IDisposable
         };
 
         // Serialize and send the request.
-        string startJson = JsonSerializer.Serialize(startRecommand);
+        string startJson = JsonSerializer.Serialize(startRecognitionMessage);
         Console.WriteLine($"SM sent start msg\n:{startJson}");
         var msg = Encoding.ASCII.GetBytes(startJson);
 
@@ -92,13 +92,13 @@ public class SpeechmaticsClient : ISpeechClient, IDisposable
     }
     public async Task Finish()
     {
-        var finishRecommand = new
+        var endOfStreamMessage = new
         {
             message = "EndOfStream",
             last_seq_no = _sequenceNum
         };
 
-        var msg = Encoding.ASCII.GetBytes(JsonSerializer.Serialize(finishRecommand));
+        var msg = Encoding.ASCII.GetBytes(JsonSerializer.Serialize(endOfStreamMessage));
         await _wsClient.SendAsync(msg, WebSocketMessageType.Text, true, CancellationToken.None);
         Console.WriteLine($"SM sent finish msg:\n{Encoding.ASCII.GetString(msg)}");
     }
