@@ -61,7 +61,7 @@ public class LlmTranslator : IDisposable
             throw new Exception("no model");
         }
 
-        var splitter = new SimpleSentenceSplitter2();
+        var splitter = new CharacterRangeSentenceSplitter();
         Serilog.Log.Debug($"Source subtitles:");
         foreach (var subtitle in subtitles)
         {

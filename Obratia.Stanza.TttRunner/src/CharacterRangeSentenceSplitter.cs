@@ -8,9 +8,9 @@ namespace Obratia.Stanza.TttRunner;
 using System.Text;
 using Obratia.Stanza.PlainTextImport;
 
-public class SimpleSentenceSplitter2 : ISentenceSplitter
+public class CharacterRangeSentenceSplitter : ISentenceSplitter
 {
-    public SimpleSentenceSplitter2()
+    public CharacterRangeSentenceSplitter()
     {
     }
 
