@@ -19,9 +19,9 @@ public class CudaLoader
             return;
 
         // Add application DIRECTORY to search directories
-        string? AppFolder = Assembly.GetExecutingAssembly().Location;
-        string solutionPath = Path.GetDirectoryName(AppFolder) ?? Directory.GetCurrentDirectory();
-        AddDllDirectory(solutionPath);
+        string? assemblyPath = Assembly.GetExecutingAssembly().Location;
+        string appFolder = Path.GetDirectoryName(assemblyPath) ?? Directory.GetCurrentDirectory();
+        AddDllDirectory(appFolder);
 
         // Load DLLs in dependency order: cudart64_12 first (0 local deps),
         // then cublasLt64_12, then cublas64_12 (depends on both).
@@ -29,7 +29,7 @@ public class CudaLoader
 
         foreach (string dllName in cudaDlls)
         {
-            string fullPath = Path.Combine(solutionPath, dllName);
+            string fullPath = Path.Combine(appFolder, dllName);
             try
             {
                 IntPtr result = LoadLibrary(fullPath);

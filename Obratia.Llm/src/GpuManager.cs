@@ -134,28 +134,28 @@ public class GpuManager
             // Split path: greedily take cards in descending free memory until their sum covers the
             // need.
             List<int> selectedGpus = new List<int>();
-            // totalFree holds the part of the requirement still uncovered; it starts at the full
+            // uncoveredMiB holds the part of the requirement still uncovered; it starts at the full
             // peak and drops by each added card's free memory.
-            int totalFree = peakMiBRequired;
+            int uncoveredMiB = peakMiBRequired;
             var orderedKeys = freeKeys.OrderByDescending(key => _meters[key]);
             var enumerator = orderedKeys.GetEnumerator();
             // For example, a need of 10000 with kv 1000 and cards of 6000 and 5000: after the
             // first card 10000 - 6000 + 500 = 4500 remains, after the second 4500 - 5000 + 500 =
             // 0, so both cards are chosen and 11000 is reported.
-            while (totalFree > 0 && enumerator.MoveNext()) {
+            while (uncoveredMiB > 0 && enumerator.MoveNext()) {
                 int id = Int32.Parse(enumerator.Current.Substring(3, enumerator.Current.IndexOf('.') - 3)); // this gpuId
                 selectedGpus.Add(id);
-                totalFree -= (int)_meters[enumerator.Current];
+                uncoveredMiB -= (int)_meters[enumerator.Current];
                 // Increase the total VRAM requirement a bit each time we consider using another GPU for splitting.
                 // This doesn't help us confirm the correspondence between layer count and +MiB (it's hard to reason
                 // about it), but it gets us into the required magnitude of VRAM usage.
-                totalFree += kvMiBRequired / 2;
+                uncoveredMiB += kvMiBRequired / 2;
                 // Grows in step with the allowance, so the logged and thrown figures include it.
                 peakMiBRequired += kvMiBRequired / 2;
                 Log.Information("Include GPU {id} with {free} MiB free", id, _meters[enumerator.Current]);
             }
             // Still above zero means every card was taken and their sum fell short.
-            if (totalFree <= 0) {
+            if (uncoveredMiB <= 0) {
                 Log.Information("GPUs selected: {@selectedGpus} to provide {total} MiB", selectedGpus, peakMiBRequired);
                 // We will allow the LLM process to use each GPU that it wants to. We will tell the WhisperProcessManager
                 // we've used each of them, so that its GPU selection will steer away from GPUs we may be using for a while.
@@ -251,9 +251,9 @@ public class GpuManager
         }
     }
     
-    private static void ReleaseGpu(int busy)
+    private static void ReleaseGpu(int gpuId)
     {
-        if (busy == -1)
+        if (gpuId == -1)
         {
             // dummy entry in place of GPUs when no NVIDIA GPU info is available
             return;
@@ -264,15 +264,15 @@ public class GpuManager
             _sem.Wait();
             // Unknown indices are ignored, so releasing a card never seen in the output changes
             // nothing.
-            if (_busyGpus.TryGetValue(busy, out var value))
+            if (_busyGpus.TryGetValue(gpuId, out var value))
             {
-                _busyGpus[busy] = value - 1;
+                _busyGpus[gpuId] = value - 1;
             }
 
             // This is the peak since startup, not just during this claim, because ProcessStats never
             // lowers it.
-            if (_meters.TryGetValue($"GPU{busy}.peakUsedMiB", out double peakUsed) && peakUsed > 0)
-                Log.Information("GPU {busy} peak VRAM used: {peak} MiB", busy, (int)peakUsed);
+            if (_meters.TryGetValue($"GPU{gpuId}.peakUsedMiB", out double peakUsed) && peakUsed > 0)
+                Log.Information("GPU {busy} peak VRAM used: {peak} MiB", gpuId, (int)peakUsed);
         }
         finally {
             _sem.Release();

@@ -71,18 +71,18 @@ class Program
 
             var inStream = new TrimmableStream();
             var outStream = new TrimmableStream();
-            // Construction order matters: VoskModel and WhisperModel take dibSystem, and
+            // Construction order matters: VoskModel and WhisperModel take dibModules, and
             // WhisperModel also takes voskModel and the same stream pair.
-            var dibSystem = new DibModules(configuration, inStream, outStream, createTranslatedSubtitles);
+            var dibModules = new DibModules(configuration, inStream, outStream, createTranslatedSubtitles);
 
-            var voskModel = new VoskModel(dibSystem, configuration);
-            var whisperModel = new WhisperModel(configuration, dibSystem, inStream, outStream, voskModel);
+            var voskModel = new VoskModel(dibModules, configuration);
+            var whisperModel = new WhisperModel(configuration, dibModules, inStream, outStream, voskModel);
 
             Console.WriteLine($"videoFile: {configuration?.videoFile} track: {configuration?.track ?? -1} selectedChannels: {String.Join(',', configuration?.selectedChannels ?? new int[] { 0 })}");
 
             // The callbacks are registered before ExecuteWhisperProcess so that progress is
             // reported while it runs.
-            dibSystem.SetDurationCallback(duration => StanzaRpc.WriteJson(writer, new { duration }));
+            dibModules.SetDurationCallback(duration => StanzaRpc.WriteJson(writer, new { duration }));
             whisperModel.SetDownloadProgressCallback(progress => StanzaRpc.WriteJson(writer, new { downloadProgress = progress }));
             whisperModel.SetWhisperProgressCallback(progress => StanzaRpc.WriteJson(writer, new { progress }));
             whisperModel.SetLibraryLoadedCallback(callback => StanzaRpc.WriteJson(writer, new { loadLibrary = callback }));
@@ -94,8 +94,8 @@ class Program
             StanzaRpc.CancelTask(reader, cts);
 
             await whisperModel.ExecuteWhisperProcess(cts.Token);
-            await StanzaRpc.WriteJsonAsync(writer, new { duration = dibSystem.Duration });
-            dibSystem = null;
+            await StanzaRpc.WriteJsonAsync(writer, new { duration = dibModules.Duration });
+            dibModules = null;
         } catch (OperationCanceledException) {
             await StanzaRpc.WriteJsonAsync(writer, new { status = "cancelled" });
             return 0;

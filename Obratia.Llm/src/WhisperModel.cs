@@ -645,11 +645,11 @@ public class WhisperModel
         return (int)(mediaFileCurrentTime / duration * 100);
     }
 
-    public int GetAudioProgress(double whisperProgress)
+    public int GetAudioProgress(double currentTime)
     {
         var duration = dibModules.Duration;
         if (duration == 0) return 0;
-        return (int)(whisperProgress / duration * 100);
+        return (int)(currentTime / duration * 100);
     }
 
     public void SetWhisperProgressCallback(Action<int> progress)
