@@ -76,7 +76,7 @@ namespace Obratia.Stanza.Converters
 
         async Task ProcessResults(Token[] tokens, string[] lines, List<string> results)
         {
-            var (ss, ee, alignments) = Aligner.ProcessResults(tokens, lines, lines.Length, results);
+            var (begins, ends, confidences) = Aligner.ProcessResults(tokens, lines, lines.Length, results);
 
             if (_programDto == null)
             {
@@ -100,15 +100,15 @@ namespace Obratia.Stanza.Converters
                     continue;
                 }
 
-                if (ss[j] != null && ee[j] != null)
+                if (begins[j] != null && ends[j] != null)
                 {
-                    paragraph.Begin = ss[j] + timeCodeToSeconds;
-                    paragraph.End = ee[j] + timeCodeToSeconds;
+                    paragraph.Begin = begins[j] + timeCodeToSeconds;
+                    paragraph.End = ends[j] + timeCodeToSeconds;
                 }
 
-                if (alignments[j] != null)
+                if (confidences[j] != null)
                 {
-                    paragraph.Confidence = (float)alignments[j];
+                    paragraph.Confidence = (float)confidences[j];
                 }
 
                 j++;
@@ -124,7 +124,7 @@ namespace Obratia.Stanza.Converters
             await _longRunningOperationsNotificator.UpdateProgram(_programDto);
         }
 
-        (Token[] tokens, string[] lines, string ui) TokenizeInput()
+        (Token[] tokens, string[] lines, string normalizedText) TokenizeInput()
         {
             var ttml = new TtmlWrapper(_programDto.Ttml);
             var paragraphs = ttml.ParagraphWrappers.ToArray();
@@ -137,8 +137,8 @@ namespace Obratia.Stanza.Converters
             }
 
             var linesArray = lines.ToArray();
-            var (tokens, ui) = Aligner.ProcessInput(linesArray);
-            return (tokens, linesArray, ui);
+            var (tokens, normalizedText) = Aligner.ProcessInput(linesArray);
+            return (tokens, linesArray, normalizedText);
         }
 
         public void UpdateDuration(float duration)
@@ -178,13 +178,13 @@ namespace Obratia.Stanza.Converters
                 (_timecodeOffset, _frameRate) = await _dibProperties.GetProjectTimeCodeOffset(_projectDto);
             }
 
-            var (tokens, lines, ui) = TokenizeInput();
+            var (tokens, lines, normalizedText) = TokenizeInput();
             _recognizer = new SpeechRunner("Ats");
             _results = new List<string>();
             try
             {
                 await _recognizer.Start(ProcessRecognizerResult, null, UpdateDuration, null, _videoFile, _track,
-                    _selectedChannels, ui,
+                    _selectedChannels, normalizedText,
                     _cancellationToken, _language);
                 await _recognizer.GetFinalResult(_cancellationToken);
                 _cancellationToken.ThrowIfCancellationRequested();
