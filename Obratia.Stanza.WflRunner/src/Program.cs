@@ -32,7 +32,7 @@ internal class Program {
         var mainStream = client.GetStream();
         var reader = new StreamReader(mainStream);
         StreamWriter writer = new StreamWriter(mainStream);
-        CancellationTokenSource token = new CancellationTokenSource();
+        CancellationTokenSource cancellation = new CancellationTokenSource();
 
         var obj = await ReadFromClient(reader);
         // A failed read yields null and an ended stream yields an empty object, so both lead to
@@ -72,7 +72,7 @@ internal class Program {
         var task = Task.Run<int>(async() => {
             try {
                 Topology(script, 
-                    token.Token, x => {
+                    cancellation.Token, x => {
                         ReportProgress(writer, x);
                     });
 
@@ -112,7 +112,7 @@ internal class Program {
                 if (message?.cancel != null && (bool)message?.cancel.Value) {
                     // Topology sees this on its next poll, stops the workflow and throws, which
                     // the worker reports as cancelled.
-                    token.Cancel();
+                    cancellation.Cancel();
                 }
             }
             catch (Exception) {
@@ -126,7 +126,7 @@ internal class Program {
             try {
                 // Passing the token means a cancel also aborts a pending read, which then returns
                 // null.
-                var str = await reader.ReadLineAsync(token.Token) ?? "{}";
+                var str = await reader.ReadLineAsync(cancellation.Token) ?? "{}";
                 return JsonConvert.DeserializeObject(str);
             }
             catch (Exception) {
@@ -177,7 +177,7 @@ internal class Program {
     /// Polls the workflow every 100 ms until its stream ends, checking cancellation first, then
     /// failure, then reporting progress.
     /// </summary>
-    internal static void Topology(string script, CancellationToken cancellationToken, Action<float> step) {
+    internal static void Topology(string script, CancellationToken cancellationToken, Action<float> reportProgress) {
         string err = string.Empty;
         using (var p = new CParser())
         using (var top = p.ParseString(new CString(script), new CStringCVariantDictionary()) ?? throw new Exception("Couldn't create topology"))
@@ -195,7 +195,7 @@ internal class Program {
                     break;
                 }
 
-                step(w.GetProgress());
+                reportProgress(w.GetProgress());
                 Thread.Sleep(100);
             }
             // End runs only on a clean finish; any error is thrown after the using blocks have
