@@ -30,7 +30,7 @@ namespace Obratia.Stanza.PlainTextImport
                 var para = token switch
                 {
                     Lexeme l => ProcessWord(l.Value, ref state),
-                    ParagraphTerminator _ => ParagraphTerminator(ref state),
+                    ParagraphTerminator _ => EndParagraph(ref state),
                     _ => throw new ArgumentOutOfRangeException(nameof(token)),
                 };
                 if (!String.IsNullOrWhiteSpace(para))
@@ -39,48 +39,48 @@ namespace Obratia.Stanza.PlainTextImport
                 }
             }
 
-            var lastpara = ParagraphTerminator(ref state);
-            if (!String.IsNullOrWhiteSpace(lastpara))
+            var lastParagraph = EndParagraph(ref state);
+            if (!String.IsNullOrWhiteSpace(lastParagraph))
             {
-                yield return lastpara;
+                yield return lastParagraph;
             }
         }
 
-        private static string? ProcessWord(string word, ref PlainTextParserState c)
+        private static string? ProcessWord(string word, ref PlainTextParserState state)
         {
-            var lineCharacters = c.lineWords.Sum(s => s.Length) + c.lineWords.Count;
+            var lineCharacters = state.lineWords.Sum(s => s.Length) + state.lineWords.Count;
             string? result = null;
-            if (c.lineWords.Count > 0 && lineCharacters + word.Length > c.config.CharactersPerLine)
+            if (state.lineWords.Count > 0 && lineCharacters + word.Length > state.config.CharactersPerLine)
             {
-                c.paragraphLines.Add(c.lineWords);
-                c.lineWords = new List<string>();
-                if (c.paragraphLines.Count == c.config.LinesPerCaption)
+                state.paragraphLines.Add(state.lineWords);
+                state.lineWords = new List<string>();
+                if (state.paragraphLines.Count == state.config.LinesPerCaption)
                 {
-                    result = ParagraphTerminator(ref c);
+                    result = EndParagraph(ref state);
                 }
             }
-            c.lineWords.Add(word);
+            state.lineWords.Add(word);
             return result;
         }
 
-        private static string? ParagraphTerminator(ref PlainTextParserState c)
+        private static string? EndParagraph(ref PlainTextParserState state)
         {
-            if (c.lineWords.Count > 0)
+            if (state.lineWords.Count > 0)
             {
-                c.paragraphLines.Add(c.lineWords);
-                c.lineWords = new List<string>();
+                state.paragraphLines.Add(state.lineWords);
+                state.lineWords = new List<string>();
             }
 
-            if (c.paragraphLines.Any() && c.config.SquareUpMultilineCaptions)
+            if (state.paragraphLines.Any() && state.config.SquareUpMultilineCaptions)
             {
-                var words = c.paragraphLines.SelectMany(x => x);
-                c.paragraphLines = SquareUpExt.SquareUp(words, c.paragraphLines.Count)
+                var words = state.paragraphLines.SelectMany(x => x);
+                state.paragraphLines = SquareUpExt.SquareUp(words, state.paragraphLines.Count)
                     .Select(l => l.ToList())
                     .ToList();
             }
 
-            var result = ParagraphToString(c.paragraphLines);
-            c.paragraphLines.Clear();
+            var result = ParagraphToString(state.paragraphLines);
+            state.paragraphLines.Clear();
 
             return result;
         }
