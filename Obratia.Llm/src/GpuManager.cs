@@ -124,8 +124,7 @@ public class GpuManager
             if (_meters.TryGetValue($"GPU{gpu}.freeMiB", out double free))
                 Log.Information("Using GPU {best}, Free VRAM: {free} MiB", gpu, free);
             // A read-then-write increment that relies on the caller holding _sem.
-            var val = _busyGpus[gpu];
-            _busyGpus[gpu] = val + 1;
+            _busyGpus[gpu]++;
             return ([gpu], llmGpuLayers);
         }
         
@@ -162,8 +161,7 @@ public class GpuManager
                 foreach (var i in selectedGpus) {
                     // Each selected card gets one claim; passing the same array to ReleaseGpus
                     // undoes them all.
-                    var val = _busyGpus[i];
-                    _busyGpus[i] = val + 1;
+                    _busyGpus[i]++;
                 }
                 return (selectedGpus.ToArray(), llmGpuLayers); // allow use of all gpus with enough free memory
             }

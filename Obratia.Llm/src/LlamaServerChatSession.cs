@@ -155,8 +155,7 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             {
                 // ResponseHeadersRead returns once headers arrive, so the body can be read line by
                 // line while the server is still generating.
-                var res = await LlamaServerProcessManager.Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token);
-                response = res;
+                response = await LlamaServerProcessManager.Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token);
 
                 // A non-success status throws HttpRequestException, which the catch below logs and
                 // reports before retrying.
@@ -293,10 +292,9 @@ public class LlamaServerChatSession(LlamaServerModel model, LlamaServerProcessMa
             http.Content  = JsonContent.Create(request);
             try
             {
-                var resp = await LlamaServerProcessManager.Client.SendAsync(http,
+                response = await LlamaServerProcessManager.Client.SendAsync(http,
                                                                             HttpCompletionOption.ResponseHeadersRead,
                                                                             token);
-                response = resp;
                 response?.EnsureSuccessStatusCode();
                 _client.HandleSuccess();
                 break;

@@ -65,9 +65,6 @@ class Program {
             });
             return 2;
         }
-        // This alias is what the timer callback captures, so it writes to the same stream as the
-        // rest of Main.
-        StreamWriter _writer= writer;
         System.Timers.Timer? _timer = null;
         string videoFile = (string)input.videoFile;
         
@@ -101,7 +98,7 @@ class Program {
         void OnTimeout(object? sender, ElapsedEventArgs args) {
             Console.Error.WriteLine("timeout");
             try {
-                WriteObject(_writer, new {
+                WriteObject(writer, new {
                     status = "timeout"
                 }).GetAwaiter().GetResult();
             }

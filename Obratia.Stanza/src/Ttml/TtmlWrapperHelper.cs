@@ -73,8 +73,7 @@ internal static class TtmlWrapperHelper
 		{
 			string[] units = new string[4] { "%", "px", "em", "c" };
 			int unitIndex = 0;
-			string[] array2 = units;
-			foreach (string unit in array2)
+			foreach (string unit in units)
 			{
 				if ((unitIndex = value.IndexOf(unit)) > 0)
 				{
