@@ -95,7 +95,6 @@ class Program
 
             await whisperModel.ExecuteWhisperProcess(cts.Token);
             await StanzaRpc.WriteJsonAsync(writer, new { duration = dibModules.Duration });
-            dibModules = null;
         } catch (OperationCanceledException) {
             await StanzaRpc.WriteJsonAsync(writer, new { status = "cancelled" });
             return 0;

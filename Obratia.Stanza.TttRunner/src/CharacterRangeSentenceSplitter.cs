@@ -136,7 +136,7 @@ public class CharacterRangeSentenceSplitter : ISentenceSplitter
     private string[] SplitSentences(string text)
     {
         if (string.IsNullOrEmpty(text)) return Array.Empty<string>();
-        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text.ToString()));
+        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text));
 
         // The settings request single-line captions up to 512 characters, ending at sentence
         // punctuation and keeping line breaks, so the added newlines stay boundaries.

@@ -118,7 +118,7 @@ public class SimpleSentenceSplitter : ISentenceSplitter
             return Array.Empty<string>();
         }
 
-        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text.ToString()));
+        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text));
         var importConfig = new PlainTextImportConfig
         {
             LinesPerCaption = 1,
