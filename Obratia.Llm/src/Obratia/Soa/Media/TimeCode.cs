@@ -538,7 +538,7 @@ namespace Obratia.Soa.Media
 
 		private void ComputeMidnight()
 		{
-			midnight = (int)Modulus * 60 * 60 * 24;
+			midnight = Modulus * 60 * 60 * 24;
 			if (drop)
 			{
 				midnight -= (2592 * (modulus / 30));
@@ -782,7 +782,7 @@ namespace Obratia.Soa.Media
 			// Compute 'drop frame' time from frame count.
 			if (drop)
 			{
-				int dropCount = ((int)modulus / 30) * 2,
+				int dropCount = (modulus / 30) * 2,
 					minutes = 0,
 					oldMinutes = 0;
 
@@ -798,12 +798,12 @@ namespace Obratia.Soa.Media
 			if(modulus == 0)
 				return;
 
-			time.Hours = (byte)(tmpframes / (3600 * (int)modulus));
-			tmpframes = tmpframes % (3600 * (int)modulus);
-			time.Minutes = (byte)(tmpframes / (60 * (int)modulus));
-			tmpframes = tmpframes % (60 * (int)modulus);
-			time.Seconds = (byte)(tmpframes / ((int)modulus));
-			time.Frames = (short)(tmpframes % (int)modulus);
+			time.Hours = (byte)(tmpframes / (3600 * modulus));
+			tmpframes = tmpframes % (3600 * modulus);
+			time.Minutes = (byte)(tmpframes / (60 * modulus));
+			tmpframes = tmpframes % (60 * modulus);
+			time.Seconds = (byte)(tmpframes / modulus);
+			time.Frames = (short)(tmpframes % modulus);
 		}
 
 		/// <summary>
@@ -815,7 +815,7 @@ namespace Obratia.Soa.Media
 
 			frames = time.Hours * 60 + time.Minutes;
 			frames = frames * 60 + time.Seconds;
-			frames = frames * (int)modulus + time.Frames;
+			frames = frames * modulus + time.Frames;
 
 			// adjustments for drop frame timecode
 			if (drop)
@@ -945,7 +945,7 @@ namespace Obratia.Soa.Media
 				secondsFrames -= ((minutes / 10) * 9 * dropCount);
 				secondsFrames -= ((minutes % 10) * dropCount);
 			}
-			frames = frames + (int)secondsFrames;
+			frames = frames + secondsFrames;
 			FramesToTime();
 		}
 
@@ -1017,7 +1017,7 @@ namespace Obratia.Soa.Media
 						throw new System.FormatException("Timecode seconds value out of range, must be between 0 and 60.");
 					}
 					lTime.Frames = byte.Parse(value.Substring(9, 2));
-					if (frameRateSpecified && lTime.Frames >= (int)this.modulus)
+					if (frameRateSpecified && lTime.Frames >= this.modulus)
 					{
 						throw new System.FormatException("Timecode frame value out of range for specified framerate.");
 					}
@@ -1028,13 +1028,13 @@ namespace Obratia.Soa.Media
 				case '.':
 				case ',':
 					System.Globalization.CultureInfo info = new System.Globalization.CultureInfo(1033, false);
-					int u = (int)(System.Double.Parse(value.Substring(6).Replace(',', '.'), info.NumberFormat) * (int)this.modulus);
-					lTime.Seconds = (byte)(u / (int)this.modulus);
+					int u = (int)(System.Double.Parse(value.Substring(6).Replace(',', '.'), info.NumberFormat) * this.modulus);
+					lTime.Seconds = (byte)(u / this.modulus);
 					if (lTime.Seconds >= 60)
 					{
 						throw new System.FormatException();
 					}
-					lTime.Frames = (short)(u % (int)this.modulus);
+					lTime.Frames = (short)(u % this.modulus);
 					break;
 				default:
 					throw new FormatException("Unrecognized timecode format.");

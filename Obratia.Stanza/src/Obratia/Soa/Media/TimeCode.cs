@@ -10,8 +10,8 @@ namespace Obratia.Soa.Media
 
 
 		public static readonly TimeCode Pal = new TimeCode(25D, false);
-		public static readonly TimeCode NtscNonDropFrame = new TimeCode((double)29.97, false);
-		public static readonly TimeCode NtscDropFrame = new TimeCode((double)29.97, true);
+		public static readonly TimeCode NtscNonDropFrame = new TimeCode(29.97, false);
+		public static readonly TimeCode NtscDropFrame = new TimeCode(29.97, true);
 		public static string LongTimeFormat = "00:00:00.000@##.###";
 		public static string ShortTimeCodeFormat = "00:00:00:00";
 		public static string ShortTimeCodeFormatDrop = "00:00:00;00";
