@@ -110,7 +110,7 @@ public class DibModules
 
         Obratia.Glimpse.Core.ResultEx.Check(_reader.SetProperty(ContainerProperty.ContainerReader.ReadTimeout, ReadTimeout));
 
-        Obratia.Glimpse.Core.ResultEx.Check(((CContainer)_reader).BeginIndex());
+        Obratia.Glimpse.Core.ResultEx.Check(_reader.BeginIndex());
 
         CVariant? vTimeCode;
         Obratia.Glimpse.Core.ResultEx.Check(_reader.GetProperty(ContainerProperty.Container.TimeCode, out vTimeCode));
@@ -179,7 +179,7 @@ public class DibModules
             Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LConverter.AddInputMedia(trackProperties));
 
             _audioFormatF32LConverter.SetProperty(Obratia.Dib.CodeBookProperty.MediaFilter.OutputFormat, Obratia.Dib.AudioFormat.Float32L);
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatF32LConverter).Begin());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LConverter.Begin());
 
             using CAudioProperties outputProperties = (CAudioProperties)_audioFormatF32LConverter.GetOutputProperties()!;
 
@@ -224,7 +224,7 @@ public class DibModules
             _audioMixerConverter.SetProperty(Obratia.Dib.CodeBookProperty.AudioMixConverter.NormalizeMatrix, true);
 
             _audioMixerConverter.SetProperty(Obratia.Dib.CodeBookProperty.MediaFilter.OutputFormat, Obratia.Dib.AudioFormat.Float32L);
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioMixerConverter).Begin());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioMixerConverter.Begin());
 
             using CAudioProperties mixerOutputProperties = (CAudioProperties)_audioMixerConverter.GetOutputProperties()!;
 
@@ -236,7 +236,7 @@ public class DibModules
             Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LOutputConverter.AddInputMedia(mixerOutputProperties));
 
             _audioFormatF32LOutputConverter.SetProperty(Obratia.Dib.CodeBookProperty.MediaFilter.OutputFormat, wavFormat);
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatF32LOutputConverter).Begin());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LOutputConverter.Begin());
 
             using CAudioProperties formatOutputProperties = (CAudioProperties)_audioFormatF32LOutputConverter.GetOutputProperties()!;
 
@@ -249,7 +249,7 @@ public class DibModules
 
             _sampleRateConverter.SetProperty(Obratia.Dib.CodeBookProperty.SampleRateConverter.SampleRate, SampleRate);
 
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_sampleRateConverter).Begin());
+            Obratia.Glimpse.Core.ResultEx.Check(_sampleRateConverter.Begin());
 
             using CAudioProperties sampleRateOutputProperties = (CAudioProperties)_sampleRateConverter.GetOutputProperties()!;
 
@@ -265,7 +265,7 @@ public class DibModules
                 Obratia.Glimpse.Core.ResultEx.Check(_audioFormatPcmOutputConverter.AddInputMedia(sampleRateOutputProperties));
 
                 _audioFormatPcmOutputConverter.SetProperty(Obratia.Dib.CodeBookProperty.MediaFilter.OutputFormat, Obratia.Dib.AudioFormat.Int16L);
-                Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatPcmOutputConverter).Begin());
+                Obratia.Glimpse.Core.ResultEx.Check(_audioFormatPcmOutputConverter.Begin());
             }
         }
     }
@@ -677,31 +677,31 @@ public class DibModules
         _reader?.Dispose();
 
         if (_sampleRateConverter != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_sampleRateConverter).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_sampleRateConverter.End());
         _sampleRateConverter?.Dispose();
 
         if (_audioFormatF32LConverter != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatF32LConverter).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LConverter.End());
         _audioFormatF32LConverter?.Dispose();
 
         if (_audioFormatF32LOutputConverter != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatF32LOutputConverter).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioFormatF32LOutputConverter.End());
         _audioFormatF32LOutputConverter?.Dispose();
 
         if (_audioFormatPcmOutputConverter != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioFormatPcmOutputConverter).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioFormatPcmOutputConverter.End());
         _audioFormatPcmOutputConverter?.Dispose();
 
         if (_audioMixerConverter != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioMixerConverter).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioMixerConverter.End());
         _audioMixerConverter?.Dispose();
 
         if (_audioDecompressor != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_audioDecompressor).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_audioDecompressor.End());
         _audioDecompressor?.Dispose();
 
         if (_fanIn != null)
-            Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)_fanIn).End());
+            Obratia.Glimpse.Core.ResultEx.Check(_fanIn.End());
         _fanIn?.Dispose();
     }
 
@@ -808,7 +808,7 @@ public class DibModules
                     }
                 }
                 c.SetProperty(CodeBookProperty.AudioChannelMapConverter.Channels, channels);
-                Obratia.Glimpse.Core.ResultEx.Check(((CMediaFilter)c).Begin());
+                Obratia.Glimpse.Core.ResultEx.Check(c.Begin());
                 return(c);
             }
             finally
