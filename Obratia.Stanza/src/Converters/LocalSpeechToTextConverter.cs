@@ -576,18 +576,12 @@ namespace Obratia.Stanza.Converters
             // we need to check if it is the first result so the client can determine the source language
             if (_paragraphUpdate % 10 == 0)
             {
-                _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
+                _appendTask = _longRunningOperationsNotificator.NotifyProgramAppendedAfter(_appendTask, _programDto.Id, _ttml.ToString(), _firstResult);
                 _firstResult = false;
 
                 // remove all paragraphs
                 Task task = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select((PElementWrapper pw) => pw.Id));
             }
-        }
-
-        private async Task AppendAfter(Task previous, string ttml, bool first)
-        {
-            await previous;
-            await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
         }
 
         private string[] TokenizeText(string text, string language = null)

@@ -283,16 +283,10 @@ public class LocalTranslationConverter : IDisposable
         _ttml.AddParagraph(pElement);
         _paragraphUpdate++;
 
-        _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
+        _appendTask = _longRunningOperationsNotificator.NotifyProgramAppendedAfter(_appendTask, _programDto.Id, _ttml.ToString(), _firstResult);
         _firstResult = false;
             
         var ret = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select(pw => pw.Id));
-    }
-
-    private async Task AppendAfter(Task previous, string ttml, bool first)
-    {
-        await previous;
-        await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
     }
         
     public async Task Start()

@@ -285,12 +285,6 @@ public class SpeechToTextConverter : IDisposable
     }
     
     // Add the text strings to the locator dialog box
-    private async Task AppendAfter(Task previous, string ttml, bool first)
-    {
-        await previous;
-        await _longRunningOperationsNotificator.NotifyProgramAppended(_programDto.Id, ttml, first);
-    }
-
     private void AddParagraph(string paragraphText, float? begin, float? end, double confidence)
     {
         XElement content = new(TtmlNamespaces.Ttml + "p");
@@ -319,7 +313,7 @@ public class SpeechToTextConverter : IDisposable
         _paragraphUpdate++;
         if (_paragraphUpdate % 10 == 0)
         {
-            _appendTask = AppendAfter(_appendTask, _ttml.ToString(), _firstResult);
+            _appendTask = _longRunningOperationsNotificator.NotifyProgramAppendedAfter(_appendTask, _programDto.Id, _ttml.ToString(), _firstResult);
             _firstResult = false;
             var _ = _ttml.BatchRemoveParagraph(_ttml.ParagraphWrappers.Select(pw => pw.Id));
         }

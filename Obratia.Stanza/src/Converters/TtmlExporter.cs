@@ -49,7 +49,6 @@ namespace Obratia.Stanza.Converters
         {
             return Task.Run(() =>
             {
-                var completed = false;
                 try
                 {
                     while(true)
@@ -93,25 +92,20 @@ namespace Obratia.Stanza.Converters
 
                         sampleRead.Dispose();
                     }
-                    completed = true;
                 }
-                finally
+                catch
                 {
-                    if (completed)
+                    // The first error is the one reported; an error while releasing after it is dropped.
+                    try
                     {
                         Dispose();
                     }
-                    else
+                    catch (Exception)
                     {
-                        try
-                        {
-                            Dispose();
-                        }
-                        catch (Exception)
-                        {
-                        }
                     }
+                    throw;
                 }
+                Dispose();
             });
         }
 

@@ -13,6 +13,15 @@ public interface ILongRunningOperationsNotificator
 
     Task NotifyProgramAppended(Guid programId, string ttml, bool first, bool last = false);
 
+    /// <summary>
+    /// Sends the append once the previous one has gone, so a converter's chunks arrive in order.
+    /// </summary>
+    async Task NotifyProgramAppendedAfter(Task previous, Guid programId, string ttml, bool first)
+    {
+        await previous;
+        await NotifyProgramAppended(programId, ttml, first);
+    }
+
     Task SetProjectException(string error, Guid operationId, string clientsGroup = "");
 
     Task ReportOperationProgress(string taskName, float progress, Guid baseOperationId, string clientsGroup);
