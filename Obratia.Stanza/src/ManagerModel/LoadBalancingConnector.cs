@@ -6,8 +6,10 @@ using Obratia.Stanza.LongRunningOperations.Operations;
 using Obratia.Stanza.LongRunningOperations;
 using Obratia.Stanza.Settings;
 using Obratia.Stanza.SignalR;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Security;
 using System.Reflection;
 using System.Web;
 using Obratia.Stanza.SignalR.Dto;
@@ -34,6 +36,8 @@ namespace Obratia.Stanza.ManagerModel
         private readonly string? _version;
         private readonly IExportLocationsBroadcaster _exportLocationsBroadcaster;
         private readonly ILocationAliasesBroadcaster _locationAliasesBroadcaster;
+        /// <summary>Workers disconnected on request, whose closed connections are not restarted.</summary>
+        private readonly ConcurrentDictionary<string, bool> _disconnectedWorkers = new();
 
 
         private Action<HttpConnectionOptions> ConfigureHttpConnectionDelegate(string? token = null)
@@ -42,11 +46,11 @@ namespace Obratia.Stanza.ManagerModel
             {
                 options.WebSocketConfiguration = conf =>
                 {
-                    conf.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+                    conf.RemoteCertificateValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None;
                 };
                 options.HttpMessageHandlerFactory = a => new HttpClientHandler()
                 {
-                    ServerCertificateCustomValidationCallback = (_, _, _, _) => true
+                    ServerCertificateCustomValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None
                 };
                 options.AccessTokenProvider = () => Task.FromResult(token ?? "");
             };
@@ -284,6 +288,7 @@ namespace Obratia.Stanza.ManagerModel
         public void ConnectWithWorker(LoadBalanceSettings.Node node, bool isLocalWorker)
         {
             var url = node.RedirectUri.TrimEnd('/');
+            _disconnectedWorkers.TryRemove(node.RedirectUri, out _);
 
             var managerHubConnection = new HubConnectionBuilder()
                 .WithUrl(url + "/hubs/manager", ConfigureHttpConnectionDelegate())
@@ -355,7 +360,7 @@ namespace Obratia.Stanza.ManagerModel
             managerHubConnection.Closed += _ =>
             {
                 _loadBalanceNodes.RemoveNode(node.RedirectUri);
-                if(!isLocalWorker)
+                if(!isLocalWorker && !_disconnectedWorkers.ContainsKey(node.RedirectUri))
                 {
                     StartConnection(managerHubConnection, exportHubConnection, node, isLocalWorker);
                 }
@@ -365,7 +370,7 @@ namespace Obratia.Stanza.ManagerModel
             {
                 await _longRunningOperationsScheduler.ReleaseWorkerResources(node.RedirectUri);
                 await _loadBalanceNodes.RemoveNode(node.RedirectUri);
-                if(!isLocalWorker)
+                if(!isLocalWorker && !_disconnectedWorkers.ContainsKey(node.RedirectUri))
                 {
                     StartConnection(managerHubConnection, exportHubConnection, node, isLocalWorker);
                 }
@@ -380,6 +385,7 @@ namespace Obratia.Stanza.ManagerModel
 
             if(nodeConnection.Value == null)
                 return;
+            _disconnectedWorkers[redirectUri] = true;
             StopConnection(nodeConnection.Value.ManagerHubConnection, nodeConnection.Value.ExportHubConnection, redirectUri, TimeSpan.FromSeconds(30));
         }
         private void StartConnection(HubConnection managerHubConnection, HubConnection exportHubConnection,
