@@ -195,6 +195,7 @@ public class AccountJobsTests(BuiltInAuthHost host)
         var reviewerToken = await host.Token("rev1", "pw1");
         using var reviewer = host.Client(reviewerToken);
         Assert.Equal("Forbidden", (await Json(await reviewer.PostAsJsonAsync("/api/users", new { name = "x", password = "x", roleId = Reviewer })))["resultType"]!.Value<string>());
+        Assert.Equal(HttpStatusCode.Forbidden, (await reviewer.PostAsync("/api/projects/clear", null)).StatusCode);
         await using (var userHub = await host.Hub("/hubs/users", reviewerToken))
         {
             Assert.Equal("rev1", (await userHub.InvokeAsync<JObject>("GetUserInfo"))["entity"]!["name"]!.Value<string>());
@@ -204,16 +205,27 @@ public class AccountJobsTests(BuiltInAuthHost host)
         {
             var location = new { name = "Out", path = Path.Combine(host.Data, "out") };
             Assert.Equal("Forbidden", (await settingsHub.InvokeAsync<JObject>("AddExportLocation", location))["resultType"]!.Value<string>());
+            Assert.Equal("Forbidden", (await settingsHub.InvokeAsync<JObject>("SetAuthentication", "None"))["resultType"]!.Value<string>());
         }
 
         Assert.Equal("Success", (await Json(await admin.PostAsJsonAsync($"/api/users/{id}/set-role", new { userName = "cap1", userRoleId = Captioner })))["resultType"]!.Value<string>());
         Assert.Equal("Captioner", (await Json(await admin.GetAsync($"/api/users/{id}/role")))["entity"]!["name"]!.Value<string>());
+        Assert.Equal("Failure", (await Json(await admin.PostAsJsonAsync($"/api/users/{id}/set-role", new { userName = "Administrator", userRoleId = Captioner })))["resultType"]!.Value<string>());
         Assert.Equal("Success", (await Json(await admin.PostAsJsonAsync($"/api/users/{id}/set-password", "pw2")))["resultType"]!.Value<string>());
         Assert.NotEmpty(await host.Token("cap1", "pw2"));
         using var browser = host.Client(new CookieContainer());
         await browser.PostAsync("/user/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = "cap1", ["Password"] = "pw2" }));
         Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/api/projects")).StatusCode);
         Assert.Equal("Failure", (await Json(await admin.DeleteAsync($"/api/users/{UserManager.AdministratorId}")))["resultType"]!.Value<string>());
+        // A renamed Administrator stays protected.
+        await admin.PostAsJsonAsync("/api/users", new { name = "adm2", password = "pw", roleId = UserManager.AdministratorRoleId });
+        using (var admin2 = host.Client(await host.Token("adm2", "pw")))
+        {
+            var renamed = new { userName = "Admin", userRoleId = UserManager.AdministratorRoleId };
+            Assert.Equal("Success", (await Json(await admin2.PostAsJsonAsync($"/api/users/{UserManager.AdministratorId}/set-role", renamed)))["resultType"]!.Value<string>());
+            Assert.Equal("Failure", (await Json(await admin2.DeleteAsync($"/api/users/{UserManager.AdministratorId}")))["resultType"]!.Value<string>());
+            await admin2.PostAsJsonAsync($"/api/users/{UserManager.AdministratorId}/set-role", renamed with { userName = "Administrator" });
+        }
         Assert.Equal("Success", (await Json(await admin.DeleteAsync($"/api/users/{id}")))["resultType"]!.Value<string>());
         Assert.Equal(HttpStatusCode.Unauthorized, (await admin.PostAsJsonAsync("/api/users/jwt-login", new { userName = "cap1", password = "pw2" })).StatusCode);
         await browser.GetAsync("/api/projects"); // a removed user's cookie is signed out

@@ -62,7 +62,7 @@ public class UserManager : IUserManager
             return new Failure("No such user");
         }
         
-        if (userToRemove.Name == AdministratorName)
+        if (userToRemove.Id == AdministratorId)
         {
             return new Failure("Cannot remove Administrator user");
         }
@@ -83,6 +83,11 @@ public class UserManager : IUserManager
         if (userToUpdate == null || role == null)
         {
             return new Failure("No such user or user's role");
+        }
+
+        if (_dbContext.Users.Any(x => x.Name == userName && x.Id != userId))
+        {
+            return new Failure("User with this name already exists");
         }
         
         userToUpdate.UserRole = role;

@@ -138,6 +138,11 @@ public class ProjectController : Controller
     [ApiExplorerSettings(IgnoreApi = true)]
     public async Task<IActionResult> Clear()
     {
+        if (!_userAuthenticator.CanPerformAction(ActionType.DeleteProjects))
+        {
+            return new StatusCodeResult(403);
+        }
+
         var projects = await _dbContext.Projects.ToListAsync();
         _dbContext.Projects.RemoveRange(projects);
         await _dbContext.SaveChangesRetryAsync(null, "Clear");

@@ -77,7 +77,10 @@ namespace Obratia.Stanza.SignalR
 
         public Result SetAuthentication(AuthenticationType authenticationType)
         {
-            return _authenticationSettingsManager.UpdateAuthentication(authenticationType);
+            if (_userAuthenticator.CanPerformAction(ActionType.ManageSystem))
+                return _authenticationSettingsManager.UpdateAuthentication(authenticationType);
+            else
+                return new NotAuthorized();
         }
 
         public AuthenticationType GetAuthentication()
