@@ -347,7 +347,6 @@ public class Startup
                             || (Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
                             || allowedAddresses.Contains(origin))
                         .AllowAnyHeader()
-                        .AllowAnyMethod()
                         .AllowCredentials();
                 });
             });

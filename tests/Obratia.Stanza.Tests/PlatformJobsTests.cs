@@ -180,6 +180,15 @@ public class PlatformJobsTests(ServiceHost service)
         Assert.Contains(stats["workers"]!, w => (string)w["uri"]! == child);
         // Authentication None: no token is needed
         Assert.Equal("", await service.Client.GetStringAsync("/worker/token?name=http://localhost:5123"));
+
+        // A page from another origin on this machine may read with credentials, but not post.
+        foreach (var method in new[] { "GET", "POST" })
+        {
+            var preflight = new HttpRequestMessage(HttpMethod.Options, "/api/projects");
+            preflight.Headers.Add("Origin", "http://localhost:5123");
+            preflight.Headers.Add("Access-Control-Request-Method", method);
+            Assert.Equal("GET", Assert.Single((await service.Client.SendAsync(preflight)).Headers.GetValues("Access-Control-Allow-Methods")));
+        }
     }
 
     [Fact]
