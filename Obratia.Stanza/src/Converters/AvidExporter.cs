@@ -160,7 +160,7 @@ namespace Obratia.Stanza.Converters
                 if (Math.Abs(_framerate - 59.94) < 0.01)
             {
                 numerator = 60000;
-                denominator = _dropFrame ? 1001 : 1000;
+                denominator = 1001;
             }
             else
                 if (Math.Abs(_framerate - 60) < 0.01)

@@ -104,7 +104,7 @@ namespace Obratia.Stanza.Converters
                 _ when Math.Abs(_framerate - 29.97) < 0.01 => (30000, 1001),
                 _ when Math.Abs(_framerate - 30) < 0.01 => (30000, _dropFrame ? 1001 : 1000),
                 _ when Math.Abs(_framerate - 50) < 0.01 => (50000, 1000),
-                _ when Math.Abs(_framerate - 59.94) < 0.01 => (60000, _dropFrame ? 1001 : 1000),
+                _ when Math.Abs(_framerate - 59.94) < 0.01 => (60000, 1001),
                 _ when Math.Abs(_framerate - 60) < 0.01 => (60000, 1000),
                 _ => (30000, 1000)
             };
