@@ -151,12 +151,10 @@ internal class SpeechRunner
             {
                 process.Kill();
                 Console.WriteLine(name + " Runner process killed");
-                return;
             }
             catch (Exception)
             {
                 // ignored
-                return;
             }
         }
 
@@ -274,6 +272,10 @@ internal class SpeechRunner
             // cancelled before the runner connected: it would otherwise wait for its job
             process.Kill();
             throw;
+        }
+        finally
+        {
+            listener.Stop();
         }
         var stream = new NetworkStream(socket);
 
