@@ -56,8 +56,8 @@ class Program {
             await Console.Error.WriteLineAsync(e.ToString());
             return 1; // didn't work
         }
-        // ReadObject returns null for a malformed line. At end of stream it parses "{}" instead,
-        // giving an empty object whose script is null. Both cases end up in the "no config" reply.
+        // ReadObject returns null for a malformed line and at end of stream. Both cases end up in
+        // the "no config" reply.
         input = await ReadObject(reader);
         if (input == null || string.IsNullOrEmpty((string)input?.script)) {
             await WriteObject(writer, new {
@@ -114,12 +114,15 @@ class Program {
         Console.WriteLine($"videoFile: {videoFile} track: {_track} selectedChannels: {string.Join(',', selectedChannels)}");
 
         // Keeps reading lines from the same reader while decoding runs. Only an object whose
-        // cancel field is true triggers the token; null or other objects are ignored and reading
-        // continues.
+        // cancel field is true triggers the token; other objects are ignored and reading
+        // continues. Null (end of stream or a malformed line) ends the reading.
         async Task cancellationTask(CancellationTokenSource source) {
             while (true) {
                 dynamic obj = await ReadObject(reader);
-                if (obj != null && obj.cancel != null && obj.cancel == true) {
+                if (obj == null) {
+                    break;
+                }
+                if (obj.cancel != null && obj.cancel == true) {
                     source.Cancel();
                     break;
                 }
@@ -718,13 +721,13 @@ class Program {
         return 0;
     }
     /// <summary>
-    /// Reads one line and parses it with Json.NET into a dynamic object. At end of stream the line
-    /// is null and "{}" is parsed instead, giving an empty object rather than null. Any parse error
-    /// returns null.
+    /// Reads one line and parses it with Json.NET into a dynamic object. At end of stream, or on
+    /// any parse error, it returns null.
     /// </summary>
     static async Task<dynamic?> ReadObject(StreamReader reader) {
         try {
-            return JsonConvert.DeserializeObject(await reader.ReadLineAsync() ?? "{}");
+            var line = await reader.ReadLineAsync();
+            return line == null ? null : JsonConvert.DeserializeObject(line);
         }
         catch(Exception) {
             return null;

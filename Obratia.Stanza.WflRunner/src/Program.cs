@@ -35,8 +35,7 @@ internal class Program {
         CancellationTokenSource cancellation = new CancellationTokenSource();
 
         var obj = await ReadFromClient(reader);
-        // A failed read yields null and an ended stream yields an empty object, so both lead to
-        // the no-script branch.
+        // A failed read and an ended stream both yield null, so both lead to the no-script branch.
         string script = obj?.script;
 
         if (string.IsNullOrEmpty(script)) {
@@ -104,6 +103,10 @@ internal class Program {
         while (!task.IsCompleted) {
             try {
                 var message = await ReadFromClient(reader);
+                if (message == null) {
+                    // The stream ended, a read failed or was cancelled: wait for the worker.
+                    await Task.WhenAny(task);
+                }
                 if (message?.status != null) {
                     if (message.status != "ok") {
                         Console.Error.WriteLine($"client status: {message.status}");
@@ -125,9 +128,9 @@ internal class Program {
         async Task<dynamic> ReadFromClient(StreamReader reader) {
             try {
                 // Passing the token means a cancel also aborts a pending read, which then returns
-                // null.
-                var str = await reader.ReadLineAsync(cancellation.Token) ?? "{}";
-                return JsonConvert.DeserializeObject(str);
+                // null, as the end of the stream does.
+                var str = await reader.ReadLineAsync(cancellation.Token);
+                return str == null ? null : JsonConvert.DeserializeObject(str);
             }
             catch (Exception) {
                 return null;

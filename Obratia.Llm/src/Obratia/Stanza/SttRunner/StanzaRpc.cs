@@ -141,8 +141,8 @@ public class StanzaRpc
         string? line;
         try
         {
-            line = await reader.ReadLineAsync() ?? "{}";
-            return JsonConvert.DeserializeObject(line);
+            line = await reader.ReadLineAsync();
+            return line == null ? null : JsonConvert.DeserializeObject(line);
         }
         catch (Exception)
         {
@@ -156,7 +156,9 @@ public class StanzaRpc
         do
         {
             var line = await StanzaRpc.ReadJsonAsync(reader);
-            cancel = line != null && line?.cancel != null && line?.cancel == true;
+            if (line == null)
+                return; // the service closed the connection or the read failed
+            cancel = line?.cancel != null && line?.cancel == true;
         }
         while (!cancel);
         source.Cancel();
