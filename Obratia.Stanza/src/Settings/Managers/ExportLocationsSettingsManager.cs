@@ -183,7 +183,7 @@ public class ExportLocationsSettingsManager : IExportLocationsSettingsManager
         }
         else
         {
-            result = _stanzaSettingsWriter.AddExportLocation(new ExportLocation("Default", path, updateInterval, "{ProjectName}_export"));
+            result = _stanzaSettingsWriter.AddExportLocation(new ExportLocation("Default", path, updateInterval, defaultFilename));
             if (result != null && result.Any())
                 _logger.LogInformation("Created Default export location. New path: {path}", path);
         }
