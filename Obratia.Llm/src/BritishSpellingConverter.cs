@@ -115,7 +115,7 @@ public class BritishSpellingConverter
         
         // -ense → -ence
         { "license", "licence" },
-        { "practice", "practise" },
+        { "practiced", "practised" },
         { "defense", "defence" },
         { "offense", "offence" },
         { "pretense", "pretence" },
