@@ -51,7 +51,16 @@ public class LlamaServerClient : ILlmClient
         // one.
         string mmprojPath = multiModal == true && names.Length > 1 ? Path.Combine(Path.GetFullPath(basePath), names[1]) : null;
         LlamaServerProcessManager client = new(configuration?.useGPU == true, fullModelPath, mmprojPath, gpuDevices, gpuLayers, maxContext, ggmlModel);
-        await client.EnsureStarted(token);
+        try {
+            await client.EnsureStarted(token);
+        }
+        catch {
+            // The claimed devices are freed, and a started process is stopped (a process that
+            // never started makes Dispose throw, which must not hide the first error).
+            GpuManager.ReleaseGpus(gpuDevices);
+            try { client.Dispose(); } catch { }
+            throw;
+        }
         return new LlamaServerModel(client, model, gpuDevices);
     }
 
