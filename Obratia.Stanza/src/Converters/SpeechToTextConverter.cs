@@ -537,6 +537,9 @@ public class SpeechToTextConverter : IDisposable
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                // No end of stream reaches the server: closing the socket ends the receive loop.
+                _ttsClient.Dispose();
+                throw;
             }
         });
 
