@@ -477,9 +477,9 @@ namespace Obratia.Stanza.AutoTimeStamp
 			foreach (var l in lines)
 			{
 				var cleaned = FilterText(l);
+				cleaned = Regex.Replace(cleaned, @"\[.*?\]|\(.*?\)", "");
 				cleaned = Regex.Replace(cleaned, @"[^\w\s']", "");
 				cleaned = Regex.Replace(cleaned, @"\s+", " ");
-				cleaned = Regex.Replace(cleaned, @"\[.*?\]|\(.*?\)", "");
 				cleanText.Add(cleaned);
 			}
 			return cleanText.ToArray();
