@@ -6,6 +6,7 @@
  * calls.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -29,7 +30,7 @@ namespace Obratia.Stanza.Telemetry
 		/// <summary>
 		/// Keys look like "GPU1.encoder_util", one-based. Values are percentages.
 		/// </summary>
-		private readonly Dictionary<string, double> _meters = new();
+		private readonly ConcurrentDictionary<string, double> _meters = new();
 
 		public static readonly string NvidiaGpuTelemetryMeterName = "Obratia.NvidiaGpu";
 		private static readonly TimeSpan UpdateInterval = TimeSpan.FromSeconds(15);
@@ -204,7 +205,7 @@ namespace Obratia.Stanza.Telemetry
 							var meterName = $"GPU{index + 1}.{xMeter.Name}";
 							if (!_meters.ContainsKey(meterName))
 							{
-								_meters.Add(meterName, val);
+								_meters.TryAdd(meterName, val);
 								// Each gauge is registered once per name and reads the dictionary
 								// on each observation, so later polls only update the value.
 								MyMeter.CreateObservableGauge(meterName, () => _meters[meterName]);
