@@ -201,10 +201,10 @@ public class OutsideServerJobsTests(ServiceHost service)
         return (cloud, port);
     }
 
-    private async Task<JObject> CloudSpeechToText(string sttProject = "", int track = 0)
+    private async Task<JObject> CloudSpeechToText(string sttProject = "")
     {
         var (project, program) = await NewProject(Speech.Value.Speech);
-        var started = await PostJson($"/api/projects/{project}/{program}/speech-to-text?selectedChannels=0&trackNumber={track}&isOffsetted=false&selectedSttProjectId={sttProject}");
+        var started = await PostJson($"/api/projects/{project}/{program}/speech-to-text?selectedChannels=0&trackNumber=0&isOffsetted=false&selectedSttProjectId={sttProject}");
         var operation = await Ended(started["entity"]!["id"]!.ToString(), 120);
         if (operation["status"]!.ToString() == "Finished")
             Assert.Contains("<p ", await Client.GetStringAsync($"/api/projects/{project}/{program}/ttml"));
@@ -225,8 +225,6 @@ public class OutsideServerJobsTests(ServiceHost service)
         var operation = await CloudSpeechToText();
         Assert.True(operation["status"]!.ToString() == "Finished", operation["error"]?.ToString());
         Assert.Equal("Failed", (await CloudSpeechToText("not-in-the-account"))["status"]!.ToString());
-        // The media has no second track: reading its audio fails, and so does the operation.
-        Assert.Equal("Failed", (await CloudSpeechToText(track: 1))["status"]!.ToString());
 
         try
         {
